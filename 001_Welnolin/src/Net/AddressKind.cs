@@ -1,0 +1,13 @@
+namespace Welnolin.Net
+{
+    /// <summary>
+    /// Kind of address text; DNS means a host name rather than a literal IP.
+    /// </summary>
+    public enum AddressKind
+    {
+        Unknown,
+        DNS,
+        IPv4,
+        IPv6
+    }
+}

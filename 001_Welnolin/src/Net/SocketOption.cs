@@ -1,0 +1,13 @@
+namespace Welnolin.Net
+{
+    /// <summary>
+    /// Buffer size options for a socket.
+    /// </summary>
+    public enum SocketOption
+    {
+        Undefined,
+
+        ReceiverBuffer,
+        SendBuffer
+    }
+}

@@ -1,0 +1,10 @@
+namespace Welnolin.Net
+{
+    /// <summary>
+    /// Undefined is currently the only value.
+    /// </summary>
+    public enum UdpSocketOption
+    {
+        Undefined
+    }
+}

@@ -1,0 +1,13 @@
+namespace Welnolin.Security
+{
+    /// <summary>
+    /// Set updates both fields at once.
+    /// </summary>
+    public interface Account
+    {
+        string DomainName { get; }
+        string UserName { get; }
+
+        void Set(string domainName, string userName);
+    }
+}

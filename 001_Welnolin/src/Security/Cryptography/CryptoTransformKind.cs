@@ -1,0 +1,12 @@
+namespace Welnolin.Security.Cryptography
+{
+    /// <summary>
+    /// Direction or role of a transform.
+    /// </summary>
+    public enum CryptoTransformKind
+    {
+        Decryptor,
+        Encryptor,
+        HashFunction
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace Welnolin.Web
+{
+    /// <summary>
+    /// DisableCache skips any cache for the request.
+    /// </summary>
+    [Flags]
+    public enum WebReaderFlag
+    {
+        None = 0x00,
+
+        DisableCache = 0x01
+    }
+}

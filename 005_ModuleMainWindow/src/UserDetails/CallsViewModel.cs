@@ -1,0 +1,47 @@
+using System;
+using System.Collections.ObjectModel;
+using ModuleMainWindow.CommonViews;
+using LanbeNo.Ui.Infrastructure;
+
+namespace ModuleMainWindow.UserDetails
+{
+    public class CallsViewModel : DetailsContentBaseViewModel
+    {
+        #region Fields
+
+        #endregion
+
+        #region Simple methods
+
+        /// <summary>
+        /// Throws when there is no context or no current user, so Context must only be set once a
+        /// user is available. Each load adds one placeholder item; only OnUnload could remove it,
+        /// and it removes nothing.
+        /// </summary>
+        protected override void OnLoad()
+        {
+            var user = this.Context?.CurrentUser;
+
+            if (user is null)
+                throw new InvalidOperationException("No user to load");
+
+            Items.Add(new MissingContentItemViewModel("The current user does not have any active calls.."));
+
+        }
+
+        protected override void OnUnload()
+        {
+
+        }
+
+        #endregion
+
+        #region Properties
+        public ObservableCollection<IViewModel> Items { get; } = new ObservableCollection<IViewModel>();
+
+        #endregion
+
+        #region ctor
+        #endregion
+    }
+}

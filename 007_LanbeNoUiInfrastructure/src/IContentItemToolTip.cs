@@ -1,0 +1,10 @@
+namespace LanbeNo.Ui.Infrastructure
+{
+    /// <summary>
+    /// Tooltip text for a content item.
+    /// </summary>
+    public interface IContentItemToolTip
+    {
+        string Description { get; }
+    }
+}

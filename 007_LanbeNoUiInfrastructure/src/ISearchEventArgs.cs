@@ -1,0 +1,10 @@
+namespace LanbeNo.Ui.Infrastructure
+{
+    /// <summary>
+    /// Carries the search text being applied.
+    /// </summary>
+    public interface ISearchEventArgs
+    {
+        string Text { get; }
+    }
+}

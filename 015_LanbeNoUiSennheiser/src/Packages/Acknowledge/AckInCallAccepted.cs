@@ -1,0 +1,15 @@
+using System.Xml.Serialization;
+using Welnolin.Contracts;
+
+namespace LanbeNo.Ui.Sennheiser.Packages.Acknowledge
+{
+    /// <summary>
+    /// Call ID is text; it stays null when the CallID element is absent.
+    /// </summary>
+    [XmlRoot("AckInCallAccepted")]
+    public class AckInCallAccepted : AckBase
+    {
+        [XmlElement("CallID")]
+        public string CallId { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Diagnostics.Contracts;
+using System.Xml.Serialization;
+
+namespace LanbeNo.Ui.Sennheiser.Packages.Acknowledge
+{
+    /// <summary>
+    /// Carries only the AckBase fields; the root name alone identifies the message.
+    /// </summary>
+    [XmlRoot("AckMuteHeadset")]
+    public class AckMuteHeadset : AckBase
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System.Xml.Serialization;
+
+namespace LanbeNo.Ui.Sennheiser.Packages.Acknowledge
+{
+    /// <summary>
+    /// Call ID is text; it stays null when the CallID element is absent.
+    /// </summary>
+    [XmlRoot("AckOutgoingCall")]
+    public class AckOutgoingCall : AckBase
+    {
+        [XmlElement("CallID")]
+        public string CallId { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Diagnostics.Contracts;
+using System.Xml.Serialization;
+using Welnolin.Contracts;
+
+namespace LanbeNo.Ui.Sennheiser.Packages.Acknowledge
+{
+    /// <summary>
+    /// Carries only the AckBase fields; the root name alone identifies the message.
+    /// </summary>
+    [XmlRoot("AckSFLoggedIn")]
+    public class AckSFLoggedIn : AckBase
+    {
+    }
+}

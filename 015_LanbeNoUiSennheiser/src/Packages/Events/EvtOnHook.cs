@@ -1,0 +1,16 @@
+using System.Xml.Serialization;
+using Welnolin.Contracts;
+
+namespace LanbeNo.Ui.Sennheiser.Packages.Events
+{
+    /// <summary>
+    /// Root element name must match the wire message name; Reason stays null when the element is
+    /// absent.
+    /// </summary>
+    [XmlRoot("EvtOnHook")]
+    public class EvtOnHook : EvtSfBase
+    {
+        [XmlElement("Reason")]
+        public string Reason { get; set; }
+    }
+}
