@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using System.ComponentModel;
 using System.Diagnostics;
-using Welnolin.Diagnostics;
 using Welnolin.IO;
 using Welnolin.Log;
 using Welnolin.Media;
@@ -327,6 +326,11 @@ namespace Welnolin {
 
 		#region abstract
 
+		/// <summary>
+		/// The stream's own buffer, without copying; it may be longer than the stream.
+		/// </summary>
+		public abstract byte[] GetBuffer(System.IO.MemoryStream stream);
+
 		public abstract Welnolin.Reflection.TypeInfo GetTypeInfo(Type type);
 
 		public abstract IReadOnlyList<Type> GetTypes(Predicate<Type> predicate, Assembly assembly);
@@ -436,6 +440,8 @@ namespace Welnolin {
 				var platformLogWriter = (m_PlatformLogWriter = GetLogWriter(PlatformSourceName))["Configure"];
 				platformLogWriter.Level = LogLevel.Verbose;
 
+				// Without the single-instance check below, this instance starts.
+				m_configureResult = PlatformConfigureResult.Start;
 				if(CanHaveMultipleInstances) {
 					if(settingsApplication == null || !settingsApplication.AllowMultipleInstances) {
 						m_SingleInstanceBroker = new SingleInstanceBroker(PlatformLogWriter["SingleInstanceBroker"], this);

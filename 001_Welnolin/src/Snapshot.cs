@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using Welnolin.Collections;
 using Welnolin.Collections.Specialized;
-using Welnolin.Diagnostics;
 
 namespace Welnolin
 {

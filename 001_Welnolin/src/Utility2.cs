@@ -10,7 +10,6 @@ using System.Text;
 using System.Threading;
 using Welnolin.Collections;
 using Welnolin.Collections.Specialized;
-using Welnolin.Diagnostics;
 using Welnolin.IO;
 using Welnolin.Threading;
 using Welnolin.Web;
@@ -354,27 +353,27 @@ namespace Welnolin
 		/// Letters are uppercased first, so 'a' and 'A' give the same key. Letters and digits are
 		/// cast directly, which relies on those KeyChar values equalling the character codes.
 		/// </summary>
-		public static Platform.KeyChar GetKeyChar(char c)
+		public static Runtime.Platform.KeyChar GetKeyChar(char c)
 		{
 			switch (c = char.ToUpper(c)) // allow listening to lower case constants
 			{
-				case ' ': return Platform.KeyChar.Space;
-				case '\t': return Platform.KeyChar.Tab;
+				case ' ': return Runtime.Platform.KeyChar.Space;
+				case '\t': return Runtime.Platform.KeyChar.Tab;
 				case '\r': // `\n` to simulate Return key
-				case '\n': return Platform.KeyChar.Enter;
+				case '\n': return Runtime.Platform.KeyChar.Enter;
 			}
 		
 			if (c >= 'A' && c <= 'Z')
 			{
-				return (Platform.KeyChar)c;
+				return (Runtime.Platform.KeyChar)c;
 			}
 		
 			if (c >= '0' && c <= '9')
 			{
-				return (Platform.KeyChar)c;
+				return (Runtime.Platform.KeyChar)c;
 			}
 		
-			return Platform.KeyChar.Null; // ignore everything else
+			return Runtime.Platform.KeyChar.Null; // ignore everything else
 		}
 		
 		/// <summary>

@@ -21,7 +21,6 @@ using Welnolin.Runtime.Platform.ClassicWindowsDesktop._Log;
 using Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media;
 using Welnolin.Runtime.Platform.ClassicWindowsDesktop._Native;
 using Welnolin.Runtime.Platform.ClassicWindowsDesktop._Net;
-using Welnolin.Runtime.Platform.ClassicWindowsDesktop._Net._Http;
 using Welnolin.Runtime.Platform.ClassicWindowsDesktop._Security;
 using Welnolin.Runtime.Platform.ClassicWindowsDesktop._Threading;
 using Welnolin.Runtime.Platform.ClassicWindowsDesktop._Timers;

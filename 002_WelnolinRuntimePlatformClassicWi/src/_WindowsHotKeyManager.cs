@@ -68,7 +68,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop {
 
             // The Fn modifier has no Win32 equivalent, so any combination including it is
             // rejected.
-            return (modifiers & _HotKey.KeyModifier.Fn) == 0;
+            return (modifiers & KeyModifier.Fn) == 0;
         }
 
         protected override _WindowsHotKey CreateHotKeyInternal(string label, HotKeyScope scope) {
@@ -112,7 +112,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop {
                         this.p_Log.Debug(string.Format("triggering hot key #{0} (atom id {1})", hotKey.Id, atomId));
                     }
 
-                    hotKey.Trigger();
+                    hotKey.Trigger(null);
                     // Atom names are unique per combination, so the first match is the only one to
                     // trigger.
                     return;

@@ -13,6 +13,8 @@ using Welnolin.Net;
 using Welnolin.Runtime.Platform.Common._Web._Http;
 using Welnolin.Reflection;
 using System.Threading.Tasks;
+using Socket = System.Net.Sockets.Socket;
+using TypeInfo = Welnolin.Reflection.TypeInfo;
 
 namespace Welnolin.Runtime.Platform.Common
 {
@@ -439,7 +441,7 @@ namespace Welnolin.Runtime.Platform.Common
                             }
                         }
                         // Runs synchronously because the process ends once this handler returns.
-                        Result result = AsyncHelper.RunSync(() => Log.LogService.UploadAsync(message, args, preferBufferEncoding: true));
+                        Result result = AsyncHelper.RunSync(() => Log.LogService.UploadAsync(message, args));
                         WriteDebug(this, "CurrentDomain_UnhandledException: upload result: " + result, ex);
                     }
                     else

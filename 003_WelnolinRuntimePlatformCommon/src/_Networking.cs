@@ -7,6 +7,7 @@ using Welnolin.Web.Sockets;
 using System;
 using System.Net;
 using System.Net.Sockets;
+using Socket = System.Net.Sockets.Socket;
 
 namespace Welnolin.Runtime.Platform.Common
 {

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 namespace Welnolin.LanbeNo
 {
@@ -28,7 +29,7 @@ namespace Welnolin.LanbeNo
         /// <summary>
         /// A null value replacing a non-null field counts as a change; null to null raises nothing.
         /// </summary>
-        protected virtual void SetPropertyComparable<T>(ref T field, T value, string propertyName) where T : IComparable
+        protected virtual void SetPropertyComparable<T>(ref T field, T value, [CallerMemberName] string propertyName = null) where T : IComparable
         {
             if (field == null)
             {
@@ -46,7 +47,7 @@ namespace Welnolin.LanbeNo
             InvokePropertyChanged(propertyName);
         }
 
-        protected virtual void SetPropertyComparableStruct<T>(ref T field, T value, string propertyName) where T : struct, IComparable
+        protected virtual void SetPropertyComparableStruct<T>(ref T field, T value, [CallerMemberName] string propertyName = null) where T : struct, IComparable
         {
             if (field.CompareTo(value) == 0) return;
 
@@ -58,14 +59,14 @@ namespace Welnolin.LanbeNo
         /// <summary>
         /// Always notifies, even when the value is unchanged.
         /// </summary>
-        protected virtual void SetPropertyDirect<T>(ref T field, T value, string propertyName)
+        protected virtual void SetPropertyDirect<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
         {
             field = value;
 
             InvokePropertyChanged(propertyName);
         }
 
-        protected virtual void SetPropertyEquatable<T>(ref T field, T value, string propertyName) where T : IEquatable<T>
+        protected virtual void SetPropertyEquatable<T>(ref T field, T value, [CallerMemberName] string propertyName = null) where T : IEquatable<T>
         {
             if (field == null)
             {
@@ -81,7 +82,7 @@ namespace Welnolin.LanbeNo
             InvokePropertyChanged(propertyName);
         }
 
-        protected virtual void SetPropertyEquatableStruct<T>(ref T field, T value, string propertyName) where T : struct, IEquatable<T>
+        protected virtual void SetPropertyEquatableStruct<T>(ref T field, T value, [CallerMemberName] string propertyName = null) where T : struct, IEquatable<T>
         {
             if (field.Equals(value)) return;
 
@@ -90,7 +91,7 @@ namespace Welnolin.LanbeNo
             InvokePropertyChanged(propertyName);
         }
 
-        protected void SetPropertyNullableStruct<T>(ref T? field, T? value, string propertyName) where T : struct, IComparable
+        protected void SetPropertyNullableStruct<T>(ref T? field, T? value, [CallerMemberName] string propertyName = null) where T : struct, IComparable
         {
             // Only one side having a value counts as a change; both empty raises nothing.
             if (field.HasValue)
@@ -110,7 +111,7 @@ namespace Welnolin.LanbeNo
             InvokePropertyChanged(propertyName);
         }
 
-        protected void SetPropertyNullableEquatableStruct<T>(ref T? field, T? value, string propertyName) where T : struct, IEquatable<T>
+        protected void SetPropertyNullableEquatableStruct<T>(ref T? field, T? value, [CallerMemberName] string propertyName = null) where T : struct, IEquatable<T>
         {
             if (field.HasValue)
             {

@@ -9,12 +9,12 @@ namespace Welnolin.LanbeNo {
     /// core module.
     /// </summary>
     public static class CoreExtensionMethods {
-        public static Task<WPOutput<WorkSchedule>> GetWorkScheduleAsync(this CoreModule @this, DataObjectContext cx = null, CancellationToken cancellationToken = default(CancellationToken)) {
+        public static Task<WPOutput<WorkSchedule>> GetWorkScheduleAsync(this CoreModule @this, DataObjectContext cx = default, CancellationToken cancellationToken = default(CancellationToken)) {
             // A null context and the default token are passed through unchanged to the core
             // module.
             return @this.GetXmlObject<WorkSchedule>("workschedule", cx, cancellationToken);
         }
-        public static Task<WPResult> PostWorkScheduleAsync(this CoreModule @this, WorkSchedule schedule, DataObjectContext cx = null, CancellationToken cancellationToken = default(CancellationToken)) {
+        public static Task<WPResult> PostWorkScheduleAsync(this CoreModule @this, WorkSchedule schedule, DataObjectContext cx = default, CancellationToken cancellationToken = default(CancellationToken)) {
             return @this.PostXmlObject("workschedule", schedule, cx, cancellationToken);
         }
     }

@@ -310,7 +310,7 @@ namespace Welnolin.LanbeNo
 				case SimpleMessageSeverity.Statistics:
 					return;
 
-				case SimpleMessageSeverity.Information:
+				case SimpleMessageSeverity.Normal:
 				case SimpleMessageSeverity.Warning:
 				case SimpleMessageSeverity.Error:
 					try

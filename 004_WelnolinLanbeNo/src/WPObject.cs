@@ -4,16 +4,11 @@ using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
 using Welnolin.Collections;
-using Welnolin.Cryptography;
-using Welnolin.DataStructures;
-using Welnolin.Linq;
 using Welnolin.Reflection;
 using Welnolin.LanbeNo;
 using Welnolin.LanbeNo.Connections;
 using Welnolin.LanbeNo.DataObjects;
-using Welnolin.LanbeNo.Platforms;
 using Welnolin.LanbeNo.Schema;
-using Welnolin.LanbeNo.Schema.Interfaces;
 using Welnolin.LanbeNo.Security;
 using Welnolin.LanbeNo.Sessions;
 using Welnolin.LanbeNo.Softphone;
@@ -138,8 +133,8 @@ namespace Welnolin.LanbeNo
 
         protected internal WPObject(LogWriter log, WPContext cx)
         {
-            NotNull(log, nameof(log));
-            NotNull(cx, nameof(cx));
+            Constraints.NotNull(log, nameof(log));
+            Constraints.NotNull(cx, nameof(cx));
 
             p_Log = log;
             m_Context = cx;
@@ -413,7 +408,7 @@ namespace Welnolin.LanbeNo
             ChildAddedEvent = null;
             ChildRemovedEvent = null;
 
-            Dispose();
+            ((IDisposable)this).Dispose();
         }
 
         internal int RemoveParent(WPObject parent)

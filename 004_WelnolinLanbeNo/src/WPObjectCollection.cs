@@ -439,7 +439,7 @@ namespace Welnolin.LanbeNo
             {
                 try
                 {
-                    obj.Dispose();
+                    ((IDisposable)obj).Dispose();
                 }
                 catch (Exception e)
                 {

@@ -1,4 +1,3 @@
-using Welnolin.LanbeNo.Module;
 using System;
 using System.Collections.Generic;
 
@@ -57,6 +56,11 @@ namespace Welnolin.LanbeNo
             public ProtocolAttribute(int version) : base("protocol", version)
             {
             }
+        }
+
+        public static class CallVersion
+        {
+            public const int v3_5 = 35;
         }
 
         public readonly string Name;

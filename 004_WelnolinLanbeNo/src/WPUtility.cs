@@ -148,7 +148,7 @@ namespace Welnolin.LanbeNo
         /// </summary>
         /// <param name="profile">The <see cref="CommunicationProfile" />.</param>
         /// <returns>The uriScheme.</returns>
-        public static string GetUriScheme(CommunicationProfile profile)
+        public static string GetUriScheme(this CommunicationProfile profile)
         {
             // Covers the four profiles that GetProfile can return, and any other value throws.
             switch (profile)
@@ -166,7 +166,7 @@ namespace Welnolin.LanbeNo
         /// </summary>
         /// <param name="uri">The uri to check.</param>
         /// <returns><c>true</c> if the specified uri is HTTP or HTTPS uri; otherwise, <c>false</c>.</returns>
-        public static bool IsHttp(Uri uri)
+        public static bool IsHttp(this Uri uri)
         {
             Constraints.NotNull(uri, nameof(uri));
             switch (uri.Scheme.ToLower())
@@ -197,7 +197,7 @@ namespace Welnolin.LanbeNo
         /// <summary>
         /// Returns true only for the "https" and "wss" schemes. Case is ignored.
         /// </summary>
-        public static bool IsSecure(Uri uri)
+        public static bool IsSecure(this Uri uri)
         {
             Constraints.NotNull(uri, nameof(uri));
             switch (uri.Scheme.ToLower())
@@ -214,7 +214,7 @@ namespace Welnolin.LanbeNo
         /// </summary>
         /// <param name="uri">The uri to check.</param>
         /// <returns><c>true</c> if the specified uri is a WebSocket uri; otherwise, <c>false</c>.</returns>
-        public static bool IsWebSocket(Uri uri)
+        public static bool IsWebSocket(this Uri uri)
         {
             Constraints.NotNull(uri, nameof(uri));
             switch (uri.Scheme.ToLower())

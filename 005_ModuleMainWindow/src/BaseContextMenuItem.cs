@@ -9,7 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using LanbeNo.Ui.Infrastructure;
 using Prism.Mvvm;
-using Microsoft.Practices.Unity;
+using Unity;
 using Prism.Regions;
 using LanbeNo.Ui.Services;
 using System.Windows.Media;

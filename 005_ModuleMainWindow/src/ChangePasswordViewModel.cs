@@ -1,7 +1,7 @@
 namespace ModuleMainWindow
 {
     using LanbeNo.Ui.Infrastructure;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
     using Prism.Commands;
     using Prism.Events;
     using global::LanbeNo.Ui.Infrastructure.Events;
@@ -529,7 +529,7 @@ namespace ModuleMainWindow
             // When the stored logon data was invalid, the change completes the pending request;
             // otherwise a logon event reports changed credentials so the current session can pick
             // them up.
-            if (client.LogonState == LogonState.LoggedOnInformationInvalid)
+            if (client.LogonState == LogonState.InvalidCredentials)
             {
                 client.EventAggregator.GetEvent<ChangePasswordCompletedEvent>().Publish(new ChangePasswordCompletedEventArgs());
             }

@@ -64,7 +64,7 @@ namespace ModuleMainWindow
             CreateWPContactContextMenu();
         }
 
-        public ContentItemType ContentType => ContentItemType.Contact;
+        public ContentItemType ContentType => ContentItemType.Outlook;
 
         public DelegateCommand<object> CallCommand { get; }
 
@@ -131,7 +131,7 @@ namespace ModuleMainWindow
             {
                 foreach (var phoneNumber in phoneNumbers)
                 {
-                    if (!phoneNumber.IsEmptyPhoneNumber && phoneNumber.PhoneNumberType == ContactPhoneNumberType.Office)
+                    if (!phoneNumber.IsEmptyPhoneNumber && phoneNumber.PhoneNumberType == ContactPhoneNumberType.Business)
                     {
                         tempPhone = phoneNumber;
                         break;
@@ -143,7 +143,7 @@ namespace ModuleMainWindow
             {
                 foreach (var phoneNumber in phoneNumbers)
                 {
-                    if (!phoneNumber.IsEmptyPhoneNumber && phoneNumber.PhoneNumberType != ContactPhoneNumberType.EmailAddress)
+                    if (!phoneNumber.IsEmptyPhoneNumber && phoneNumber.PhoneNumberType != ContactPhoneNumberType.EMail)
                     {
                         tempPhone = phoneNumber;
                         break;
@@ -222,8 +222,8 @@ namespace ModuleMainWindow
 
                 if (
                     (menuItemType == ContextMenuItemType.Any) ||
-                    (menuItemType == ContextMenuItemType.Email && cp.PhoneNumberType == ContactPhoneNumberType.EmailAddress) ||
-                    (menuItemType == ContextMenuItemType.Phonenumber && cp.PhoneNumberType != ContactPhoneNumberType.EmailAddress)
+                    (menuItemType == ContextMenuItemType.Email && cp.PhoneNumberType == ContactPhoneNumberType.EMail) ||
+                    (menuItemType == ContextMenuItemType.Phonenumber && cp.PhoneNumberType != ContactPhoneNumberType.EMail)
                 )
                 {
                     if (menuRootItem == null)

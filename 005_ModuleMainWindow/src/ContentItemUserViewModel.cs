@@ -96,8 +96,8 @@ namespace ModuleMainWindow
             ContextMenuItems.Add(null);
 
             ContextMenuBuilder.CreateDynamicfieldMenuItem(ContextMenuItems, _user.Dynamicfields, DynamicfieldDataType.Phonenumber, ContextMenuIconWrapper.IconIndex.Answer, Resources.ContextMenuItemCallTitle, OnCallPhonenumber, CanCallPhonenumber);
-            ContextMenuBuilder.CreateDynamicfieldMenuItem(ContextMenuItems, _user.Dynamicfields, DynamicfieldDataType.IM, ContextMenuIconWrapper.IconIndex.Im, Resources.ContextMenuItemChatTitle, OnSendChatMessage, CanSendChatMessage);
-            ContextMenuBuilder.CreateDynamicfieldMenuItem(ContextMenuItems, _user.Dynamicfields, DynamicfieldDataType.Email, ContextMenuIconWrapper.IconIndex.Email, Resources.ContextMenuItemEmailTitle, OnSendEmail, CanSendEmail);
+            ContextMenuBuilder.CreateDynamicfieldMenuItem(ContextMenuItems, _user.Dynamicfields, DynamicfieldDataType.IMAddress, ContextMenuIconWrapper.IconIndex.Im, Resources.ContextMenuItemChatTitle, OnSendChatMessage, CanSendChatMessage);
+            ContextMenuBuilder.CreateDynamicfieldMenuItem(ContextMenuItems, _user.Dynamicfields, DynamicfieldDataType.EmailAddress, ContextMenuIconWrapper.IconIndex.Email, Resources.ContextMenuItemEmailTitle, OnSendEmail, CanSendEmail);
         }
 
         private bool CanCallPhonenumber(object obj)

@@ -28,7 +28,7 @@ namespace ModuleMainWindow
         /// </summary>
         private readonly IDictionary<string, CallWindow2.CallWindow> _callWindows = new Dictionary<string, CallWindow2.CallWindow>();
         private bool _disposed;
-        private readonly Microsoft.Practices.Unity.IUnityContainer _unityContainer;
+        private readonly Unity.IUnityContainer _unityContainer;
         private readonly LogWriter _log;
         private readonly LogWriter _callsLog;
         private readonly IClientService _clientService;
@@ -39,7 +39,7 @@ namespace ModuleMainWindow
         private IContentPageViewModel _previousPage;
         public ObservableCollection<IContentPageViewModel> Content { get; } = new ObservableCollection<IContentPageViewModel>();
 
-        public ContentViewModel(Microsoft.Practices.Unity.IUnityContainer unityContainer, IClientService clientService)
+        public ContentViewModel(Unity.IUnityContainer unityContainer, IClientService clientService)
         {
             _unityContainer = unityContainer ?? throw new ArgumentNullException(nameof(unityContainer));
             _clientService = clientService ?? throw new ArgumentNullException(nameof(clientService));
@@ -172,7 +172,7 @@ namespace ModuleMainWindow
         {
             // Only a logon that is not a log-off hides existing call windows. The windows stay
             // registered and are not closed.
-            if (e.NewState == LogonState.UserLoggedOff)
+            if (e.NewState == LogonState.LoggedOff)
             {
                 return;
             }

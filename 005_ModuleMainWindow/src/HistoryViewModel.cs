@@ -369,7 +369,7 @@ namespace ModuleMainWindow
               // A number that fails to parse is only logged. The contact is still added, with just
               // the name if there is one.
               var phoneNumber = PhoneNumber.Parse(remoteAddress);
-              createContact.Phonenumbers.Add(new ContactPhoneNumber(ContactPhoneNumberType.Number, phoneNumber.ToString()));
+              createContact.Phonenumbers.Add(new ContactPhoneNumber(ContactPhoneNumberType.PhoneNumber, phoneNumber.ToString()));
             }
             catch (FormatException exception)
             {
@@ -909,7 +909,7 @@ namespace ModuleMainWindow
     /// </summary>
     private static string GetStatusDescription(ICallHistory history)
     {
-      if (history.Type == CallHistoryType.Voicemail && history.Cause == CallHistoryCause.Busy)
+      if (history.Type == CallHistoryType.Voicemail && history.Cause == LanbeNo.Ui.Infrastructure.CallHistoryCause.Busy)
       {
         return Resources.HistoryCallReasonBusy;
       }

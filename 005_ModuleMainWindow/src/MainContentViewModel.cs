@@ -98,7 +98,7 @@ namespace ModuleMainWindow
         {
             _logonState = e.NewState;
             IsLoggedOn = e.NewState == LogonState.LoggedOn;
-            IsLoggingOn = e.NewState != LogonState.LoggedOut && e.NewState != LogonState.LoggedOn;
+            IsLoggingOn = e.NewState != LogonState.LoggedOff && e.NewState != LogonState.LoggedOn;
         }
 
         void OnLogonRequested(LogonEventArgs a)
@@ -106,30 +106,30 @@ namespace ModuleMainWindow
             // Once signed in, a sign-in request is ignored, leaving the current view in place.
             if (_logonState != LogonState.LoggedOn)
             {
-                SetViewableRegion(ShellViewVisibleRegion.Login);
+                SetViewableRegion(ShellViewVisibleRegion.LoginView);
             }
         }
 
         void OnGoToChangePassword(ChangePasswordEventArgs a)
         {
-            SetViewableRegion(ShellViewVisibleRegion.ChangePassword);
+            SetViewableRegion(ShellViewVisibleRegion.ChangePasswordView);
         }
 
         void OnChangePasswordCompleted(ChangePasswordCompletedEventArgs e)
         {
             // Cancelling returns to sign-in; completing goes to the main view, which still falls
             // back to sign-in unless LoggedOn.
-            SetViewableRegion(e.WasCanceled ? ShellViewVisibleRegion.Login : ShellViewVisibleRegion.MainView);
+            SetViewableRegion(e.WasCanceled ? ShellViewVisibleRegion.LoginView : ShellViewVisibleRegion.MainView);
         }
 
         void OnForgotPasswordCompleted(ForgotPasswordCompletedEventArgs a)
         {
-            SetViewableRegion(ShellViewVisibleRegion.Login);
+            SetViewableRegion(ShellViewVisibleRegion.LoginView);
         }
 
         void OnGoToForgotPassword(ForgotPasswordEventArgs a)
         {
-            SetViewableRegion(ShellViewVisibleRegion.ForgotPassword);
+            SetViewableRegion(ShellViewVisibleRegion.ForgottenPasswordView);
         }
 
         void OnActivateApplicationEvent(ActivateApplicationEventArgs e)
@@ -312,11 +312,11 @@ namespace ModuleMainWindow
                 OnPropertyChanged(nameof(this.IsLoggedOn));
                 if (value)
                 {
-                    SetViewableRegion(ShellViewVisibleRegion.Overview);
+                    SetViewableRegion(ShellViewVisibleRegion.OverviewView);
                 }
                 else
                 {
-                    SetViewableRegion(ShellViewVisibleRegion.Login);
+                    SetViewableRegion(ShellViewVisibleRegion.LoginView);
                 }
             }
         }
@@ -368,7 +368,7 @@ namespace ModuleMainWindow
         {
             // Main view and sign-in are roots: the history is cleared before they are pushed, so
             // back navigation never goes past them.
-            if (region == ShellViewVisibleRegion.MainView || region == ShellViewVisibleRegion.Login)
+            if (region == ShellViewVisibleRegion.MainView || region == ShellViewVisibleRegion.LoginView)
             {
                 _navigationStack.Clear();
             }
@@ -395,15 +395,15 @@ namespace ModuleMainWindow
         {
             switch (region)
             {
-                case ShellViewVisibleRegion.Overview:
+                case ShellViewVisibleRegion.OverviewView:
                     return "OverviewRegion";
-                case ShellViewVisibleRegion.Login:
+                case ShellViewVisibleRegion.LoginView:
                     return "LoginRegion";
                 case ShellViewVisibleRegion.MainView:
                     return "MainContentRegion";
-                case ShellViewVisibleRegion.ForgotPassword:
+                case ShellViewVisibleRegion.ForgottenPasswordView:
                     return "ForgotPasswordRegion";
-                case ShellViewVisibleRegion.ChangePassword:
+                case ShellViewVisibleRegion.ChangePasswordView:
                     return "ChangePasswordRegion";
                 default:
                     throw new InvalidEnumArgumentException();
@@ -419,7 +419,7 @@ namespace ModuleMainWindow
         {
             switch (region)
             {
-                case ShellViewVisibleRegion.Overview:
+                case ShellViewVisibleRegion.OverviewView:
                     if (_logonState == LogonState.LoggedOn)
                     {
                         MainViewVisible = false;
@@ -429,8 +429,8 @@ namespace ModuleMainWindow
                         OverviewVisible = true;
                     }
                     break;
-                case ShellViewVisibleRegion.ForgotPassword:
-                    if (_logonState == LogonState.LoggedOut || _logonState == LogonState.LoggedOff)
+                case ShellViewVisibleRegion.ForgottenPasswordView:
+                    if (_logonState == LogonState.LoggedOff || _logonState == LogonState.LoggedOff)
                     {
                         OverviewVisible = false;
                         MainViewVisible = false;
@@ -439,7 +439,7 @@ namespace ModuleMainWindow
                         ChangePasswordVisible = false;
                     }
                     break;
-                case ShellViewVisibleRegion.ChangePassword:
+                case ShellViewVisibleRegion.ChangePasswordView:
                     // Compares the numeric value of the sign-in state; this assumes the states
                     // that allow a password change are numbered 3 and above.
                     if ((int)_logonState >= 3)
@@ -451,7 +451,7 @@ namespace ModuleMainWindow
                         ChangePasswordVisible = true;
                     }
                     break;
-                case ShellViewVisibleRegion.Login:
+                case ShellViewVisibleRegion.LoginView:
                     if (_logonState != LogonState.LoggedOn)
                     {
                         OverviewVisible = false;

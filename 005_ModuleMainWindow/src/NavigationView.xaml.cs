@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Interactivity;
-using Microsoft.Practices.Unity;
+using Unity;
 using LanbeNo.Ui.Services;
 
 namespace ModuleMainWindow

@@ -237,7 +237,7 @@ namespace ModuleMainWindow
             if (e.Action == HotkeyAction.ToggleButtonHotkeyVisibility)
             {
                 //  Toggle our visibility flag for all buttons
-                var visible = e.State == HotkeyState.Pressed;
+                var visible = e.State == HotkeyState.Down;
                 foreach (var button in Buttons)
                 {
                     button.IsHotkeyVisible = visible;
@@ -438,7 +438,7 @@ namespace ModuleMainWindow
         {
             var state = e.DownloadStatus;
             // The Update button is only ever shown here, never hidden.
-            if (state == DownloadStatus.Success || state == DownloadStatus.Failed_Recoverable)
+            if (state == DownloadStatus.PackageComplete || state == DownloadStatus.RetryableFail)
             {
                 UpdateButton.IsVisible = true;
             }
@@ -536,14 +536,14 @@ namespace ModuleMainWindow
         {
             _contentViewModel.ClearPageHistory();
             UnselectAllButtonsExcept(null);
-            _navigationEvent.Publish(new NavigationRequestEventArgs(ShellViewVisibleRegion.Overview));
+            _navigationEvent.Publish(new NavigationRequestEventArgs(ShellViewVisibleRegion.OverviewView));
         }
 
         private void OnLoggedOnStateChanged(LogonStateEventArgs e)
         {
             // This flag is true only for AuthenticatedReady and drives IsLoggedOn, the Health item
             // and the initial unselected state.
-            var isLoggingOn = e.NewState == LogonState.AuthenticatedReady;
+            var isLoggingOn = e.NewState == LogonState.LoggedOn;
 
             if (isLoggingOn)
             {
@@ -556,7 +556,7 @@ namespace ModuleMainWindow
             IsLoggedOn = isLoggingOn;
             // IsLoggingOn is true for every state except Unknown and AuthenticatedReady,
             // NotLoggedOn included.
-            IsLoggingOn = e.NewState != LogonState.Unknown && e.NewState != LogonState.AuthenticatedReady;
+            IsLoggingOn = e.NewState != LogonState.Unknown && e.NewState != LogonState.LoggedOn;
 
             if (e.NewState == LogonState.NotLoggedOn)
             {
@@ -565,7 +565,7 @@ namespace ModuleMainWindow
                 UnloadUser();
                 UpdateVoicemailButtonWithMessageCount(0);
                 ResetDefaultButtonVisibility();
-                Availability = AggregatedAvailability.Offline;
+                Availability = AggregatedAvailability.Grey;
                 InCall = false;
                 Image = null;
             }
@@ -715,7 +715,7 @@ namespace ModuleMainWindow
         /// </summary>
         private void SwitchActivePage(IContentPageViewModel targetPage)
         {
-            _navigationEvent.Publish(new NavigationRequestEventArgs(ShellViewVisibleRegion.Content));
+            _navigationEvent.Publish(new NavigationRequestEventArgs(ShellViewVisibleRegion.MainView));
             if (targetPage != null)
             {
                 _contentViewModel.ActivePage = targetPage;
@@ -756,7 +756,7 @@ namespace ModuleMainWindow
             if (_log.IsVerboseEnabled) _log.Verbose("OnInitiateUpdate()");
             try
             {
-                ModuleMainWindowModule.Client.UpdateService.CompleteUpdate(UpdateReason.User);
+                ModuleMainWindowModule.Client.UpdateService.CompleteUpdate(UpdateReason.UserRequest);
             }
             catch (Exception ex)
             {

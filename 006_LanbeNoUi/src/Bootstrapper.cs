@@ -1,6 +1,6 @@
 using System.Windows;
 using ModuleMainWindow;
-using Microsoft.Practices.Unity;
+using Unity;
 using Prism.Modularity;
 using Prism.Unity;
 using LanbeNo.Ui.Infrastructure;

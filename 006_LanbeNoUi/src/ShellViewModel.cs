@@ -29,7 +29,7 @@ using LanbeNo.Ui.Services;
 
 namespace LanbeNo.Ui
 {
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     /// <summary>
     ///     This is the ViewModel class that handles the actions for the <see cref="ShellView" />

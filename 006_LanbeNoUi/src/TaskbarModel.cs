@@ -11,7 +11,7 @@ using System.Windows.Threading;
 
 using Welnolin;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 using Prism.Commands;
 

@@ -18,6 +18,10 @@ namespace LanbeNo.Ui.Infrastructure
 		Email = 0x0008,
 		SearchableText = 0x0010,
 		GeneralAction = 0x0020,
-		IM = 0x0040
+		IM = 0x0040,
+
+		PersonLookup = 0x0080,
+
+		XmLine = 0x0100
 	}
 }

@@ -164,6 +164,34 @@ namespace LanbeNo.Ui.Infrastructure
         /// Copy text to the clipboard
         /// </summary>
         CopyToClipboard = 1116,
+
+		Invalid = -1,
+
+		PersonCompany = 113,
+
+		PersonFull = 1201,
+
+		PersonFirstname = 1202,
+
+		PersonLastname = 1203,
+
+		PersonDepartment = 1204,
+
+		PersonJobTitle = 1205,
+
+		PersonOffice = 1206,
+
+		PersonLocation = 1207,
+
+		PersonNickname = 1208,
+
+		Shortcut = 1209,
+
+		ChatGroup = 1210,
+
+		NewFlow = 1211,
+
+		DataLast = CallableNoTitle
     }
 
 }

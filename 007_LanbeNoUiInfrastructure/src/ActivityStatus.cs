@@ -28,6 +28,12 @@ namespace LanbeNo.Ui.Infrastructure
         /// <summary>
         /// Not active but published for future and user can't change things.
         /// </summary>
-        FutureReadOnly = 4
+        FutureReadOnly = 4,
+
+        NotAvailable,
+
+        Ready,
+
+        Waiting
     }
 }

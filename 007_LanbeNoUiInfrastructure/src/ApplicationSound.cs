@@ -68,7 +68,9 @@ namespace LanbeNo.Ui.Infrastructure
         /// <summary>
         /// For Dtmf tones to be played
         /// </summary>
-        CallDtmf
+        CallDtmf,
+
+        DisconnectRefused
     }
 
 }

@@ -77,6 +77,14 @@ namespace LanbeNo.Ui.Infrastructure
 		/// <summary>
 		/// The softphone implementation supports the ability to divert calls to mobile devices
 		/// </summary>
-		ForwardToMobile = 0x1000
+		ForwardToMobile = 0x1000,
+
+		CanPark = 0x2000,
+
+		CanUnpark = 0x4000,
+
+		CanSkip = 0x8000,
+
+		CanCallbackMobile = 0x10000
 	}
 }

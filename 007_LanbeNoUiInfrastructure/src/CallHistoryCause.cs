@@ -26,6 +26,12 @@ namespace LanbeNo.Ui.Infrastructure
 		/// <summary>
 		/// When the user ended the activity at the destination
 		/// </summary>
-		Activity = 3
+		Activity = 3,
+
+		Normal,
+
+		Cancel,
+
+		Unavailable
 	}
 }

@@ -28,7 +28,9 @@ namespace LanbeNo.Ui.Infrastructure
         /// <summary>
         /// Indicates a Conference of multiple members
         /// </summary>
-        Conference = 4
+        Conference = 4,
+
+        UserAgent
     }
 
 }

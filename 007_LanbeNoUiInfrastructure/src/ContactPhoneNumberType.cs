@@ -75,6 +75,10 @@ namespace LanbeNo.Ui.Infrastructure
         /// Primary 10 and 110. EMail breaks that pattern: it carries 1101, the same value as
         /// ActionDataType.Email, so adding 100 does not map it.
         /// </summary>
-        EMail = 1101
+        EMail = 1101,
+
+        Pager = 13,
+
+        PhoneNumber = 14
     }
 }

@@ -138,7 +138,23 @@ namespace LanbeNo.Ui.Infrastructure
         /// <summary>
         /// The content item corresponding to a <see cref="IHealthItem"/>
         /// </summary>
-        HealthItem
+        HealthItem,
+
+        Alert,
+
+        Appointment,
+
+        Attachment,
+
+        CustomUI,
+
+        GroupMember,
+
+        LiveRecording,
+
+        MainWindow,
+
+        Presence
     }
 
 }

@@ -20,6 +20,8 @@ namespace LanbeNo.Ui.Infrastructure
         /// The device class has redirect
         /// </summary>
         Diverted,
+
+        Unknown
     }
 
 }

@@ -18,7 +18,11 @@ namespace LanbeNo.Ui.Infrastructure
         /// <summary>
         /// Indicating it ownAddress
         /// </summary>
-        OwnAddress
+        OwnAddress,
+
+        DynamicField,
+
+        AddToMenu
     }
 
 }

@@ -39,8 +39,13 @@ namespace LanbeNo.Ui.Infrastructure
         /// <summary>
         /// Status corresponding to a failed update and installation
         /// </summary>
-        Failed
+        Failed,
 
+        PackageComplete,
+
+        RetryableFail,
+
+        Aborted
     }
 
 }

@@ -28,7 +28,9 @@ namespace LanbeNo.Ui.Infrastructure
         /// <summary>
         /// Dynamic field is corresponding to a search text
         /// </summary>
-        SearchText
+        SearchText,
+
+        image
     }
 
 }

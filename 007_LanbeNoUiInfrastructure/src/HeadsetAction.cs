@@ -68,6 +68,16 @@ namespace LanbeNo.Ui.Infrastructure
         /// <summary>
         /// Unsupported Action event
         /// </summary>
-        Unsupported
+        Unsupported,
+
+        Flash,
+
+        DialPressed,
+
+        DetectCall,
+
+        ChannelAudioToHp,
+
+        ChannelAudioToHs
     }
 }

@@ -17,6 +17,8 @@ namespace LanbeNo.Ui.Infrastructure
         /// </summary>
         Ok,
 
+        Information,
+
         /// <summary>
         /// The status is not Ok but inside the acceptable range are still operable
         /// </summary>

@@ -69,6 +69,14 @@ namespace LanbeNo.Ui.Infrastructure
         /// Values are implicit and start with ShowSettings at 0, which makes this 12. Inserting or
         /// reordering members changes the numbers of every later member.
         /// </summary>
-        InsertDebugTag
+        InsertDebugTag,
+
+        CopyPhoneNumberToClipboardAndDial,
+
+        NavigateTo,
+
+        PickupCall,
+
+        ToggleButtonHotkeyVisibility
     }
 }

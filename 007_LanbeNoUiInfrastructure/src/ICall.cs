@@ -61,6 +61,13 @@ namespace LanbeNo.Ui.Infrastructure
         /// </summary>
         ICallPartyMember ConnectedMember { get; }
 
+        /// <summary>
+        /// Address and name of the remote party the call is with now.
+        /// </summary>
+        string ActiveMemberAddress { get; }
+
+        string ActiveMemberName { get; }
+
         // Methods
 
         /// <summary>

@@ -42,17 +42,4 @@ namespace LanbeNo.Ui.Infrastructure
 
         void AddPhoneNumber(ContactPhoneNumberType phoneNumberType, string phoneNumber);
     }
-
-    /// <summary>
-    /// Unknown is zero, so a default or unset value reads as Unknown; changing the order changes
-    /// the stored values.
-    /// </summary>
-    public enum ContactPhoneNumberType
-    {
-        Unknown = 0,
-        Taxed,
-        Direct,
-        Mobile,
-        Fax
-    }
 }

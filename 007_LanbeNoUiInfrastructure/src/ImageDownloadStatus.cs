@@ -9,6 +9,10 @@ namespace LanbeNo.Ui.Infrastructure
         Downloading,
         Downloaded,
         NoDataObject,
-        NoImage
+        NoImage,
+
+        DownloadFailed,
+
+        ImageInvalid
     }
 }

@@ -8,6 +8,8 @@ namespace LanbeNo.Ui.Infrastructure
         LightOff,
         Blink,
         LightOn,
-        Pulse
+        Pulse,
+
+        Undefined
     }
 }

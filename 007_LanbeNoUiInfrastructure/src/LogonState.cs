@@ -15,6 +15,17 @@ namespace LanbeNo.Ui.Infrastructure
         LoggedOn,
         Kicked,
         NeedsUpgrade,
-        
+
+        LoggingOff,
+
+        NotLoggedOn,
+
+        Unknown,
+
+        InvalidCredentials,
+
+        RetryingToLogon,
+
+        LogOnCompletedLoadingData
     }
 }

@@ -10,6 +10,22 @@ namespace LanbeNo.Ui.Infrastructure
         AudioCapture,
         AudioRinger,
         VideoPlayback,
-        VideoCapture
+        VideoCapture,
+
+        AudioNull,
+
+        Headset,
+
+        SpeakerPhone,
+
+        AudioRinging = AudioRinger,
+
+        Ringtone = AudioRinger,
+
+        Capture = AudioCapture,
+
+        Playback = AudioPlayback,
+
+        Speaker = AudioPlayback
     }
 }

@@ -8,6 +8,10 @@ namespace LanbeNo.Ui.Infrastructure
         Debug,
         Information,
         Warning,
-        Error
+        Error,
+
+        FatalError,
+
+        None
     }
 }

@@ -7,6 +7,8 @@ namespace LanbeNo.Ui.Infrastructure
     {
         None,
         Flexi,
-        Outlook
+        Outlook,
+
+        ExtensionInfoLookup
     }
 }

@@ -9,6 +9,10 @@ namespace LanbeNo.Ui.Infrastructure
         Logo,
         Information,
         Warning,
-        Error
+        Error,
+
+        Default,
+
+        Success
     }
 }

@@ -11,6 +11,8 @@ namespace LanbeNo.Ui.Infrastructure
         Prepared,
         Playing,
         Paused,
-        Completed
+        Completed,
+
+        Disposing
     }
 }

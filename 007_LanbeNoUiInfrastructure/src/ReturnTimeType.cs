@@ -9,6 +9,8 @@ namespace LanbeNo.Ui.Infrastructure
         AddMinutes,
         AbsoluteTime,
         NextWorkingDay,
-        UntilFurtherNotice
+        UntilFurtherNotice,
+
+        Further
     }
 }

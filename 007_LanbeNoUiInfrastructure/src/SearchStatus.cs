@@ -7,6 +7,8 @@ namespace LanbeNo.Ui.Infrastructure
     {
         Searching,
         NotFound,
-        Found
+        Found,
+
+        Completed
     }
 }

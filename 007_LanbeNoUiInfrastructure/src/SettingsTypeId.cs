@@ -30,5 +30,9 @@ namespace LanbeNo.Ui.Infrastructure
 
         // Skins
         ActiveTheme,
+
+        Lookup,
+
+        Text
     }
 }

@@ -25,6 +25,28 @@ namespace LanbeNo.Ui.Infrastructure
         ManuallyAborted,
         RetryLater,
         RemoteInternalError,        // 1017
-        UnknownError,               // 1018 (but intended to remain the last StatusCode...)
+        UnknownError,               // 1018 (but intended to remain the last StatusCode...),
+
+        BadVersionFormat,
+
+        ClientUpgradeAdvised,
+
+        InvalidActivityButtonInformation,
+
+        LoginDisallowed,
+
+        NotInitialized,
+
+        ServerUnreachable,
+
+        UnableToConnect,
+
+        UnableToParseResponse,
+
+        UnableToPostForm,
+
+        UnsupportedClientVersion,
+
+        UnsupportedLanbeNoServerVersion
     }
 }

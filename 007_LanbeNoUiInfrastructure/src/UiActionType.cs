@@ -41,6 +41,12 @@ namespace LanbeNo.Ui.Infrastructure
         Play,
         Save,
         Archive,
-        Delete
+        Delete,
+
+        Hold = 14,
+
+        Park = 15,
+
+        Skip = 16
     }
 }

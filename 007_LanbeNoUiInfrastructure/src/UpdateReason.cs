@@ -8,6 +8,8 @@ namespace LanbeNo.Ui.Infrastructure
         Timer,
         UserRequest,
         CallEnded,
-        CriticalDownloadCompleted
+        CriticalDownloadCompleted,
+
+        NowIdle
     }
 }

@@ -6,6 +6,10 @@ namespace LanbeNo.Ui.Infrastructure
     public enum UserPrimaryFunction
     {
         Call,
-        Transfer
+        Transfer,
+
+        None,
+
+        Supervisor
     }
 }

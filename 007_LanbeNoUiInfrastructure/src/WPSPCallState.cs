@@ -16,6 +16,16 @@ namespace LanbeNo.Ui.Infrastructure
         Held,
         Parked,
         Disconnected,
-        Unknown
+        Unknown,
+
+        AwayFromPhone,
+
+        CircuitBusy,
+
+        DoNotDisturb,
+
+        Idle,
+
+        RemoteConferenceMember
     }
 }

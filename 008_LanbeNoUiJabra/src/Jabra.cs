@@ -204,7 +204,7 @@ namespace LanbeNo.Ui.Jabra
                 // Every new call starts as eRinging, outbound calls as well.
                 HeadsetCallInfo headsetCallInfo = new HeadsetCallInfo(callId, remoteAddress, remoteName, inbound)
                 {
-                    CallState = WPSPCallState.eRinging
+                    CallState = WPSPCallState.Ringing
                 };
                 _calls.Add(callId, headsetCallInfo);
 
@@ -291,7 +291,7 @@ namespace LanbeNo.Ui.Jabra
             if (_calls.TryGetValue(callId, out HeadsetCallInfo headsetCallInfo) &&
                 !headsetCallInfo.IsConnected)
             {
-                headsetCallInfo.CallState = WPSPCallState.eConnected;
+                headsetCallInfo.CallState = WPSPCallState.Connected;
                 _log.Info($"CallIdAnswered('{callId}') '{headsetCallInfo.Address}', '{headsetCallInfo.Name}'. Call count is {_calls.Count}.");
                 return true;
             }
@@ -391,9 +391,9 @@ namespace LanbeNo.Ui.Jabra
         private void CommunicationWithHeadsetFailed(bool show)
         {
             string desc = "Timeout while communicating with jabra headset";
-            HealthStatus status = HealthStatus.Working;
+            HealthStatus status = HealthStatus.Ok;
             if (show)
-                status = HealthStatus.Failed;
+                status = HealthStatus.Error;
 
             var report = new JabraHealthReport(HeadsetConnectionTimeoutHealthItemId)
             {
@@ -411,7 +411,7 @@ namespace LanbeNo.Ui.Jabra
         private void NotifyOutOfRange(bool outOfRange)
         {
             string desc = Text.HeadsetWithinRange;
-            HealthStatus status = HealthStatus.Working;
+            HealthStatus status = HealthStatus.Ok;
             if (outOfRange)
             {
                 desc = Text.HeadsetOutOfRange;
@@ -469,12 +469,12 @@ namespace LanbeNo.Ui.Jabra
                 if (isCharging)
                 {
                     desc = Text.BatteryIsCharging;
-                    status = HealthStatus.Working;
+                    status = HealthStatus.Ok;
                 }
                 else
                 {
                     desc = string.Format(Text.BatteryIsAtProcent, level);
-                    status = isBatteryLow ? HealthStatus.Warning : HealthStatus.Working;
+                    status = isBatteryLow ? HealthStatus.Warning : HealthStatus.Ok;
                 }
 
                 var report = new JabraHealthReport(BatteryStatusHealthItemId)
@@ -1940,7 +1940,7 @@ namespace LanbeNo.Ui.Jabra
 
             // Not gated on IsFunctional. An unknown callId changes nothing. Only removing the last
             // call puts the device on hook and unlocks it.
-            UpdateCallInfoState(callId, WPSPCallState.eDisconnected);
+            UpdateCallInfoState(callId, WPSPCallState.Disconnected);
             RemoveCallId(callId);
 
             localState.Success = true;
@@ -1982,7 +1982,7 @@ namespace LanbeNo.Ui.Jabra
             if (_log.IsVerboseEnabled)
                 _log.Verbose($"HoldCall(callId: '{callId}')");
 
-            UpdateCallInfoState(callId, WPSPCallState.eOnHold);
+            UpdateCallInfoState(callId, WPSPCallState.Held);
 
             // Without a forced lock, hold only reaches a device locked for a call.
             SetOnHold(_activeDevice);
@@ -2026,7 +2026,7 @@ namespace LanbeNo.Ui.Jabra
             if (_log.IsVerboseEnabled)
                 _log.Verbose($"ResumeCall(callId: '{callId}')");
 
-            UpdateCallInfoState(callId, WPSPCallState.eConnected);
+            UpdateCallInfoState(callId, WPSPCallState.Connected);
 
             // Only set on hold to false
             SetNotHeld(_activeDevice);
@@ -2260,7 +2260,7 @@ namespace LanbeNo.Ui.Jabra
                         SetHoldState(localActiveDevice, false, "Confirmation restore", shouldForceLock: true);
                     }
 
-                    SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.Hold, string.Empty));
+                    SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.ParkButton, string.Empty));
 
                     break;
 
@@ -2273,7 +2273,7 @@ namespace LanbeNo.Ui.Jabra
                     if (hasPressedAfterTermination != IsOffHook)
                     {
                         SetHookState(localActiveDevice, IsOffHook, "Confirmation restore", shouldForceLock: true);
-                        SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.Answer, string.Empty));
+                        SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.AnswerButton, string.Empty));
                     }
                     break;
 
@@ -2290,7 +2290,7 @@ namespace LanbeNo.Ui.Jabra
                     bool muteChanged = e.Value ?? localActiveDevice?.IsMicrophoneMuted == true;
                     SetMicrophoneMuted(localActiveDevice, muteChanged, true);
 
-                    SendHeadsetActionEvent(new HeadsetActionEventArgs(muteChanged ? HeadsetAction.Mute : HeadsetAction.Unmute, string.Empty));
+                    SendHeadsetActionEvent(new HeadsetActionEventArgs(muteChanged ? HeadsetAction.MuteActivated : HeadsetAction.MuteDeactivated, string.Empty));
                     break;
 
                 case ButtonId.KeyPad0:

@@ -118,7 +118,7 @@ namespace LanbeNo.Ui.KuandoBusyLight
 				m_supportsInputEvent &= m_busyLightSdk.IsInputEventSupported;
 				m_supportsJingle &= m_busyLightSdk.IsJingleClipSupported;
 
-				LoadSetting("Talking",ref m_talkingState,KuandoBusyLightStateType.On,ref m_talkingColor,KuandoBusyLightColor.Red);
+				LoadSetting("Talking",ref m_talkingState,KuandoBusyLightStateType.LightOn,ref m_talkingColor,KuandoBusyLightColor.Red);
 				LoadSetting("Alerting", ref m_alertingState, KuandoBusyLightStateType.Blink, ref m_alertingColor, KuandoBusyLightColor.Red);
 				LoadSetting("Held", ref m_heldState, KuandoBusyLightStateType.Pulse, ref m_heldColor, KuandoBusyLightColor.Blue);
 				LoadSetting("Mute", ref m_muteState, KuandoBusyLightStateType.Pulse, ref m_muteColor, KuandoBusyLightColor.Yellow);
@@ -301,7 +301,7 @@ namespace LanbeNo.Ui.KuandoBusyLight
 			if (statedescription.Equals("blink", StringComparison.InvariantCultureIgnoreCase))
 				return KuandoBusyLightStateType.Blink;
 			if (statedescription.Equals("on", StringComparison.InvariantCultureIgnoreCase))
-				return KuandoBusyLightStateType.On;
+				return KuandoBusyLightStateType.LightOn;
 			if (statedescription.Equals("pulse", StringComparison.InvariantCultureIgnoreCase))
 				return KuandoBusyLightStateType.Pulse;
 			return KuandoBusyLightStateType.Undefined;
@@ -319,7 +319,7 @@ namespace LanbeNo.Ui.KuandoBusyLight
 			// The default is turned into the same words the parser accepts. An Undefined default
 			// becomes "off", which parses back to Undefined and keeps the light dark.
 			var stateDefVal = defaultState == KuandoBusyLightStateType.Blink ? "blink" : 
-				(defaultState== KuandoBusyLightStateType.On? "on" :
+				(defaultState== KuandoBusyLightStateType.LightOn? "on" :
 					(defaultState == KuandoBusyLightStateType.Pulse ? "pulse" : "off"));
 
 			var stateString = LanbeNoSettings.GetSetting(m, string.Intern(key+"State"), stateDefVal);
@@ -351,7 +351,7 @@ namespace LanbeNo.Ui.KuandoBusyLight
 			}
 			if (state == KuandoBusyLightStateType.Blink)
 				Blink(color, 2, 2);
-			else if (state == KuandoBusyLightStateType.On)
+			else if (state == KuandoBusyLightStateType.LightOn)
 				Light(color);
 			else if (state == KuandoBusyLightStateType.Pulse)
 				Pulse(color);
@@ -388,7 +388,7 @@ namespace LanbeNo.Ui.KuandoBusyLight
 				HeadsetCallInfo callInfo = new HeadsetCallInfo(callId, remoteAddress, remoteName, inbound);
 				// Every new call starts as ALERTING, inbound or outbound, so an outgoing call
 				// shows the alerting pattern until it is answered.
-				callInfo.CallState = WPSPCallState.WPSP_CS_ALERTING;
+				callInfo.CallState = WPSPCallState.Ringing;
 				_calls.Add(callId, callInfo);
 
 				HandleCallInfoChanged();
@@ -452,39 +452,39 @@ namespace LanbeNo.Ui.KuandoBusyLight
 				}
 				else
 				{
-					bool held = _calls.Values.FirstOrDefault(x => x.CallState == WPSPCallState.WPSP_CS_HELD) != null;
-					bool active = _calls.Values.FirstOrDefault(x => (x.CallState == WPSPCallState.WPSP_CS_ALERTING)||(x.CallState == WPSPCallState.WPSP_CS_DIALING)) != null;
+					bool held = _calls.Values.FirstOrDefault(x => x.CallState == WPSPCallState.Held) != null;
+					bool active = _calls.Values.FirstOrDefault(x => (x.CallState == WPSPCallState.Ringing)||(x.CallState == WPSPCallState.Dialing)) != null;
 					// Muted is true when any call is muted, not just the one that sets the state.
 					muted = _calls.Values.FirstOrDefault(x => x.IsMuted) != null;
-					var parked = _calls.Values.FirstOrDefault(x => x.CallState == WPSPCallState.WPSP_CS_PARKED) != null;
+					var parked = _calls.Values.FirstOrDefault(x => x.CallState == WPSPCallState.Parked) != null;
 					// Example: one call PARKED and one ALERTING gives ALERTING, so the ringing
 					// pattern shows. Adding a HELD call switches the light to the talking pattern.
 					if(held)
-						callState = WPSPCallState.WPSP_CS_HELD;
+						callState = WPSPCallState.Held;
 					else if (active)
-						callState = WPSPCallState.WPSP_CS_ALERTING;
+						callState = WPSPCallState.Ringing;
 					else if (parked)
-						callState = WPSPCallState.WPSP_CS_PARKED;
+						callState = WPSPCallState.Parked;
 					else 
-						callState = WPSPCallState.WPSP_CS_NULL;
+						callState = WPSPCallState.Unknown;
 				}
 				// WPSP_CS_HELD is the state stored for answered and resumed calls, so it maps to
 				// the talking pattern. PARKED is the state stored by HoldCall, so it maps to the
 				// held pattern.
 				switch (callState)
 				{
-					case WPSPCallState.WPSP_CS_ALERTING:
-					case WPSPCallState.WPSP_CS_DIALING:
+					case WPSPCallState.Ringing:
+					case WPSPCallState.Dialing:
 						LightAlerting();
 						break;
-					case WPSPCallState.WPSP_CS_HELD:
+					case WPSPCallState.Held:
 						LightTalking();
 						break;
-					case WPSPCallState.WPSP_CS_PARKED:
+					case WPSPCallState.Parked:
 						LightParked();
 						break;
-					case WPSPCallState.WPSP_CS_DISCONNECTED:
-					case WPSPCallState.WPSP_CS_NULL:
+					case WPSPCallState.Disconnected:
+					case WPSPCallState.Unknown:
 						LightOff();
 						break;
 					default:
@@ -521,7 +521,7 @@ namespace LanbeNo.Ui.KuandoBusyLight
 				_log.Verbose("AnsweredCall(" + callId + ")");
 			}
 			// Answered calls are stored as HELD, which HandleCallInfoChanged shows as talking.
-			UpdateCallInfoState(callId, WPSPCallState.WPSP_CS_HELD);
+			UpdateCallInfoState(callId, WPSPCallState.Held);
 		}
 
 		public void HoldCall(string callId)
@@ -531,7 +531,7 @@ namespace LanbeNo.Ui.KuandoBusyLight
 				_log.Verbose("HoldCall(" + callId + ")");
 			}
 			// A call put on hold is stored as PARKED, which shows the held pattern.
-			UpdateCallInfoState(callId, WPSPCallState.WPSP_CS_PARKED);
+			UpdateCallInfoState(callId, WPSPCallState.Parked);
 		}
 
 		public void IncomingCall(string callId, string remoteAddress, string remoteName)
@@ -552,7 +552,7 @@ namespace LanbeNo.Ui.KuandoBusyLight
 			}
 			// Besides setting the mute flag, this records the call as HELD, which is the talking
 			// state.
-			UpdateCallInfoState(callId, WPSPCallState.WPSP_CS_HELD, mute);
+			UpdateCallInfoState(callId, WPSPCallState.Held, mute);
 		}
 
 		public void OutgoingCall(string callId, string remoteAddress, string remoteName)
@@ -572,7 +572,7 @@ namespace LanbeNo.Ui.KuandoBusyLight
 				_log.Verbose("ResumeCall(" + callId + ")");
 			}
 	
-			UpdateCallInfoState(callId, WPSPCallState.WPSP_CS_HELD);
+			UpdateCallInfoState(callId, WPSPCallState.Held);
 		}
 
 		public void TerminateCall(string callId)

@@ -139,9 +139,9 @@ namespace LanbeNo.Ui.Media.Remotes.ITunes
                 var state = _Itunes.PlayerState switch 
                 {
                     ITPlayerState.ITPlayerStatePlaying => MediaPlayerState.Playing,
-                    ITPlayerState.ITPlayerStateStopped => MediaPlayerState.StandBy,
-                    ITPlayerState.ITPlayerStateRewind => MediaPlayerState.Rewind,
-                    ITPlayerState.ITPlayerStateFastForward => MediaPlayerState.FastForward,
+                    ITPlayerState.ITPlayerStateStopped => MediaPlayerState.Stopped,
+                    ITPlayerState.ITPlayerStateRewind => MediaPlayerState.Rewinding,
+                    ITPlayerState.ITPlayerStateFastForward => MediaPlayerState.FastForwarding,
                     _ => MediaPlayerState.Unknown,
                 };
             

@@ -319,7 +319,7 @@ namespace LanbeNo.Ui.Media.Remotes.WindowsMediaPlayer
                     _log.Warn("Timeout while getting MediaState");
                 }
 
-                return MediaPlayerState.Undefined;
+                return MediaPlayerState.Unknown;
             }
         }
 
@@ -340,7 +340,7 @@ namespace LanbeNo.Ui.Media.Remotes.WindowsMediaPlayer
             // Success is derived from the value itself. For example, a player that is neither
             // playing, paused nor stopped maps to Undefined and is reported as a failure. An
             // exception leaves State at its initial value.
-            state.Success = state.State != MediaPlayerState.Undefined;
+            state.Success = state.State != MediaPlayerState.Unknown;
         }
 
         /// <summary>
@@ -372,7 +372,7 @@ namespace LanbeNo.Ui.Media.Remotes.WindowsMediaPlayer
             if (_wmp == null)
             {
                 _log.Warn("Remote has not been initialized correctly");
-                return MediaPlayerState.Undefined;
+                return MediaPlayerState.Unknown;
             }
 
             MediaPlayerState ret;
@@ -393,7 +393,7 @@ namespace LanbeNo.Ui.Media.Remotes.WindowsMediaPlayer
                     break;
             
                 default:
-                    ret = MediaPlayerState.Undefined;
+                    ret = MediaPlayerState.Unknown;
                     break;
             }
 

@@ -3,7 +3,6 @@ using System;
 using System.Threading;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
-using LanbeNo.Ui.Infrastructure.Extensions;
 
 namespace LanbeNo.Ui.Sennheiser
 {

@@ -4,9 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using Welnolin.Dispatching;
-using Welnolin.ExtensionMethods;
-using Welnolin.LanbeNo.Shared;
+using Welnolin;
 using Microsoft.Win32;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
@@ -133,7 +131,7 @@ namespace LanbeNo.Ui.Sennheiser {
                     if (p_log.IsVerboseEnabled) p_log.Verbose("CallEnded event received for callid: " + @event.CallId);
 
                     RemoveCallWithCallId(callId);
-                    SendHeadsetActionEvent(new HeadsetActionEventArgs(callId, HeadsetAction.Terminate));
+                    SendHeadsetActionEvent(new HeadsetActionEventArgs(callId, HeadsetAction.HangupButton));
                     break;
                 }
                 case EvtCallOnHold @event: {
@@ -142,8 +140,8 @@ namespace LanbeNo.Ui.Sennheiser {
 
                     // Marking the call OnHold first makes a HoldCall triggered by the HoldOut
                     // action a no-op in DoHoldCall, instead of echoing ReqCallHeld back.
-                    UpdateCallState(callId, WPSPCallState.OnHold);
-                    SendHeadsetActionEvent(new HeadsetActionEventArgs(callId, HeadsetAction.HoldOut));
+                    UpdateCallState(callId, WPSPCallState.Held);
+                    SendHeadsetActionEvent(new HeadsetActionEventArgs(callId, HeadsetAction.ParkButton));
                     break;
                 }
 
@@ -172,7 +170,7 @@ namespace LanbeNo.Ui.Sennheiser {
                     // Setting Connected first makes a following ResumeCall or AnsweredCall from
                     // the phone a no-op.
                     UpdateCallState(callId, WPSPCallState.Connected);
-                    SendHeadsetActionEvent(new HeadsetActionEventArgs(callId, HeadsetAction.ResumeHeld));
+                    SendHeadsetActionEvent(new HeadsetActionEventArgs(callId, HeadsetAction.UnparkButton));
                     break;
                 }
                 case EvtInCallAccepted @event: {
@@ -180,7 +178,7 @@ namespace LanbeNo.Ui.Sennheiser {
                     if (p_log.IsVerboseEnabled) p_log.Verbose("CallAccepted event received for callid: " + callId);
 
                     UpdateCallState(callId, WPSPCallState.Connected);
-                    SendHeadsetActionEvent(new HeadsetActionEventArgs(callId, HeadsetAction.Answer));
+                    SendHeadsetActionEvent(new HeadsetActionEventArgs(callId, HeadsetAction.AnswerButton));
                     break;
                 }
                 case EvtInCallAcceptedOnOffhook @event: {
@@ -188,7 +186,7 @@ namespace LanbeNo.Ui.Sennheiser {
                     if (p_log.IsVerboseEnabled) p_log.Verbose("CallAcceptedOnOffhook event received for callid: " + callId);
 
                     UpdateCallState(callId, WPSPCallState.Connected);
-                    SendHeadsetActionEvent(new HeadsetActionEventArgs(callId, HeadsetAction.Answer));
+                    SendHeadsetActionEvent(new HeadsetActionEventArgs(callId, HeadsetAction.AnswerButton));
                     break;
                 }
 
@@ -197,7 +195,7 @@ namespace LanbeNo.Ui.Sennheiser {
                     if (p_log.IsVerboseEnabled) p_log.Verbose("CallRejected event received for callid: " + callId);
 
                     RemoveCallWithCallId(callId);
-                    SendHeadsetActionEvent(new HeadsetActionEventArgs(callId, HeadsetAction.Terminate));
+                    SendHeadsetActionEvent(new HeadsetActionEventArgs(callId, HeadsetAction.HangupButton));
                     break;
                 }
 
@@ -212,7 +210,7 @@ namespace LanbeNo.Ui.Sennheiser {
                 // known calls unchanged.
                 case EvtMuteSoftphone _: {
                     if (p_log.IsVerboseEnabled) p_log.Verbose("MuteSoftphone event received..");
-                    SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.Mute));
+                    SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.MuteActivated));
                     break;
                 }
                 case EvtOffHook @event: {
@@ -258,7 +256,7 @@ namespace LanbeNo.Ui.Sennheiser {
                     break;
                 }
                 case EvtUnmuteSoftphone _: {
-                    SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.Unmute));
+                    SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.MuteDeactivated));
                     break;
                 }
                 default:
@@ -534,7 +532,7 @@ namespace LanbeNo.Ui.Sennheiser {
                 else {
                     if (this._installedVersion != null) {
                         p_log.Warn($"Installed version {_installedVersion} is not support. Please upgrade to atleast version {_builtFor} to use the Sennheiser integration");
-                        SendHealthChangedEvent(ToOldVersionInstalled, string.Format(Text.VersionTooOld, _builtFor), HealthStatus.Error);
+                        SendHealthChangedEvent(ToOldVersionInstalled, string.Format(Text.VersionTooOld, _installedVersion, _builtFor), HealthStatus.Error);
                     }
                     else if (p_log.IsVerboseEnabled) p_log.Verbose("Could not find any installed SDK information in registry");
                 }
@@ -768,7 +766,7 @@ namespace LanbeNo.Ui.Sennheiser {
                     var session = _session;
                     if (session != null) {
                         // A held call is answered by resuming it, not by accepting it again.
-                        if (infoToAnswer.CallState == WPSPCallState.OnHold) {
+                        if (infoToAnswer.CallState == WPSPCallState.Held) {
                             session.Send(new ReqHeldCallResumed(sennheiserId));
                         }
                         else
@@ -848,12 +846,12 @@ namespace LanbeNo.Ui.Sennheiser {
                 if (infoToHold == null) {
                     if (p_log.IsVerboseEnabled) p_log.Verbose("Ignoring HoldCall(" + callId + "), because no matching call could be located ..");
                 }
-                else if (infoToHold.CallState == WPSPCallState.OnHold) {
+                else if (infoToHold.CallState == WPSPCallState.Held) {
                     if (p_log.IsVerboseEnabled) p_log.Verbose("Ignoring HoldCall(" + callId + "), because call was already in Held state ..");
                 }
                 else {
                     // The state changes before the request, and the acknowledgment is not checked.
-                    UpdateCallState(callId, WPSPCallState.OnHold);
+                    UpdateCallState(callId, WPSPCallState.Held);
 
                     string sennheiserId = GetSennheiserIdForCallId(callId);
                     _session.Send<AckCallHeld>(new ReqCallHeld(sennheiserId));

@@ -62,7 +62,7 @@ namespace LanbeNo.Ui.Services
             // If the ACL allows neither update nor read, _subjectPermissions stays at its default
             // value, so both SubjectAllowsRead and SubjectAllowsWrite report false.
             if (buttonObject.ACL.CanUpdateProperty("Subject"))
-                this._subjectPermissions = PropertyPermission.ReadWrite;
+                this._subjectPermissions = PropertyPermission.ReadAndWrite;
             else if (buttonObject.ACL.CanReadProperty("Subject"))
                 this._subjectPermissions = PropertyPermission.ReadOnly;
 
@@ -181,7 +181,7 @@ namespace LanbeNo.Ui.Services
         {
             get
             {
-                return this._subjectPermissions == PropertyPermission.ReadWrite;
+                return this._subjectPermissions == PropertyPermission.ReadAndWrite;
             }
         }
 
@@ -189,7 +189,7 @@ namespace LanbeNo.Ui.Services
         {
             get
             {
-                return this._subjectPermissions == PropertyPermission.ReadOnly || this._subjectPermissions == PropertyPermission.ReadWrite;
+                return this._subjectPermissions == PropertyPermission.ReadOnly || this._subjectPermissions == PropertyPermission.ReadAndWrite;
             }
         }
 
@@ -422,7 +422,7 @@ namespace LanbeNo.Ui.Services
             var returnTimeType = ReturnTimeTypeFrom(buttonObject.TimeType);
             switch (returnTimeType)
             {
-                case ReturnTimeType.Clock:
+                case ReturnTimeType.AbsoluteTime:
                     this.AddMinutes = 0;
                     // This reads _dataObject rather than the buttonObject parameter. In the
                     // constructor both point to the same object.
@@ -432,8 +432,8 @@ namespace LanbeNo.Ui.Services
                     this.TimeOfDay = TimeSpan.Zero;
                     this.AddMinutes = this._dataObject.AddMinutes;
                     break;
-                case ReturnTimeType.None:
-                case ReturnTimeType.NextWorkDay:
+                case ReturnTimeType.Unspecific:
+                case ReturnTimeType.NextWorkingDay:
                 case ReturnTimeType.UntilFurtherNotice:
                     this.AddMinutes = 0;
                     this.TimeOfDay = TimeSpan.Zero;
@@ -453,22 +453,22 @@ namespace LanbeNo.Ui.Services
             switch (timeType)
             {
                 case ActivityButtonTimeType.Clock:
-                    return ReturnTimeType.Clock;
+                    return ReturnTimeType.AbsoluteTime;
 
                 case ActivityButtonTimeType.Further:
                     return ReturnTimeType.Further;
 
                 case ActivityButtonTimeType.None:
-                    return ReturnTimeType.None;
+                    return ReturnTimeType.Unspecific;
 
                 case ActivityButtonTimeType.NextWorkDay:
-                    return ReturnTimeType.NextWorkDay;
+                    return ReturnTimeType.NextWorkingDay;
 
                 case ActivityButtonTimeType.UntilFurtherNotice:
                     return ReturnTimeType.UntilFurtherNotice;
 
                 default:
-                    return ReturnTimeType.None;
+                    return ReturnTimeType.Unspecific;
             }
         }
 
@@ -588,7 +588,7 @@ namespace LanbeNo.Ui.Services
 
             var result = await dataObject.UpdateAsync().ConfigureAwait(false);
 
-            return new LanbeNoAsyncResult(new LanbeNoResult(result.Code == ErrorCode.OK ? StatusCode.OK : StatusCode.InvalidActivityButtonInformation, result.DetailedText));
+            return new LanbeNoAsyncResult(new LanbeNoResult(result.Code == ErrorCode.OK ? StatusCode.Success : StatusCode.InvalidActivityButtonInformation, result.DetailedText));
         }
 
         public void Delete()

@@ -76,12 +76,12 @@ namespace LanbeNo.Ui.Services
                 // of them unset.
                 switch (returnTimeType)
                 {
-                    case ReturnTimeType.Specified:
+                    case ReturnTimeType.AbsoluteTime:
                         // Only hours and minutes are kept, so days, seconds and fractions are
                         // dropped, for example 1.17:45:30 becomes 17:45:00.
                         activityButton.TimeOfDay = new TimeSpan(toDateTime.Hours, toDateTime.Minutes, 0);
                         break;
-                    case ReturnTimeType.AddTime:
+                    case ReturnTimeType.AddMinutes:
                         activityButton.AddMinutes = addMinutes;
                         break;
                     case ReturnTimeType.UntilFurtherNotice:

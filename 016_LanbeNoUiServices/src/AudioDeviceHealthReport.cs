@@ -4,6 +4,7 @@ namespace LanbeNo.Ui.Services
     using Welnolin.Media;
     using Welnolin.LanbeNo.Softphone;
     using LanbeNo.Ui.Infrastructure;
+    using MediaDeviceKind = LanbeNo.Ui.Infrastructure.MediaDeviceKind;
     using LanbeNo.Ui.Infrastructure.Properties;
 
     public class AudioDeviceHealthReport : HealthReport
@@ -41,7 +42,7 @@ namespace LanbeNo.Ui.Services
             else if (device.DeviceId.Equals("null", StringComparison.InvariantCultureIgnoreCase))
             {
                 subTitle = device.DisplayName;
-                state = HealthStatus.Off;
+                state = HealthStatus.Disabled;
             }
             else
             {
@@ -68,7 +69,7 @@ namespace LanbeNo.Ui.Services
                 else
                 {
                     subTitle = string.Format(Resources.HealthAudioDevicesNotFoundDevice, deviceKindName);
-                    state = HealthStatus.Off;
+                    state = HealthStatus.Disabled;
                 }
             }
 

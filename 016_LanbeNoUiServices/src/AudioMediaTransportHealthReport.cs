@@ -22,7 +22,7 @@ namespace LanbeNo.Ui.Services
                 status = string.Equals("udp", mediaTransport.TransportName,
                     StringComparison.InvariantCultureIgnoreCase)
                     ? HealthStatus.Ok
-                    : HealthStatus.Off;
+                    : HealthStatus.Disabled;
                 transportName = mediaTransport.TransportName.ToUpper();
             }
 

@@ -74,7 +74,7 @@ namespace LanbeNo.Ui.Services
             InitDataObject(historyObject);
         }
 
-        public override ContentItemType ContentType => ContentItemType.CallHistory;
+        public override ContentItemType ContentType => ContentItemType.History;
 
         public bool IsGroupHistoryItem
         {
@@ -626,7 +626,7 @@ namespace LanbeNo.Ui.Services
 
             // Intermediate search states are ignored. A finished search with no result sets the
             // name and title to empty.
-            if (e.Status == SearchStatus.Finished)
+            if (e.Status == SearchStatus.Completed)
             {
                 if (p_log.IsVerboseEnabled)
                 {
@@ -655,7 +655,7 @@ namespace LanbeNo.Ui.Services
 
             var name = e.Result?.Name ?? string.Empty;
 
-            if (e.Status == SearchStatus.Finished)
+            if (e.Status == SearchStatus.Completed)
             {
                 if (p_log.IsVerboseEnabled)
                 {

@@ -781,13 +781,13 @@ namespace LanbeNo.Ui.Services
                 partyMemberCount);
 
             var manager = ClientService.ClientContext.MediaDeviceManager;
-            if (!capabilities.HasFlag(CallCapabilities.CanAnswer))
+            if (!capabilities.HasFlag(CallCapabilities.Answer))
             {
                 //if we should be able to use speakerphone
                 if (manager != null && manager.IsSpeakerPhoneConfigured &&
                     state != SPCallState.Disconnected && cause != SPCallDisconnectCause.Forwarded)
                 {
-                    capabilities |= CallCapabilities.CanUseSpeaker;
+                    capabilities |= CallCapabilities.SpeakerPhone;
                 }
 
                 //if we have record permission, enable record capability
@@ -797,13 +797,13 @@ namespace LanbeNo.Ui.Services
                     var callRecordingCallControl = localPart.ACL.HasAccess(SPPermission.StartCallRecording);
                     var callRecordingControl = localPart.ACL.HasAccess(SPPermission.CallRecording);
                     var canRecordCall = (ClientService.ClientContext.CurrentUser?.CallRecordingService.IsStarted ?? false) && (callRecordingCallControl || callRecordingControl);
-                    capabilities = AdjustCapability(capabilities, CallCapabilities.CanRecord, canRecordCall);
+                    capabilities = AdjustCapability(capabilities, CallCapabilities.Record, canRecordCall);
                 }
                 else
-                    capabilities = AdjustCapability(capabilities, CallCapabilities.CanRecord, false);
+                    capabilities = AdjustCapability(capabilities, CallCapabilities.Record, false);
             }
 
-            if(capabilities.HasFlag(CallCapabilities.CanTransfer))
+            if(capabilities.HasFlag(CallCapabilities.Forward))
             {
                 //Can we callback mobile
                 capabilities = AdjustCapability(
@@ -824,14 +824,14 @@ namespace LanbeNo.Ui.Services
                         if (!callParty.CanVerifyEID(provider))
                             continue;
 
-                        capabilities |= CallCapabilities.CanVerifyIdentity;
+                        capabilities |= CallCapabilities.VerifyCaller;
                         break;
                     }
                 }
             }
 
             if (!ClientService.ClientContext.Context.Session.Softphone.Enabled)
-                capabilities &= ~CallCapabilities.CanSetMicActive;
+                capabilities &= ~CallCapabilities.Mute;
 
             if (_callMemberType == CallMemberType.Conference)
             {
@@ -925,29 +925,29 @@ namespace LanbeNo.Ui.Services
                     //if this is a incoming call, we should be able to answer it
                     if (origin == SPCallOrigin.Incoming && callDirection == SPCallDirection.Inbound ||
                         origin == SPCallOrigin.Outgoing && callDirection == SPCallDirection.Outbound)
-                        return CallCapabilities.CanAnswer | CallCapabilities.CanHangup;
+                        return CallCapabilities.Answer | CallCapabilities.Hangup;
 
-                    return CallCapabilities.CanHangup;
+                    return CallCapabilities.Hangup;
                 }
 
                 case SPCallState.NetworkReached:
                 case SPCallState.Proceeding:
-                    return CallCapabilities.CanHangup;
+                    return CallCapabilities.Hangup;
 
                 case SPCallState.Connected:
                 {
-                    var capabilities =  CallCapabilities.CanSendDialtones | CallCapabilities.CanPark | CallCapabilities.CanSetMicActive | CallCapabilities.CanRecord | CallCapabilities.CanTransfer | CallCapabilities.CanHangup;
+                    var capabilities =  CallCapabilities.Dtmf | CallCapabilities.CanPark | CallCapabilities.Mute | CallCapabilities.Record | CallCapabilities.Forward | CallCapabilities.Hangup;
                     if (partyMemberCount > 2 && callAcl.HasAccess(SPPermission.CreateConference))
-                        capabilities |= CallCapabilities.CanCreateConference;
+                        capabilities |= CallCapabilities.Conference;
                     return capabilities;
                 }
 
                 case SPCallState.Held:
                 case SPCallState.Parked:
-                    return CallCapabilities.CanUnpark | CallCapabilities.CanTransfer | CallCapabilities.CanHangup;
+                    return CallCapabilities.CanUnpark | CallCapabilities.Forward | CallCapabilities.Hangup;
 
                 case SPCallState.Disconnected:
-                    return CallCapabilities.CanHangup;
+                    return CallCapabilities.Hangup;
 
                 
                 default:
@@ -964,7 +964,7 @@ namespace LanbeNo.Ui.Services
 
             try
             {
-                var captureDevice = softPhone.GetMediaDevice(MediaDeviceKind.Capture);
+                var captureDevice = softPhone.GetMediaDevice(Welnolin.Media.MediaDeviceKind.Capture);
                 if (captureDevice == null)
                 {
                     _logPlatform.Warn("Unable to retrieve the CurrentAudioCaptureDevice");
@@ -987,7 +987,7 @@ namespace LanbeNo.Ui.Services
 
             try
             {
-                var playbackDevice = softPhone.GetMediaDevice(MediaDeviceKind.Playback);
+                var playbackDevice = softPhone.GetMediaDevice(Welnolin.Media.MediaDeviceKind.Playback);
                 if (playbackDevice == null)
                 {
                     _logPlatform.Warn("Unable to retrieve the CurrentAudioPlaybackDevice");
@@ -1013,7 +1013,7 @@ namespace LanbeNo.Ui.Services
 
         private bool GetDisconnectSoundForCause(SPCallDisconnectCause disconnectCause, out ApplicationSound sound)
         {
-            sound = ApplicationSound.Silence;
+            sound = ApplicationSound.None;
             switch (disconnectCause)
             {
                 case SPCallDisconnectCause.Unspecified:
@@ -1076,7 +1076,7 @@ namespace LanbeNo.Ui.Services
                 case "contact":
                 case "buddy":
                 {
-                    type = CallMemberType.PhoneUser;
+                    type = CallMemberType.SingleUser;
                     break;
                 }
 

@@ -92,7 +92,7 @@ namespace LanbeNo.Ui.Services
 
             // On any status other than Success the title keeps its current value. With no name
             // from the server, that title is empty.
-            if (item.Status == SearchStatus.Success)
+            if (item.Status == SearchStatus.Found)
             {
                 string name = item.Result.Name;
                 SetTitle(name);

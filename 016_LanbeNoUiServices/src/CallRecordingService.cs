@@ -57,7 +57,7 @@ namespace LanbeNo.Ui.Services
         {
             // Only a move to NotLogged clears the list. Any other logon state leaves the
             // recordings as they are.
-            if (e.NewState == LogonState.NotLogged)
+            if (e.NewState == LogonState.NotLoggedOn)
             {
                 if (Log.IsVerboseEnabled)
                 {

@@ -1362,7 +1362,7 @@ namespace LanbeNo.Ui.Services
 
             // A finished or cancelled countdown releases the timer, so a later BeginAutoAnswer can
             // start a new one.
-            if (progress.State == AutoAnswerState.Cancelled || progress.State == AutoAnswerState.Completed)
+            if (progress.State == AutoAnswerState.Aborted || progress.State == AutoAnswerState.EndReached)
             {
                 CleanupActiveAutoAnswer();
             }
@@ -1499,8 +1499,8 @@ namespace LanbeNo.Ui.Services
                 var newInterval = Math.Round(Interval - elapsed);
 
                 var args = newInterval <= 0
-                    ? new AutoAnswerProgressEventArgs(AutoAnswerState.Completed, Interval, 0)
-                    : new AutoAnswerProgressEventArgs(AutoAnswerState.OnGoing, Interval, newInterval);
+                    ? new AutoAnswerProgressEventArgs(AutoAnswerState.EndReached, Interval, 0)
+                    : new AutoAnswerProgressEventArgs(AutoAnswerState.CountDownProgressed, Interval, newInterval);
                 // A Completed event makes the service dispose this timer and set its field to null
                 // through CleanupActiveAutoAnswer. The local copy of _callService taken at the
                 // start keeps the answer call below working after that.

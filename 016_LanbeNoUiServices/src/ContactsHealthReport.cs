@@ -16,12 +16,12 @@ namespace LanbeNo.Ui.Services
             // mark the domain unhealthy.
             HealthStatus state = providerState != NameLookupProviderState.Failed
                 ? HealthStatus.Ok
-                : HealthStatus.Off;
+                : HealthStatus.Disabled;
             string subtitle;
 
             switch (providerState)
             {
-                case NameLookupProviderState.Uninitialized:
+                case NameLookupProviderState.UnInitialized:
                     subtitle = Resources.OutlookStatusUninitialized;
                     break;
 

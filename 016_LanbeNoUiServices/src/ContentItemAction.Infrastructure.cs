@@ -8,7 +8,7 @@ namespace LanbeNo.Ui.Services
     {
         /// <summary>
         /// Invalid has no case in either switch, so the label becomes "" and the class becomes
-        /// ActionClasses.Unknown.
+        /// ActionClasses.None.
         /// </summary>
         public ContentItemAction()
         {
@@ -161,37 +161,37 @@ namespace LanbeNo.Ui.Services
         {
             switch (dataType)
             {
-                case ActionDataType.PersonAssistant:
+                case ActionDataType.Assistant:
                     return Infrastructure.Properties.Resources.PhoneNumberTypeAssistant;
-                case ActionDataType.PersonBusiness:
+                case ActionDataType.Business:
                 case ActionDataType.PersonCompany:
                     return Infrastructure.Properties.Resources.PhoneNumberTypeBusiness;
-                case ActionDataType.PersonCallback:
+                case ActionDataType.Callback:
                     return Infrastructure.Properties.Resources.PhoneNumberTypeCallback;
-                case ActionDataType.PersonCar:
+                case ActionDataType.Car:
                     return Infrastructure.Properties.Resources.PhoneNumberTypeCar;
-                case ActionDataType.PersonCompanyMain:
+                case ActionDataType.CompanyMain:
                     return Infrastructure.Properties.Resources.PhoneNumberTypeCompanyMain;
-                case ActionDataType.PersonHome:
-                case ActionDataType.PersonHome2:
+                case ActionDataType.Home:
+                case ActionDataType.Home2:
                     return Infrastructure.Properties.Resources.PhoneNumberTypeHome;
-                case ActionDataType.PersonMobile:
+                case ActionDataType.Mobile:
                     return Infrastructure.Properties.Resources.PhoneNumberTypeMobile;
-                case ActionDataType.PersonOther:
+                case ActionDataType.Other:
                     return Infrastructure.Properties.Resources.PhoneNumberTypeOther;
-                case ActionDataType.PersonPrimary:
+                case ActionDataType.Primary:
                     return Infrastructure.Properties.Resources.PhoneNumberTypePrimary;
-                case ActionDataType.PersonRadio:
+                case ActionDataType.Radio:
                     return Infrastructure.Properties.Resources.PhoneNumberTypeRadio;
-                case ActionDataType.PersonTTYTDD:
+                case ActionDataType.TTYTDD:
                     return Infrastructure.Properties.Resources.PhoneNumberTypeTTYTDD;
-                case ActionDataType.PersonExternalid:
+                case ActionDataType.Extension:
                     return Infrastructure.Properties.Resources.PhoneNumberTypeExtension;
-                case ActionDataType.PersonEmail:
+                case ActionDataType.Email:
                     return Infrastructure.Properties.Resources.PhoneNumberTypeEMail;
-                case ActionDataType.UserItem:
+                case ActionDataType.ShowUserInfo:
                     return Infrastructure.Properties.Resources.ShowUserInfoContextMenu;
-                case ActionDataType.ChatMessage:
+                case ActionDataType.SendIM:
                     return Infrastructure.Properties.Resources.SendChat;
             }
 
@@ -207,42 +207,42 @@ namespace LanbeNo.Ui.Services
         {
             switch (dataType)
             {
-                case ActionDataType.PersonEmail:
-                    return ActionClasses.MessageSend;
-                case ActionDataType.PersonAssistant:
-                case ActionDataType.PersonBusiness:
+                case ActionDataType.Email:
+                    return ActionClasses.Email;
+                case ActionDataType.Assistant:
+                case ActionDataType.Business:
                 case ActionDataType.PersonCompany:
-                case ActionDataType.PersonCallback:
-                case ActionDataType.PersonCar:
-                case ActionDataType.PersonCompanyMain:
-                case ActionDataType.PersonHome:
-                case ActionDataType.PersonHome2:
-                case ActionDataType.PersonMobile:
-                case ActionDataType.PersonOther:
-                case ActionDataType.PersonPrimary:
-                case ActionDataType.PersonRadio:
-                case ActionDataType.PersonTTYTDD:
-                case ActionDataType.PersonExternalid:
+                case ActionDataType.Callback:
+                case ActionDataType.Car:
+                case ActionDataType.CompanyMain:
+                case ActionDataType.Home:
+                case ActionDataType.Home2:
+                case ActionDataType.Mobile:
+                case ActionDataType.Other:
+                case ActionDataType.Primary:
+                case ActionDataType.Radio:
+                case ActionDataType.TTYTDD:
+                case ActionDataType.Extension:
                 case ActionDataType.DataLast:
-                    return ActionClasses.PhoneCall;
+                    return ActionClasses.Call;
                 case ActionDataType.Shortcut:
-                    return ActionClasses.General;
+                    return ActionClasses.GeneralAction;
                 case ActionDataType.PersonFull:
                 case ActionDataType.PersonFirstname:
                 case ActionDataType.PersonLastname:
                 case ActionDataType.PersonDepartment:
-                case ActionDataType.UserItem:
+                case ActionDataType.ShowUserInfo:
                 case ActionDataType.PersonJobTitle:
                 case ActionDataType.PersonOffice:
                 case ActionDataType.PersonLocation:
                 case ActionDataType.PersonNickname:
                     return ActionClasses.PersonLookup;
-                case ActionDataType.ChatMessage:
+                case ActionDataType.SendIM:
                 case ActionDataType.ChatGroup:
-                    return ActionClasses.ChatMessage;
+                    return ActionClasses.IM;
             }
 
-            return ActionClasses.Unknown;
+            return ActionClasses.None;
         }
 
         /// <summary>

@@ -63,10 +63,10 @@ namespace LanbeNo.Ui.Services
     /// <param name="target">readable target, which could be a number, email address or other</param>
     /// <param name="displayname">Displaying what this action does</param>
     /// <param name="classTypes">Forces an action class, in case the datatype does not know this.</param>
-    public void AddAction(ActionDataType dataType, Action<IContentItemAction> action, string target, string displayname = null, bool isHint = false, ActionClasses classTypes = ActionClasses.Unknown)
+    public void AddAction(ActionDataType dataType, Action<IContentItemAction> action, string target, string displayname = null, bool isHint = false, ActionClasses classTypes = ActionClasses.None)
     {
       //The uses does not specify classtype, so we can find the ActionClass by datatype.
-      var actionClass = classTypes != ActionClasses.Unknown ? classTypes : ContentItemAction.ActionClassFromDataType(dataType);
+      var actionClass = classTypes != ActionClasses.None ? classTypes : ContentItemAction.ActionClassFromDataType(dataType);
 
       //if there is no target, and its a callable type, then we can ignore it.
       if (string.IsNullOrWhiteSpace(target))
@@ -111,7 +111,7 @@ namespace LanbeNo.Ui.Services
 
       //Update the LinQ, so LinQ knows what to search for this item.
       ActionsLinQ = (ActionsLinQ ?? "");
-      if (dataType == ActionDataType.NewInstantMessage)
+      if (dataType == ActionDataType.SendIM)
       {
         ActionsLinQ += " " + target;
       }
@@ -172,7 +172,7 @@ namespace LanbeNo.Ui.Services
     /// <param name="title">Overriden title</param>
     /// <param name="subTitle">Overriden subTitle</param>
     /// <param name="classFilter">Optional. Defines which ActionClass is match before returning.</param>
-    public string GetToolTipFromFirstAction(string title, string subTitle, ActionClasses classFilter = ActionClasses.Unknown)
+    public string GetToolTipFromFirstAction(string title, string subTitle, ActionClasses classFilter = ActionClasses.None)
     {
       //If no actinos are available, then we have nothing to return
       if (!Actions.Any()) 
@@ -180,7 +180,7 @@ namespace LanbeNo.Ui.Services
 
       foreach (var item in Actions)
       {
-        if (classFilter == ActionClasses.Unknown || (classFilter != ActionClasses.Unknown && classFilter.HasFlag(item.ActionClass)))
+        if (classFilter == ActionClasses.None || (classFilter != ActionClasses.None && classFilter.HasFlag(item.ActionClass)))
         {
           return GetToolTipFromAction(item, title, subTitle);
         }
@@ -193,7 +193,7 @@ namespace LanbeNo.Ui.Services
     /// Returns the first address, as a string, from one of the existing target actions
     /// </summary>
     /// <param name="classFilter">Optional. Defines which ActionClass is match before returning.</param>
-    public string GetAddressFromFirstAction(ActionClasses classFilter = ActionClasses.Unknown)
+    public string GetAddressFromFirstAction(ActionClasses classFilter = ActionClasses.None)
     {
       //If no actinos are available, then we have nothing to return
       if (!Actions.Any()) 
@@ -201,7 +201,7 @@ namespace LanbeNo.Ui.Services
 
       foreach (var item in Actions)
       {
-        if (classFilter == ActionClasses.Unknown || (classFilter != ActionClasses.Unknown && classFilter.HasFlag(item.ActionClass)))
+        if (classFilter == ActionClasses.None || (classFilter != ActionClasses.None && classFilter.HasFlag(item.ActionClass)))
         {
           return item.Target;
         }

@@ -58,7 +58,7 @@ namespace LanbeNo.Ui.Services
             // The mobile category is applied before the switch, so a dialable phone number still
             // ends up as tel instead of mobile.
             if (attrObj.Category == AttributeCategory.Mobile)
-                DataType = DynamicfieldDataType.mobile;
+                DataType = DynamicfieldDataType.Phonenumber;
 
             switch (attrObj.AttributeType)
             {
@@ -71,18 +71,18 @@ namespace LanbeNo.Ui.Services
                         // The setter is used so that the phone number flag is checked again
                         // against the cleaned text.
                         Value = clean;
-                        DataType = DynamicfieldDataType.tel;
+                        DataType = DynamicfieldDataType.Phonenumber;
                     }
                     break;
 
                 case DataAttributeType.Email:
-                    DataType = DynamicfieldDataType.mail;
+                    DataType = DynamicfieldDataType.EmailAddress;
                     break;
 
                 case DataAttributeType.Image:
                     // An image only takes the image type when no earlier step has set a type, so a
                     // mobile category wins over image.
-                    if (DataType == DynamicfieldDataType.generic)
+                    if (DataType == DynamicfieldDataType.Unknown)
                         DataType = DynamicfieldDataType.image; 
                     break;
             }

@@ -244,12 +244,12 @@ namespace LanbeNo.Ui.Services
         /// <summary>
         /// Not enabled because of performance issues
         /// </summary>
-        public PropertyPermission ActivityButtonSubjectPersmissions => PropertyPermission.Visible;
+        public PropertyPermission ActivityButtonSubjectPersmissions => PropertyPermission.ReadOnly;
 
         /// <summary>
         /// Not enabled because of performance issues
         /// </summary>
-        public PropertyPermission ActivitySubjectPermission => PropertyPermission.Visible;
+        public PropertyPermission ActivitySubjectPermission => PropertyPermission.ReadOnly;
 
         /// <summary>
         /// Returns false because this instance does not have device classes monitoring
@@ -259,7 +259,7 @@ namespace LanbeNo.Ui.Services
         /// <summary>
         /// Gets the users availability status
         /// </summary>
-        public AggregatedAvailability Availability => AggregatedAvailability.Unknown;
+        public AggregatedAvailability Availability => AggregatedAvailability.Grey;
 
         /// <summary>
         /// Returns the current unconditional forwarding

@@ -176,7 +176,7 @@ namespace LanbeNo.Ui.Services
 
 			_image = null;
 			_callId = callParty.ObjectId;
-			_callCapabilities = CallCapabilities.Unsupported;
+			_callCapabilities = CallCapabilities.None;
 			
 			_connectedAt = DateTime.MinValue;
 			_connectedInterval = TimeSpan.Zero;

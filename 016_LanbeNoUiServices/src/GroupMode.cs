@@ -59,7 +59,7 @@ namespace LanbeNo.Ui.Services
 
         #region Properties
 
-        public ContentItemType ContentType => ContentItemType.TelephonyGroupMode;
+        public ContentItemType ContentType => ContentItemType.GroupMode;
         public PresenceStatus Availability
         {
             get { return _availability; }

@@ -1257,7 +1257,7 @@ namespace LanbeNo.Ui.Services
                 case SPCallState.Ringing:
                     return WPSPCallState.Ringing;
                 case SPCallState.Ringback:
-                    return WPSPCallState.Ringback;
+                    return WPSPCallState.Proceeding;
                 case SPCallState.Connected:
                     return WPSPCallState.Connected;
                 case SPCallState.RemoteConferenceMember:

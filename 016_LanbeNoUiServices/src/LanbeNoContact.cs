@@ -39,7 +39,7 @@ namespace LanbeNo.Ui.Services
                 // other class, including mail addresses, is dropped here.
                 switch (ContentItemAction.ActionClassFromDataType(FromOutlookPhoneNumberType(phoneNumber.PhoneNumberType)))
                 {
-                    case ActionClasses.CallDevice:
+                    case ActionClasses.Call:
                         if (!phoneNumber.IsEmptyPhoneNumber)
                         {
                             _phonenumbers.Add(phoneNumber);
@@ -108,7 +108,7 @@ namespace LanbeNo.Ui.Services
                 for (int i = 0, count = mailAttribute.Count; i < count; ++i)
                 {
                     string address = mailAttribute.GetString(i);
-                    _phonenumbers.Add(new ContactPhoneNumber(ContactPhoneNumberType.Email, address));                    
+                    _phonenumbers.Add(new ContactPhoneNumber(ContactPhoneNumberType.EMail, address));                    
                 }
             }
         }
@@ -143,7 +143,7 @@ namespace LanbeNo.Ui.Services
 
         public override ContentItemType ContentType
         {
-            get { return ContentItemType.Contact; }
+            get { return ContentItemType.Outlook; }
         }
 
         public string FirstName { get; }
@@ -173,38 +173,38 @@ namespace LanbeNo.Ui.Services
         {
             switch (type)
             {
-                case ContactPhoneNumberType.AssistantPhone:
-                    return ActionDataType.PNAssistantPhone;
-                case ContactPhoneNumberType.BusinessPhone:
-                    return ActionDataType.PNBusinessPhone;
-                case ContactPhoneNumberType.Business2Phone:
-                    return ActionDataType.PNBusiness2Phone;
-                case ContactPhoneNumberType.CarPhone:
-                    return ActionDataType.PNCarPhone;
-                case ContactPhoneNumberType.CompanyMainPhone:
-                    return ActionDataType.PNCompanyMainPhone;
-                case ContactPhoneNumberType.HomePhone:
-                    return ActionDataType.PNHomePhone;
-                case ContactPhoneNumberType.Home2Phone:
-                    return ActionDataType.PNHome2Phone;
-                case ContactPhoneNumberType.MobilePhone:
-                    return ActionDataType.PNMobilePhone;
-                case ContactPhoneNumberType.OtherPhone:
-                    return ActionDataType.PNOtherPhone;
+                case ContactPhoneNumberType.Assistant:
+                    return ActionDataType.Assistant;
+                case ContactPhoneNumberType.Business:
+                    return ActionDataType.Business;
+                case ContactPhoneNumberType.Business2:
+                    return ActionDataType.Business2;
+                case ContactPhoneNumberType.Car:
+                    return ActionDataType.Car;
+                case ContactPhoneNumberType.CompanyMain:
+                    return ActionDataType.CompanyMain;
+                case ContactPhoneNumberType.Home:
+                    return ActionDataType.Home;
+                case ContactPhoneNumberType.Home2:
+                    return ActionDataType.Home2;
+                case ContactPhoneNumberType.Mobile:
+                    return ActionDataType.Mobile;
+                case ContactPhoneNumberType.Other:
+                    return ActionDataType.Other;
                 case ContactPhoneNumberType.Pager:
-                    return ActionDataType.PNPager;
+                    return ActionDataType.Radio;
                 case ContactPhoneNumberType.PhoneNumber:
-                    return ActionDataType.PhoneNumber;
-                case ContactPhoneNumberType.PrimaryPhone:
-                    return ActionDataType.PNPrimaryPhone;
-                case ContactPhoneNumberType.RadioPhone:
-                    return ActionDataType.PNRadioPhone;
-                case ContactPhoneNumberType.Email:
-                    return ActionDataType.MailAddress;
+                    return ActionDataType.CallableNoTitle;
+                case ContactPhoneNumberType.Primary:
+                    return ActionDataType.Primary;
+                case ContactPhoneNumberType.Radio:
+                    return ActionDataType.Radio;
+                case ContactPhoneNumberType.EMail:
+                    return ActionDataType.Email;
                 // Unknown types map to PNPager, so they take the pager's action class instead of
                 // failing.
                 default:
-                    return ActionDataType.PNPager;
+                    return ActionDataType.Radio;
             }
         }
         public override string ToString()

@@ -23,8 +23,8 @@ namespace LanbeNo.Ui.Services
             {
                 case StatusCode.UnableToConnect:
                 case StatusCode.UnableToParseResponse:
-                case StatusCode.InvalidLanbeNoServerUrl:
-                case StatusCode.RequestTimeout:
+                case StatusCode.UnknownServerAddress:
+                case StatusCode.TimeoutConnecting:
                 case StatusCode.UnableToPostForm:
                 case StatusCode.ServerUnreachable:
                     UnableToConnect = true;
@@ -35,7 +35,7 @@ namespace LanbeNo.Ui.Services
                     UnableToStartSession = true;
                     break;
                 case StatusCode.UnableToStartSession:
-                case StatusCode.InvalidContext:
+                case StatusCode.CannotCreateContext:
                     UnableToStartSession = true;
                     break;
                 // A bad version format both blocks the session and asks for an upgrade.
@@ -47,7 +47,7 @@ namespace LanbeNo.Ui.Services
                 // is false.
                 case StatusCode.UnsupportedLanbeNoServerVersion:
                 case StatusCode.UnsupportedClientVersion:
-                case StatusCode.ClientUpgradeRequired:
+                case StatusCode.CriticalUpgradeAvailable:
                 case StatusCode.ClientUpgradeAdvised:
                     break;
             }

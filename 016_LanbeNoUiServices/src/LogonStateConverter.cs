@@ -53,7 +53,7 @@ namespace LanbeNo.Ui.Services
 					}
 					else
 					{
-						return LogonState.LogOnCompleted;
+						return LogonState.LoggedOn;
 					}
 				case ConnectionState.Reconnecting:
 					return LogonState.Disconnected;

@@ -30,7 +30,7 @@ namespace LanbeNo.Ui.Services
             Dynamicfields = Enumerable.Empty<IDynamicfield>();
 
             // Availability is unknown until we get some updated availability
-            Availability = AggregatedAvailability.Unknown;
+            Availability = AggregatedAvailability.Grey;
         }
 
         #endregion
@@ -145,12 +145,12 @@ namespace LanbeNo.Ui.Services
         /// <summary>
         /// Not enabled because of performance issues
         /// </summary>
-        public PropertyPermission ActivityButtonSubjectPersmissions => PropertyPermission.Visible;
+        public PropertyPermission ActivityButtonSubjectPersmissions => PropertyPermission.ReadOnly;
 
         /// <summary>
         /// Not enabled because of performance issues
         /// </summary>
-        public PropertyPermission ActivitySubjectPermission => PropertyPermission.Visible;
+        public PropertyPermission ActivitySubjectPermission => PropertyPermission.ReadOnly;
 
         #endregion
 
@@ -299,8 +299,8 @@ namespace LanbeNo.Ui.Services
             bool finalBusy = busy || callSummary == SPLineState.Ringing;
 
             // Busy is checked before free, and anything that is neither shows as Online.
-            Availability = (finalBusy ? AggregatedAvailability.Busy :
-                (free ? AggregatedAvailability.Free : AggregatedAvailability.Online) );
+            Availability = (finalBusy ? AggregatedAvailability.Red :
+                (free ? AggregatedAvailability.Green : AggregatedAvailability.Green) );
         }
 
         protected override void Dispose(bool disposing)

@@ -353,7 +353,7 @@ namespace LanbeNo.Ui.Services
                        var key = kvp.Key;
                        var topic = kvp.Value;
                        if (topic.Result.HaveResolvedItem == false &&
-                           topic.Result.State == SearchStatus.NameNotFound)
+                           topic.Result.State == SearchStatus.NotFound)
                        {
                            if (_log.IsVerboseEnabled)
                                _log.Verbose("Requesting search for '" + key + "'");
@@ -489,7 +489,7 @@ namespace LanbeNo.Ui.Services
             switch (source)
             {
                 case NameResolutionSource.ExtensionInfoLookup: return 2;
-                case NameResolutionSource.FlexiContact: return 1;
+                case NameResolutionSource.Flexi: return 1;
                 default: return 0;
             }
         }

@@ -74,7 +74,7 @@ namespace LanbeNo.Ui.Services
         {
             // Null means no provider matched, and it becomes NameNotFound.
             var searchStatus = (data == null)
-                 ? SearchStatus.NameNotFound
+                 ? SearchStatus.NotFound
                  : SearchStatus.Completed;
 
             if (_log.IsDebugEnabled)
@@ -101,8 +101,8 @@ namespace LanbeNo.Ui.Services
             IResolveNameResultEventArgs args;
             switch (result.State)
             {
-                case SearchStatus.NameNotFound:
-                    args = new ResolveNameResultEventArgs(SearchTerm, SearchStatus.NameNotFound, null);
+                case SearchStatus.NotFound:
+                    args = new ResolveNameResultEventArgs(SearchTerm, SearchStatus.NotFound, null);
                     break;
                 // Completed with an item that has no name sends nothing. _lastSearchResult keeps
                 // its previous value.

@@ -153,10 +153,10 @@ namespace LanbeNo.Ui.Services
                 case NotificationLevel.Default:
                     return "Images/toast_logo.png";
 
-                case NotificationLevel.Info:
+                case NotificationLevel.Information:
                     return "Images/toast_information.png";
 
-                case NotificationLevel.Warn:
+                case NotificationLevel.Warning:
                     return "Images/toast_warning.png";
 
                 case NotificationLevel.Error:
@@ -168,7 +168,7 @@ namespace LanbeNo.Ui.Services
 
         public void Info(string message)
         {
-            Show(NotificationLevel.Info, message);
+            Show(NotificationLevel.Information, message);
         }
 
         public void Error(string message)
@@ -178,7 +178,7 @@ namespace LanbeNo.Ui.Services
 
         public void Warn(string message)
         {
-            Show(NotificationLevel.Warn, message);
+            Show(NotificationLevel.Warning, message);
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Welnolin;
 using Welnolin.Media;
 using LanbeNo.Ui.Infrastructure;
+using MediaDeviceKind = LanbeNo.Ui.Infrastructure.MediaDeviceKind;
 using LanbeNo.Ui.Infrastructure.Events;
 
 namespace LanbeNo.Ui.Services
@@ -437,7 +438,7 @@ namespace LanbeNo.Ui.Services
 
             // Only a player in the Playing status counts. Paused or prepared players leave the
             // manager Idle.
-            this.Status = atLeastOnePlayerActive ? SoundManagerState.Playing : SoundManagerState.Idle;
+            this.Status = atLeastOnePlayerActive ? SoundManagerState.Playing : SoundManagerState.Stopped;
         }
 
         private void RaiseStatusChanged()
@@ -494,7 +495,7 @@ namespace LanbeNo.Ui.Services
                                     // Any status other than Idle counts as in use, and that
                                     // includes Disposing. A paused or completed player therefore
                                     // still blocks a new sound when stopping is not requested.
-                                    if (player.Status != PlayerState.Idle || player.Status == PlayerState.Disposing)
+                                    if (player.Status != PlayerState.Stopped || player.Status == PlayerState.Disposing)
                                     {
                                         deviceIsInUse = true;
                                         break;
@@ -550,10 +551,10 @@ namespace LanbeNo.Ui.Services
                 ApplicationSound.IncomingCall => "wp_incoming_call.wav",
                 ApplicationSound.OutboundCall => "wp_outbound_call.wav",
                 ApplicationSound.CallBusy => "wp_call_busy.wav",
-                ApplicationSound.CallError => "wp_call_error.wav",
-                ApplicationSound.CallJoinConference => "wp_conference_join.wav",
-                ApplicationSound.CallLeaveConference => "wp_conference_leave.wav",
-                ApplicationSound.CallDisconnected => "wp_call_disconnected.wav",
+                ApplicationSound.CallFailure => "wp_call_error.wav",
+                ApplicationSound.ConferenceJoin => "wp_conference_join.wav",
+                ApplicationSound.ConferenceLeave => "wp_conference_leave.wav",
+                ApplicationSound.Disconnect => "wp_call_disconnected.wav",
                 ApplicationSound.IncomingChat => "wp_incoming_chat.wav",
                 ApplicationSound.Login => "wp_login.wav",
                 ApplicationSound.Logout => "wp_logout.wav",
@@ -575,7 +576,7 @@ namespace LanbeNo.Ui.Services
                 ApplicationSound.OutboundCall => "RingToneOutbound",
                 ApplicationSound.Login => "RingToneLogin",
                 ApplicationSound.Logout => "RingToneLogout",
-                ApplicationSound.CallDisconnected => "RingToneWhenCallHungup",
+                ApplicationSound.Disconnect => "RingToneWhenCallHungup",
                 _ => string.Intern($"Sound{sound}"),
             };
 

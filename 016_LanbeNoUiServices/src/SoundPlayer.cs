@@ -64,7 +64,7 @@ namespace LanbeNo.Ui.Services
             }
 
             // The player starts Idle only if at least one device is Online.
-            _status = HasActiveMediaDevices() ? PlayerState.Idle : PlayerState.Uninitialized;
+            _status = HasActiveMediaDevices() ? PlayerState.Stopped : PlayerState.Unknown;
         }
         #endregion Constructors
 
@@ -131,7 +131,7 @@ namespace LanbeNo.Ui.Services
                 // than Idle and Finished counts as playing, including Paused, Waiting and
                 // Uninitialized.
                 PlayerState state = _status;
-                return state != PlayerState.Idle && state != PlayerState.Finished;
+                return state != PlayerState.Stopped && state != PlayerState.Completed;
             }
         }
 
@@ -208,7 +208,7 @@ namespace LanbeNo.Ui.Services
             }
             // Only the token is cancelled here. Playbacks stay in _mediaDevices; StopAsync and
             // Dispose are what end them.
-            Status = PlayerState.Idle;
+            Status = PlayerState.Stopped;
         }
 
         private bool HasActiveMediaDevices()
@@ -299,7 +299,7 @@ namespace LanbeNo.Ui.Services
                         // While looping, a Completed callback leaves Status unchanged, so the
                         // player keeps reporting its current state.
                         if (_isLooping == false)
-                            Status = PlayerState.Finished;
+                            Status = PlayerState.Completed;
                     }
                     break;
 
@@ -325,7 +325,7 @@ namespace LanbeNo.Ui.Services
 
         private void ValidatePlayerState()
         {
-            Status = HasActiveMediaDevices() ? PlayerState.Idle : PlayerState.Uninitialized;
+            Status = HasActiveMediaDevices() ? PlayerState.Stopped : PlayerState.Unknown;
         }
 
         /// <summary>
@@ -472,10 +472,10 @@ namespace LanbeNo.Ui.Services
                 // false without touching any device.
                 switch (state)
                 {
-                    case PlayerState.Idle:
-                    case PlayerState.Finished:
+                    case PlayerState.Stopped:
+                    case PlayerState.Completed:
                     case PlayerState.Paused:
-                    case PlayerState.Waiting:
+                    case PlayerState.Prepared:
                         {
                             IDictionary<MediaDevice, MediaPlayback> mediaDevices = null;
                             IDictionary<MediaDevice, MediaPlayback> tempMediaDevices = null;
@@ -578,7 +578,7 @@ namespace LanbeNo.Ui.Services
                                 {
                                     Length = 0;
                                     Position = 0;
-                                    Status = PlayerState.Uninitialized;
+                                    Status = PlayerState.Unknown;
                                 }
 
                                 if (_disposed)
@@ -714,15 +714,15 @@ namespace LanbeNo.Ui.Services
 
                 switch (Status)
                 {
-                    case PlayerState.Idle:
-                    case PlayerState.Uninitialized:
+                    case PlayerState.Stopped:
+                    case PlayerState.Unknown:
                         IsLooping = loop;
                         FileUri = fileToPlay;
                         // An existing token source is kept, otherwise a new one is installed for
                         // PlayAsync to reuse.
                         Interlocked.CompareExchange(ref _cancellationToken, new CancellationTokenSource(), null);
                         Position = startPlayingFromPosition;
-                        Status = PlayerState.Waiting;
+                        Status = PlayerState.Prepared;
                         // Length is reset to 0 so progress reads 0 until the new playback reports
                         // a length.
                         Length = 0;
@@ -731,7 +731,7 @@ namespace LanbeNo.Ui.Services
             }
             else
             {
-                Status = PlayerState.Uninitialized;
+                Status = PlayerState.Unknown;
             }
 
             if (_log.IsVerboseEnabled)
@@ -760,7 +760,7 @@ namespace LanbeNo.Ui.Services
             // Status moves to Idle only when a token source was present, meaning playback had been
             // prepared or started.
             if (success)
-                Status = PlayerState.Idle;
+                Status = PlayerState.Stopped;
 
             // Stopping is terminal. Dispose runs here, so Disposing fires, all handlers are
             // cleared, and later Play or Resume calls on this instance find no devices.

@@ -2,7 +2,7 @@ using Welnolin;
 using Newtonsoft.Json.Linq;
 using Welnolin.Net;
 using Welnolin.LanbeNo.WpSql;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Windows;
 using System.Threading.Tasks;
@@ -123,7 +123,7 @@ namespace LanbeNo.Ui.Services
 
         internal TelephonyGroupDataObject DataObject => _dataObject;
 
-        public override ContentItemType ContentType => ContentItemType.TelephonyGroup;
+        public override ContentItemType ContentType => ContentItemType.TelephonyGroupSnapshot;
 
         public string DisplayName => Title;
 

@@ -229,7 +229,7 @@ namespace LanbeNo.Ui.Services
                     OnDownloadCompleted();
                     break;
 
-                case DownloadStatus.PackageFailed:
+                case DownloadStatus.Failed:
                     // The failure toast appears once per process and only for critical updates;
                     // _updateAvailable must be set, which holds once an update has been accepted.
                     if (!_failToastShown && _updateAvailable.Severity == UpdateSeverity.Critical)
@@ -258,7 +258,7 @@ namespace LanbeNo.Ui.Services
             // 2) otherwise we also discourage restarting client if its in call-state
 
             SPLineState state = _clientService.LineState;
-            bool isUpdateManually = _updateReason == UpdateReason.Manual;
+            bool isUpdateManually = _updateReason == UpdateReason.UserRequest;
             bool isCritical = _updateAvailable.Severity == UpdateSeverity.Critical;
             // A null user gives a null call count, which is not equal to 0, so no automatic
             // restart happens without a current user.
@@ -372,13 +372,13 @@ namespace LanbeNo.Ui.Services
             switch (status)
             {
                 case DownloadStatus.Idle:
-                case DownloadStatus.DownloadActive:
+                case DownloadStatus.Downloading:
                 case DownloadStatus.DownloadFailed:
-                case DownloadStatus.PackageFailed:
+                case DownloadStatus.Failed:
                     return 0;
 
                 case DownloadStatus.DownloadCompleted:
-                case DownloadStatus.PackageActive:
+                case DownloadStatus.Installing:
                 case DownloadStatus.PackageComplete:
                     return 100;
             }
@@ -395,7 +395,7 @@ namespace LanbeNo.Ui.Services
             _logUpdate.Info("Attempting to retry install update");
             try
             {
-                CompleteUpdate(UpdateReason.Manual);
+                CompleteUpdate(UpdateReason.UserRequest);
             }
             catch (Exception e)
             {
@@ -412,7 +412,7 @@ namespace LanbeNo.Ui.Services
 
             if (update.Severity == UpdateSeverity.Critical && oldStatus != DownloadStatus.Idle)
             {   
-                if (oldStatus == DownloadStatus.PackageFailed)
+                if (oldStatus == DownloadStatus.Failed)
                 {
                     if (!_criticalUpdateAttempts.HasValue)
                     {
@@ -469,7 +469,7 @@ namespace LanbeNo.Ui.Services
             // replaced.
             return oldUpdate != null
                     && !string.Equals(oldUpdate.Version, newUpdate.Version, StringComparison.InvariantCultureIgnoreCase)
-                    && downloadStatus != DownloadStatus.DownloadActive;
+                    && downloadStatus != DownloadStatus.Downloading;
         }
 
         private string GetInstallerPackageName(string productNameToFind)
@@ -543,7 +543,7 @@ namespace LanbeNo.Ui.Services
             // A finished or failed install is treated as a request to download again: the status
             // drops to Idle without an event and the failure time is cleared, so TryDownloadUpdate
             // passes its status check.
-            if (_downloadStatus == DownloadStatus.PackageComplete || _downloadStatus == DownloadStatus.PackageFailed)
+            if (_downloadStatus == DownloadStatus.PackageComplete || _downloadStatus == DownloadStatus.Failed)
             {
                 _downloadStatus = DownloadStatus.Idle;
                 _lastDownloadFailedTime = DateTime.MinValue;
@@ -587,7 +587,7 @@ namespace LanbeNo.Ui.Services
         private bool CompleteUpdateClientByExe()
         {
             _logUpdate.Info("Completing updating client of type EXE.");
-            DownloadStatus = DownloadStatus.PackageActive;
+            DownloadStatus = DownloadStatus.Installing;
 
             string currentPath = System.IO.Path.GetDirectoryName(AppContext.BaseDirectory);
             if (string.IsNullOrEmpty(currentPath))
@@ -687,13 +687,13 @@ namespace LanbeNo.Ui.Services
             LaunchSetup(startInfo);
             // LaunchSetup sets PackageFailed only when the process could not be started; a
             // successful start returns true with the status still PackageActive.
-            return DownloadStatus != DownloadStatus.PackageFailed ; 
+            return DownloadStatus != DownloadStatus.Failed ; 
         }
 
         private bool CompleteUpdateClientByMsi()
         {
             _logUpdate.Info("Completing updating client of type MSI.");
-            DownloadStatus = DownloadStatus.PackageActive;
+            DownloadStatus = DownloadStatus.Installing;
 
             string currentPath = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             // Ensures a separator before the file name is appended, for example "C:\App" becomes
@@ -757,7 +757,7 @@ namespace LanbeNo.Ui.Services
             _logUpdate.Info("Initiating update by launching MSI-package with command: " + startInfo.FileName + " " + startInfo.Arguments);
 
             LaunchSetup(startInfo);
-            return DownloadStatus != DownloadStatus.PackageFailed;
+            return DownloadStatus != DownloadStatus.Failed;
         }
 
         private void LaunchSetup(ProcessStartInfo startInfo)
@@ -790,7 +790,7 @@ namespace LanbeNo.Ui.Services
                 process.ErrorDataReceived -= OnInstallProcessErrorDataReceived;
                 process.OutputDataReceived -= OnInstallProcessOutputDataReceived;
                 process.Disposed -= OnInstallProcessDisposed;
-                DownloadStatus = DownloadStatus.PackageFailed;
+                DownloadStatus = DownloadStatus.Failed;
             }
             catch (Exception e)
             {
@@ -803,7 +803,7 @@ namespace LanbeNo.Ui.Services
                     process.OutputDataReceived -= OnInstallProcessOutputDataReceived;
                     process.Disposed -= OnInstallProcessDisposed;
                 }
-                DownloadStatus = DownloadStatus.PackageFailed;
+                DownloadStatus = DownloadStatus.Failed;
             }
         }
 
@@ -856,7 +856,7 @@ namespace LanbeNo.Ui.Services
             // Exit code 0 returns to DownloadCompleted, which triggers OnDownloadCompleted again
             // and, for manual or idle critical updates, schedules another install; any other code,
             // or a sender that is not a Process (-1), gives PackageFailed.
-            DownloadStatus = exitCode == 0 ? DownloadStatus.DownloadCompleted : DownloadStatus.PackageFailed;
+            DownloadStatus = exitCode == 0 ? DownloadStatus.DownloadCompleted : DownloadStatus.Failed;
         }
 
         #endregion
@@ -884,7 +884,7 @@ namespace LanbeNo.Ui.Services
         {
             // Only Idle or PackageFailed may start a new retry series; a running, finished or
             // failed download is left alone.
-            if (_downloadStatus != DownloadStatus.Idle && _downloadStatus != DownloadStatus.PackageFailed)
+            if (_downloadStatus != DownloadStatus.Idle && _downloadStatus != DownloadStatus.Failed)
             {
                 _logUpdate.Warn($"Cannot download update since current status is '{DownloadStatus}' (must be Idle to start downloading).");
                 return false;
@@ -913,7 +913,7 @@ namespace LanbeNo.Ui.Services
             // After the loop the counter is one past the last try, so with four failures this logs
             // 5.
             _logUpdate.Error($"Made {_retryDownloadAttempt} attempts to download the update but all failed. No more attempts will be made.");
-            DownloadStatus = DownloadStatus.PackageFailed;
+            DownloadStatus = DownloadStatus.Failed;
             return false;
         }
 
@@ -921,7 +921,7 @@ namespace LanbeNo.Ui.Services
         {
             // Accepts DownloadFailed as well, so TryDownloadUpdate can retry after a failed
             // attempt without resetting the status.
-            if (_downloadStatus != DownloadStatus.Idle && _downloadStatus != DownloadStatus.DownloadFailed && DownloadStatus != DownloadStatus.PackageFailed)
+            if (_downloadStatus != DownloadStatus.Idle && _downloadStatus != DownloadStatus.DownloadFailed && DownloadStatus != DownloadStatus.Failed)
             {
                 _logUpdate.Warn($"Cannot download update since current status is '{_downloadStatus}' (must be Idle to start downloading).");
                 return false;
@@ -960,7 +960,7 @@ namespace LanbeNo.Ui.Services
                 _logUpdate.Error("Failed to remove existing file: " + _downloadedFilename, e);
             }
 
-            DownloadStatus = DownloadStatus.DownloadActive;
+            DownloadStatus = DownloadStatus.Downloading;
             var progress = new Progress<Welnolin.IO.StreamProgress>(OnDownloadProgress);
             try
             {

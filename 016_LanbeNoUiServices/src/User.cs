@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Prism.Events;
 using Prism.Commands;
 using Prism.Regions;
-using Microsoft.Practices.Unity;
+using Unity;
 using Welnolin.LanbeNo.Monitoring;
 using Welnolin.LanbeNo.DataObjects.Classes;
 
@@ -126,20 +126,20 @@ namespace LanbeNo.Ui.Services
             // its default value.
             if (userDataObject.ACL.CanCreateProperty("activity", "Subject"))
             {
-                _activitySubjectPermissions = PropertyPermission.Write;
+                _activitySubjectPermissions = PropertyPermission.ReadAndWrite;
             }
             else if (userDataObject.ACL.CanReadProperty("activity", "Subject"))
             {
-                _activitySubjectPermissions = PropertyPermission.Read;
+                _activitySubjectPermissions = PropertyPermission.ReadOnly;
             }
 
             if (userDataObject.ACL.CanCreateProperty("activity-button", "Subject"))
             {
-                _activityButtonSubjectPermissions = PropertyPermission.Write;
+                _activityButtonSubjectPermissions = PropertyPermission.ReadAndWrite;
             }
             else if (userDataObject.ACL.CanReadProperty("activity-button", "Subject"))
             {
-                _activityButtonSubjectPermissions = PropertyPermission.Read;
+                _activityButtonSubjectPermissions = PropertyPermission.ReadOnly;
             }
 
             // Dynamic fields must be loaded before the monitorable block below, because that block
@@ -449,7 +449,7 @@ namespace LanbeNo.Ui.Services
                     $"changed to '{e.DownloadStatus}'.");
                 }
 
-                if (e.DownloadStatus == ImageDownloadStatus.Success)
+                if (e.DownloadStatus == ImageDownloadStatus.Downloaded)
                 {
                     Picture = e.Image;
                 }
@@ -897,10 +897,10 @@ namespace LanbeNo.Ui.Services
             // Do not disturb counts as limited whatever the device state. Any presence other than
             // Available counts as limited only while the fixed devices are in service.
             bool haveCellProblems = 
-                   (deviceClass == DeviceClassState.InService && lineState != PresenceStatus.Available) 
+                   (deviceClass == DeviceClassState.Online && lineState != PresenceStatus.Available) 
                 || lineState == PresenceStatus.DoNotDisturb;
             
-            bool haveCellInUse = deviceClass == DeviceClassState.InService && lineState == PresenceStatus.Available;
+            bool haveCellInUse = deviceClass == DeviceClassState.Online && lineState == PresenceStatus.Available;
             bool haveTeamlineCall = lineStates == SPLineState.Connected;
             bool haveChatState = false;
             // A chat-app availability of do not disturb is treated as a call in progress and makes
@@ -911,8 +911,8 @@ namespace LanbeNo.Ui.Services
             // in service with presence Available gives Busy. If a line call is also connected, the
             // result is Limited.
             Availability = haveCellProblems || haveTeamlineCall || haveChatState
-                ? AggregatedAvailability.Limited
-                : (haveCellInUse || haveTeamsCall ? AggregatedAvailability.Busy : AggregatedAvailability.Free);
+                ? AggregatedAvailability.Yellow
+                : (haveCellInUse || haveTeamsCall ? AggregatedAvailability.Red : AggregatedAvailability.Green);
         }
 
         

@@ -49,7 +49,7 @@ namespace LanbeNo.Ui.Services
         {
             // The cache is emptied on each of these logon states, so entries from an earlier
             // session are never served in a new one.
-            if (e.NewState == LogonState.LoggedOff || e.NewState == LogonState.LoggedOn || e.NewState == LogonState.RetryingToLogon || e.NewState == LogonState.Logging)
+            if (e.NewState == LogonState.LoggedOff || e.NewState == LogonState.LoggedOn || e.NewState == LogonState.RetryingToLogon || e.NewState == LogonState.LoggingOn)
             {
                 try
                 {
@@ -377,7 +377,7 @@ namespace LanbeNo.Ui.Services
                                     // continuation.
                                     image.Freeze();
                                     wpi.Image = image;
-                                    wpi.DownloadStatus = ImageDownloadStatus.DownloadCompleted;
+                                    wpi.DownloadStatus = ImageDownloadStatus.Downloaded;
                                     _log.Info("  Picture seems ok!");
                                     ImageDownloadStatusChanged?.Invoke(this, new ImageDataEventArgs(wpi.Image, wpi.DownloadStatus, wpi.UserObjectId, wpi.Extension));
                                     return true;

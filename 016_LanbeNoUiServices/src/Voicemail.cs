@@ -110,7 +110,7 @@ namespace LanbeNo.Ui.Services
 			_nameSubscription?.Cancel();
 			_nameSubscription = subscription;
 
-			if (item.Status == SearchStatus.Succeeded)
+			if (item.Status == SearchStatus.Found)
 			{
 				var nameResult = item.Result.Name;
 				FromName = nameResult;
@@ -301,7 +301,7 @@ namespace LanbeNo.Ui.Services
 			}
 		}
 
-		public ContentItemType ContentType => ContentItemType.VoicemailContent;
+		public ContentItemType ContentType => ContentItemType.VoiceMail;
 
 		/// <summary>
 		/// Reloads the fields from the message, then raises the change notices on the UI thread.

@@ -61,7 +61,7 @@ namespace LanbeNo.Ui.Services
         private void Client_LogonStateChanged(object sender, LogonStateEventArgs e)
         {
             // Only logoff clears the list. Other logon states are ignored.
-            if (e.NewState != LogonState.Logoff) return;
+            if (e.NewState != LogonState.LoggedOff) return;
             
             if (Log.IsVerboseEnabled) Log.Verbose("Clearing messages due to logon state change");
             Clear();

@@ -269,7 +269,7 @@ namespace LanbeNo.Ui.Services
             {
                 switch (PlayerState)
                 {
-                    case PlayerState.Uninitialised:
+                    case PlayerState.Unknown:
                     case PlayerState.Completed:
                     case PlayerState.Paused:
                     case PlayerState.Stopped:

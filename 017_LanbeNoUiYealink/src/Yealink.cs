@@ -418,14 +418,14 @@ namespace LanbeNo.Ui.Yealink
         {
             _log.Info($"TranslatedButtonInput >> deviceId: {e.DeviceId}, button:[{e.ButtonId}] {(e.Value ? "pressed" : "released")}");
 
-            HeadsetAction action = HeadsetAction.NoAction;
+            HeadsetAction action = HeadsetAction.Unsupported;
             switch (e.ButtonId)
             {
                 case HidInputDef.HID_IN_ONHOOK:
-                    action = HeadsetAction.DropCall;
+                    action = HeadsetAction.HangupButton;
                     break;
                 case HidInputDef.HID_IN_OFFHOOK:
-                    action = HeadsetAction.AcquireCall;
+                    action = HeadsetAction.AnswerButton;
                     break;
                 case HidInputDef.HID_IN_MUTE:
                     {
@@ -433,7 +433,7 @@ namespace LanbeNo.Ui.Yealink
                         if (call != null)
                         {
                             call.IsMuted = !call.IsMuted;
-                            action = call.IsMuted ? HeadsetAction.Mute : HeadsetAction.Unmute;
+                            action = call.IsMuted ? HeadsetAction.MuteActivated : HeadsetAction.MuteDeactivated;
                         }
                     }
                     break;
@@ -457,7 +457,7 @@ namespace LanbeNo.Ui.Yealink
                     break;
                 case HidInputDef.HID_IN_FLASH:
                     {
-                        action = HeadsetAction.FlashButton;
+                        action = HeadsetAction.Flash;
                     }
                     break;
                 case HidInputDef.HID_IN_HOLD:
@@ -478,10 +478,10 @@ namespace LanbeNo.Ui.Yealink
                 case HidInputDef.HID_IN_NUMBERPOUND:
                 case HidInputDef.HID_IN_DIGITIZER_RELEASED:
                 case HidInputDef.HID_INPUT_UNKNOWN:
-                    action = HeadsetAction.NoAction;
+                    action = HeadsetAction.Unsupported;
                     break;
                 default:
-                    action = HeadsetAction.NoAction;
+                    action = HeadsetAction.Unsupported;
                     break;
             }
             RaiseHeadsetEvent(action);
@@ -490,7 +490,7 @@ namespace LanbeNo.Ui.Yealink
         private void RaiseHeadsetEvent(HeadsetAction action)
         {
             var headsetEventHandler = HeadsetEvent;
-            if (headsetEventHandler != null && action != HeadsetAction.NoAction)
+            if (headsetEventHandler != null && action != HeadsetAction.Unsupported)
             {
                 headsetEventHandler(this, new HeadsetActionEventArgs(action, ""));
             }
@@ -530,7 +530,7 @@ namespace LanbeNo.Ui.Yealink
         {
             _log.Info($"OnCallActionEventInputEvent() deviceId: {e.DeviceId}, callId: {e.CallId}, type: {e.Type}");
 
-            HeadsetAction action = HeadsetAction.NoAction;
+            HeadsetAction action = HeadsetAction.Unsupported;
 
             switch (e.Type)
             {
@@ -539,7 +539,7 @@ namespace LanbeNo.Ui.Yealink
                     break;
                 case CallAction.CLA_HANGUP:
                 case CallAction.CLA_DROP:
-                    action = HeadsetAction.DropCall;
+                    action = HeadsetAction.HangupButton;
                     break;
                 case CallAction.CLA_OFFHOOK:
                     action = HeadsetAction.ChannelAudioToHs;
@@ -548,20 +548,20 @@ namespace LanbeNo.Ui.Yealink
                     action = HeadsetAction.ChannelAudioToHp;
                     break;
                 case CallAction.CLA_MUTE:
-                    action = HeadsetAction.Mute;
+                    action = HeadsetAction.MuteActivated;
                     break;
                 case CallAction.CLA_UNMUTE:
-                    action = HeadsetAction.Unmute;
+                    action = HeadsetAction.MuteDeactivated;
                     break;
                 case CallAction.CLA_NONE:
-                    action = HeadsetAction.None;
+                    action = HeadsetAction.Unsupported;
                     break;
                 case CallAction.CLA_FLASH:
-                    action = HeadsetAction.FlashButton;
+                    action = HeadsetAction.Flash;
                     break;
                 case CallAction.CLA_UNKNOWN:
                 default:
-                    action = HeadsetAction.NoAction;
+                    action = HeadsetAction.Unsupported;
                     break;
             }
             RaiseHeadsetEvent(action);

@@ -1,3 +1,4 @@
+using System;
 namespace Welnolin.IO
 {
 	using ByteArray=System.Byte[];

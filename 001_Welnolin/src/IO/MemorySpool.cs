@@ -1,7 +1,8 @@
+using System;
 namespace Welnolin.IO
 {
 	using Threading;
-	using Threading.Tasks;
+	using System.Threading.Tasks;
 	using Byte=System.Byte;
 	using ByteArray=System.Byte[];
 	using Buffer=System.Buffer;

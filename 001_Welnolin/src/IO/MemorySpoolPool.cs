@@ -1,6 +1,7 @@
+using System;
 namespace Welnolin.IO
 {
-	using Collections.Generic;
+	using System.Collections.Generic;
 
 	/// <summary>
 	/// Reuses spools of one fixed size; released spools are handed out again as they are, and their

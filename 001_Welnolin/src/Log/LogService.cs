@@ -1,13 +1,16 @@
+using System;
+using System.IO;
 namespace Welnolin.Log
 {
-	using Collections.Generic;
-	using Globalization;
+	using System.Collections.Generic;
+	using System.Globalization;
 	using IO;
 	using Runtime;
 	using Runtime.Platform;
 	using Text;
 	using Threading;
-	using Threading.Tasks;
+	using System.Threading;
+	using System.Threading.Tasks;
 	using Web.Http;
 	using ArgumentException=System.ArgumentException;
 	using ArgumentOutOfRangeException=System.ArgumentOutOfRangeException;

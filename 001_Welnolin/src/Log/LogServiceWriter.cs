@@ -1,3 +1,4 @@
+using System;
 namespace Welnolin.Log
 {
 	using DateTimeOffset=System.DateTimeOffset;

@@ -1,7 +1,8 @@
+using System;
 namespace Welnolin.Log
 {
-	using Collections.Generic;
-	using Diagnostics;
+	using System.Collections.Generic;
+	using System.Diagnostics;
 	using DateTimeOffset=System.DateTimeOffset;
 	using Exception=System.Exception;
 	using IDisposable=System.IDisposable;

@@ -1,6 +1,7 @@
+using System;
 namespace Welnolin.Log
 {
-	using Diagnostics;
+	using System.Diagnostics;
 	using DateTimeOffset=System.DateTimeOffset;
 	using Exception=System.Exception;
 

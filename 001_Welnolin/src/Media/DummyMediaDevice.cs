@@ -1,4 +1,3 @@
-using Welnolin.Diagnostics;
 using Welnolin.IO;
 using Welnolin.Media.Codecs;
 using System;

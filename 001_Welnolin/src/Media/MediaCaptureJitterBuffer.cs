@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading;
 using Welnolin.Auxiliary;
 using Welnolin.Collections.Specialized;
-using Welnolin.Media.Specialized;
 using Welnolin.Threading;
 
 namespace Welnolin.Media {

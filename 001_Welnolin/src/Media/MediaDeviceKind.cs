@@ -9,6 +9,15 @@ namespace Welnolin.Media
         AudioPlayback,
         AudioCapture,
         VideoPlayback,
-        VideoCapture
+        VideoCapture,
+        AudioRinging,
+        AudioNull,
+        Loopback,
+
+        Capture = AudioCapture,
+        Microphone = AudioCapture,
+        Playback = AudioPlayback,
+        Render = AudioPlayback,
+        Speaker = AudioPlayback
     }
 }

@@ -9,6 +9,10 @@ namespace Welnolin.Media
         Disabled,
         NotPresent,
         UnPlugged,
-        Error
+        Error,
+        Ended,
+
+        Activated = Active,
+        Online = Active
     }
 }

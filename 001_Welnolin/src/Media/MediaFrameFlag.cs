@@ -11,6 +11,10 @@ namespace Welnolin.Media
         None = 0x00,
 
         Marker = 0x01,
-        Reset = 0x02
+        Reset = 0x02,
+        DuplicateTimestamp = 0x04,
+
+        MarkerFlag = Marker,
+        Discontinuity = Marker
     }
 }

@@ -131,9 +131,10 @@ namespace Welnolin.Media
             m_Metrics = new Dictionary<MediaFrameResult, int>();
 
             // Every result starts at zero, so Increment and lookups never find a key missing.
+            // Aliases (None, Ok) share the key of Success.
             for (int i = 0, l = m_values.Length; i < l; i++)
             {
-                m_Metrics.Add(m_values[i], 0);
+                m_Metrics[m_values[i]] = 0;
             }
         }
 

@@ -7,6 +7,8 @@ namespace Welnolin.Media
     public enum MediaFrameResult
     {
         Success,
+        None = Success,
+        Ok = Success,
 
         [TODO("too generic")]
         Dropped,
@@ -23,6 +25,15 @@ namespace Welnolin.Media
         NoBuffer,
         Partial,
         Reset,
-        Duplicate
+        Duplicate,
+        Failure,
+        Rejected,
+        Empty,
+        EndOfFile,
+        Disposed,
+        NotInitialized,
+        UnableToStart,
+        BufferTooSmall,
+        Synchronous
     }
 }

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using Welnolin.Media.Specialized;
-using Welnolin.Resources;
 using Welnolin.Text;
 
 namespace Welnolin.Media {

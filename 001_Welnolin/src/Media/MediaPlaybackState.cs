@@ -9,6 +9,11 @@ namespace Welnolin.Media
         Playing,
         Paused,
         Completed,
-        Error
+        Error,
+        Aborted,
+
+        Initialized = Pending,
+        Stopped = Completed,
+        Faulted = Error
     }
 }

@@ -6,8 +6,14 @@ namespace Welnolin.Net
     public enum AF
     {
         Undefined,
+        Unknown = Undefined,
+        Unspecified = Undefined,
 
         IPv4,
         IPv6,
+        INET = IPv4,
+        INET6 = IPv6,
+        IP4 = IPv4,
+        IP6 = IPv6,
     }
 }

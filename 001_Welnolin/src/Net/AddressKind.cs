@@ -7,6 +7,8 @@ namespace Welnolin.Net
     {
         Unknown,
         DNS,
+        DnsName = DNS,
+        Host = DNS,
         IPv4,
         IPv6
     }

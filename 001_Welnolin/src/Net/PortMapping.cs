@@ -25,7 +25,7 @@ namespace Welnolin.Net
         public bool IsValid => Local.IsValid && Remote.IsValid;
 
         public PortMapping(TransportAddress local, TransportAddress remote,
-            Transport transport, string description, int lifeTime)
+            Transport transport, string description, int lifeTime = 0)
         {
             Local = local;
             Remote = remote;

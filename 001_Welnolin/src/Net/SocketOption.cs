@@ -8,6 +8,10 @@ namespace Welnolin.Net
         Undefined,
 
         ReceiverBuffer,
-        SendBuffer
+        SendBuffer,
+        ReceiveBufferSize = ReceiverBuffer,
+        RxBufferSize = ReceiverBuffer,
+        SendBufferSize = SendBuffer,
+        TxBufferSize = SendBuffer
     }
 }

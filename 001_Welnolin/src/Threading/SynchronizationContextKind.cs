@@ -6,6 +6,15 @@ namespace Welnolin.Threading
     public enum SynchronizationContextKind
     {
         Default,
-        COMThread
+        COMThread,
+        Serialized = COMThread,
+        // Kinds that need every callback on one own thread share the COM thread value; the others
+        // are the default thread-pool context.
+        SingleThreaded = COMThread,
+        DedicatedThread = COMThread,
+        AffinityBased = COMThread,
+        Custom = COMThread,
+        Background = Default,
+        MultiThreaded = Default
     }
 }

@@ -1,5 +1,4 @@
 using System.IO;
-using Welnolin.Diagnostics;
 using Welnolin.IO;
 
 namespace Welnolin.Web

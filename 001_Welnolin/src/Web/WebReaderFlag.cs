@@ -10,6 +10,11 @@ namespace Welnolin.Web
     {
         None = 0x00,
 
-        DisableCache = 0x01
+        DisableCache = 0x01,
+
+        /// <summary>
+        /// A one-off download, such as an update package; it also skips the cache.
+        /// </summary>
+        Download = 0x02 | DisableCache
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using CSCore;
 using CSCore.MediaFoundation;
 
+using Welnolin.IO;
 using Welnolin.Media;
 using Welnolin.Media.Codecs;
 

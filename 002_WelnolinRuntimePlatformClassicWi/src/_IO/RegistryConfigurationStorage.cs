@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Security;
 using System.Threading.Tasks;
 using Welnolin.IO;
-using Welnolin.Runtime.Platform.Common._IO;
 using Microsoft.Win32;
 
 namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._IO

@@ -305,7 +305,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._IO
 						return;
 				}
 
-				m_Configuration[key] = Utility.Serialize(value);
+				m_Configuration[key] = Utility2.Serialize(value);
 				m_hasBeenModified = true;
 			}
 		}
@@ -333,7 +333,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._IO
 					{
 						// Strings are parsed into T; a failed parse logs a warning and returns
 						// false.
-						return Utility.ConvertType((string)val, out value);
+						return Utility2.ConvertType((string)val, out value);
 					}
 					catch (Exception x)
 					{

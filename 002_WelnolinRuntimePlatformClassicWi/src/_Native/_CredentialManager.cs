@@ -1,7 +1,7 @@
 using System;
 using System.Net;
 using System.Text;
-using static Win32SDK;
+using static Welnolin.Runtime.Platform.ClassicWindowsDesktop.Win32SDK;
 
 namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Native
 {

@@ -4,8 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Welnolin.Net;
 using Welnolin.Runtime.Platform.Common._Net;
-using Win32SDK;
-using static Win32SDK.Exports;
+using static Welnolin.Runtime.Platform.ClassicWindowsDesktop.Win32SDK;
 
 namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Net
 {

@@ -1,7 +1,8 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using Win32SDK;
+using static Welnolin.Runtime.Platform.ClassicWindowsDesktop.Win32SDK;
+using Exports = Welnolin.Runtime.Platform.ClassicWindowsDesktop.Win32SDK;
 
 namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Net
 {

@@ -4,7 +4,6 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Welnolin.Net;
-using Welnolin.Threading.Tasks;
 
 namespace Welnolin.Runtime.Platform.Common._Net
 {

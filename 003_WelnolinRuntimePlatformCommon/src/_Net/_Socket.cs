@@ -51,7 +51,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 		public int GetSocketOption(SocketOption option)
 		{
 			if (p_Log.IsVerboseEnabled)
-				p_Log.Verbose("GetSocketOption({0})", new object[] { option });
+				p_Log.Verbose(string.Format("GetSocketOption({0})", new object[] { option }));
 
 			int optval = 0;
 			switch (option)
@@ -65,7 +65,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 			}
 
 			if (p_Log.IsDebugEnabled)
-				p_Log.Debug("GetSocketOption({0}) = {1}", new object[] { option, optval });
+				p_Log.Debug(string.Format("GetSocketOption({0}) = {1}", new object[] { option, optval }));
 
 			return optval;
 		}
@@ -85,7 +85,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 						throw new NotSupportedException();
 
 					if (p_Log.IsVerboseEnabled)
-						p_Log.Verbose("UsePortMapper={0}", value);
+						p_Log.Verbose(string.Format("UsePortMapper={0}", value));
 
 					// The flag is stored before setup runs, so the setup code sees the new state.
 					m_usePortMapper = value;
@@ -111,7 +111,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 						throw new NotSupportedException();
 
 					if (p_Log.IsVerboseEnabled)
-						p_Log.Verbose("UseQoS={0}", value);
+						p_Log.Verbose(string.Format("UseQoS={0}", value));
 
 					m_useQoS = value;
 
@@ -126,7 +126,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 		public void SetSocketOption(SocketOption option, int value)
 		{
 			if (p_Log.IsVerboseEnabled)
-				p_Log.Verbose("SetSocketOption({0}, {1})", option, value);
+				p_Log.Verbose(string.Format("SetSocketOption({0}, {1})", option, value));
 
 			switch (option)
 			{
@@ -152,7 +152,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 				string localAddress = CurrentPlatform.Networking.QueryLocalRouteAddress(remoteEP.Address.ToString(), m_af);
 				if (!String.IsNullOrEmpty(localAddress))
 				{
-					p_Log.Info("using local address '{0}' for port mapping against: {1}", localAddress, remoteEP);
+					p_Log.Info(string.Format("using local address '{0}' for port mapping against: {1}", localAddress, remoteEP));
 					// Only the address is swapped; the bound port is kept.
 					localEP = new IPEndPoint(IPAddress.Parse(localAddress), localEP.Port);
 				}

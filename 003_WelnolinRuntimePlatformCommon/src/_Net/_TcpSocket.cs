@@ -38,7 +38,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 		public Task<Result> ConnectAsync(string host, int port, CancellationToken cancellationToken = default(CancellationToken))
 		{
 			if (p_Log.IsVerboseEnabled)
-				p_Log.Verbose("ConnectAsync({0}, {1}, {2})", host, port, cancellationToken);
+				p_Log.Verbose(string.Format("ConnectAsync({0}, {1}, {2})", host, port, cancellationToken));
 
 			try
 			{
@@ -82,9 +82,9 @@ namespace Welnolin.Runtime.Platform.Common._Net
 				// Socket errors log only their message; other exceptions log with the full
 				// exception.
 				if (ex is SocketException)
-					p_Log.Warn("failed to connect to: {0}:{1}: {2}", host, port, ex.Message);
+					p_Log.Warn(string.Format("failed to connect to: {0}:{1}: {2}", host, port, ex.Message));
 				else
-					p_Log.Warn(ex, "failed to connect to: {0}:{1}", host, port);
+					p_Log.Warn(string.Format("failed to connect to: {0}:{1}", host, port), ex);
 
 				return Task.FromResult(_Utility.GetResult(ex));
 			}
@@ -99,7 +99,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 		public Task<Result> DisconnectAsync(CancellationToken cancellationToken)
 		{
 			if (p_Log.IsVerboseEnabled)
-				p_Log.Verbose("DisconnectAsync({0})", cancellationToken);
+				p_Log.Verbose(string.Format("DisconnectAsync({0})", cancellationToken));
 
 			try
 			{
@@ -126,14 +126,14 @@ namespace Welnolin.Runtime.Platform.Common._Net
 		public int GetTcpSocketOption(TcpSocketOption option)
 		{
 			if (p_Log.IsVerboseEnabled)
-				p_Log.Verbose("GetTcpSocketOption({0})", option);
+				p_Log.Verbose(string.Format("GetTcpSocketOption({0})", option));
 
 			int optval = 0;
 			if (option == TcpSocketOption.NoDelay)
 				optval = p_Socket.NoDelay ? 1 : 0;
 
 			if (p_Log.IsDebugEnabled)
-				p_Log.Debug("GetTcpSocketOption({0}) = {1}", option, optval);
+				p_Log.Debug(string.Format("GetTcpSocketOption({0}) = {1}", option, optval));
 
 			return optval;
 		}
@@ -145,7 +145,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 				{
 					bool isConnected = p_Socket.Connected;
 					if (p_Log.IsVerboseEnabled)
-						p_Log.Verbose("IsConnected={0}", isConnected);
+						p_Log.Verbose(string.Format("IsConnected={0}", isConnected));
 
 					return isConnected;
 				}
@@ -217,7 +217,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 		public void SetTcpSocketOption(TcpSocketOption option, int value)
 		{
 			if (p_Log.IsVerboseEnabled)
-				p_Log.Verbose("SetTcpSocketOption({0}, {1})", option, value);
+				p_Log.Verbose(string.Format("SetTcpSocketOption({0}, {1})", option, value));
 
 			if (option == TcpSocketOption.NoDelay)
 				p_Socket.NoDelay = value > 0;
@@ -256,13 +256,13 @@ namespace Welnolin.Runtime.Platform.Common._Net
 				{
 					// Handler exceptions are logged and swallowed so the receive loop keeps
 					// running.
-					p_Log.Error(ex, "unhandled exception when processing {0} bytes of data", rx);
+					p_Log.Error(string.Format("unhandled exception when processing {0} bytes of data", rx), ex);
 				}
 
 				return true;
 			}
 			
-			p_Log.Info("ProcessData: error={0}", error);
+			p_Log.Info(string.Format("ProcessData: error={0}", error));
 			ConnectionClosed(error);
 			return false;
 		}

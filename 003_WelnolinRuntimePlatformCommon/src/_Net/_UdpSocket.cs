@@ -28,7 +28,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 		public bool Bind(int port)
 		{
 			if (p_Log.IsVerboseEnabled)
-				p_Log.Verbose("Bind({0})", port);
+				p_Log.Verbose(string.Format("Bind({0})", port));
 
 			// Binding twice is treated as success, so receiving is never started twice.
 			if (p_Socket.IsBound)
@@ -64,7 +64,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 			p_Socket.Bind(localEP);
 
 			if (p_Log.IsVerboseEnabled)
-				p_Log.Verbose("bound to: {0}", p_Socket.LocalEndPoint);
+				p_Log.Verbose(string.Format("bound to: {0}", p_Socket.LocalEndPoint));
 
 			StartReceiving();
 			return true;
@@ -88,11 +88,11 @@ namespace Welnolin.Runtime.Platform.Common._Net
 		public int GetUdpSocketOption(UdpSocketOption option)
 		{
 			if (p_Log.IsVerboseEnabled)
-				p_Log.Verbose("GetUdpSocketOption({0})", option);
+				p_Log.Verbose(string.Format("GetUdpSocketOption({0})", option));
 
 			int optval = 0;
 			if (p_Log.IsDebugEnabled)
-				p_Log.Debug("GetUdpSocketOption({0}, {1})", option, optval);
+				p_Log.Debug(string.Format("GetUdpSocketOption({0}, {1})", option, optval));
 
 			return optval;
 		}
@@ -126,7 +126,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 			}
 			catch (Exception ex)
 			{
-				p_Log.Warn("failed to send {0} bytes to {1}: {2}", count, remoteEP, ex.Message);
+				p_Log.Warn(string.Format("failed to send {0} bytes to {1}: {2}", count, remoteEP, ex.Message));
 				return 0;
 			}
 			
@@ -206,7 +206,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 		public void SetUdpSocketOption(UdpSocketOption option, int value)
 		{
 			if (p_Log.IsVerboseEnabled)
-				p_Log.Verbose("SetUdpSocketOption({0}, {1})", option, value);
+				p_Log.Verbose(string.Format("SetUdpSocketOption({0}, {1})", option, value));
 		}
 		protected void ProcessData(int rx, IPEndPoint remoteEP)
 		{
@@ -216,7 +216,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 			}
 			catch (Exception ex)
 			{
-				p_Log.Error(ex, "ProcessData: unhandled exception when calling DataReceived on handler");
+				p_Log.Error("ProcessData: unhandled exception when calling DataReceived on handler", ex);
 			}
 		}
 		protected abstract void StartReceiving();

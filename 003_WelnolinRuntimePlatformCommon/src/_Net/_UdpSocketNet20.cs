@@ -73,7 +73,10 @@ namespace Welnolin.Runtime.Platform.Common._Net
 			// Only asynchronous completions restart here; synchronous ones are restarted by the
 			// loop in BeginReceiveFrom.
 			if (!ar.CompletedSynchronously)
-				BeginReceiveFrom();
+			{
+				// A socket closed by Dispose while this receive completed ends the loop.
+				try { BeginReceiveFrom(); } catch (ObjectDisposedException) { }
+			}
 		}
 	}
 }

@@ -64,7 +64,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 			else
 			{
 				if (p_Log.IsVerboseEnabled)
-					p_Log.Verbose("args.SocketError={0}", args.SocketError);
+					p_Log.Verbose(string.Format("args.SocketError={0}", args.SocketError));
 			}
 		}
 		private void ReceiveMessageFromAsync()
@@ -89,7 +89,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 			}
 			catch (Exception ex)
 			{
-				p_Log.Error(ex, "ReceiveMessageFromAsync");
+				p_Log.Error("ReceiveMessageFromAsync", ex);
 			}
 		}
 		private void ReceiveMessageFromAsync_Completed(object sender, SocketAsyncEventArgs e)

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reflection;
 using Welnolin.Reflection;
+using TypeInfo = Welnolin.Reflection.TypeInfo;
 
 #endregion
 

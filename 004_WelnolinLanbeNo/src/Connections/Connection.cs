@@ -52,11 +52,11 @@ namespace Welnolin.LanbeNo.Connections
 		/// </summary>
 		internal static Connection Create(LogWriter log, WPContext cx, WPPlatformSettings settings) {
 			switch (settings.Profile) {
-				case CommunicationProfile.WebSocket:
-				case CommunicationProfile.SmallUpWebSocketDown:
+				case CommunicationProfile.WebSocket_JsonRpc:
+				case CommunicationProfile.WebSocketSecure_JsonRpc:
 					return new WebSocketConnection(log, cx);
-				case CommunicationProfile.LongPolling:
-				case CommunicationProfile.SmallUpLongPollDown:
+				case CommunicationProfile.HttpLongPolling_JsonRpc:
+				case CommunicationProfile.HttpsLongPolling_JsonRpc:
 					return new LongPollingConnection(log, cx);
 				default:
 					throw new NotSupportedException("profile not supported: " + settings.Profile.ToString());
@@ -95,7 +95,7 @@ namespace Welnolin.LanbeNo.Connections
 			try {
 				p_Context.NotificationReceived(notification);
 			} catch (Exception x) {
-				p_Log.Error("error when processing notification: {0}".Frmt(notification.GetType()), x);
+				p_Log.Error("error when processing notification: {0}".f(notification.GetType()), x);
 			}
 		}
 
@@ -117,7 +117,7 @@ namespace Welnolin.LanbeNo.Connections
 		protected void SetState(ConnectionState state, ErrorCode code = ErrorCode.Success) {
 			// The level checks skip building the message text when that log level is off.
 			if (p_Log.IsVerboseEnabled)
-				p_Log.Verbose("SetState({0}, {1})".Frmt(state, code));
+				p_Log.Verbose("SetState({0}, {1})".f(state, code));
 			// Repeating the current state only replaces the code, and PropertyChanged is not
 			// raised, so a code change on its own reaches no listener.
 			if (m_state == state) {
@@ -125,7 +125,7 @@ namespace Welnolin.LanbeNo.Connections
 				return;
 			}
 			if (p_Log.IsDebugEnabled)
-				p_Log.Debug("state changing from {0} to {1}".Frmt(m_state, state));
+				p_Log.Debug("state changing from {0} to {1}".f(m_state, state));
 			// Code and state are both stored before the event fires, so handlers that read State
 			// and StateCode see the new pair.
 			m_code = code;

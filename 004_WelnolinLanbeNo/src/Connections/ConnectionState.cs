@@ -24,6 +24,10 @@ public enum ConnectionState
 	/// Connection is closing.
 	/// </summary>
 	Closing,
+
+	Reconnecting,
+
+	Failed,
 }
 
 }

@@ -4,8 +4,6 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Welnolin.Logging;
-using Welnolin.Threading.Tasks;
 using Welnolin.LanbeNo.Connections.Formatters;
 using Welnolin.LanbeNo.Schema;
 using Welnolin.LanbeNo.Schema.Core;

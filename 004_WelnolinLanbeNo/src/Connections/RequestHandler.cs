@@ -139,6 +139,9 @@ namespace Welnolin.LanbeNo.Connections {
                 //  Note: there is a tiny chance that we drop the semaphore
                 //  when it is pending release...
                 if (this.m_released) {
+                    // A response nobody waited for (long polling) leaves the count at one; it is
+                    // taken back so the next user of the semaphore starts at zero.
+                    this.m_Semaphore.Wait(0);
                     var pool = RequestHandler.ms_SemaphorePool;
                     lock (pool)
                         pool.Enqueue(this.m_Semaphore);
@@ -146,8 +149,8 @@ namespace Welnolin.LanbeNo.Connections {
             }
 
             /// <summary>
-            /// A response that arrives after Dispose is dropped. The cast throws if the response is
-            /// of another type, but null passes.
+            /// A response that arrives after Dispose is dropped. A response of another type (the
+            /// error set on close) is carried over as its error in a T.
             /// </summary>
             public override void SetResponse(WPResponse response) {
                 //  Wrapped in a lock because we want to release and check
@@ -156,6 +159,11 @@ namespace Welnolin.LanbeNo.Connections {
                     if (this.m_disposed)
                         return;
 
+                    if (response != null && !(response is T)) {
+                        var error = response.Error;
+                        response = (T)Activator.CreateInstance(typeof(T));
+                        response.Error = error;
+                    }
                     this.m_Response = (T)response;
 
                     try {

@@ -13,6 +13,9 @@ namespace Welnolin.LanbeNo.Connections {
 
         public readonly T           Response;
 
+        public SendResult(WPResult result) : this(result, default(T)) {
+        }
+
         public SendResult(WPResult result, T response) {
             this.Result = result;
             this.Response = response;

@@ -104,7 +104,7 @@ namespace Welnolin.LanbeNo.Connections {
             }
 
             WebSocketClientOptions  opts = currentClient.UseDefaultCredentials ?
-                new WebSocketClientOptions(useNtlm: false, useDefaultCredentials: true) :
+                new WebSocketClientOptions(useDeflateNoContextTakeover: false, windowsAuthentication: true) :
                 WebSocketClientOptions.Default;
 
             var client = Platform.Current.Networking.CreateWebSocketClient(handler, opts);
@@ -386,7 +386,7 @@ namespace Welnolin.LanbeNo.Connections {
                 client.AddHeader("User-Agent", Platform.Current.UserAgent);
 
                 var builder = new UriBuilder();
-                builder.Scheme = settings.Profile == Profile.Plaintext ? "ws" : "wss";
+                builder.Scheme = settings.Profile.IsSecure() ? "wss" : "ws";
                 builder.Host = remoteHost;
                 // A port of 0 or less keeps the scheme's default port.
                 if (remotePort > 0)

@@ -20,6 +20,8 @@ namespace Welnolin.LanbeNo.Core
 		Warning		= 3,
 		Critical	= 4,
 		Diagnostics	= 5,
+		Debug		= 6,
+		Statistics	= 7,
 	}
 
 	/// <summary>

@@ -1,9 +1,9 @@
 using System;
+using JetBrains.Annotations;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Welnolin.Logging;
 using Welnolin.Threading;
 using Welnolin.LanbeNo.DataObjects;
 using Welnolin.LanbeNo.Schema.Core;

@@ -1,4 +1,5 @@
 using System;
+using JetBrains.Annotations;
 using System.Collections;
 using System.Collections.Generic;
 using Welnolin.LanbeNo.DataObjects;

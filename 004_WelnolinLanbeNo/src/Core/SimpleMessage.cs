@@ -1,4 +1,5 @@
 using System;
+using JetBrains.Annotations;
 using Welnolin.LanbeNo.DataObjects;
 
 namespace Welnolin.LanbeNo.Core

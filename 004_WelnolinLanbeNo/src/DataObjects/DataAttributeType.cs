@@ -25,6 +25,7 @@ namespace Welnolin.LanbeNo.DataObjects
 		Time,					// Local time, e.g. 08:00, 15:30
 		TimeSpan,
 		Uri,
-		WeekDay
+		WeekDay,
+		Image
 	}
 }

@@ -204,7 +204,7 @@ namespace Welnolin.LanbeNo.DataObjects
         {
           var e = obsoletes[i];
           m_Entries.Remove(e.Key);
-          e.Value.DataObject.Dispose();
+          ((IDisposable)e.Value.DataObject).Dispose();
         }
       }
     }

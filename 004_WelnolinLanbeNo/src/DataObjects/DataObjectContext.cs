@@ -51,7 +51,7 @@ namespace Welnolin.LanbeNo.DataObjects
             // The reference is built only when both parts are present; its own context is the
             // default, so it does not point at a further view.
             if (!string.IsNullOrEmpty(objectClass) && !string.IsNullOrEmpty(objectId))
-                m_PovDor = new DataObjectReference(cx: cx, objectClass: objectClass, objectId: objectId, objectDescription: null, context: default(DataObjectContext));
+                m_PovDor = new DataObjectReference(cx: cx, @class: objectClass, id: objectId, cn: null, _cx: default(DataObjectContext));
             else
                 m_PovDor = null;
         }

@@ -42,7 +42,7 @@ namespace Welnolin.LanbeNo.DataObjects
             }
         }
 
-        internal DataObjectReference(WPContext cx, string @class, DataObjectContext _cx = null)
+        internal DataObjectReference(WPContext cx, string @class, DataObjectContext _cx = default)
         {
             Constraints.NotNull(cx, nameof(cx));
             Constraints.NotNullOrEmpty(@class, nameof(@class));
@@ -53,7 +53,7 @@ namespace Welnolin.LanbeNo.DataObjects
         }
 
         internal DataObjectReference(WPContext cx, string @class, string id, string cn = null, 
-            DataObjectContext _cx = null)
+            DataObjectContext _cx = default)
         {
             Constraints.NotNull(cx, nameof(cx));
             Constraints.NotNullOrEmpty(@class, nameof(@class));
@@ -107,7 +107,7 @@ namespace Welnolin.LanbeNo.DataObjects
         public sealed override string ToString() => m_objectClass + '|' + m_objectId;
 
         public static bool TryParse(WPContext cx, string value, out DataObjectReference reference,
-            DataObjectContext _cx = null)
+            DataObjectContext _cx = default)
         {
             Constraints.NotNull(cx, nameof(cx));
 

@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 
-using Welnolin.Diagnostics;
 
 namespace Welnolin.LanbeNo.Messaging {
 	/// <summary>

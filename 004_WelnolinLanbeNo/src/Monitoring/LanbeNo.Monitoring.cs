@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Welnolin.LanbeNo.DataObjects;
 using Welnolin.LanbeNo.DataObjects.Classes;
 using Welnolin.LanbeNo.Telephony;
-using StdLib;
 
 namespace Welnolin.LanbeNo.Monitoring
 {

@@ -29,7 +29,7 @@ namespace Welnolin.LanbeNo.Monitoring {
 			// The send runs through SuppressContextFlow, so the execution context is not carried
 			// into the connection's work.
 			var response = await ExtensionMethods.SuppressContextFlow(base.Context.Connection.SendAsync<SPMakeCallResponse>(this, request));
-			var x = response.Result.IsSuccess;
+			var x = (bool)response.Result;
 			return response.Result;
 		}//func
 	}//sealed class

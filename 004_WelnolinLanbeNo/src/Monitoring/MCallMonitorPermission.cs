@@ -7,5 +7,6 @@ namespace Welnolin.LanbeNo.Monitoring
 		/// </summary>
 		MakeCall			= 100,
 		MakeCall_CallerUri	= 114,
+		CreateCallProfile	= 119,
 	}
 }

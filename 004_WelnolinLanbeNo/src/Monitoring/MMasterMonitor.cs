@@ -1,6 +1,5 @@
 using System;
 using Welnolin.LanbeNo;
-using dtcorlib;
 using Welnolin.LanbeNo.DataObjects;
 
 namespace Welnolin.LanbeNo.Monitoring

@@ -6,8 +6,6 @@ using Welnolin.LanbeNo.DataObjects;
 using Welnolin.LanbeNo.DataObjects.Classes;
 using Welnolin.LanbeNo.Monitoring.Filters;
 using Welnolin.LanbeNo.Sessions;
-using Welnolin.LanbeNo.Extensions;
-using Welnolin.LanbeNo.Internal;
 using schema = Welnolin.LanbeNo.Schema.Monitoring;
 
 namespace Welnolin.LanbeNo.Monitoring

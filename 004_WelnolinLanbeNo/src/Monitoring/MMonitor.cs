@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Welnolin.LanbeNo.Connections;
-using Welnolin.LanbeNo.Diagnostics;
 using Welnolin.LanbeNo.Schema;
 using Welnolin.LanbeNo.Schema.Monitoring;
 namespace Welnolin.LanbeNo.Monitoring
@@ -214,7 +213,7 @@ namespace Welnolin.LanbeNo.Monitoring
 				m_Relatives.Add(master);
 				IReadOnlyList<MMonitorBase> monitors = master.GetDescendents<MMonitorBase>(true);
 				for (int i = 0, l = monitors.Count; i < l; i++)
-					Master_ChildAddedEvent(master, monitors[i]);
+					Master_ChildAddedEvent(master, (WPObject)monitors[i]);
 				return;
 			}
 		}

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Welnolin.LanbeNo.DataObjects;
 using Welnolin.LanbeNo.DataObjects.Classes;
-using Welnolin.LanbeNo.Diagnostics;
 using Welnolin.LanbeNo.Presence;
 using Welnolin.LanbeNo.Schema.Presence;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Welnolin.LanbeNo.Diagnostics;
 using Welnolin.LanbeNo.Schema.Presence;
 
 namespace Welnolin.LanbeNo.Monitoring

@@ -87,7 +87,7 @@ namespace Welnolin.LanbeNo.Monitoring
         /// Gets information on all group memberships that are available.
         /// </summary>
         public IReadOnlyList<TGroupMembership> GetAllGroupMemberships()
-            => GetDescendents<TGroupMembership>(includeDescendentsOfDescendents: true, predicate: null);
+            => GetDescendents<TGroupMembership>(deep: true, predicate: null);
         
         /// <summary>
         /// Invokes a bulk <see cref="TGroupLogoffRequest"/> on all monitorable <see cref="TGroup"/> instances
@@ -101,7 +101,7 @@ namespace Welnolin.LanbeNo.Monitoring
             var res = await Context.Connection.SendAsync<TGroupLogoffResponse>(
                 this,
                 req,
-                caller: nameof(LogoffAllGroups))
+                callerName: nameof(LogoffAllGroups))
                 .SuppressContextFlow();
 
             // The result is returned as is whether or not it succeeded; a failure is not thrown.
@@ -121,7 +121,7 @@ namespace Welnolin.LanbeNo.Monitoring
             var res = await Context.Connection.SendAsync<TGroupLogonResponse>(
                 this,
                 req,
-                caller: nameof(LogonAllGroups))
+                callerName: nameof(LogonAllGroups))
                 .SuppressContextFlow();
 
             if (res.Result)

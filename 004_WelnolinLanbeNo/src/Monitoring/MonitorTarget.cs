@@ -1,5 +1,4 @@
 using System;
-using Welnolin.LanbeNo.Diagnostics;
 
 namespace Welnolin.LanbeNo.Monitoring
 {

@@ -275,7 +275,7 @@ namespace Welnolin.LanbeNo.Security
                 if (response.StatusCode != 200)
                 {
                     p_Log.Warn("ResetAsync: " + response); // NOI18N
-                    return new WPResult(Utility.ConvertHttpCode(response.StatusCode), response.StatusText);
+                    return new WPResult(Utility2.ConvertHttpCode(response.StatusCode), response.StatusText);
                 }
 
                 return WPResult.Success;

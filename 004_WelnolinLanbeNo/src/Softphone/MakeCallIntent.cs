@@ -16,6 +16,7 @@ namespace Welnolin.LanbeNo.Softphone
 		/// </summary>
 		[WPToken.Object("SPLine", 2)]
 		DirectAnonymous,
-		Unknown
+		Unknown,
+		Unscreened
 	}
 }

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-using Constant = Welnolin.LanbeNo.Telephony.Constant;
 using TGroupMembership = Welnolin.LanbeNo.Telephony.TGroupMembership;
-using Str = Welnolin.LanbeNo.Telephony.Str;
 using Welnolin.LanbeNo.Schema;
 using Welnolin.LanbeNo.Schema.Softphone;
-using Welnolin.LanbeNo.Schema.Softphone.Events;
 using Welnolin.LanbeNo.Telephony;
 using Welnolin.LanbeNo.Monitoring;
 

@@ -51,7 +51,7 @@ namespace Welnolin.LanbeNo.Softphone
 		/// <summary>
 		/// Forwarded.
 		/// </summary>
-		[dt::TODO("Forwarded?")]
+		[TODO("Forwarded?")]
 		Diverted,
 		/// <summary>
 		/// Cause user is not reachable.

@@ -14,6 +14,9 @@ namespace Welnolin.LanbeNo.Softphone
 		Resumed,
 		Stopped,
 		Unavailable,
-		Unknown
+		Unknown,
+		InitStarted,
+		StartFailed,
+		FinishStarted
 	}
 }

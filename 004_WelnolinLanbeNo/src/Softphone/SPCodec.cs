@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
-using Welnolin.Diagnostics;
 using Welnolin.Media;
 using Welnolin.Media.Codecs;
 

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Sockets;
 
-using Welnolin.Diagnostics;
 using Welnolin.Media;
 using Welnolin.Media.Codecs;
 using Welnolin.Security.Cryptography;

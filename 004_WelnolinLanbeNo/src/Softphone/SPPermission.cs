@@ -36,6 +36,7 @@ namespace Welnolin.LanbeNo.Softphone
 		[Obsolete("may be reintroduced in the future; not used at the moment")]
 		MakeCallImpersonate	= 181,
 		[WPToken.Object("SPCallParty", 4)]
-		VerifyEID = 182
+		VerifyEID = 182,
+		Module_CallProfile_View = 190
 	}
 }

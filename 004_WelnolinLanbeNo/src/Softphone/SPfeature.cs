@@ -10,6 +10,7 @@ namespace Welnolin.LanbeNo.Softphone
 		/// Unknown sits mid-list at 2; PersistentCallProfile is 3.
 		/// </summary>
 		SilenceSupp, CWI, Unknown,
-		PersistentCallProfile
+		PersistentCallProfile,
+		CallProfiles
 	}
 }

@@ -29,5 +29,7 @@ namespace Welnolin.LanbeNo.Telephony
 		/// The call profile of a peer call leg.
 		/// </summary>
 		PNL = 4,
+
+		Fixed = 5,
 	}
 }

@@ -30,7 +30,8 @@ namespace Welnolin.LanbeNo.Telephony
         Unavailable,                                        // warning: The requested information is not available from the host.
         Schema,                                             // Mode from a schema selection
         Custom,                                             // Mode from a custom rule
-        User                                                // Mode from a user set value
+        User,                                               // Mode from a user set value
+        Default                                             // Mode from the group's default
     }
 
     /** Telephony group ring mode. */
@@ -53,6 +54,7 @@ namespace Welnolin.LanbeNo.Telephony
         OverflowAfterProgram,                               // Applies to Overflow hunt groups only. All members receive the call after overflow delay.
         ImmediateOverflow,                                  // Applies to Overflow hunt groups only. Prepends the head disposition of the overflow group to the recipient list. 
         Unavailable,                                        // warning: The requested information is not available from the host.
+        MemberPriority                                      // Members are offered the call in order of their priority.
     }
 
     /** Permission to Telephony operation. */
@@ -64,6 +66,8 @@ namespace Welnolin.LanbeNo.Telephony
         /// </summary>
         Logoff = 501,                                       // Permission to Log Off/Depart a telephony group
         Logon = 500,                                        // Permission to Log On to a telephony group
-        SetMode = 560                                       // Permission to Set Mode of a telephony group.
+        SetMode = 560,                                      // Permission to Set Mode of a telephony group.
+        EditGroup = 561,                                    // Permission to edit a telephony group.
+        Administrator = 562                                 // Administrator of a telephony group.
     }
 }

@@ -97,7 +97,7 @@ namespace Welnolin.LanbeNo.Telephony
             // second Dispose does not dispose it again.
             if (m_DataObject != null)
             {
-                m_DataObject.Dispose();
+                ((System.IDisposable)m_DataObject).Dispose();
                 m_DataObject = null;
             }
 

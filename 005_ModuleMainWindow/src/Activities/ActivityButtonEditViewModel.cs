@@ -105,7 +105,7 @@ namespace ModuleMainWindow.Activities
         /// </summary>
         private void Client_LogonStateChanged(object sender, LogonStateEventArgs e)
         {
-            if (e.NewState == LogonState.LoggedOut &&
+            if (e.NewState == LogonState.LoggedOff &&
                 IsVisible)
             {
                 LanbeNoObject.RunOnUiThread(Close, "Client_LogonStateChanged");
@@ -250,7 +250,7 @@ namespace ModuleMainWindow.Activities
                     _buttonName,
                     _openPhone.GetValueOrDefault(),
                     returnTimeType == ReturnTimeType.UntilFurtherNotice,
-                    returnTimeType == ReturnTimeType.NextWorkDay,
+                    returnTimeType == ReturnTimeType.NextWorkingDay,
                     _returnTime,
                     _returnsInMinutes.GetValueOrDefault(),
                     redirectNumber,
@@ -691,7 +691,7 @@ namespace ModuleMainWindow.Activities
             // setter, which checks for null first.
             switch (returnTimeType.ReturnTimeType)
             {
-                case ReturnTimeType.CurrentTime:
+                case ReturnTimeType.AddMinutes:
                     ReturnTimeEnabled = false;
                     ReturnsInMinutesEnabled = true;
                     // The template's relative time is converted to whole minutes; Convert.ToInt32
@@ -700,7 +700,7 @@ namespace ModuleMainWindow.Activities
                     ReturnsInMinutes = Convert.ToInt32(minutes);
                     ReturnTime = null;
                     break;
-                case ReturnTimeType.SpecificTime:
+                case ReturnTimeType.AbsoluteTime:
                     ReturnsInMinutesEnabled = false;
                     ReturnTimeEnabled = true;
                     var minutesForSpecificTime = _selectedActivityTemplate?.DefaultRelativeTime.TotalMinutes ?? 0;
@@ -708,7 +708,7 @@ namespace ModuleMainWindow.Activities
                     break;
                 // These two types leave ReturnTime and ReturnsInMinutes as they were; they only
                 // disable both inputs.
-                case ReturnTimeType.NextWorkDay:
+                case ReturnTimeType.NextWorkingDay:
                     ReturnsInMinutesEnabled = false;
                     ReturnTimeEnabled = false;
                     break;
@@ -829,7 +829,7 @@ namespace ModuleMainWindow.Activities
                 var returnTimeType = SelectedReturnTimeType.ReturnTimeType;
                 switch (returnTimeType)
                 {
-                    case ReturnTimeType.SpecificTime:
+                    case ReturnTimeType.AbsoluteTime:
                         var now = DateTime.Now;
                         // The stored value is only a time of day, so it is combined with today's
                         // date to feed the time picker.
@@ -837,13 +837,13 @@ namespace ModuleMainWindow.Activities
                         ReturnTime = time;
                         break;
 
-                    case ReturnTimeType.CurrentTime:
+                    case ReturnTimeType.AddMinutes:
                         ReturnTime = null;
                         ReturnsInMinutes = button.AddMinutes;
                         break;
 
                     case ReturnTimeType.UntilFurtherNotice:
-                    case ReturnTimeType.NextWorkDay:
+                    case ReturnTimeType.NextWorkingDay:
                         ReturnTime = null;
                         ReturnsInMinutes = 0;
                         break;
@@ -1048,16 +1048,16 @@ namespace ModuleMainWindow.Activities
             ReturnTimeTypes.Clear();
             var types = new List<ReturnTimeTypeViewModel>()
             {
-                new ReturnTimeTypeViewModel(ReturnTimeType.CurrentTime, Resources.ActivityButtonAddToCurrentTime)
+                new ReturnTimeTypeViewModel(ReturnTimeType.AddMinutes, Resources.ActivityButtonAddToCurrentTime)
             };
             if (activityTemplate.AllowToTime)
             {
-                types.Add(new ReturnTimeTypeViewModel(ReturnTimeType.SpecificTime, Resources.ActivityButtonSpecificReturnTime));
+                types.Add(new ReturnTimeTypeViewModel(ReturnTimeType.AbsoluteTime, Resources.ActivityButtonSpecificReturnTime));
             }
 
             if (activityTemplate.AllowNextWorkDay)
             {
-                types.Add(new ReturnTimeTypeViewModel(ReturnTimeType.NextWorkDay, Resources.ActivityButtonUntilNextWorkingDay));
+                types.Add(new ReturnTimeTypeViewModel(ReturnTimeType.NextWorkingDay, Resources.ActivityButtonUntilNextWorkingDay));
             }
 
             if (activityTemplate.AllowUntilFurtherNotice)
@@ -1087,7 +1087,7 @@ namespace ModuleMainWindow.Activities
             }
             if (template.DefaultNextWorkDay)
             {
-                SelectReturnTimeVmWithType(ReturnTimeType.NextWorkDay);
+                SelectReturnTimeVmWithType(ReturnTimeType.NextWorkingDay);
             }
             else if (template.DefaultUntilFurtherNotice)
             {
@@ -1095,7 +1095,7 @@ namespace ModuleMainWindow.Activities
             }
             else
             {
-                SelectReturnTimeVmWithType(ReturnTimeType.CurrentTime);
+                SelectReturnTimeVmWithType(ReturnTimeType.AddMinutes);
             }
         }
 

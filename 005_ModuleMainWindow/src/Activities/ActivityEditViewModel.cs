@@ -143,7 +143,7 @@ namespace ModuleMainWindow.Activities
 
         void Client_LogonStateChanged(object sender, LogonStateEventArgs e)
         {
-            if (e.NewState == LogonState.PleaseLogon)
+            if (e.NewState == LogonState.NotLoggedOn)
             {
                 // Close throws off the UI thread, so it is marshalled there. A hidden editor is
                 // already closed and is left alone.
@@ -271,7 +271,7 @@ namespace ModuleMainWindow.Activities
             var destination = DestinationSpecific;
             // A stored number is sent as its own value. Voicemail and Specific send the typed
             // text, which the SelectedDestination setter clears whenever the choice changes.
-            if (SelectedDestination.DestinationType == DivertDestinationType.Dynamicfield)
+            if (SelectedDestination.DestinationType == DivertDestinationType.DynamicField)
                 destination = SelectedDestination.Destination;
 
             // Kept in a local because a logoff can run Close during the await, and Close sets
@@ -989,7 +989,7 @@ namespace ModuleMainWindow.Activities
             var source = _activity;
             // The subject of the edited activity is kept only when the user may see or set
             // subjects and the activity has one. Otherwise it is emptied.
-            if (source != null && _subjectPermissions != PropertyPermission.NoPermission && source.HaveSubject)
+            if (source != null && _subjectPermissions != PropertyPermission.None && source.HaveSubject)
             {
                 Subject = source.Subject;
             }
@@ -1178,7 +1178,7 @@ namespace ModuleMainWindow.Activities
                 _dynamicFieldDestinationItems.Add(new DivertDestinationItem
                 {
                     Title = d.Title + " (" + d.Value + ")",
-                    DestinationType = DivertDestinationType.Dynamicfield,
+                    DestinationType = DivertDestinationType.DynamicField,
                     Destination = d.Value
                 });
             }

@@ -131,12 +131,12 @@ namespace ModuleMainWindow.CallWindow2
                 { UiActionType.Answer, AnswerButtonViewModel },
                 { UiActionType.AnswerWithWhisper, AnswerWithWhisperButtonViewModel },
                 { UiActionType.Hangup, HangupButtonViewModel },
-                { UiActionType.ShowDialpad, DialpadButtonViewModel },
+                { UiActionType.Dialpad, DialpadButtonViewModel },
                 { UiActionType.Park, ParkButtonViewModel },
-                { UiActionType.Mute, MuteButtonViewModel },
+                { UiActionType.Microphone, MuteButtonViewModel },
                 { UiActionType.Record, RecordButtonViewModel },
                 { UiActionType.SpeakerPhone, SpeakerphoneButtonViewModel },
-                { UiActionType.ShowVerifyCall, VerifyCallButtonViewModel },
+                { UiActionType.Verifycall, VerifyCallButtonViewModel },
                 { UiActionType.ForwardCallToMobile, ForwardCallToMobileViewModel }
             };
 
@@ -341,7 +341,7 @@ namespace ModuleMainWindow.CallWindow2
                         if (value == null)
                         {
                             // remove capabilities if there is no active party member.
-                            ApplyCallCapabilities(null, CallCapabilities.CanHangup);
+                            ApplyCallCapabilities(null, CallCapabilities.Hangup);
                             // The recording button is only updated while it is enabled; with no
                             // member the record bit is cleared just above, so the button keeps its
                             // current look.
@@ -505,7 +505,7 @@ namespace ModuleMainWindow.CallWindow2
 
             switch (e.State)
             {
-                case AutoAnswerState.Started:
+                case AutoAnswerState.CountDownProgressed:
                 {
                     button.CountTotal     = e.Interval;
                     button.CountRemaining = e.TimeRemaining;
@@ -513,14 +513,14 @@ namespace ModuleMainWindow.CallWindow2
                     break;
                 }
                 // Elapsed pins the count at zero and keeps it visible; only Stopped hides it.
-                case AutoAnswerState.Elapsed:
+                case AutoAnswerState.EndReached:
                 {
                     button.CountTotal     = e.Interval;
                     button.CountRemaining = 0;
                     button.IsCountVisible = true;
                     break;
                 }
-                case AutoAnswerState.Stopped:
+                case AutoAnswerState.Aborted:
                 {
                     button.IsCountVisible = false;
                     break;
@@ -530,7 +530,7 @@ namespace ModuleMainWindow.CallWindow2
 
         private void HotkeyService_HotkeyDetected(object sender, HotkeyDetectedEventArgs e)
         {
-            if (e.Action == HotkeyAction.TriggerAnswer)
+            if (e.Action == HotkeyAction.AnswerCallWithWhisper)
             {
                 // The hotkey always answers with whisper, whatever UseWhisperAsDefault says,
                 // unlike the auto-answer countdown.
@@ -612,22 +612,22 @@ namespace ModuleMainWindow.CallWindow2
         {
             if (_log.IsVerboseEnabled) _log.Verbose($"ApplyCallCapabilities() for member: [{member?.ObjectId}] => {capabilities}");
 
-            EnableCallActionType(UiActionType.Answer,                 (capabilities & CallCapabilities.CanAnswer) == CallCapabilities.CanAnswer);
+            EnableCallActionType(UiActionType.Answer,                 (capabilities & CallCapabilities.Answer) == CallCapabilities.Answer);
             // Whisper answering needs both a whisper configuration and the answer capability.
-            EnableCallActionType(UiActionType.AnswerWithWhisper,           IsWhisperConfigured && (capabilities & CallCapabilities.CanAnswer) == CallCapabilities.CanAnswer);
-            EnableCallActionType(UiActionType.ShowDialpad,            (capabilities & CallCapabilities.CanDigitize) == CallCapabilities.CanDigitize);
+            EnableCallActionType(UiActionType.AnswerWithWhisper,           IsWhisperConfigured && (capabilities & CallCapabilities.Answer) == CallCapabilities.Answer);
+            EnableCallActionType(UiActionType.Dialpad,            (capabilities & CallCapabilities.Dtmf) == CallCapabilities.Dtmf);
             // Hold, Conference and Skip have no entry in the button map, so these calls change
             // nothing. Conference follows the hold bit.
-            EnableCallActionType(UiActionType.Hold,                   (capabilities & CallCapabilities.CanHold) == CallCapabilities.CanHold);
-            EnableCallActionType(UiActionType.Hangup,                 (capabilities & CallCapabilities.CanHangup) == CallCapabilities.CanHangup);
-            EnableCallActionType(UiActionType.Mute,                   (capabilities & CallCapabilities.CanMute) == CallCapabilities.CanMute);
+            EnableCallActionType(UiActionType.Hold,                   (capabilities & CallCapabilities.Hold) == CallCapabilities.Hold);
+            EnableCallActionType(UiActionType.Hangup,                 (capabilities & CallCapabilities.Hangup) == CallCapabilities.Hangup);
+            EnableCallActionType(UiActionType.Microphone,                   (capabilities & CallCapabilities.Mute) == CallCapabilities.Mute);
             EnableCallActionType(UiActionType.Park,                   (capabilities & CallCapabilities.CanPark) == CallCapabilities.CanPark);
-            EnableCallActionType(UiActionType.Record,                 (capabilities & CallCapabilities.CanRecord) == CallCapabilities.CanRecord);
-            EnableCallActionType(UiActionType.Conference,             (capabilities & CallCapabilities.CanHold) == CallCapabilities.CanHold);
+            EnableCallActionType(UiActionType.Record,                 (capabilities & CallCapabilities.Record) == CallCapabilities.Record);
+            EnableCallActionType(UiActionType.Conference,             (capabilities & CallCapabilities.Hold) == CallCapabilities.Hold);
             EnableCallActionType(UiActionType.Skip,                   (capabilities & CallCapabilities.CanSkip) == CallCapabilities.CanSkip);
-            EnableCallActionType(UiActionType.SpeakerPhone,           (capabilities & CallCapabilities.CanActivateSpeakerphone) == CallCapabilities.CanActivateSpeakerphone);
-            EnableCallActionType(UiActionType.ShowVerifyCall,         (capabilities & CallCapabilities.CanVerifyCall) == CallCapabilities.CanVerifyCall);
-            EnableCallActionType(UiActionType.ForwardCallToMobile,    (capabilities & CallCapabilities.CanForwardCallToMobile) == CallCapabilities.CanForwardCallToMobile);
+            EnableCallActionType(UiActionType.SpeakerPhone,           (capabilities & CallCapabilities.SpeakerPhone) == CallCapabilities.SpeakerPhone);
+            EnableCallActionType(UiActionType.Verifycall,         (capabilities & CallCapabilities.VerifyCaller) == CallCapabilities.VerifyCaller);
+            EnableCallActionType(UiActionType.ForwardCallToMobile,    (capabilities & CallCapabilities.ForwardToMobile) == CallCapabilities.ForwardToMobile);
         }
 
         private void EnableCallActionType(UiActionType actionType, Boolean enabled)

@@ -12,7 +12,7 @@ namespace ModuleMainWindow.CallWindow2
     using DataServices;
     using Welnolin.LanbeNo.Softphone;
     using Welnolin.LanbeNo.Security;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using Models;
     using Prism.Commands;
     using Prism.Mvvm;

@@ -1,5 +1,4 @@
 using Welnolin;
-using Welnolin.CommonControls.ContextMenu;
 using Welnolin.LanbeNo.Softphone;
 using System;
 using System.Collections.ObjectModel;

@@ -1,7 +1,7 @@
 using Welnolin;
 using Welnolin.IO;
 using Welnolin.LanbeNo.Softphone;
-using Microsoft.Practices.Unity;
+using Unity;
 using ModuleMainWindow;
 using Prism.Commands;
 using Prism.Events;
@@ -684,9 +684,9 @@ namespace ModuleMainWindow.CallWindow2
                 call.MemberCollectionChanged -= Call_MemberCollectionChanged;
             }
 
-            if (e.Action == Operation.Created)
+            if (e.Action == Operation.Add)
             {
-                // e.Item is not null here, because the Operation.Created path only comes after the
+                // e.Item is not null here, because the Operation.Add path only comes after the
                 // call was read from it.
                 LoadMembers(call, new[] { e.Item });
             }

@@ -21,7 +21,7 @@ namespace ModuleMainWindow.CallWindow2
             
             Glyph = "x";
             InCall = false;
-            Availability = AggregatedAvailability.Unknown;
+            Availability = AggregatedAvailability.Grey;
             
             Displayname = phonenumber.ToString();
             // Set before Address so the bound view never shows the raw destination.

@@ -39,7 +39,7 @@ namespace ModuleMainWindow.Converters
             parameterString = string.IsNullOrWhiteSpace(parameterString) ? "Background" : parameterString.Trim();
 
             // A null value or one that is not a ContentItemActivityViewModel is coloured as Past.
-            ActivityStatus activityStatus = ActivityStatus.Past;
+            ActivityStatus activityStatus = ActivityStatus.Passed;
             ContentItemActivityViewModel activityViewModel = value as ContentItemActivityViewModel;
             if (activityViewModel != null)
             {
@@ -49,22 +49,22 @@ namespace ModuleMainWindow.Converters
             string resourceKey;
             switch (activityStatus)
             {
-                case ActivityStatus.Past:
+                case ActivityStatus.Passed:
                     // Keys follow "Activity" + part + suffix. For example, "Border" with
                     // FutureNotOwned gives "ActivityBorderFutureReadOnlyBrush", and every such key
                     // must exist in the active dictionary.
                     resourceKey = "Activity" + parameterString + "PassedBrush";
                     break;
-                case ActivityStatus.ActiveOwned:
+                case ActivityStatus.Active:
                     resourceKey = "Activity" + parameterString + "ActiveBrush";
                     break;
-                case ActivityStatus.ActiveNotOwned:
+                case ActivityStatus.ActiveReadOnly:
                     resourceKey = "Activity" + parameterString + "ActiveReadOnlyBrush";
                     break;
-                case ActivityStatus.FutureOwned:
+                case ActivityStatus.Future:
                     resourceKey = "Activity" + parameterString + "FutureBrush";
                     break;
-                case ActivityStatus.FutureNotOwned:
+                case ActivityStatus.FutureReadOnly:
                     resourceKey = "Activity" + parameterString + "FutureReadOnlyBrush";
                     break;
                 default:

@@ -74,13 +74,13 @@ namespace ModuleMainWindow.Converters
             // A non-null value that is not an AggregatedAvailability throws on this cast.
             switch ((AggregatedAvailability)value)
             {
-                case AggregatedAvailability.Available:
+                case AggregatedAvailability.Green:
                     retColor = Green;
                     break;
-                case AggregatedAvailability.Limited:
+                case AggregatedAvailability.Yellow:
                     retColor = Yellow;
                     break;
-                case AggregatedAvailability.Unavailable:
+                case AggregatedAvailability.Red:
                     retColor = Red;
                     break;
                 // Any unlisted or unknown availability shows the same grey as null.

@@ -24,7 +24,7 @@ namespace ModuleMainWindow.Converters
 
 			// With no ContentItemType among the values, the ActivityTemplate brush is used.
 			ContentItemType  type           = ContentItemType.ActivityTemplate; 
-			var              activityStatus = ActivityStatus.ActivePassed;
+			var              activityStatus = ActivityStatus.Passed;
 			// Later values overwrite earlier ones, so with duplicate kinds the last one wins.
 			foreach( var value in values )
 			{
@@ -75,7 +75,7 @@ namespace ModuleMainWindow.Converters
 
 			switch( status )
 			{
-				case ActivityStatus.ActivePassed:     return (Brush) d[ $"Activity{target}PassedBrush"         ];
+				case ActivityStatus.Passed:     return (Brush) d[ $"Activity{target}PassedBrush"         ];
 				case ActivityStatus.Ready:            return (Brush) d[ $"Activity{target}ActiveBrush"         ];
 				case ActivityStatus.NotAvailable:     return (Brush) d[ $"Activity{target}ActiveReadOnlyBrush" ];
 				case ActivityStatus.Waiting:          return (Brush) d[ $"Activity{target}FutureBrush"         ];

@@ -28,13 +28,13 @@ namespace ModuleMainWindow.Converters
 		private static Brush ActivityContextMenuColor( object value )
 		{
 			// A value that is not an IActivity is treated as ActivePassed and so gets black.
-			var status = ActivityStatus.ActivePassed;
+			var status = ActivityStatus.Passed;
 			if( value is IActivity activity )
 				status = activity.ActivityStatus;
 
 			switch( status )
 			{
-				case ActivityStatus.ActivePassed:
+				case ActivityStatus.Passed:
 				case ActivityStatus.NotAvailable:
 				case ActivityStatus.Ready:
 				case ActivityStatus.FutureReadOnly:
@@ -78,7 +78,7 @@ namespace ModuleMainWindow.Converters
 				case ContentItemType.LiveRecording:
 				// A live recording or voicemail that is not an IVoicemail falls back to Unknown,
 				// which gives black.
-				case ContentItemType.Voicemail: return VoiceMailContextMenuStatusColor( ( ci as IVoicemail )?.Status ?? MessageStatus.Unknown );
+				case ContentItemType.VoiceMail: return VoiceMailContextMenuStatusColor( ( ci as IVoicemail )?.Status ?? MessageStatus.Unknown );
 				case ContentItemType.History: return HistoryContextMenuColor( ci );
 				case ContentItemType.ActivityButton:
 				case ContentItemType.Alert:

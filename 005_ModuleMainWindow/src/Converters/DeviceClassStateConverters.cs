@@ -116,7 +116,7 @@ namespace ModuleMainWindow.Converters
                     case DeviceClassState.Online:
                         result = Resources.MobileOnlineTooltip;
                         break;
-                    case DeviceClassState.ActiveCallDivert:
+                    case DeviceClassState.Diverted:
                         result = Resources.MobileDivertedTooltip;
                         break;
                     // Every state other than Online and ActiveCallDivert, including unknown future
@@ -133,7 +133,7 @@ namespace ModuleMainWindow.Converters
                     case DeviceClassState.Online:
                         result = Resources.ExtensionOnlineTooltip;
                         break;
-                    case DeviceClassState.ActiveCallDivert:
+                    case DeviceClassState.Diverted:
                         result = Resources.ExtensionDivertedTooltip;
                         break;
                     // As in the mobile branch, every remaining state gets the offline text.

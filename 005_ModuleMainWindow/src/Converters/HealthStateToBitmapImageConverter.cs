@@ -39,15 +39,15 @@ namespace ModuleMainWindow.Converters
 		{
 			switch( state )
 			{
-				case HealthStatus.Good:
+				case HealthStatus.Ok:
 					return new BitmapImage( new Uri( "pack://application:,,,/ModuleMainWindow;component/Resources/ok_status.png", UriKind.Absolute ) );
 
 				case HealthStatus.Unknown:
 					return new BitmapImage( new Uri( "pack://application:,,,/ModuleMainWindow;component/Resources/unknown_status.png", UriKind.Absolute ) );
 
-				case HealthStatus.Fail:
+				case HealthStatus.Error:
 				// Fail and FatalFail share the error icon.
-				case HealthStatus.FatalFail:
+				case HealthStatus.Critical:
 					return new BitmapImage( new Uri( "pack://application:,,,/ModuleMainWindow;component/Resources/error_status.png", UriKind.Absolute ) );
 
 				default:

@@ -40,13 +40,13 @@ namespace ModuleMainWindow.Converters
 
             switch ((HealthStatus)value)
             {
-                case HealthStatus.Incomplete:
+                case HealthStatus.Unknown:
                     return darkGray;
-                case HealthStatus.Ready:
+                case HealthStatus.Ok:
                     return Green;
                 case HealthStatus.Disabled:
                 // Disabled and Unstable both count as failures and show red.
-                case HealthStatus.Unstable:
+                case HealthStatus.Error:
                     return Red;
                 default:
                     return Yellow;

@@ -38,16 +38,16 @@ namespace ModuleMainWindow.Converters
             // A null or non-VerificationState value throws on this unboxing cast.
             switch ((VerificationState)value)
             {
-                case VerificationState.Active:
+                case VerificationState.Verifying:
                     brush = Gray;
                     break;
-                case VerificationState.Shelved:
+                case VerificationState.Unverified:
                     brush = Gray;
                     break;
                 case VerificationState.Verified:
                     brush = Gray;
                     break;
-                case VerificationState.Unavailable:
+                case VerificationState.Failed:
                     brush = Red;
                     break;
                 default:

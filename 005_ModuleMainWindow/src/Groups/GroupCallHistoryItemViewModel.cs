@@ -329,7 +329,7 @@ namespace ModuleMainWindow.Groups
 						          try
 						          {
 							          var phone = global::Welnolin.PhoneNumber.Parse( phoneAsString );
-							          contact.Phonenumbers.Add( new ContactPhoneNumber( ContactPhoneNumberType.Work, phone.ToString() ) );
+							          contact.Phonenumbers.Add( new ContactPhoneNumber( ContactPhoneNumberType.Business, phone.ToString() ) );
 						          }
 						          catch( FormatException e )
 						          {
@@ -833,7 +833,7 @@ namespace ModuleMainWindow.Groups
 		/// </summary>
 		private static string GetStatusDescription( ICallHistory history )
 		{
-			if( history.Type == CallHistoryType.Deviated && history.Cause == CallHistoryCause.Busy )
+			if( history.Type == CallHistoryType.Deviated && history.Cause == LanbeNo.Ui.Infrastructure.CallHistoryCause.Busy )
 				return Resources.HistoryCallReasonBusy;
 			if( history.IsMissedCall )
 				return Resources.HistoryCallStateUnanswered;

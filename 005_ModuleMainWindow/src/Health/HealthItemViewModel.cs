@@ -40,7 +40,7 @@ namespace ModuleMainWindow.Health
         /// <summary>
         /// With no report the state reads as Incomplete, which the brush converter shows as gray.
         /// </summary>
-        public HealthStatus HealthState => _healthReport?.State ?? HealthStatus.Incomplete;
+        public HealthStatus HealthState => _healthReport?.State ?? HealthStatus.Unknown;
 
         #endregion
 

@@ -118,7 +118,7 @@ namespace ModuleMainWindow.Overview
 
         private void OnNavigationEvent(NavigationRequestEventArgs obj)
         {
-            if (obj.Destination == ShellViewVisibleRegion.Overview)
+            if (obj.Destination == ShellViewVisibleRegion.OverviewView)
             {
                 _newMissedCallsHeader.Activated();
                 _newVoicemailsViewModel.Activated();

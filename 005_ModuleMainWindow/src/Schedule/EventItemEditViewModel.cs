@@ -60,7 +60,7 @@ namespace ModuleMainWindow.Schedule
         {
             // When the client logs back on automatically while the editor is open,
             // the editor is closed without saving.
-            if (e.NewState != LogonState.LoggedIn)
+            if (e.NewState != LogonState.LoggedOn)
                 return;
             if (!IsVisible)
                 return;

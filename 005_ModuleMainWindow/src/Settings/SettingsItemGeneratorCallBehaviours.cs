@@ -81,7 +81,7 @@ namespace ModuleMainWindow.Settings
                 };
 
             SettingsItemComboBoxViewModel viewModel = new SettingsItemComboBoxViewModel(
-                SettingsTypeId.Unknown,
+                SettingsTypeId.None,
                 "Automatically answer calls after",
                 string.Empty,
                 dictionaryItemsVisible,

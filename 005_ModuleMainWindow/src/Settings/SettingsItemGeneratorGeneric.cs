@@ -229,7 +229,7 @@ namespace ModuleMainWindow.Settings
             
             // The stored value under "Shell"/"Theme" is the theme key, and the default theme's
             // configuration key is used when nothing is stored.
-            return new SettingsItemComboBoxViewModel(SettingsTypeId.Theme, 
+            return new SettingsItemComboBoxViewModel(SettingsTypeId.ActiveTheme, 
                 Resources.SelectThemeTitle, 
                 Resources.SelectThemeDescription,
                 availableKeys,

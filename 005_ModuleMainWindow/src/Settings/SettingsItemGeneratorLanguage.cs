@@ -40,7 +40,7 @@ namespace ModuleMainWindow.Settings
 
             // Any selection change prompts for a restart, since the culture is read at startup;
             // the old and new items are not compared.
-            SettingsItemComboBoxViewModel view = new SettingsItemComboBoxViewModel(SettingsTypeId.Language, Resources.SettingLanguageTitle, Resources.SettingLanguageDescription, supportedLanguagesCodes, "Lang", "Culture", "Searchable", (a, b) =>
+            SettingsItemComboBoxViewModel view = new SettingsItemComboBoxViewModel(SettingsTypeId.CurrentCulture, Resources.SettingLanguageTitle, Resources.SettingLanguageDescription, supportedLanguagesCodes, "Lang", "Culture", "Searchable", (a, b) =>
             {
                 SettingsWindowViewModel.NotifySettingActivatedAfterRestart();
             });

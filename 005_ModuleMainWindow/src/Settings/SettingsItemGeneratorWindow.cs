@@ -48,7 +48,7 @@ namespace ModuleMainWindow.Settings
                 { NativeMethods.FlashModes.FlashDisabled.ToString(), Resources.SettingCallWindowFlashDisabled },
             };
 
-            var view = new SettingsItemComboBoxViewModel(SettingsTypeId.FlashCallWindow, Resources.SettingCallWindowFlashBehaviourTitle, Resources.SettingCallWindowFlashBehaviourDescription, items, "CallWindow", "FlashMode", "Searchable");
+            var view = new SettingsItemComboBoxViewModel(SettingsTypeId.FlashCallWindowMode, Resources.SettingCallWindowFlashBehaviourTitle, Resources.SettingCallWindowFlashBehaviourDescription, items, "CallWindow", "FlashMode", "Searchable");
             // FlashAll is used when nothing is stored.
             view.SelectItemWithKey(LanbeNoSettings.GetSetting("CallWindow", "FlashMode", NativeMethods.FlashModes.FlashAll.ToString()));
 
@@ -70,7 +70,7 @@ namespace ModuleMainWindow.Settings
 
             // Stored values are WindowFocusMode names, so renaming a member would orphan existing
             // settings.
-            var view = new SettingsItemComboBoxViewModel(SettingsTypeId.FocusCallWindow, Resources.SettingCallWindowFocusBehaviourTitle, Resources.SettingCallWindowFocusBehaviourDescription, items, "CallWindow", "FocusMode", "Searchable");
+            var view = new SettingsItemComboBoxViewModel(SettingsTypeId.FocusWindowMode, Resources.SettingCallWindowFocusBehaviourTitle, Resources.SettingCallWindowFocusBehaviourDescription, items, "CallWindow", "FocusMode", "Searchable");
 
             var defaultFocusMode = WindowFocusMode.ActivateAndFocus;
 

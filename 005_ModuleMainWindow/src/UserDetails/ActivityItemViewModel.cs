@@ -51,7 +51,7 @@ namespace ModuleMainWindow.UserDetails
         public ChronoCategory GetChronologicalCategory()
         {
             var result = _chronoCategory;
-            if (result != ChronoCategory.None)
+            if (result != ChronoCategory.Unknown)
             {
                 return result;
             }
@@ -63,19 +63,19 @@ namespace ModuleMainWindow.UserDetails
             var nowDate = now.Date;
             if (Activity.IsActive)
             {
-                result = ChronoCategory.Now;
+                result = ChronoCategory.Active;
             }
             else if (Activity.From.Date == nowDate)
             {
-                result = ChronoCategory.Soon;
+                result = ChronoCategory.Upcoming;
             }
             else if (Activity.From.Date > nowDate)
             {
-                result = ChronoCategory.Later;
+                result = ChronoCategory.Future;
             }
             else if (Activity.From.Date < now)
             {
-                result = ChronoCategory.Old;
+                result = ChronoCategory.Passed;
             }
 
             _chronoCategory = result;

@@ -255,23 +255,23 @@ namespace ModuleMainWindow.UserDetails
                     switch (vm.GetChronologicalCategory())
                     {
                         // Activities with no category or from an earlier day are not shown.
-                        case ChronoCategory.None:
+                        case ChronoCategory.Unknown:
                             continue;
 
-                        case ChronoCategory.Old:
+                        case ChronoCategory.Passed:
                             continue;
 
-                        case ChronoCategory.Now:
+                        case ChronoCategory.Active:
                             HaveActive = true;
                             Active.Add(vm);
                             break;
 
-                        case ChronoCategory.Soon:
+                        case ChronoCategory.Upcoming:
                             HaveUpcoming = true;
                             Upcoming.Add(vm);
                             break;
 
-                        case ChronoCategory.Later:
+                        case ChronoCategory.Future:
                             HaveFuture = true;
                             Future.Add(vm);
                             break;

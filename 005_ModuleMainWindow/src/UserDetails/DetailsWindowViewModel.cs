@@ -215,10 +215,10 @@ namespace ModuleMainWindow.UserDetails
             var dynamicfields = user.Dynamicfields;
             if (dynamicfields != null && dynamicfields.Any())
             {
-                CreateDynamicfieldMenuItem(user, Buttons.Calls, DynamicfieldDataType.PhoneNumber, ContextMenuIconWrapper.IconIndex.Answer, OnCallPhonenumber, CanCallPhonenumber);
+                CreateDynamicfieldMenuItem(user, Buttons.Calls, DynamicfieldDataType.Phonenumber, ContextMenuIconWrapper.IconIndex.Answer, OnCallPhonenumber, CanCallPhonenumber);
                 CreateDynamicfieldMenuItem(user, Buttons.Email, DynamicfieldDataType.EmailAddress, ContextMenuIconWrapper.IconIndex.Email, OnSendEmail, CanSendEmail);
 
-                CreateDynamicfieldMenuItem(user, Buttons.IM, DynamicfieldDataType.ChatAddress, ContextMenuIconWrapper.IconIndex.Im, OnSendChatMessage, CanSendChatMessage);
+                CreateDynamicfieldMenuItem(user, Buttons.IM, DynamicfieldDataType.IMAddress, ContextMenuIconWrapper.IconIndex.Im, OnSendChatMessage, CanSendChatMessage);
             }
 
             _diversionCategoryVm.Invalidate();
@@ -236,13 +236,13 @@ namespace ModuleMainWindow.UserDetails
             List<ContextMenuItemViewModel<object>> dynamicFieldMenuItems = new List<ContextMenuItemViewModel<object>>();
             // Phone uses the extension and e-mail the user's address; chat has no default, so the
             // first chat field with a value becomes it.
-            var defaultValue = dataType == DynamicfieldDataType.PhoneNumber ? user.Extension :
+            var defaultValue = dataType == DynamicfieldDataType.Phonenumber ? user.Extension :
                                 dataType == DynamicfieldDataType.EmailAddress ? user.Email : null;
             foreach (var dynamicfield in user.Dynamicfields)
             {
                 if (dynamicfield != null && dynamicfield.DataType == dataType && dynamicfield.HaveValue)
                 {
-                    if (dataType == DynamicfieldDataType.ChatAddress && string.IsNullOrEmpty(defaultValue))
+                    if (dataType == DynamicfieldDataType.IMAddress && string.IsNullOrEmpty(defaultValue))
                     {
                         defaultValue = dynamicfield.Value;
                     }
@@ -256,9 +256,9 @@ namespace ModuleMainWindow.UserDetails
             {
                 buttonViewModel.ActionButtonCommand = actionButtonCommand;
                 buttonViewModel.ActionParam = defaultValue;
-                var toolTip = dataType == DynamicfieldDataType.PhoneNumber ? string.Format(LanbeNo.Ui.Infrastructure.Properties.Resources.TooltipCallOrRightClickForMore, defaultValue) :
+                var toolTip = dataType == DynamicfieldDataType.Phonenumber ? string.Format(LanbeNo.Ui.Infrastructure.Properties.Resources.TooltipCallOrRightClickForMore, defaultValue) :
                               dataType == DynamicfieldDataType.EmailAddress ? string.Format(LanbeNo.Ui.Infrastructure.Properties.Resources.TooltipEmailOrRightClickForMore, defaultValue) :
-                              dataType == DynamicfieldDataType.ChatAddress ? string.Format(LanbeNo.Ui.Infrastructure.Properties.Resources.ToolTipChatOrRightClickForMore, defaultValue) : "";
+                              dataType == DynamicfieldDataType.IMAddress ? string.Format(LanbeNo.Ui.Infrastructure.Properties.Resources.ToolTipChatOrRightClickForMore, defaultValue) : "";
                 buttonViewModel.ToolTip = toolTip;
             }
             LanbeNoObject.RunOnUiThread(LoadMenuItemsIntoActionButton, buttonViewModel, dynamicFieldMenuItems, nameof(CreateDynamicfieldMenuItem));
@@ -330,7 +330,7 @@ namespace ModuleMainWindow.UserDetails
                 return;
             }
 
-            if (e.DownloadStatus == ImageDownloadStatus.Received)
+            if (e.DownloadStatus == ImageDownloadStatus.Downloaded)
             {
                 // Real Photo!
                 LanbeNoObject.RunOnUiThread(SetHaveRealPhoto, true, image, nameof(OnUserDataService_ImageDownloadStatusChanged));

@@ -47,7 +47,7 @@ namespace ModuleMainWindow.UserDetails
 
             switch (_dataType)
             {
-                case DynamicfieldDataType.Phone:
+                case DynamicfieldDataType.Phonenumber:
                     {
                         var icon = ContextMenuIconWrapper.Instance[ContextMenuIconWrapper.IconIndex.Answer];
                         string title = Resources.Call + " " + this.Value;
@@ -57,7 +57,7 @@ namespace ModuleMainWindow.UserDetails
                     }
                     break;
 
-                case DynamicfieldDataType.Email:
+                case DynamicfieldDataType.EmailAddress:
                     {
                         var icon = ContextMenuIconWrapper.Instance[ContextMenuIconWrapper.IconIndex.Email];
                         string title = Resources.SendEmailToMenuItem + " " + this.Value;
@@ -70,7 +70,7 @@ namespace ModuleMainWindow.UserDetails
                     break;
 
 
-                case DynamicfieldDataType.Chat:
+                case DynamicfieldDataType.IMAddress:
                     {
                         var icon = ContextMenuIconWrapper.Instance[ContextMenuIconWrapper.IconIndex.Im];
                         string title = Resources.SendChat + " " + Value;
@@ -80,7 +80,7 @@ namespace ModuleMainWindow.UserDetails
                     }
                     break;
 
-                case DynamicfieldDataType.Search:
+                case DynamicfieldDataType.SearchText:
                     {
                         var icon = ContextMenuIconWrapper.Instance[ContextMenuIconWrapper.IconIndex.Search];
                         string title = Resources.ClickToSearch + " " + Value;
@@ -121,19 +121,19 @@ namespace ModuleMainWindow.UserDetails
 
             switch (_dataType)
             {
-                case DynamicfieldDataType.Chat:
+                case DynamicfieldDataType.IMAddress:
                     Glyph = "V";
                     _toolTip = Resources.SendChat + " (" + this.ClickCommandTitle + ")";
                     break;
-                case DynamicfieldDataType.Phone:
+                case DynamicfieldDataType.Phonenumber:
                     Glyph = "x";
                     _toolTip = Resources.ClickToCall + " " + this.ClickCommandTitle;
                     break;
-                case DynamicfieldDataType.Email:
+                case DynamicfieldDataType.EmailAddress:
                     Glyph = "b";
                     _toolTip = Resources.ClickToEMail + " " + this.ClickCommandTitle;
                     break;
-                case DynamicfieldDataType.Search:
+                case DynamicfieldDataType.SearchText:
                     Glyph = "j";
                     _toolTip = Resources.ClickToSearch + " \"" + this.ClickCommandTitle + "\".";
                     break;
@@ -204,15 +204,15 @@ namespace ModuleMainWindow.UserDetails
         {
             switch (_dataType)
             {
-                case DynamicfieldDataType.Phone:
+                case DynamicfieldDataType.Phonenumber:
                     ModuleMainWindowModule.Client.CurrentUser?.CallService.MakeCall(this.Value, "");
                     break;
 
-                case DynamicfieldDataType.Chat:
+                case DynamicfieldDataType.IMAddress:
                     ModuleMainWindowModule.Client.SendChat(this.Value, this.Title);
                     break;
 
-                case DynamicfieldDataType.Email:
+                case DynamicfieldDataType.EmailAddress:
                     ModuleMainWindowModule.Client.SendEmail(this.Value);
                     break;
 

@@ -44,9 +44,9 @@ namespace ModuleMainWindow.UserDetails
             if (user is null)
                 throw new InvalidOperationException("Dont have any user to load");
 
-            _extensionField = new DynamicFieldViewModel(_log, DynamicfieldDataType.Phone, Resources.PhoneNumberTypeExtension, user.Extension);
-            _emailField = new DynamicFieldViewModel(_log, DynamicfieldDataType.Email, Resources.PhoneNumberTypeEMail, user.Email);
-            _companynameField = new DynamicFieldViewModel(_log, DynamicfieldDataType.Search, Resources.CompanyTitle, user.OrganizationName);
+            _extensionField = new DynamicFieldViewModel(_log, DynamicfieldDataType.Phonenumber, Resources.PhoneNumberTypeExtension, user.Extension);
+            _emailField = new DynamicFieldViewModel(_log, DynamicfieldDataType.EmailAddress, Resources.PhoneNumberTypeEMail, user.Email);
+            _companynameField = new DynamicFieldViewModel(_log, DynamicfieldDataType.SearchText, Resources.CompanyTitle, user.OrganizationName);
 
             Items.Add(_extensionField);
             Items.Add(_emailField);
@@ -69,10 +69,10 @@ namespace ModuleMainWindow.UserDetails
                     // skipped silently.
                     switch(type)
                     {
-                        case DynamicfieldDataType.Phone:
-                        case DynamicfieldDataType.Email:
-                        case DynamicfieldDataType.Search:
-                        case DynamicfieldDataType.Chat:
+                        case DynamicfieldDataType.Phonenumber:
+                        case DynamicfieldDataType.EmailAddress:
+                        case DynamicfieldDataType.SearchText:
+                        case DynamicfieldDataType.IMAddress:
                             {
                                 var vmField = new DynamicFieldViewModel(_log,dynamicfield);
                                 Items.Add(vmField);

@@ -8,7 +8,7 @@ namespace ModuleMainWindow.Voicemail
     using Prism.Commands;
     using Welnolin.CommonControls;
     using ModuleMainWindow.CommonViews;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     #region Base Recording View Models
 

@@ -203,7 +203,7 @@ namespace ModuleMainWindow.Voicemail {
         _log.Error(@"Error when trying to display userdetails window for userid: " + RecordingObject?.ObjectId, e);
       }
     }
-    public override ContentItemType ContentType => ContentItemType.VoicemailItem;
+    public override ContentItemType ContentType => ContentItemType.VoiceMail;
 
 
     protected override bool CanCopyToClipboard(object obj) {

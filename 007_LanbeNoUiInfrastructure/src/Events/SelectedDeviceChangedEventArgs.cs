@@ -4,6 +4,7 @@ namespace LanbeNo.Ui.Infrastructure.Events {
     using System.Diagnostics;
 
     using Welnolin.Media;
+    using MediaDeviceKind = LanbeNo.Ui.Infrastructure.MediaDeviceKind;
 
     /// <summary>
     /// Event arguments for the <see cref="GlobalEvents.SelectedDeviceChanged" /> event.

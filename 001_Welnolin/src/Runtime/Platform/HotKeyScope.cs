@@ -7,6 +7,13 @@ namespace Welnolin.Runtime.Platform
     {
         Custom,
         Local,
-        Global
+        Global,
+        /// <summary>
+        /// Handled by the application's own event loop, never registered with the system.
+        /// </summary>
+        Desktop = Custom,
+        Application = Local,
+        System = Global,
+        Media
     }
 }

@@ -35,6 +35,8 @@ namespace Welnolin.Runtime.Platform
         /// <summary>
         /// Windows is 0x300.
         /// </summary>
-        Windows = LeftWindows | RightWindows
+        Windows = LeftWindows | RightWindows,
+
+        Fn = 0x400
     }
 }

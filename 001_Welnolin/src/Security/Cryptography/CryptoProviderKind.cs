@@ -7,6 +7,11 @@ namespace Welnolin.Security.Cryptography
     {
         Asymmetric,
         Symmetric,
-        HashFunction
+        HashFunction,
+        Transform = HashFunction,
+        /// <summary>
+        /// Keys used directly as raw octets, i.e. the symmetric providers.
+        /// </summary>
+        Raw = Symmetric
     }
 }

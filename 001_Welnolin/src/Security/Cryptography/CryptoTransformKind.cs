@@ -7,6 +7,9 @@ namespace Welnolin.Security.Cryptography
     {
         Decryptor,
         Encryptor,
-        HashFunction
+        HashFunction,
+        Decrypt = Decryptor,
+        Encrypt = Encryptor,
+        Create = HashFunction
     }
 }

@@ -49,20 +49,20 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Codecs.Opus {
         unsafe int Decoder.Decode(MediaMemorySegment encoded, MediaMemorySegment decoded) {
             var length = 0;
             // The encoded array is pinned only for the duration of the native call.
-            fixed (byte* pEncoded = encoded.Memory.UInt8) {
+            fixed (byte* pEncoded = encoded.Memory.UInt8, pDecoded = decoded.Memory.UInt8) {
                 length = NativeMethods.opus_decode_float(
                     m_handle,
                     pEncoded + encoded.UInt8Offset,
                     encoded.UInt8Length,
-                    m_bufferPointer,
-                    m_buffer.FloatLength,
+                    (float*)(pDecoded + decoded.UInt8Offset),
+                    decoded.FloatLength,
                     0
                 );
             }
-            // A negative result is a codec error code. It is reported as zero decoded samples, so
-            // callers never see negatives.
+            // A negative result is a codec error code. It is reported as zero decoded bytes, so
+            // callers never see negatives; otherwise samples per channel become bytes.
             if (length < 0) return 0;
-            return length;
+            return length * sizeof(float) * m_Codec.Channels;
         }
         void IDisposable.Dispose() {
             Dispose(true);

@@ -93,10 +93,10 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Codecs.Opus {
         Welnolin.Media.PCMCodec Encoder.Codec { get { return m_Codec; } }
         unsafe int Encoder.Encode(MediaMemorySegment decoded, MediaMemorySegment encoded) {
             var written = 0;
-            fixed (byte* pEncoded = encoded.Memory.UInt8) {
+            fixed (byte* pDecoded = decoded.Memory.UInt8, pEncoded = encoded.Memory.UInt8) {
                 written = NativeMethods.opus_encode_float(
                     m_handle,
-                    m_bufferPointer,
+                    (float*)(pDecoded + decoded.UInt8Offset),
                     decoded.FloatLength,
                     pEncoded + encoded.UInt8Offset,
                     encoded.UInt8Length

@@ -25,7 +25,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Codecs.iLBC
         /// <param name="codec">The codec to use.</param>
         public iLBCDecoder(MediaCodec codec)
         {
-            NotNull(codec, nameof(codec));
+            Constraints.NotNull(codec, nameof(codec));
 
             byte timing;
             if (!codec.TryGetTiming(out timing) || timing != 20 && timing != 30)

@@ -25,7 +25,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Codecs.iLBC
         /// <param name="codec">The codec to use.</param>
         public iLBCEncoder(MediaCodec codec)
         {
-            NotNull(codec, nameof(codec));
+            Constraints.NotNull(codec, nameof(codec));
 
             byte timing;
             // iLBC only has 20 and 30 ms frames; anything else, or no timing at all, is rejected.

@@ -12,6 +12,22 @@ using _DeviceState = Welnolin.Media.MediaDeviceState;
 namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
 {
 	/// <summary>
+	/// Base of the capture devices, whatever their input: the capture stream reads silence
+	/// suppression through it.
+	/// </summary>
+	internal abstract class _CSCoreCaptureDevice : _CSCoreMediaDevice
+	{
+		public abstract bool SilenceSuppression { get; set; }
+
+		public abstract float Volume { get; set; }
+
+		protected _CSCoreCaptureDevice(LogWriter log, _Args args)
+			: base(log, args)
+		{
+		}
+	}
+
+	/// <summary>
 	/// Capture device over a CSCore ISoundIn: frames go through the optional silence suppression
 	/// stage into the capture stream, and stops nobody asked for are reported once the device is
 	/// disabled.

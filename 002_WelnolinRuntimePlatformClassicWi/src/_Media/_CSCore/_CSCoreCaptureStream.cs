@@ -5,8 +5,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using CSCore;
 using CSCore.CoreAudioAPI;
+using CSCore.DSP;
 using CSCore.SoundIn;
-using Welnolin.Collections.Generic;
 using Welnolin.Media;
 using Welnolin.Media.Codecs;
 using Welnolin.Runtime.Platform.Common;
@@ -78,6 +78,16 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
       get
       {
         return this.m_OriginalRawFormat;
+      }
+    }
+    /// <summary>
+    /// The format written to the spool: a played file's, else the device's.
+    /// </summary>
+    public WaveFormat RawFormat
+    {
+      get
+      {
+        return this.m_RawFormat ?? this.m_OriginalRawFormat;
       }
     }
     public int OutputSampleRate

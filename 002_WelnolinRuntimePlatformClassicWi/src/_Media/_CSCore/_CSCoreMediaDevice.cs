@@ -13,6 +13,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
 	internal abstract class _CSCoreMediaDevice
 		: _MediaDevice
 		, PropertyProvider
+		, IDisposable
 	{
 		#region _Activation
 

@@ -10,6 +10,17 @@ using _DeviceState = Welnolin.Media.MediaDeviceState;
 namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
 {
 	/// <summary>
+	/// Base of the playback devices, whatever their output.
+	/// </summary>
+	internal abstract class _CSCoreRenderDevice : _CSCoreMediaDevice
+	{
+		protected _CSCoreRenderDevice(LogWriter log, _Args args)
+			: base(log, args)
+		{
+		}
+	}
+
+	/// <summary>
 	/// Playback device over a CSCore ISoundOut fed by a render stream fixed at 8 kHz, 16-bit mono,
 	/// with a reference count of enables.
 	/// </summary>

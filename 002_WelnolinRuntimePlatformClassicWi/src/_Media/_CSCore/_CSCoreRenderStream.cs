@@ -12,6 +12,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
 {
     using global::CSCore;
     using global::CSCore.Codecs;
+    using global::CSCore.DSP;
 
     internal sealed class _CSCoreRenderStream : MediaDevicePlaybackStream, INotifyPropertyChanged, IWaveSource, Collections.Specialized.PropertyProviderAggregate
     {

@@ -76,11 +76,14 @@ namespace Welnolin.Runtime.Platform.Common._Web._Sockets
 			m_Socket.OnMessage += Socket_OnMessage;
 			m_Socket.OnOpen += Socket_OnOpen;
 
+			// This websocket-sharp refuses SSL settings on a ws:// socket.
+			if (m_Socket.IsSecure) {
 			m_Socket.SslConfiguration.ServerCertificateValidationCallback =
 				((a, b, c, d) => { return d == SslPolicyErrors.None; });
 			m_Socket.SslConfiguration.CheckCertificateRevocation = false;
 			m_Socket.SslConfiguration.EnabledSslProtocols =
 				SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
+			}
 
 			m_Socket.EnableRedirection = true;
 			if (useDeflate) m_Socket.Compression = CompressionMethod.Deflate;
@@ -120,7 +123,7 @@ namespace Welnolin.Runtime.Platform.Common._Web._Sockets
 				}
 			}
 
-			m_Socket.SslConfiguration.TargetHost = targetHost;
+			if (m_Socket.IsSecure) m_Socket.SslConfiguration.TargetHost = targetHost;
 
 			var t = RegisterAndWait<Result>(PendingOperationType.Connect, cancellationToken).SuppressContextFlow();
 			m_Socket.ConnectAsync();
@@ -311,7 +314,7 @@ namespace Welnolin.Runtime.Platform.Common._Web._Sockets
 
 			if (m_extendedLogging)
 			{
-				m_Log.Write(data.Date, ConvertLogLevel(data.Level), data.Message);
+				m_Log.Write(data.Date, ConvertLogLevel(data.Level), data.Message, Environment.CurrentManagedThreadId, null);
 			}
 		}
 

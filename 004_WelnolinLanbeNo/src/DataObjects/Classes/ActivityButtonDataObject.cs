@@ -90,7 +90,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
         {
             get
             {
-                return GetDataObjectReferenceSafe("activityTemplate");
+                return this.GetDataObjectReferenceSafe("activityTemplate");
             }
             set
             {
@@ -111,7 +111,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
         {
             get
             {
-                return GetDataObjectReferenceSafe("callProfile");
+                return this.GetDataObjectReferenceSafe("callProfile");
             }
             set
             {
@@ -136,7 +136,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
         {
             get
             {
-                return GetEnumSafe("deviceForwarding", DeviceClassForwardingKind.All, DeviceClassForwardingKind.URI);
+                return this.GetEnumSafe("deviceForwarding", DeviceClassForwardingKind.All, DeviceClassForwardingKind.URI);
             }
             set
             {
@@ -149,7 +149,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
         {
             get
             {
-                return GetUriSafe("deviceForwarding");
+                return this.GetUriSafe("deviceForwarding");
             }
             set
             {
@@ -185,11 +185,11 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
         {
             get
             {
-                return GetEnumSafe("status", PresenceStatus.Busy, PresenceStatus.Offline);
+                return this.GetEnumSafe("status", PresenceStatus.Busy, PresenceStatus.Offline);
             }
             set
             {
-                SetEnum("status", value);
+                this.SetEnum("status", value);
             }
         }
 
@@ -197,7 +197,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
         {
             get
             {
-                return GetUriSafe("redirectNumber");
+                return this.GetUriSafe("redirectNumber");
             }
             set
             {
@@ -207,7 +207,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
                     return;
                 }
 
-                SetUri("redirectNumber", value);
+                this.SetUri("redirectNumber", value);
             }
         }
 
@@ -219,7 +219,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
             }
             set
             {
-                SetString("subject", value);
+                this.SetString("subject", value);
             }
         }
 
@@ -227,12 +227,12 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
         {
             get
             {
-                return GetTimeSafe("timePart");
+                return this.GetTimeSafe("timePart");
             }
             set
             {
                 // Stores a time-of-day shape, switching TimeType to AbsoluteTime.
-                SetTime("timePart", value);
+                this.SetTime("timePart", value);
             }
         }
 
@@ -292,7 +292,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
             // needs another time setter.
             set
             {
-                SetString("timePart", ToNextWorkDayString);
+                this.SetString("timePart", ToNextWorkDayString);
             }
         }
 
@@ -305,7 +305,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
             // As with ToNextWorkDay, assigning false still stores the marker.
             set
             {
-                SetString("timePart", UntilFurtherNoticeString);
+                this.SetString("timePart", UntilFurtherNoticeString);
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Welnolin.LanbeNo.Calls;
 using Welnolin.LanbeNo.Presence;
 
 // ReSharper disable once CheckNamespace
@@ -63,7 +62,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// </summary>
 		public DataObjectReference ActivityTemplate {
 			get {
-				return GetDataObjectReferenceSafe("activityTemplate");
+				return this.GetDataObjectReferenceSafe("activityTemplate");
 			}
 			set {
 				// A null reference removes the attribute instead of storing an empty reference, so
@@ -73,7 +72,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 					RemoveAttribute("activityTemplate");
 					return;
 				} else {
-					SetDataObjectReference("activityTemplate", value, false);
+					this.SetDataObjectReference("activityTemplate", value, false);
 					return;
 				}
 			}
@@ -94,10 +93,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		[WPToken.DataObject(NAME, 4)]
 		public DataObjectReference CallProfile {
 			get {
-				return GetDataObjectReferenceSafe("callProfile");
+				return this.GetDataObjectReferenceSafe("callProfile");
 			}
 			set {
-				SetDataObjectReference("callProfile", value, true);
+				this.SetDataObjectReference("callProfile", value, true);
 			}
 		}
 
@@ -110,7 +109,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 			// attribute. The same text is read either as an enum name or as a URI, and setting
 			// either property overwrites the other.
 			get {
-				return GetEnumSafe<DeviceClassForwardingKind>(
+				return this.GetEnumSafe<DeviceClassForwardingKind>(
 					"deviceForwarding",
 					DeviceClassForwardingKind.All,
 					DeviceClassForwardingKind.URI
@@ -129,7 +128,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		[WPToken.DataObject(NAME, 3)]
 		public Uri DeviceForwardingUri {
 			get {
-				return GetUriSafe("deviceForwarding");
+				return this.GetUriSafe("deviceForwarding");
 			}
 			set {
 				// Clearing the URI also clears DeviceForwardingClass, because both read the same
@@ -150,10 +149,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 			get {
 				// A missing start time reads as DateTime.MinValue, not null, so callers cannot
 				// tell "unset" from "minimum".
-				return GetDateTimeUtcSafe("fromDateTimeUtc") ?? DateTime.MinValue;
+				return this.GetDateTimeUtcSafe("fromDateTimeUtc") ?? DateTime.MinValue;
 			}
 			set {
-				SetDateTimeUtc("fromDateTimeUtc", value);
+				this.SetDateTimeUtc("fromDateTimeUtc", value);
 			}
 		}
 
@@ -182,7 +181,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		public bool IsActive {
 			// Read-only here; the value comes only from the attribute as received.
 			get {
-				return GetBooleanSafe("isActive");
+				return this.GetBooleanSafe("isActive");
 			}
 		}
 
@@ -203,7 +202,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		[WPToken.DataObject(NAME, 3)]
 		public DataObjectReference MasterActivity {
 			get {
-				return GetDataObjectReferenceSafe("master");
+				return this.GetDataObjectReferenceSafe("master");
 			}
 		}
 
@@ -212,7 +211,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// </summary>
 		public ActivityOrigin Origin {
 			get {
-				return GetEnumSafe("origin", ActivityOrigin.Unknown, ActivityOrigin.Operator);
+				return this.GetEnumSafe("origin", ActivityOrigin.Unknown, ActivityOrigin.Operator);
 			}
 		}
 
@@ -222,7 +221,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 				return GetStringSafe("redirectNumber");
 			}
 			set {
-				SetString("redirectNumber", value);
+				this.SetString("redirectNumber", value);
 			}
 		}
 
@@ -234,10 +233,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 			get {
 				// The template supplies "Busy" for a new activity; this getter falls back to
 				// Offline when the attribute is absent or unreadable.
-				return GetEnumSafe("status", PresenceStatus.Offline, PresenceStatus.Offline);
+				return this.GetEnumSafe("status", PresenceStatus.Offline, PresenceStatus.Offline);
 			}
 			set {
-				SetEnum("status", value);
+				this.SetEnum("status", value);
 			}
 		}
 
@@ -249,7 +248,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 				return GetStringSafe("subject");
 			}
 			set {
-				SetString("subject", value);
+				this.SetString("subject", value);
 			}
 		}
 
@@ -261,7 +260,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 				return GetStringSafe("title");
 			}
 			set {
-				SetString("title", value);
+				this.SetString("title", value);
 			}
 		}
 
@@ -271,12 +270,12 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// <value>The default value is <c>null</c>.</value>
 		public DateTime? ToDateTimeUtc {
 			get {
-				return GetDateTimeUtcSafe("toDateTimeUtc");
+				return this.GetDateTimeUtcSafe("toDateTimeUtc");
 			}
 			set {
 				// Assigning null removes the end time, which makes UntilFurtherNotice true.
 				if (value.HasValue) {
-					SetDateTimeUtc("toDateTimeUtc", value.Value);
+					this.SetDateTimeUtc("toDateTimeUtc", value.Value);
 					return;
 				}
 				RemoveAttribute("toDateTimeUtc");
@@ -298,10 +297,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// <value>The default value is <c>false</c>.</value>
 		public bool ToNextWorkDay {
 			get {
-				return GetBooleanSafe("nextWorkDay");
+				return this.GetBooleanSafe("nextWorkDay");
 			}
 			set {
-				SetBoolean("nextWorkDay", value);
+				this.SetBoolean("nextWorkDay", value);
 			}
 		}
 

@@ -134,7 +134,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
         public string Subject
         {
             get => GetStringSafe(DataAttributes.ActivityMaster.Subject);
-            set => SetString(DataAttributes.ActivityMaster.Subject, value);
+            set => this.SetString(DataAttributes.ActivityMaster.Subject, value);
         }
 
         public override IReadOnlyList<DataAttribute> Template => ms_Template;

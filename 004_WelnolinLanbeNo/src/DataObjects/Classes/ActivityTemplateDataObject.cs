@@ -50,10 +50,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// <value>The default value is <c>false</c>.</value>
 		public bool AllowFromDate {
 			get {
-				return GetBooleanSafe("allowFromDate");
+				return this.GetBooleanSafe("allowFromDate");
 			}
 			set {
-				SetBoolean("allowFromDate", value);
+				this.SetBoolean("allowFromDate", value);
 			}
 		}
 
@@ -63,10 +63,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// <value>The default value is <c>false</c>.</value>
 		public bool AllowFromTime {
 			get {
-				return GetBooleanSafe("allowFromTime");
+				return this.GetBooleanSafe("allowFromTime");
 			}
 			set {
-				SetBoolean("allowFromTime", value);
+				this.SetBoolean("allowFromTime", value);
 			}
 		}
 
@@ -76,10 +76,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// <value>The default value is <c>false</c>.</value>
 		public bool AllowRedirectNumber {
 			get {
-				return GetBooleanSafe("allowRedirectNumber");
+				return this.GetBooleanSafe("allowRedirectNumber");
 			}
 			set {
-				SetBoolean("allowRedirectNumber", value);
+				this.SetBoolean("allowRedirectNumber", value);
 			}
 		}
 
@@ -89,10 +89,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// <value>The default value is <c>false</c>.</value>
 		public bool AllowToDate {
 			get {
-				return GetBooleanSafe("allowToDate");
+				return this.GetBooleanSafe("allowToDate");
 			}
 			set {
-				SetBoolean("allowToDate", value);
+				this.SetBoolean("allowToDate", value);
 			}
 		}
 
@@ -102,10 +102,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// <value>The default value is <c>false</c>.</value>
 		public bool AllowToTime {
 			get {
-				return GetBooleanSafe("allowToTime");
+				return this.GetBooleanSafe("allowToTime");
 			}
 			set {
-				SetBoolean("allowToTime", value);
+				this.SetBoolean("allowToTime", value);
 			}
 		}
 
@@ -115,10 +115,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// <value>The default value is <c>false</c>.</value>
 		public bool AllowNextWorkday {
 			get {
-				return GetBooleanSafe("allowNextWorkday");
+				return this.GetBooleanSafe("allowNextWorkday");
 			}
 			set {
-				SetBoolean("allowNextWorkday", value);
+				this.SetBoolean("allowNextWorkday", value);
 			}
 		}
 
@@ -183,10 +183,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// </summary>
 		public bool AllowUntilFurtherNotice {
 			get {
-				return GetBooleanSafe("allowUntilFurtherNotice");
+				return this.GetBooleanSafe("allowUntilFurtherNotice");
 			}
 			set {
-				SetBoolean("allowUntilFurtherNotice", value);
+				this.SetBoolean("allowUntilFurtherNotice", value);
 			}
 		}
 
@@ -205,7 +205,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		[WPToken.DataObject(NAME, 3)]
 		public DataObjectReference CallProfile {
 			get {
-				return GetDataObjectReferenceSafe("callProfile");
+				return this.GetDataObjectReferenceSafe("callProfile");
 			}
 		}
 
@@ -215,10 +215,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// <value>The default value is <c>false</c>.</value>
 		public bool DefaultNextWorkday {
 			get {
-				return GetBooleanSafe("defaultNextWorkday");
+				return this.GetBooleanSafe("defaultNextWorkday");
 			}
 			set {
-				SetBoolean("defaultNextWorkday", value);
+				this.SetBoolean("defaultNextWorkday", value);
 			}
 		}
 
@@ -228,10 +228,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// <value>The default value is <see cref="TimeSpan.Zero"/>.</value>
 		public TimeSpan DefaultRelativeTime {
 			get {
-				return GetTimeSpanSafe("defaultRelativeTime");
+				return this.GetTimeSpanSafe("defaultRelativeTime");
 			}
 			set {
-				SetTimeSpan("defaultRelativeTime", value);
+				this.SetTimeSpan("defaultRelativeTime", value);
 			}
 		}
 
@@ -241,10 +241,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// <value>The default value is <c>false</c>.</value>
 		public bool DefaultUntilFurtherNotice {
 			get {
-				return GetBooleanSafe("defaultUntilFurtherNotice");
+				return this.GetBooleanSafe("defaultUntilFurtherNotice");
 			}
 			set {
-				SetBoolean("defaultUntilFurtherNotice", value);
+				this.SetBoolean("defaultUntilFurtherNotice", value);
 			}
 		}
 
@@ -254,7 +254,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		[WPToken.DataObject(NAME, 2)]
 		public DeviceClassForwardingKind DeviceForwardingClass {
 			get {
-				return GetEnumSafe<DeviceClassForwardingKind>(
+				return this.GetEnumSafe<DeviceClassForwardingKind>(
 					"deviceForwarding",
 					DeviceClassForwardingKind.All,
 					DeviceClassForwardingKind.URI
@@ -268,7 +268,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		[WPToken.DataObject(NAME, 2)]
 		public Uri DeviceForwardingUri {
 			get {
-				return GetUriSafe("deviceForwarding");
+				return this.GetUriSafe("deviceForwarding");
 			}
 		}
 
@@ -279,10 +279,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		public int PABXCode {
 			get {
 				// A missing or unreadable value reads as 0.
-				return GetInt32Safe("legacyPabxCode", 0);
+				return this.GetInt32Safe("legacyPabxCode", 0);
 			}
 			set {
-				SetInt32("legacyPabxCode", value);
+				this.SetInt32("legacyPabxCode", value);
 			}
 		}
 
@@ -294,10 +294,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 			get {
 				// Falls back to Busy when absent, unlike ActivityDataObject.Status, which falls
 				// back to Offline.
-				return GetEnumSafe("status", PresenceStatus.Busy, PresenceStatus.Offline);
+				return this.GetEnumSafe("status", PresenceStatus.Busy, PresenceStatus.Offline);
 			}
 			set {
-				SetEnum("status", value);
+				this.SetEnum("status", value);
 			}
 		}
 		#endregion

@@ -8,6 +8,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
 	{
 		Unspecific,
 		InstantMessaging,
-		Unknown
+		Unknown,
+		Mobile
 	}
 }

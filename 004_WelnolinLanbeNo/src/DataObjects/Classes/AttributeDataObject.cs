@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Welnolin.LanbeNo.DataObjects.Classes.Extensibility;
 
 namespace Welnolin.LanbeNo.DataObjects.Classes
 {

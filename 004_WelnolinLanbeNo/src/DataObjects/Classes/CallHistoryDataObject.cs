@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-using Welnolin.LanbeNo.Calls;
 using Welnolin.LanbeNo.Presence;
 using Welnolin.LanbeNo.Security;
 
@@ -51,7 +50,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		[WPToken.DataObject(NAME, 3)]
 		public DataObjectReference AnsweredBy {
 			get {
-				return GetDataObjectReferenceSafe("answeredBy");
+				return this.GetDataObjectReferenceSafe("answeredBy");
 			}
 		}
 
@@ -71,7 +70,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// </summary>
 		public CallHistoryType CallType {
 			get {
-				return GetEnumSafe(
+				return this.GetEnumSafe(
 					"callType",
 					CallHistoryType.InboundCall,
 					CallHistoryType.InboundCall
@@ -101,7 +100,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 						return CallHistoryCause.Activity;
 					}
 
-					return GetEnumSafe(
+					return this.GetEnumSafe(
 						"ivrCause",
 						CallHistoryCause.Unknown,
 						CallHistoryCause.Unknown
@@ -117,7 +116,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// </summary>
 		public DataObjectReference CompletaryDataObjectReference {
 			get {
-				return GetDataObjectReferenceSafe("completaryDataObjectReference");
+				return this.GetDataObjectReferenceSafe("completaryDataObjectReference");
 			}
 		}
 
@@ -135,7 +134,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// </summary>
 		public DataObjectReference DataObjectReference {
 			get {
-				return GetDataObjectReferenceSafe("dataObjectReference");
+				return this.GetDataObjectReferenceSafe("dataObjectReference");
 			}
 		}
 
@@ -144,7 +143,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// </summary>
 		public DateTime DateCreatedUtc {
 			get {
-				DateTime? dt = GetDateTimeUtcSafe("dateCreatedUtc");
+				DateTime? dt = this.GetDateTimeUtcSafe("dateCreatedUtc");
 				return dt.HasValue ? dt.Value : DateTime.MinValue;
 			}
 		}
@@ -155,7 +154,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		public TimeSpan Duration {
 			get {
 				// The attribute counts whole seconds, e.g. 90 gives 00:01:30.
-				return TimeSpan.FromSeconds(GetInt32Safe("durationSeconds"));
+				return TimeSpan.FromSeconds(this.GetInt32Safe("durationSeconds"));
 			}
 		}
 
@@ -224,7 +223,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// <value>This property may return <c>null</c>.</value>
 		public DataObjectReference Message {
 			get {
-				return GetDataObjectReferenceSafe("message");
+				return this.GetDataObjectReferenceSafe("message");
 			}
 		}
 
@@ -244,7 +243,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// <value>This property may return <c>null</c>.</value>
 		public DataObjectReference TaggedBy {
 			get {
-				return GetDataObjectReferenceSafe("taggedBy");
+				return this.GetDataObjectReferenceSafe("taggedBy");
 			}
 		}
 
@@ -253,7 +252,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// </summary>
 		public TimeSpan WaitTime {
 			get {
-				return TimeSpan.FromSeconds(GetInt32Safe("waitTimeSeconds"));
+				return TimeSpan.FromSeconds(this.GetInt32Safe("waitTimeSeconds"));
 			}
 		}
 

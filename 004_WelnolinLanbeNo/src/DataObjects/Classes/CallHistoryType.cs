@@ -18,7 +18,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
 		/// <summary>
 		/// The call was an IVR call.
 		/// </summary>
-		[dt::TODO("should it be like this?")]
+		[TODO("should it be like this?")]
 		IvrCall = 1,
 		/// <summary>
 		/// The call was an outbound call.

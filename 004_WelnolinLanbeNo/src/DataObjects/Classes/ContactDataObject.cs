@@ -288,10 +288,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		public DataObjectReference User {
 			get {
 				// The reference attribute key is the user class name itself, not "buddy".
-				return GetDataObjectReferenceSafe(UserDataObject.NAME);
+				return this.GetDataObjectReferenceSafe(UserDataObject.NAME);
 			}
 			set {
-				SetDataObjectReference(UserDataObject.NAME, value, false);
+				this.SetDataObjectReference(UserDataObject.NAME, value, false);
 			}
 		}
 		#endregion

@@ -110,7 +110,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
         {
             get
             {
-                return GetDateTimeUtcSafe("dateForwardedUtc");
+                return this.GetDateTimeUtcSafe("dateForwardedUtc");
             }
         }
 
@@ -126,7 +126,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
         {
             get
             {
-                return GetDataObjectReferenceSafe("forwardedFrom");
+                return this.GetDataObjectReferenceSafe("forwardedFrom");
             }
         }
 
@@ -181,7 +181,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
         {
             get
             {
-                return GetUriSafe("location");
+                return this.GetUriSafe("location");
             }
         }
 
@@ -219,7 +219,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
         {
             get
             {
-                return GetDataObjectReferenceSafe("related");
+                return this.GetDataObjectReferenceSafe("related");
             }
         }
 
@@ -236,7 +236,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
         {
             get
             {
-                return GetInt32Safe("transcriptLCID", 0);
+                return this.GetInt32Safe("transcriptLCID", 0);
             }
         }
 
@@ -264,7 +264,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
 
         public Task<WPResult> ForwardAsync(DataObjectReference reference)
         {
-            return InvokeAttributeAsyncVoid("fnForward", reference);
+            return this.InvokeAttributeAsyncVoid("fnForward", reference);
         }
 
         [WPToken.DataObjectAttribute(NAME, 4)]

@@ -1,5 +1,4 @@
 using System;
-using Welnolin.LanbeNo.DataObjects.Classes.Extensibility;
 
 namespace Welnolin.LanbeNo.DataObjects.Classes
 {

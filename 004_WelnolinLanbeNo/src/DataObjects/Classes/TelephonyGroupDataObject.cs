@@ -5,7 +5,6 @@ using System.IO;
 using System.Xml;
 using Welnolin.LanbeNo.Presence;
 using Welnolin.LanbeNo.Telephony;
-using Welnolin.LanbeNo.Extensibility;
 
 namespace Welnolin.LanbeNo.DataObjects.Classes
 {

@@ -70,7 +70,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
                 else
                 {
                     // An invalid tag clears the language rather than storing bad text.
-                    SetAttributeString("lang", null, DataAttributeType.String);
+                    SetAttributeString("lang", (string)null, DataAttributeType.String);
                 }
             }
         }
@@ -170,7 +170,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
                                     }
                                     break;
                                 case deviceCall:
-                                    if (featureName == FeatureName.CallForwardingOnDeviceClass)
+                                    if (featureName == FeatureName.DeviceClassForwarding)
                                     {
                                         if (v[l - 1] == one)
                                         {

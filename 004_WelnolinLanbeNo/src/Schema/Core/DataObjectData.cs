@@ -81,7 +81,7 @@ namespace Welnolin.LanbeNo.Schema.Core {
 				if (attributes != null ) {
 					// An unknown class is not treated as an error here, so unrecognised objects
 					// drop out of the result instead of failing the whole query.
-					var dataObject = DataObject.CreateObject(cx, attributes, considerClassNotFoundAnError: false, _cx);
+					var dataObject = DataObject.CreateObject(cx, attributes, partial: false, _cx);
 					if (dataObject != null) {
 						result.Add(dataObject);
 					}//if

@@ -1,6 +1,5 @@
 using System;
 
-using Welnolin.Serial;
 
 namespace Welnolin.LanbeNo.Schema.REST
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
-using Welnolin.Serial;
 
 namespace Welnolin.LanbeNo.Schema.Sessions
 {

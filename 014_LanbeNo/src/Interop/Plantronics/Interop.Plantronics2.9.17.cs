@@ -45,7 +45,6 @@ namespace Interop.Plantronics
 	/// Managed event view of the callback interface above. The runtime connects to the COM source
 	/// through ICOMDeviceListenerEvents when a handler is added.
 	/// </summary>
-	[ComImport]
 	[ComEventInterface(typeof(ICOMDeviceListenerEvents), typeof(ICOMDeviceListenerEvents))]
 	[TypeIdentifier("69ED1B66-6D98-4C42-858E-7D8CB2728AB7", "Interop.Plantronics.ICOMDeviceListenerEvents_Event")]
 	public interface ICOMDeviceListenerEvents_Event
@@ -93,7 +92,6 @@ namespace Interop.Plantronics
 		void onPresenceChanged([MarshalAs(UnmanagedType.Interface)] COMMobilePresenceEventArgs args);
 	}
 
-	[ComImport]
 	[ComEventInterface(typeof(ICOMMobilePresenceEvents), typeof(ICOMMobilePresenceEvents))]
 	[TypeIdentifier("69ED1B66-6D98-4C42-858E-7D8CB2728AB7", "Interop.Plantronics.ICOMMobilePresenceEvents_Event")]
 	public interface ICOMMobilePresenceEvents_Event
@@ -151,7 +149,6 @@ namespace Interop.Plantronics
 	/// Managed event view of the session manager callbacks, wired the same way as the device
 	/// listener events.
 	/// </summary>
-	[ComImport]
 	[ComEventInterface(typeof(ICOMSessionManagerEvents), typeof(ICOMSessionManagerEvents))]
 	[TypeIdentifier("69ED1B66-6D98-4C42-858E-7D8CB2728AB7", "Interop.Plantronics.ICOMSessionManagerEvents_Event")]
 	public interface ICOMSessionManagerEvents_Event
@@ -166,4 +163,180 @@ namespace Interop.Plantronics
 
     [TypeIdentifier("69ED1B66-6D98-4C42-858E-7D8CB2728AB7", "Interop.Plantronics.ICOMSessionManagerEvents_onDeviceStateChangedEventHandler")]
     public delegate void ICOMSessionManagerEvents_onDeviceStateChangedEventHandler([In][MarshalAs(UnmanagedType.Interface)] COMStateDeviceEventArgs deviceEventArgs);
+
+	// There is no COM here: the remaining types of the type library are plain managed types with
+	// the members the plug-in uses; the classes behind them are in SessionManager.cs.
+
+	public interface ICOMCallEvents_Event
+	{
+		event ICOMCallEvents_onCallRequestedEventHandler onCallRequested;
+
+		event ICOMCallEvents_onCallStateChangedEventHandler onCallStateChanged;
+	}
+
+	public delegate void ICOMCallEvents_onCallRequestedEventHandler(COMCallRequestEventArgs callRequestedArgs);
+
+	public delegate void ICOMCallEvents_onCallStateChangedEventHandler(COMCallEventArgs callEventArgs);
+
+	public interface ICOMDeviceEvents_Event
+	{
+		event ICOMDeviceEvents_onDataReceivedEventHandler onDataReceived;
+
+		event ICOMDeviceEvents_onAudioStateChangedEventHandler onAudioStateChanged;
+
+		event ICOMDeviceEvents_onButtonPressedEventHandler onButtonPressed;
+
+		event ICOMDeviceEvents_onMuteStateChangedEventHandler onMuteStateChanged;
+	}
+
+	public delegate void ICOMDeviceEvents_onDataReceivedEventHandler(ref object report);
+
+	public delegate void ICOMDeviceEvents_onAudioStateChangedEventHandler(COMDeviceEventArgs args);
+
+	public delegate void ICOMDeviceEvents_onButtonPressedEventHandler(COMDeviceEventArgs args);
+
+	public delegate void ICOMDeviceEvents_onMuteStateChangedEventHandler(COMDeviceEventArgs args);
+
+	public interface ICOMDeviceEventsExt_Event
+	{
+		event ICOMDeviceEventsExt_onBatteryLevelChangedEventHandler onBatteryLevelChanged;
+
+		event ICOMDeviceEventsExt_onHeadsetStateChangedEventHandler onHeadsetStateChanged;
+	}
+
+	public delegate void ICOMDeviceEventsExt_onBatteryLevelChangedEventHandler(COMBatteryLevelEventArgs args);
+
+	public delegate void ICOMDeviceEventsExt_onHeadsetStateChangedEventHandler(COMHeadsetStateEventArgs args);
+
+	public interface ICOMBaseEvents_Event
+	{
+		event ICOMBaseEvents_onBaseEventReceivedEventHandler onBaseEventReceived;
+	}
+
+	public delegate void ICOMBaseEvents_onBaseEventReceivedEventHandler(COMBaseEventArgs args);
+
+	public class COMCallEventArgs
+	{
+		public COMCall call { get; set; }
+		public CallState CallState { get; set; }
+		public string DeviceEventKind { get; set; }
+		public string CallSource { get; set; }
+		public string CallerIdentity { get; set; }
+	}
+
+	public class COMCallRequestEventArgs
+	{
+		public COMContact contact { get; set; }
+	}
+
+	public class COMContact
+	{
+		public int Id { get; set; }
+		public string Name { get; set; }
+	}
+
+	public class COMStateDeviceEventArgs
+	{
+		public DeviceChangeState DeviceState { get; set; }
+	}
+
+	public class COMDeviceEventArgs
+	{
+		public string AudioState { get; set; }
+		public DeviceHeadsetButton ButtonPressed { get; set; }
+		public bool mute { get; set; }
+	}
+
+	public class COMDeviceListenerEventArgs
+	{
+		public COMDeviceEventType DeviceEventType { get; set; }
+		public DeviceHeadsetButton HeadsetButton { get; set; }
+		public string HeadsetStateChange { get; set; }
+		public DeviceBaseButton BaseButton { get; set; }
+		public string BaseStateChange { get; set; }
+		public string ATDStateChange { get; set; }
+		public int DialedKey { get; set; }
+	}
+
+	public class COMBaseEventArgs
+	{
+		public string EventType { get; set; }
+	}
+
+	public class COMBatteryLevelEventArgs
+	{
+		public int BatteryLevel { get; set; }
+	}
+
+	public class COMHeadsetStateEventArgs
+	{
+		public string HeadsetState { get; set; }
+	}
+
+	public class COMMobilePresenceEventArgs
+	{
+		public string MobileCallState { get; set; }
+	}
+
+	public enum CallState
+	{
+		CallState_Unknown,
+		CallState_Ringing,
+		CallState_Dialing,
+		CallState_InProgress,
+		CallState_OnHold,
+		CallState_Ended
+	}
+
+	public enum CallRingTone
+	{
+		RingTone_Unknown
+	}
+
+	public enum CallAudioRoute
+	{
+		AudioRoute_ToHeadset,
+		AudioRoute_ToSystem
+	}
+
+	public enum DeviceChangeState
+	{
+		DeviceState_Unknown,
+		DeviceState_Added,
+		DeviceState_Removed
+	}
+
+	public enum COMDeviceEventType
+	{
+		DeviceEventType_Unknown,
+		DeviceEventType_HeadsetButtonPressed,
+		DeviceEventType_HeadsetStateChanged,
+		DeviceEventType_BaseButtonPressed,
+		DeviceEventType_BaseStateChanged,
+		DeviceEventType_ATDStateChanged
+	}
+
+	public enum DeviceHeadsetButton
+	{
+		HeadsetButton_Unknown,
+		HeadsetButton_VolumeUp,
+		HeadsetButton_VolumeDown,
+		HeadsetButton_Mute,
+		HeadsetButton_Talk,
+		HeadsetButton_Flash
+	}
+
+	public enum DeviceBaseButton
+	{
+		BaseButton_Unknown,
+		BaseButton_DialPad
+	}
+
+	public enum FirmwareVersionType
+	{
+		VersionType_USBFirmware,
+		VersionType_BluetoothFirmware,
+		VersionType_BaseFirmware,
+		VersionType_RemoteFirmware
+	}
 }

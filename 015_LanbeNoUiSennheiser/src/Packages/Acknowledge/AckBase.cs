@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Welnolin.Contracts;
 using LanbeNo.Ui.Sennheiser.Definitions;
 using ReturnCode = LanbeNo.Ui.Sennheiser.Definitions.ReturnCode;
 

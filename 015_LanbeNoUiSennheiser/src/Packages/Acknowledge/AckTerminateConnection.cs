@@ -1,6 +1,5 @@
 using System.Diagnostics.Contracts;
 using System.Xml.Serialization;
-using Welnolin.Contracts;
 
 namespace LanbeNo.Ui.Sennheiser.Packages.Acknowledge
 {

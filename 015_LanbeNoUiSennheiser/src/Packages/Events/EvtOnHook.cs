@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Welnolin.Contracts;
 
 namespace LanbeNo.Ui.Sennheiser.Packages.Events
 {

@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Welnolin.Contracts;
 using LanbeNo.Ui.Sennheiser.Definitions;
 
 namespace LanbeNo.Ui.Sennheiser.Packages.Events

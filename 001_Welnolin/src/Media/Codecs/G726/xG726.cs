@@ -403,7 +403,8 @@ namespace Welnolin.Media.Codecs.G726
         /// <summary>
         /// Inverse of quantize: converts a log-domain table value plus y &gt;&gt; 2 back to a
         /// linear magnitude. Example: dqln 373, y 544 gives dl 509, dex 3, dqt 253, dq = 32384
-        /// &gt;&gt; 11 = 15.
+        /// &gt;&gt; 11 = 15. A negative result is the magnitude minus 0x8000 (sign and magnitude),
+        /// which callers read back with &amp; 0x3FFF or &amp; 0x7FFF.
         /// </summary>
         private static Int32 reconstruct(Int32 sign, Int32 dqln, Int32 y)
         {
@@ -434,8 +435,7 @@ namespace Welnolin.Media.Codecs.G726
             }
             else
             {
-                dq *= -1;
-                return dq;
+                return dq - 0x8000;
             }
         }
 
@@ -661,7 +661,7 @@ namespace Welnolin.Media.Codecs.G726
                 }
                 else
                 {
-                    s.dq[0] = -0x7C20;
+                    s.dq[0] = 32 - 0x400;
                 }
             }
             else
@@ -680,7 +680,7 @@ namespace Welnolin.Media.Codecs.G726
             }
 
             // The same float encoding for sr, shifting the previous value to sr[1]. -32768 is
-            // stored as -0x7C20.
+            // stored as a negative zero, 32 - 0x400.
             s.sr[1] = s.sr[0];
             if (sr == 0)
             {
@@ -712,8 +712,11 @@ namespace Welnolin.Media.Codecs.G726
             }
             else
             {
-                s.sr[0] = -0x7C20;
+                s.sr[0] = 32 - 0x400;
             }
+
+            s.pk[1] = s.pk[0];
+            s.pk[0] = pk0;
 
             // td is set only when there was no transition and a2 < -11776. It enables transition
             // detection on the next sample.
@@ -734,14 +737,14 @@ namespace Welnolin.Media.Codecs.G726
             dml = (Int32)dql;
             dml -= s.dms;
             dml >>= 5;
-            s.dms = dml;
+            s.dms += dml;
 
             dml = (Int32)s.dml;
             dms = (Int32)dql;
             dms <<= 2;
             dms -= dml;
             dms >>= 7;
-            s.dml = dms;
+            s.dml += dms;
 
             // A transition forces ap to 256 so step_size uses yu alone. The listed conditions move
             // ap 1/16 toward 512; otherwise it decays by 1/16 toward 0.

@@ -14,11 +14,10 @@ namespace Welnolin.Media.Codecs.G726
         #region Static (Read-Only) Data...
 
         static readonly PCMCodec ms_PCMCodec = new PCMCodec(
-            samplingRate: 8000,
+            sampleRate: 8000,
             bitsPerSample: 16,
             channels: 1,
-            isSigned: true,
-            isBigEndian: false);
+            le: true);
 
         #endregion
 

@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 
 namespace Welnolin.Media.Codecs.GSM
 {
-    using Welnolin.Numerics.ComponentModel;
 
     /// <summary>
     /// Fixed buffers make this an unsafe struct that holds its data inline. Per-subframe fields

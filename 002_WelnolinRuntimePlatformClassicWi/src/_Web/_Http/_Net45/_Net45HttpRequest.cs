@@ -46,7 +46,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Web._Http._Net45
             get { return m_method; }
         }
 
-        [Welnolin.TODO]
+        [TODO]
         public override int RequestTimeout
         {
             get { return 0; }

@@ -288,7 +288,7 @@ namespace LanbeNo.Ui.Plantronics
         #region onButtonPressed
 
         /// <summary>
-        /// The Talk button maps to Redial and Flash maps to AcceptCall.
+        /// The Talk button maps to RedialButton and Flash maps to AnswerButton.
         /// </summary>
         private void OnButtonPressed(COMDeviceEventArgs args)
         {
@@ -298,15 +298,15 @@ namespace LanbeNo.Ui.Plantronics
             switch (args.ButtonPressed)
             {
                 case DeviceHeadsetButton.HeadsetButton_Talk:
-                    SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.Redial));
+                    SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.RedialButton));
                     break;
                 case DeviceHeadsetButton.HeadsetButton_Flash:
-                    SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.AcceptCall));
+                    SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.AnswerButton));
                     break;
-                // Every other button, including ones that are not digits, becomes KeyedDigit. Its
+                // Every other button, including ones that are not digits, becomes Button. Its
                 // parameter is the enum member's name, or its number if the value is undefined.
                 default:
-                    SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.KeyedDigit, args.ButtonPressed.ToString()));
+                    SendHeadsetActionEvent(new HeadsetActionEventArgs(HeadsetAction.Button, args.ButtonPressed.ToString()));
                     break;
             }
         }
@@ -319,8 +319,8 @@ namespace LanbeNo.Ui.Plantronics
         {
             if (_log.IsVerboseEnabled)
                 _log.Verbose("DeviceEvents: mute state changed: " + args?.mute);
-            // A null args is reported as UnMute.
-            SendHeadsetActionEvent(new HeadsetActionEventArgs(((args != null) && args.mute) ? HeadsetAction.Mute : HeadsetAction.UnMute));
+            // A null args is reported as MuteDeactivated.
+            SendHeadsetActionEvent(new HeadsetActionEventArgs(((args != null) && args.mute) ? HeadsetAction.MuteActivated : HeadsetAction.MuteDeactivated));
         }
 
         #endregion

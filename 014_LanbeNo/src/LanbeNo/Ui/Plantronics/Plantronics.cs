@@ -4,13 +4,11 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Welnolin;
-using Welnolin.Extensions;
 using Welnolin.Threading;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
 using LanbeNo.Ui.Plantronics.Defenitions;
 using LanbeNo.Ui.Plantronics.Events;
-using Welnolin.Diagnostics;
 
 namespace LanbeNo.Ui.Plantronics
 {
@@ -140,18 +138,18 @@ namespace LanbeNo.Ui.Plantronics
 
 
         /// <summary>
-        /// The same health item is overwritten each time: true reports Failure and false reports
-        /// Health. The title is the same in both cases. This class only passes true. Only
+        /// The same health item is overwritten each time: true reports Error and false reports
+        /// Ok. The title is the same in both cases. This class only passes true. Only
         /// ClearDomain during cleanup removes the Failure.
         /// </summary>
         private void CommunicationWithHeadsetFailed(bool show)
         {
             const string title = "Timeout while communicating with Plantronics headset";
-            HealthStatus? state = HealthStatus.Health;
+            HealthStatus? state = HealthStatus.Ok;
 
             if (show)
             {
-                state = HealthStatus.Failure;
+                state = HealthStatus.Error;
             }
 
             var healthReport = new PlantronicsHealthReport(HeadsetConnectionTimeoutHealthItemId)
@@ -211,7 +209,7 @@ namespace LanbeNo.Ui.Plantronics
 
         /// <summary>
         /// A call id that is already recorded is left as it was. Its first remote details,
-        /// direction and state are kept. New entries start as Initiating.
+        /// direction and state are kept. New entries start as Proceeding.
         /// </summary>
         private void AddCallInfo(string callId, string remoteAddress, string remoteName, bool isInbound)
         {
@@ -221,7 +219,7 @@ namespace LanbeNo.Ui.Plantronics
                 var plantronicsId = PlantronicsIdFromCallId(callId);
                 callInfo = new HeadsetCallInfo(callId, plantronicsId, remoteAddress, remoteName, isInbound)
                 {
-                    CallState = WPSPCallState.Initiating
+                    CallState = WPSPCallState.Proceeding
                 };
                 _callInfo.Add(callId, callInfo);
             }
@@ -286,7 +284,7 @@ namespace LanbeNo.Ui.Plantronics
         /// Replays every remaining call to the call command so the headset matches _callInfo again.
         /// Each call is first announced as incoming or outgoing, and only then answered or held,
         /// then muted. A state sent before the call is announced would refer to a call the SDK does
-        /// not know. Calls still Initiating are only announced. Does nothing when the call command
+        /// not know. Calls still Proceeding are only announced. Does nothing when the call command
         /// is null or no calls are recorded.
         /// </summary>
         private void ReloadFromCallInfo()
@@ -322,7 +320,7 @@ namespace LanbeNo.Ui.Plantronics
                         case WPSPCallState.Connected:
                             AnsweredCallToCallCommand(callId);
                             break;
-                        case WPSPCallState.OnHold:
+                        case WPSPCallState.Held:
                             HoldCallToCallCommand(callId);
                             break;
                     }
@@ -356,8 +354,7 @@ namespace LanbeNo.Ui.Plantronics
         /// </summary>
         private Interop.Plantronics.COMCall GetCOMCall(string callId)
         {
-            var type = Type.GetTypeFromCLSID(new Guid("F8729099-4E9F-4135-A157-D6CADBECEA88"));
-            var call = (Interop.Plantronics.COMCall) Activator.CreateInstance(type);
+            var call = new Interop.Plantronics.COMCall();
             call.Id = PlantronicsIdFromCallId(callId);
             return call;
         }
@@ -739,8 +736,7 @@ namespace LanbeNo.Ui.Plantronics
 
             try
             {
-                var type = Type.GetTypeFromCLSID(new Guid("750B4A16-1338-4DB0-85BB-C6C89E4CB9AC"));
-                _sessionManager = (Interop.Plantronics.ICOMSessionManager)Activator.CreateInstance(type);
+                _sessionManager = new Interop.Plantronics.COMSessionManager();
                 if (_sessionManager == null)
                 {
                     if (_log.IsVerboseEnabled)
@@ -1152,7 +1148,7 @@ namespace LanbeNo.Ui.Plantronics
             {
                 MuteCallToCallCommand(callId, mute);
                 // Muting or unmuting always records the call as Connected, so muting a held call
-                // changes its recorded state from OnHold to Connected.
+                // changes its recorded state from Held to Connected.
                 UpdateCallInfoState(callId, WPSPCallState.Connected, mute);
                 VerboseLogCallManager();
                 muteState.Success = true;
@@ -1207,7 +1203,7 @@ namespace LanbeNo.Ui.Plantronics
             if (IsFunctional)
             {
                 HoldCallToCallCommand(callId);
-                UpdateCallInfoState(callId, WPSPCallState.OnHold);
+                UpdateCallInfoState(callId, WPSPCallState.Held);
                 VerboseLogCallManager();
                 holdCallState.Success = true;
             }

@@ -1,0 +1,113 @@
+namespace Welnolin
+{
+    /// <summary>
+    /// Result codes shared by every part. Names that mean the same outcome share one value, so
+    /// comparisons work whichever spelling a caller uses; Enum.TryParse accepts every name, which
+    /// lets a server's error cause be read directly.
+    /// </summary>
+    public enum ErrorCode
+    {
+        Success = 0,
+        None = Success,
+        NONE = Success,
+        NoError = Success,
+        Ok = Success,
+        OK = Success,
+        Succeeded = Success,
+
+        Unknown,
+        UnknownError = Unknown,
+        Runtime_Unknown = Unknown,
+
+        Failed,
+        Fail = Failed,
+        Failure = Failed,
+        GeneralError = Failed,
+        CommandFailed,
+
+        LocalInternalError,
+        InternalFailure = LocalInternalError,
+        Exception = LocalInternalError,
+        RemoteInternalError,
+        SERVER_FAILURE = RemoteInternalError,
+
+        Cancelled,
+        Task_Cancelled = Cancelled,
+        Aborted,
+
+        Timeout,
+        TimedOut = Timeout,
+        Net_Timeout = Timeout,
+        ServerTimeout,
+
+        NotImplemented,
+        NotSupported,
+        NoOperation,
+
+        BadRequest,
+        InvalidRequest = BadRequest,
+        INVALID_REQUEST = BadRequest,
+        BadInput,
+        Unauthorized,
+        AUTH_FAILURE = Unauthorized,
+        InvalidLogin = Unauthorized,
+        HostAuthentication,
+        Forbidden,
+        NotFound,
+        ObjectNotFound = NotFound,
+        WPRecordNotFound = NotFound,
+        MethodNotAllowed,
+        PreconditionFailed,
+        PolicyViolation,
+        LicenseViolation,
+        ChangeUserPassword,
+        ChangeUserPIN,
+        RetryLater,
+        BUSY,
+        ServerDown,
+        Rejected,
+
+        ConnectFailure,
+        ConnectFailed = ConnectFailure,
+        ConnectionFailed = ConnectFailure,
+        UnableToConnect = ConnectFailure,
+        Net_NoConnection = ConnectFailure,
+        Net_ConnectionRefused = ConnectFailure,
+        NotConnected,
+        ConnectionNotOpen = NotConnected,
+        ConnectionClosed,
+        ConnectClosed = ConnectionClosed,
+        Net_ConnectionClosed = ConnectionClosed,
+        ConnectionAlreadyClosed,
+        ConnectLost,
+        NetworkError,
+        Sending,
+        NameResolutionFailure,
+        InvalidHostName = NameResolutionFailure,
+        UnknownHost = NameResolutionFailure,
+        InvalidRemoteHost,
+        NegativeCacheMiss,
+        TrustFailure,
+        TlsHandshakeFailed,
+        SslAuthFailed = TlsHandshakeFailed,
+
+        ParseError,
+        UnsupportedData,
+        UnexpectedValue,
+        UnexpectedResult = UnexpectedValue,
+        UnexpectedCondition,
+        ContentLengthNotSpecified,
+        DownloadFailed,
+        NoData,
+        NotModified,
+        DataNotChanged = NotModified,
+
+        Disposed,
+        ObjectAlreadyDisposed = Disposed,
+        Uninitialized,
+        InvalidConfiguration,
+        InvocationTargetNotAvailable,
+        AttributeNotFunction,
+        Runtime_IndispensableResourceIsMissing,
+    }
+}

@@ -1,0 +1,8 @@
+namespace LanbeNo.Ui.Infrastructure
+{
+    public enum CallRecordingType
+    {
+        Voicemail,
+        Recording
+    }
+}

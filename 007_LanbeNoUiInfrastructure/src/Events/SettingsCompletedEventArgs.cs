@@ -1,0 +1,8 @@
+namespace LanbeNo.Ui.Infrastructure.Events
+{
+    using System;
+
+    public class SettingsCompletedEventArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,19 @@
+namespace LanbeNo.Ui.Infrastructure.Events
+{
+    using System;
+    using Welnolin.LanbeNo.DataObjects;
+    /// <summary>
+    /// The server object of a removed message.
+    /// </summary>
+    public class VoicemailRemovedEventArgs : EventArgs
+    {
+        public VoicemailRemovedEventArgs(DataObject dataObject)
+        {
+            DataObject = dataObject;
+        }
+
+        public DataObject DataObject { get; }
+
+        public string ObjectId => DataObject?.ObjectId;
+    }
+}

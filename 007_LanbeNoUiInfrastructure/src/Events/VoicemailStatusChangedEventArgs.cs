@@ -1,0 +1,14 @@
+namespace LanbeNo.Ui.Infrastructure.Events
+{
+    using System;
+
+    public class VoicemailStatusChangedEventArgs : EventArgs
+    {
+        public VoicemailStatusChangedEventArgs(IVoicemail message)
+        {
+            Message = message;
+        }
+
+        public IVoicemail Message { get; }
+    }
+}

@@ -1,0 +1,87 @@
+using System;
+using Microsoft.Win32;
+using Welnolin.IO;
+using Welnolin.Media;
+using Welnolin.Runtime.Platform.ClassicWindowsDesktop;
+using Xunit;
+
+namespace LanbeNo.Tests.Platform
+{
+    /// <summary>
+    /// The program's platform as App.OnStartup starts it, under Mono: the Windows-only calls of
+    /// the start fail and are logged, and the audio devices are CSCore's stand-ins.
+    /// </summary>
+    public class CWDPlatformTests
+    {
+        [Fact]
+        public void StartBuildsTheWasapiAndWaveOutDevices()
+        {
+            var platform = ProgramPlatform.Start();
+
+            Assert.IsType<CWDPlatform>(platform);
+            Assert.True(global::Welnolin.Platform.HasBeenInitialized);
+
+            var capture = platform.Media.GetDefaultMediaDevice(MediaDeviceKind.AudioCapture, MediaDeviceRole.Communications);
+            Assert.Equal(MediaDeviceKind.AudioCapture, capture.Kind);
+            Assert.Equal(MediaDeviceState.Active, capture.State);
+            Assert.Contains(platform.Media.GetMediaDevices(), d => d.DeviceId.StartsWith("WaveOut:") && d.Kind == MediaDeviceKind.AudioPlayback);
+        }
+
+        [Fact]
+        public void OpusRoundTripThroughTheCodecLookup()
+        {
+            var platform = ProgramPlatform.Start();
+            var codec = new AudioCodec("opus", 48000, 1, null);
+            const int samples = 960;
+            var pcm = MediaMemorySegment.Create(new byte[samples * 4], 0, samples * 4);
+            var packet = MediaMemorySegment.Create(new byte[1500], 0, 1500);
+            var output = MediaMemorySegment.Create(new byte[samples * 4], 0, samples * 4);
+
+            using (var encoder = platform.GetEncoder(codec))
+            using (var decoder = platform.GetDecoder(codec))
+            {
+                double inEnergy = 0, outEnergy = 0;
+                for (int frame = 0; frame < 10; frame++)
+                {
+                    for (int i = 0; i < samples; i++)
+                        pcm.Memory.Float[i] = (float)(0.5 * Math.Sin(2 * Math.PI * 440 * (frame * samples + i) / 48000.0));
+
+                    var length = encoder.Encode(pcm, packet);
+                    Assert.InRange(length, 1, 1500);
+                    Assert.Equal(samples * 4, decoder.Decode(packet.Create(length), output));
+                }
+
+                for (int i = 0; i < samples; i++)
+                {
+                    inEnergy += pcm.Memory.Float[i] * pcm.Memory.Float[i];
+                    outEnergy += output.Memory.Float[i] * output.Memory.Float[i];
+                }
+                Assert.InRange(outEnergy / inEnergy, 0.5, 1.5);
+            }
+        }
+
+        [Fact]
+        public void ConfigurationIsWrittenToTheRegistryAndReadBack()
+        {
+            var configuration = ProgramPlatform.Start().Configuration;
+            var key = "Test" + Guid.NewGuid().ToString("N");
+
+            configuration.Set(key, 42);
+            Assert.True(((ConfigurationStorage)configuration).WriteAsync().Result);
+            try
+            {
+                using (var registryKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Welnolin\Tests"))
+                    Assert.NotNull(registryKey.GetValue(key));
+
+                configuration.Reload();
+                Assert.True(configuration.TryGetValue(key, out int value));
+                Assert.Equal(42, value);
+            }
+            finally
+            {
+                configuration.Remove(key);
+                ((ConfigurationStorage)configuration).WriteAsync().Wait();
+            }
+        }
+    }
+}
