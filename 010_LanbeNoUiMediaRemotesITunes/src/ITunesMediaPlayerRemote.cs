@@ -19,7 +19,7 @@ namespace LanbeNo.Ui.Media.Remotes.ITunes
             // The logger is keyed by Name, so entries for this remote are grouped under "iTunes".
             _log = Platform.Current.GetLogWriter("MediaPlayerRemote")[Name];
             // Forcing the level to All makes every IsVerboseEnabled check below pass.
-            _log.Level = Log.LogLevel.All;
+            _log.Level = Welnolin.Log.LogLevel.All;
 
             if(_log.IsVerboseEnabled) _log.Verbose("Setup remote control.");
 

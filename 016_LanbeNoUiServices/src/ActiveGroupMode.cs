@@ -1,6 +1,4 @@
 using Welnolin;
-using Welnolin.LanbeNo.WpSql;
-using LanbeNo.Ui.Services.Properties;
 using Welnolin.LanbeNo;
 using Welnolin.LanbeNo.DataObjects;
 using Welnolin.LanbeNo.DataObjects.Classes;
@@ -15,10 +13,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using LanbeNo.Ui.Infrastructure;
-using LanbeNo.Ui.Infrastructure.Interfaces;
-using LanbeNo.Ui.Infrastructure.Messages;
-using LanbeNo.Ui.Infrastructure.Resources;
-using LanbeNo.Ui.Infrastructure.Runtime;
 
 namespace LanbeNo.Ui.Services
 {

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using LanbeNo.Ui.Infrastructure;
-using LanbeNo.Ui.Logging;
 
 using Welnolin;
 using Welnolin.LanbeNo;
@@ -16,7 +15,6 @@ using Welnolin.LanbeNo.Core;
 using Welnolin.LanbeNo.DataObjects;
 using Welnolin.LanbeNo.DataObjects.Classes;
 using Welnolin.LanbeNo.Monitoring;
-using Welnolin.LanbeNo.Services;
 
 #endregion
 

@@ -10,7 +10,6 @@ using Welnolin.LanbeNo.Monitoring;
 using Prism.Events;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
-using LanbeNo.Ui.Infrastructure.Logging;
 
 namespace LanbeNo.Ui.Services
 {

@@ -15,7 +15,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Welnolin;
-using Welnolin.LogLib;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
 using LanbeNo.Ui.Infrastructure.Results;

@@ -4,10 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using Welnolin;
-using Welnolin.LanbeNo.ClientService.ProxyWrapper;
 using Welnolin.LanbeNo.DataObjects;
 using Welnolin.LanbeNo.DataObjects.Classes;
-using Welnolin.LanbeNo.Freeway.Microsoft;
 using LanbeNo.Ui.Infrastructure;
 
 

@@ -922,7 +922,7 @@ namespace LanbeNo.Ui.Services
         /// <summary>
         /// SpeakerPhone shares the playback kind, and kinds not listed also fall back to playback.
         /// </summary>
-        private static Welnolin.Media.MediaDeviceKind LanbeNoDeviceKindToWelnolinDeviceKind(LanbeNo.Ui.Infrastructure.MediaDeviceKind deviceKind)
+        internal static Welnolin.Media.MediaDeviceKind LanbeNoDeviceKindToWelnolinDeviceKind(LanbeNo.Ui.Infrastructure.MediaDeviceKind deviceKind)
         {
             switch (deviceKind)
             {

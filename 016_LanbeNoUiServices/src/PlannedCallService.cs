@@ -11,7 +11,6 @@ using Welnolin.LanbeNo.DataObjects.Classes;
 using Newtonsoft.Json;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Helpers;
-using ILog = Welnolin.ILog;
 
 namespace LanbeNo.Ui.Services
 {

@@ -3,7 +3,6 @@ using Welnolin.LanbeNo;
 using Welnolin.LanbeNo.DataObjects;
 using Welnolin.LanbeNo.DataObjects.Classes;
 using Welnolin.LanbeNo.Monitoring;
-using dorrivio_wp ;
 using System;
 using System.Collections.Generic;
 using System.Linq;

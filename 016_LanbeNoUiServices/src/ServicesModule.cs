@@ -6,14 +6,6 @@ using Prism.Modularity;
 using Prism.Events;
 using Unity;
 using Unity.Lifetime;
-using Welnolin.LanbeNo.Messaging.Json;
-using Welnolin.LanbeNo.Json.Web;
-using Welnolin.LanbeNo.Json.Web.GetRoutes;
-using Welnolin.LanbeNo.Json.Web.GetMessages;
-using Welnolin.LanbeNo.Json.Web.GetActivities;
-using Welnolin.Json;
-using Welnolin.DirectorySearchTables;
-using Welnolin.Collections.Generic;
 using LanbeNo.Ui.Services.Outlook;
 
 namespace LanbeNo.Ui.Services

@@ -15,9 +15,6 @@ using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
 using LanbeNo.Ui.Infrastructure.Helpers;
 using LanbeNo.Ui.Infrastructure.Properties;
-using LanbeNo.UI.Services;
-using LanbeNo.Ui.Infrastructure.Implementation;
-using Welnolin.LanbeNo.Ucwa.Client;
 using Welnolin.LanbeNo.Presence;
 using System.Net.NetworkInformation;
 using System.Diagnostics;
@@ -25,10 +22,7 @@ using Welnolin;
 using Welnolin.LanbeNo;
 using Welnolin.LanbeNo.Softphone;
 using System.Reflection;
-using Welnolin.LanbeNo.WebAccess;
 using Welnolin.LanbeNo.Telephony;
-using Welnolin.LanbeNo.Teams;
-using Welnolin.LanbeNo.Conference;
 
 namespace LanbeNo.Ui.Services
 {

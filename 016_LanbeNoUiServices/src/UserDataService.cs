@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using Welnolin;
 using Welnolin.IO;
-using Welnolin.Threads;
 using Welnolin.Web;
 using Welnolin.LanbeNo;
 using Welnolin.LanbeNo.DataObjects;

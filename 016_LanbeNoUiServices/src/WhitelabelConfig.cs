@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Xml.Serialization;
 using Welnolin;
-using Welnolin.LogLib;
 using Welnolin.Web;
 using Prism.Ioc;
 using Prism.Regions;

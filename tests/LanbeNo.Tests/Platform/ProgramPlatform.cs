@@ -26,6 +26,8 @@ namespace LanbeNo.Tests.Platform
                     CWDPlatform.Initialize(new Settings());
                     global::Welnolin.Platform.Current.Configure();
                     ms_Platform = global::Welnolin.Platform.Current;
+                    // Close the platform (its logs and devices) with the test domain, before finalizers run.
+                    AppDomain.CurrentDomain.DomainUnload += (s, e) => ms_Platform.Dispose();
                 }
             }
             return ms_Platform;
