@@ -15,7 +15,9 @@ public enum FeatureName
 	/// <summary>
 	/// Feature allowing operators to be notified when calls are distributed by the ACD.
 	/// </summary>
-	NotifyGroupCall
+	NotifyGroupCall,
+
+	ForwardDeviceTypeTT = DeviceClassForwarding
 }
 
 }

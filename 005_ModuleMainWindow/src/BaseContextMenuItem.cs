@@ -234,7 +234,7 @@ namespace ModuleMainWindow
                     // A frozen ImageSource can be read from threads other than the one that
                     // created it.
                     imageSource.Freeze(); // Prevent cross-thread issues on other properties.
-                    NativeMethods.DeleteObject(hBitmap);
+                    Helpers.NativeMethods.DeleteObject(hBitmap);
 
                     imageImage = new Image {Source = imageSource};
                 }
@@ -263,7 +263,7 @@ namespace ModuleMainWindow
                             Int32Rect.Empty,
                             BitmapSizeOptions.FromWidthAndHeight(bitmap.Width, bitmap.Height));
 
-                    NativeMethods.DeleteObject(hBitmap);
+                    Helpers.NativeMethods.DeleteObject(hBitmap);
 
 
                     imageImage = new Image {Source = imageSource};

@@ -123,7 +123,7 @@ namespace ModuleMainWindow
 
                             // Runs only when the conversion succeeds; if it throws, the handle is
                             // not freed.
-                            NativeMethods.DeleteObject(hbitmap);
+                            Helpers.NativeMethods.DeleteObject(hbitmap);
                         }
 
                         var img = new Image {Source = wpfBitmap};

@@ -446,14 +446,14 @@ namespace ModuleMainWindow
                     Order = ++order,
                     Name = schedule.Description.AtmostOrEmpty(40),
                     Active = schedule.IsActiveSchedule,
-                    PABXCode = schedule.HaveActivityTemplate ? schedule.ActivityTemplate.PabxCode : null,
+                    PABXCode = schedule.HaveActivityTemplate ? schedule.ActivityTemplate.PabxCode : 0,
                     CallProfileId = schedule.CallProfile?.ObjectId,
                     RedirectNumber = schedule.RedirectNumber,
                     OpenTime = TryParseTime(schedule.StartTime),
                     CloseTime = TryParseTime(schedule.EndTime),
-                    Flags = (schedule.IsOpenDiversion == false ? Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.Closed : Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.Open)
-                            | (schedule.ForFixedDevices == false ? 0 : Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.FixedLineEnabled)
-                            | (schedule.ForMobileDevices == false ? 0 : Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.MobileEnabled)
+                    Flags = (schedule.IsOpenDiversion == false ? Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.Close : Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.Open)
+                            | (schedule.ForFixedDevices == false ? 0 : Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.FixedDevices)
+                            | (schedule.ForMobileDevices == false ? 0 : Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.MobileDevices)
                 };
 
                 var days = new List<Welnolin.LanbeNo.Core.WorkSchedule.Weekday>();
@@ -485,9 +485,9 @@ namespace ModuleMainWindow
                         RedirectNumber = ev.RedirectNumber,
                         FromTime = TryParseTime(ev.StartTime),
                         ToTime = TryParseTime(ev.EndTime),
-                        Flags = (ev.IsOpenDiversion == false ? Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.Closed : Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.Open)
-                            | (ev.ForFixedDevices == false ? 0 : Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.FixedLineEnabled)
-                            | (ev.ForMobileDevices == false ? 0 : Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.MobileEnabled)
+                        Flags = (ev.IsOpenDiversion == false ? Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.Close : Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.Open)
+                            | (ev.ForFixedDevices == false ? 0 : Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.FixedDevices)
+                            | (ev.ForMobileDevices == false ? 0 : Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.MobileDevices)
                     };
 
                     var evDays = new List<DayOfWeek>();
@@ -744,8 +744,8 @@ namespace ModuleMainWindow
                     StartTime = closed.FromTime.ToDateTime().ToShortTimeString(),
                     EndTime = closed.ToTime.ToDateTime().ToShortTimeString(),
                     IsOpenDiversion = closed.Flags.HasFlag(Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.Open),
-                    ForMobileDevices = closed.Flags.HasFlag(Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.MobileEnabled),
-                    ForFixedDevices = closed.Flags.HasFlag(Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.FixedLineEnabled)
+                    ForMobileDevices = closed.Flags.HasFlag(Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.MobileDevices),
+                    ForFixedDevices = closed.Flags.HasFlag(Welnolin.LanbeNo.Core.WorkSchedule.SchemaFlag.FixedDevices)
                 };
 
                 // A template not found by its code leaves the event's template unset.

@@ -19,7 +19,24 @@ namespace ModuleMainWindow
             int index);
 
         [DllImport("user32.dll", SetLastError = true)]
-        internal static extern bool GetCursorPos(out Point lpPoint);
+        internal static extern bool GetCursorPos(out POINT lpPoint);
+
+        [StructLayout(LayoutKind.Sequential)]
+        internal struct POINT
+        {
+            public int X;
+            public int Y;
+        }
+
+        /// <summary>
+        /// How a new call makes the call window flash: window and taskbar, taskbar only, or not.
+        /// </summary>
+        internal enum FlashModes
+        {
+            FlashAll,
+            FlashTrayOnly,
+            FlashDisabled
+        }
 
         const int GWL_STYLE = -16;
         const int WS_SYSMENU = 0x00080000;

@@ -15,8 +15,8 @@ namespace ModuleMainWindow
 
         public TaskAnswerCommand(
             ICallMethods callObject,
-            SPCallState activeCallPartState = SPCallState.Undefined,
-            SPCallDirection activeCallDirection = SPCallDirection.Undefined)
+            SPCallState activeCallPartState = SPCallState.Unknown,
+            SPCallDirection activeCallDirection = SPCallDirection.Unknown)
             : base(callObject, activeCallPartState, activeCallDirection)
         {
         }
@@ -24,7 +24,7 @@ namespace ModuleMainWindow
         public override bool CanExecute(object parameter)
         {
             // Requires a call object, an inbound direction and the local member state Connected;
-            // any Undefined value from the defaults disables it.
+            // any Unknown value from the defaults disables it.
             return _callObject != null &&
                    _activeCallDirection == SPCallDirection.Inbound &&
                    _activeCallLocalMemberCallState == SPCallState.Connected;

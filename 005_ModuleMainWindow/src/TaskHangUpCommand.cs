@@ -5,7 +5,7 @@ namespace ModuleMainWindow
 {
     /// <summary>
     /// Command that hangs up the call held by the base command while its local member state is
-    /// anything but Terminated.
+    /// anything but Disconnected.
     /// </summary>
     public class TaskHangUpCommand : TaskPhoneBaseCommand
     {
@@ -15,18 +15,18 @@ namespace ModuleMainWindow
 
         public TaskHangUpCommand(
             ICallMethods callObject,
-            SPCallState activeCallPartState = SPCallState.Undefined,
-            SPCallDirection activeCallDirection = SPCallDirection.Undefined)
+            SPCallState activeCallPartState = SPCallState.Unknown,
+            SPCallDirection activeCallDirection = SPCallDirection.Unknown)
             : base(callObject, activeCallPartState, activeCallDirection)
         {
         }
 
         public override bool CanExecute(object parameter)
         {
-            // An Undefined state still passes, so hang-up is offered as soon as a call object
+            // An Unknown state still passes, so hang-up is offered as soon as a call object
             // exists.
             return _callObject != null &&
-                   _activeCallLocalMemberCallState != SPCallState.Terminated;
+                   _activeCallLocalMemberCallState != SPCallState.Disconnected;
         }
 
         public override void Execute(object parameter)

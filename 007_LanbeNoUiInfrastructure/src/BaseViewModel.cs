@@ -67,7 +67,7 @@ namespace LanbeNo.Ui.Infrastructure
         /// </summary>
         public bool IsInitialized { get; protected set; }
 
-        public void Activate()
+        public void Activated()
         {
             if (IsActivated)
                 return;
@@ -76,7 +76,7 @@ namespace LanbeNo.Ui.Infrastructure
             OnActivated();
         }
 
-        public void Deactivate()
+        public void Deactivated()
         {
             if (!IsActivated)
                 return;
@@ -101,7 +101,7 @@ namespace LanbeNo.Ui.Infrastructure
                 OnModified();
         }
 
-        protected void SetModifiedIfInitialized()
+        public void SetModifiedIfInitialized()
         {
             if (IsInitialized)
                 SetModified();
@@ -120,6 +120,33 @@ namespace LanbeNo.Ui.Infrastructure
         {
             if (property.Body is MemberExpression member)
                 OnPropertyChanged(member.Member.Name);
+        }
+
+        protected static void RunOnUiThread(Action action, string caller = null) => LanbeNoObject.RunOnUiThread(action, caller);
+
+        protected static void RunOnUiThread<T>(Action<T> action, T arg, string caller = null) => LanbeNoObject.RunOnUiThread(action, arg, caller);
+
+        /// <summary>
+        /// Lists show the item with its compact template.
+        /// </summary>
+        public bool UseCompactLayout
+        {
+            get => _useCompactLayout;
+            set => Set(ref _useCompactLayout, value);
+        }
+
+        private bool _useCompactLayout;
+
+        /// <summary>
+        /// Set with forceNotify raises the change even when the value is the same.
+        /// </summary>
+        protected bool Set<T>(ref T field, T value, bool forceNotify, [CallerMemberName] string propertyName = null)
+        {
+            if (!forceNotify && EqualityComparer<T>.Default.Equals(field, value))
+                return false;
+            field = value;
+            OnPropertyChanged(propertyName);
+            return true;
         }
 
         protected bool Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)

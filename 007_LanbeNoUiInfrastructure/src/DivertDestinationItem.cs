@@ -12,6 +12,8 @@ namespace LanbeNo.Ui.Infrastructure
 
         public string Destination { get; set; }
 
+        public bool HaveDestination => !string.IsNullOrWhiteSpace(Destination);
+
         public override string ToString() => Title;
     }
 }

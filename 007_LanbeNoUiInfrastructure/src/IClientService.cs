@@ -146,7 +146,7 @@ namespace LanbeNo.Ui.Infrastructure
         #endregion
 
         void Shutdown();
-        void SendChat(string destination, string displayName);
+        void SendChat(string destination, string displayName = null);
         void SendEmail(string emailDestination);
         /// <summary>
         /// Returns a copy of the user list, so callers can enumerate it while the live list

@@ -32,7 +32,14 @@ namespace LanbeNo.Ui.Infrastructure
             MemberAddress = memberAddress;
         }
 
+        public GroupMemberRemovedEventArgs(IGroupMember groupMember) : this(groupMember?.Address)
+        {
+            GroupMember = groupMember;
+        }
+
         public string MemberAddress { get; }
+
+        public IGroupMember GroupMember { get; }
     }
 
 

@@ -12,7 +12,7 @@ namespace LanbeNo.Ui.Infrastructure
     /// A voicemail or call recording, with its status, history, transcript and the actions allowed
     /// on it.
     /// </summary>
-    public interface IRecording : ILanbeNoObject
+    public interface IRecording : ILanbeNoObject, IDisposable
     {
         event EventHandler<HistoryUpdatedEventArgs> HistoryUpdated;
 

@@ -35,6 +35,25 @@ namespace LanbeNo.Ui.Infrastructure
 
         protected void SetTitle(string title) => Title = title;
 
+        protected void SetSubtitle(string subtitle) => Subtitle = subtitle;
+
+        /// <summary>
+        /// The object this one belongs to, such as the user or group that holds it.
+        /// </summary>
+        public LanbeNoObject Owner { get; set; }
+
+        /// <summary>
+        /// Set that also logs the new value.
+        /// </summary>
+        protected bool Set<T>(ref T field, T value, string propertyName, LogWriter log)
+        {
+            if (!Set(ref field, value, propertyName))
+                return false;
+            if (log != null && log.IsVerboseEnabled)
+                log.Verbose($"{propertyName} => '{value}'");
+            return true;
+        }
+
         protected bool SetValue<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
             => Set(ref field, value, propertyName);
 

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows;
+using System.Windows.Threading;
 
 namespace LanbeNo.Ui.Infrastructure
 {
@@ -56,18 +58,40 @@ namespace LanbeNo.Ui.Infrastructure
             return true;
         }
 
+        /// <summary>
+        /// The application's dispatcher; null without an application, or where the WPF
+        /// assemblies are absent (as under Mono), so the work then runs at once.
+        /// </summary>
+        private static Dispatcher UiDispatcher
+        {
+            get
+            {
+                try
+                {
+                    return ApplicationDispatcher();
+                }
+                catch (FileNotFoundException)
+                {
+                    return null;
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Dispatcher ApplicationDispatcher() => Application.Current?.Dispatcher;
+
         public static bool IsCalledFromUiThread
         {
             get
             {
-                var dispatcher = Application.Current?.Dispatcher;
+                var dispatcher = UiDispatcher;
                 return dispatcher == null || dispatcher.CheckAccess();
             }
         }
 
         public static void RunOnUiThread(Action action, string caller = null)
         {
-            var dispatcher = Application.Current?.Dispatcher;
+            var dispatcher = UiDispatcher;
             if (dispatcher == null || dispatcher.CheckAccess())
                 action();
             else

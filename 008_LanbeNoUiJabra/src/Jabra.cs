@@ -401,8 +401,8 @@ namespace LanbeNo.Ui.Jabra
                 State = status,
             };
 
-            // Uses SetHealthState's default broadcast, unlike the range and battery items, which
-            // pass broadcastEvent: false.
+            // Uses SetHealthState's default notification, unlike the range and battery items, which
+            // pass displayNotification: false.
             _integrationContext?.HealthService.SetHealthState(
                 JabraHealthDomainId,
                 report);
@@ -427,7 +427,7 @@ namespace LanbeNo.Ui.Jabra
             _integrationContext?.HealthService.SetHealthState(
                 JabraHealthDomainId,
                 report,
-                broadcastEvent: false);
+                displayNotification: false);
         }
 
         /// <summary>
@@ -486,7 +486,7 @@ namespace LanbeNo.Ui.Jabra
                 _integrationContext?.HealthService.SetHealthState(
                     JabraHealthDomainId,
                     report,
-                    broadcastEvent: false);
+                    displayNotification: false);
             }
         }
 

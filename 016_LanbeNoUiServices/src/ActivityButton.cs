@@ -68,8 +68,8 @@ namespace LanbeNo.Ui.Services
 
             // Both flags are true only for Both. Any kind other than Fixed, Mobile or Both leaves
             // both false.
-            this._forFixedDevices = buttonObject.DeviceForwardingClass == DeviceClassForwardingKind.Fixed || buttonObject.DeviceForwardingClass == DeviceClassForwardingKind.Both;
-            this._forMobileDevices = buttonObject.DeviceForwardingClass == DeviceClassForwardingKind.Mobile || buttonObject.DeviceForwardingClass == DeviceClassForwardingKind.Both;
+            this._forFixedDevices = buttonObject.DeviceForwardingClass == DeviceClassForwardingKind.Fixed || buttonObject.DeviceForwardingClass == DeviceClassForwardingKind.All;
+            this._forMobileDevices = buttonObject.DeviceForwardingClass == DeviceClassForwardingKind.Mobile || buttonObject.DeviceForwardingClass == DeviceClassForwardingKind.All;
 
             // Fire-and-forget, so CallProfile may still be null when the constructor returns. It
             // becomes set later, and no change notification is raised when it does.
@@ -144,8 +144,8 @@ namespace LanbeNo.Ui.Services
                     this.Subject = dataObject.Subject;
                     break;
                 case "DeviceForwardingClass":
-                    this.ForFixedDevices = dataObject.DeviceForwardingClass == DeviceClassForwardingKind.Fixed || dataObject.DeviceForwardingClass == DeviceClassForwardingKind.Both;
-                    this.ForMobileDevices = dataObject.DeviceForwardingClass == DeviceClassForwardingKind.Mobile || dataObject.DeviceForwardingClass == DeviceClassForwardingKind.Both;
+                    this.ForFixedDevices = dataObject.DeviceForwardingClass == DeviceClassForwardingKind.Fixed || dataObject.DeviceForwardingClass == DeviceClassForwardingKind.All;
+                    this.ForMobileDevices = dataObject.DeviceForwardingClass == DeviceClassForwardingKind.Mobile || dataObject.DeviceForwardingClass == DeviceClassForwardingKind.All;
                     break;
                 case "CallProfile":
                     this.ResolveCallProfile();
@@ -366,7 +366,7 @@ namespace LanbeNo.Ui.Services
             {
                 var dataObject = this.DataObject;
                 // Creation rights are checked for the class name, not for this instance.
-                return dataObject != null && dataObject.ACL.CanCreate(ActivityButtonDataObject.ClassName);
+                return dataObject != null && dataObject.ACL.CanCreate(ActivityButtonDataObject.NAME);
             }
         }
 
@@ -402,7 +402,7 @@ namespace LanbeNo.Ui.Services
         {
             switch (buttonObject.Status)
             {
-                case PresenceStatus.Available:
+                case PresenceStatus.Online:
                     this.OpenPhone = true;
                     break;
                 case PresenceStatus.Busy:
@@ -535,7 +535,7 @@ namespace LanbeNo.Ui.Services
             // non-blank destination becomes a tel: URI; a blank one clears forwarding.
             if (openPhone)
             {
-                dataObject.Status = PresenceStatus.Available;
+                dataObject.Status = PresenceStatus.Online;
                 dataObject.RedirectNumber = null;
             }
             else
@@ -575,7 +575,7 @@ namespace LanbeNo.Ui.Services
 
             // If neither device flag is set, the forwarding class falls back to Fixed.
             if(forMobileDevices && forFixedDevices)
-                dataObject.DeviceForwardingClass = DeviceClassForwardingKind.Both;
+                dataObject.DeviceForwardingClass = DeviceClassForwardingKind.All;
             else if (forMobileDevices)
                 dataObject.DeviceForwardingClass = DeviceClassForwardingKind.Mobile;
             else

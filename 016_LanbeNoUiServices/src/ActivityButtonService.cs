@@ -92,7 +92,7 @@ namespace LanbeNo.Ui.Services
 
                 // The presence is set to Available when openPhone is true, otherwise to Away.
                 activityButton.Status = openPhone
-                    ? Welnolin.LanbeNo.Presence.PresenceStatus.Available
+                    ? Welnolin.LanbeNo.Presence.PresenceStatus.Online
                     : Welnolin.LanbeNo.Presence.PresenceStatus.Away;
                 // Blank or whitespace numbers mean no forwarding. Otherwise the number is sent as
                 // a tel: URI, for example "123" becomes tel:123.
@@ -104,15 +104,15 @@ namespace LanbeNo.Ui.Services
                 // When neither flag is set, forwarding falls back to fixed devices.
                 if (forFixedDevices && forMobileDevices)
                 {
-                    activityButton.DeviceForwardingClass = DeviceClassForwardingKind.ForAllDevices;
+                    activityButton.DeviceForwardingClass = DeviceClassForwardingKind.All;
                 }
                 else if (forMobileDevices)
                 {
-                    activityButton.DeviceForwardingClass = DeviceClassForwardingKind.ForMobileDevices;
+                    activityButton.DeviceForwardingClass = DeviceClassForwardingKind.Mobile;
                 }
                 else
                 {
-                    activityButton.DeviceForwardingClass = DeviceClassForwardingKind.ForFixedDevices;
+                    activityButton.DeviceForwardingClass = DeviceClassForwardingKind.Fixed;
                 }
 
                 // Only the concrete CallProfile type carries a data object. A null profile or any

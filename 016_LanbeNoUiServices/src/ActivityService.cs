@@ -582,7 +582,7 @@ namespace LanbeNo.Ui.Services
                 doActivity.ToDateTimeUtc = to?.ToUniversalTime();
             }
 
-            doActivity.Status = openPhone ? Welnolin.LanbeNo.Presence.PresenceStatus.Open : Welnolin.LanbeNo.Presence.PresenceStatus.Closed;
+            doActivity.Status = openPhone ? Welnolin.LanbeNo.Presence.PresenceStatus.Online : Welnolin.LanbeNo.Presence.PresenceStatus.Busy;
 
             // If neither device flag is set, forwarding falls back to Fixed.
             doActivity.DeviceForwardingClass = forMobileDevices && forFixedDevices ? DeviceClassForwardingKind.All :

@@ -599,7 +599,7 @@ namespace LanbeNo.Ui.Services
         /// </summary>
         private static string FormatCallableNumber(string remoteAddress)
         {
-            if (PhoneNumber.TryParse(remoteAddress.Cleanup(), out var number))
+            if (PhoneNumber.TryParse(PhoneNumberHelper.Cleanup(remoteAddress), out var number))
             {
                 return number?.ToString() ?? string.Empty;
             }

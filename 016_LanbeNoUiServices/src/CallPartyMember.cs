@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -964,7 +965,7 @@ namespace LanbeNo.Ui.Services
 
             try
             {
-                var captureDevice = softPhone.GetMediaDevice(Welnolin.Media.MediaDeviceKind.Capture);
+                var captureDevice = softPhone.CurrentAudioCaptureDevice;
                 if (captureDevice == null)
                 {
                     _logPlatform.Warn("Unable to retrieve the CurrentAudioCaptureDevice");
@@ -987,7 +988,7 @@ namespace LanbeNo.Ui.Services
 
             try
             {
-                var playbackDevice = softPhone.GetMediaDevice(Welnolin.Media.MediaDeviceKind.Playback);
+                var playbackDevice = softPhone.CurrentAudioPlaybackDevice;
                 if (playbackDevice == null)
                 {
                     _logPlatform.Warn("Unable to retrieve the CurrentAudioPlaybackDevice");
@@ -1001,7 +1002,7 @@ namespace LanbeNo.Ui.Services
                                                                           Interlocked.CompareExchange(
                                                                               ref _mediaPlayback, null,
                                                                               (MediaPlayback) ar);
-                                                                      }).ConfigureAwait(false);
+                                                                      }, null).ConfigureAwait(false);
                 _mediaPlayback = playback;
                 _logPlatform.Verbose("Now playing to playback device");
             }
@@ -1208,7 +1209,7 @@ namespace LanbeNo.Ui.Services
             {
                 try
                 {
-                    var verificationResult = await activeMember.VerifyEIDAsync(EIDProvider.SwedishEid, ssn).ConfigureAwait(true);
+                    var verificationResult = await activeMember.VerifyEIDAsync(EIDProvider.BankID, ssn).ConfigureAwait(true);
                     if (!verificationResult)
                     {
                         if (verificationResult.Code == ErrorCode.Timeout)

@@ -22,6 +22,7 @@ using LanbeNo.Ui.Infrastructure.Events;
 using LanbeNo.Ui.Infrastructure.Helpers;
 
 using Properties = LanbeNo.Ui.Infrastructure.Properties;
+using LanbeNo.Ui.Services.Calls;
 
 namespace LanbeNo.Ui.Services
 {
@@ -241,7 +242,7 @@ namespace LanbeNo.Ui.Services
             {
                 try
                 {                        
-                    var moveResult = await user.LineMonitor.MoveCallAsync(DeviceClass.Softphone);
+                    var moveResult = await user.LineMonitor.MoveCallAsync(DeviceClass.LanbeNo);
                     if(moveResult.Code != ErrorCode.Success)
                     {
                         var error = Properties.Resources.ErrorRetrievingCall;

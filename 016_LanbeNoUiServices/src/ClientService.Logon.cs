@@ -131,7 +131,7 @@ namespace LanbeNo.Ui.Services
         {
             if (!server.Contains("://"))
             {
-                var discovery = WPPlatform.CreateDiscovery(_log["Discovery"]);
+                var discovery = WPPlatform.CreateDiscovery(Platform.Current.GetLogWriter(LanbeNoPlatformSettings.Logs.Discovery));
                 try
                 {
                     var found = await discovery.DiscoverAsync(new WPDiscoveryOptions { FQDN = server, UserName = userName }, cancellationToken).SuppressContextFlow();
@@ -169,7 +169,7 @@ namespace LanbeNo.Ui.Services
             WPContext context;
             try
             {
-                context = WPPlatform.CreateContext(_log["Context"], settings);
+                context = WPPlatform.CreateContext(Platform.Current.GetLogWriter(LanbeNoPlatformSettings.Logs.Connection), settings);
             }
             catch (Exception ex)
             {
@@ -185,6 +185,9 @@ namespace LanbeNo.Ui.Services
                 return new LoginResult(ToStatusCode(open.Code), open.DetailedText, server);
             }
 
+            // Set before the session starts, so the services see the update notice and the
+            // objects the session start brings.
+            Context = context;
             var session = await context.Session.StartAsync(new WPSessionStartOptions(), cancellationToken).SuppressContextFlow();
             if (!session || session.Value == null)
             {
@@ -193,10 +196,10 @@ namespace LanbeNo.Ui.Services
                 if (code == ErrorCode.ChangeUserPassword || code == ErrorCode.ChangeUserPIN)
                 {
                     // The connection stays open for the mandatory change; the change view takes over.
-                    Context = context;
                     await RequestCredentialsChangeAsync(code == ErrorCode.ChangeUserPIN).SuppressContextFlow();
                     return new LoginResult(code == ErrorCode.ChangeUserPIN ? StatusCode.MustChangePIN : StatusCode.MustChangePassword, session.Result.DetailedText, server);
                 }
+                Context = null;
                 await context.Connection.CloseAsync().SuppressContextFlow();
                 context.Dispose();
                 return new LoginResult(session.Result ? StatusCode.UnableToStartSession : ToStatusCode(code), session.Result.DetailedText, server);
@@ -206,7 +209,6 @@ namespace LanbeNo.Ui.Services
             context.Connection.PropertyChanged += OnConnection_PropertyChanged;
             context.Core.SystemStatusChanged += OnServerSystemStatusChanged;
             session.Value.PropertyChanged += OnSession_PropertyChanged;
-            Context = context;
             return new LoginResult(server);
         }
 
@@ -260,13 +262,20 @@ namespace LanbeNo.Ui.Services
             UserAttributes = attributes ? attributes.Value.Select(a => a.AsAttribute()).Where(a => a != null).ToList() : null;
 
             var identity = session.IdentityDataObject;
-            if (identity != null)
+            try
             {
-                var user = AddUser(new User(identity, UserPrimaryFunction.None, true));
-                CurrentUser = user;
-                user.StartMonitoring();
-                foreach (var service in UserServices(user))
-                    StartService(service);
+                if (identity != null)
+                {
+                    var user = AddUser(CreateUser(identity, true));
+                    CurrentUser = user;
+                    user.StartMonitoring();
+                    foreach (var service in UserServices(user))
+                        StartService(service);
+                }
+            }
+            catch (Exception ex)
+            {
+                _log.Error($"Unable to load the user {identity?.ObjectId}", ex);
             }
             foreach (var service in ClientServices())
                 StartService(service);
@@ -277,13 +286,28 @@ namespace LanbeNo.Ui.Services
                 softphone.LineCreated += OnSoftphoneLineCreated;
                 foreach (var line in softphone.Lines)
                     OnSoftphoneLineCreated(line);
-                ((MediaDeviceManager)MediaDeviceManager).SetSoftphone(softphone);
+                (MediaDeviceManager as MediaDeviceManager)?.SetSoftphone(softphone);
             }
 
             OnlineState = OnlineState.Online;
-            HeadsetService.LoggedOn();
-            SoundManager.Play(ApplicationSound.Login);
+            HeadsetService?.LoggedOn();
+            PlaySound(ApplicationSound.Login);
             UsersLoaded?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// A sound that cannot play must not stop the logon or log off.
+        /// </summary>
+        private void PlaySound(ApplicationSound sound)
+        {
+            try
+            {
+                SoundManager?.Play(sound);
+            }
+            catch (Exception ex)
+            {
+                _log.Warn($"Unable to play {sound}", ex);
+            }
         }
 
         private void StartService(ILanbeNoService service)
@@ -421,8 +445,8 @@ namespace LanbeNo.Ui.Services
                 foreach (var line in softphone.Lines)
                     line.PropertyChanged -= OnSoftphoneLine_PropertyChanged;
             }
-            ((MediaDeviceManager)MediaDeviceManager).StopSoftphone();
-            HeadsetService.LoggedOff();
+            (MediaDeviceManager as MediaDeviceManager)?.StopSoftphone();
+            HeadsetService?.LoggedOff();
 
             context.ContextError -= OnContextError;
             context.Connection.PropertyChanged -= OnConnection_PropertyChanged;
@@ -448,7 +472,7 @@ namespace LanbeNo.Ui.Services
             UserAttributes = null;
             LineState = SPLineState.InvalidState;
             OnlineState = OnlineState.Offline;
-            SoundManager.Play(ApplicationSound.Logout);
+            PlaySound(ApplicationSound.Logout);
             SetLogonState(LogonState.LoggedOff);
         }
 
@@ -487,7 +511,7 @@ namespace LanbeNo.Ui.Services
             var settings = await DiscoverAsync(serverAddress?.Trim() ?? "", username, CancellationToken.None).SuppressContextFlow();
             if (settings.RemoteUri == null)
                 return new LanbeNoResult(StatusCode.UnknownServerAddress, "No server address");
-            using (var context = WPPlatform.CreateContext(_log["Reset"], settings))
+            using (var context = WPPlatform.CreateContext(Platform.Current.GetLogWriter(LanbeNoPlatformSettings.Logs.Connection)["Reset"], settings))
             {
                 var result = await context.Security.ResetAsync(SecurityIntent.UserPassword, username).SuppressContextFlow();
                 return result ? new LanbeNoResult() : new LanbeNoResult(ToStatusCode(result.Code), result.DetailedText);

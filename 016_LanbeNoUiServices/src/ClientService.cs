@@ -51,7 +51,7 @@ namespace LanbeNo.Ui.Services
 
         public ClientService(IEventAggregator eventAggregator, IMonitorService monitorService, IContactsProvider contactsProvider)
         {
-            _log = Platform.Current.GetLogWriter("LanbeNo")["ClientService"];
+            _log = Platform.Current.GetLogWriter(LanbeNoPlatformSettings.Logs.LanbeNo)["ClientService"];
             EventAggregator = eventAggregator ?? throw new ArgumentNullException(nameof(eventAggregator));
             MonitorService = monitorService ?? throw new ArgumentNullException(nameof(monitorService));
             OutlookContactsProvider = contactsProvider;
@@ -61,27 +61,27 @@ namespace LanbeNo.Ui.Services
             WebReader = Platform.Current.CreateWebReader();
             Configuration = new ClientServiceConfiguration();
             SoftphoneEnabled = LanbeNoSettings.GetSetting("Audio", "SoftphoneEnabled", true);
-            NotificationService = new NotificationService();
-            HealthService = new HealthService();
-            UserDataService = new UserDataService();
-            NameResolutionService = new NameResolutionService();
+            NotificationService = Create<INotificationService>(() => new NotificationService());
+            HealthService = Create<IHealthService>(() => new HealthService(NotificationService));
+            UserDataService = Create<IUserDataService>(() => new UserDataService());
+            NameResolutionService = Create<INameResolutionService>(() => new NameResolutionService());
             if (contactsProvider != null)
-                ContactService = new ContactService<IClientService>();
-            MediaDeviceManager = new MediaDeviceManager(this);
-            SoundManager = new SoundManager(MediaDeviceManager);
-            UpdateService = new UpdateService();
-            HeadsetService = new HeadsetService();
-            MediaplayerService = new RemoteMediaPlayerService();
-            ExternalWebSearchService = new ExternalWebSearchService();
-            WhitelabelService = new WhitelabelService<IClientService>();
-            BuddyService = new BuddyService<IClientService>();
-            PlannedCallsService = new PlannedCallService<IClientService>();
-            HotkeyService = new HotkeyService<IUser>();
-            ContentService = new ContentService();
+                ContactService = Create<IContactService>(() => new ContactService<IClientService>());
+            MediaDeviceManager = Create<IMediaDeviceManager>(() => new MediaDeviceManager(this));
+            SoundManager = Create<ISoundManager>(() => new SoundManager(MediaDeviceManager));
+            UpdateService = Create<IUpdateService>(() => new UpdateService());
+            HeadsetService = Create<IHeadsetService>(() => new HeadsetService());
+            MediaplayerService = Create<IRemoteMediaPlayerService>(() => new RemoteMediaPlayerService());
+            ExternalWebSearchService = Create<IExternalWebSearchService>(() => new ExternalWebSearchService());
+            WhitelabelService = Create<IWhitelabelService>(() => new WhitelabelService<IClientService>());
+            BuddyService = Create<IBuddyService>(() => new BuddyService<IClientService>());
+            PlannedCallsService = Create<IPlannedCallsService>(() => new PlannedCallService<IClientService>());
+            HotkeyService = Create<IHotkeyService>(() => new HotkeyService<IUser>());
+            ContentService = Create<IContentService>(() => new ContentService(this));
 
             try
             {
-                MediaDeviceManager.StartMediaMonitors();
+                (MediaDeviceManager as MediaDeviceManager)?.StartMediaMonitors();
             }
             catch (Exception ex)
             {
@@ -91,6 +91,24 @@ namespace LanbeNo.Ui.Services
             // Services that follow the day (activities, call history) listen for
             // DateChangedProperty; the date is checked once a minute.
             _dateTimer = new Timer(OnDateTimer, null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
+        }
+
+        /// <summary>
+        /// Builds one service; a service that cannot be built (its platform parts missing) is
+        /// logged and left out, so the others still work. T is the service's interface, so only
+        /// the factory names the class.
+        /// </summary>
+        private T Create<T>(Func<T> create) where T : class
+        {
+            try
+            {
+                return create();
+            }
+            catch (Exception ex)
+            {
+                _log.Error($"Unable to create {typeof(T).Name}", ex);
+                return null;
+            }
         }
 
         #region Properties
@@ -258,7 +276,7 @@ namespace LanbeNo.Ui.Services
                 _log.Warn($"GetUserWithObjectId({objectId}): {query.Result}");
                 return null;
             }
-            return AddUser(new User(query.Value.AsUser()));
+            return AddUser(CreateUser(query.Value.AsUser(), false));
         }
 
         /// <summary>
@@ -309,6 +327,11 @@ namespace LanbeNo.Ui.Services
             address = address.Trim();
             var colon = address.IndexOf(':');
             return colon >= 0 ? address.Substring(colon + 1) : address;
+        }
+
+        private static IUser CreateUser(UserDataObject dataObject, bool isIdentityUser)
+        {
+            return new User(dataObject, UserPrimaryFunction.None, isIdentityUser);
         }
 
         private IUser AddUser(IUser user)

@@ -25,6 +25,13 @@ namespace LanbeNo.Ui.Services
 		public event EventHandler<NameLookupProviderContactsLoadedEventArgs> ContactsLoaded;	
 		
 		private bool _disposed;
+		private bool _isInitialized;
+
+		public bool IsInitialized
+		{
+			get => _isInitialized;
+			private set { if (_isInitialized != value) { _isInitialized = value; OnPropertyChanged(); } }
+		}
 		private readonly ObservableCollection<ILanbeNoContact> _contacts = new ObservableCollection<ILanbeNoContact>();		
         private readonly IContactsProvider _outlookContactsProvider;
 

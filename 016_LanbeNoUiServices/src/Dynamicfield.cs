@@ -62,7 +62,7 @@ namespace LanbeNo.Ui.Services
 
             switch (attrObj.AttributeType)
             {
-                case DataAttributeType.Phonenumber:
+                case DataAttributeType.PhoneNumber:
                     // The value is only replaced when the cleaned number is dialable; otherwise
                     // the raw text is kept and DataType does not become tel.
                     var clean = PhoneNumberHelper.Cleanup(attribute.GetString(0));
@@ -75,7 +75,7 @@ namespace LanbeNo.Ui.Services
                     }
                     break;
 
-                case DataAttributeType.Email:
+                case DataAttributeType.MailAddress:
                     DataType = DynamicfieldDataType.EmailAddress;
                     break;
 
@@ -126,12 +126,12 @@ namespace LanbeNo.Ui.Services
         /// <summary>
         /// Returns true when a call can be made to the phonenumber of this instance
         /// </summary>
-        public bool AllowCall => _dataObject.AttributeType == DataAttributeType.Phonenumber && _valueIsPhonenumber;
+        public bool AllowCall => _dataObject.AttributeType == DataAttributeType.PhoneNumber && _valueIsPhonenumber;
 
         /// <summary>
         /// Returns true when a transfer can be made to the phonenumber of this instance
         /// </summary>
-        public bool AllowBlindTransfer => _dataObject.AttributeType == DataAttributeType.Phonenumber && _valueIsPhonenumber;
+        public bool AllowBlindTransfer => _dataObject.AttributeType == DataAttributeType.PhoneNumber && _valueIsPhonenumber;
 
         /// <summary>
         /// Returns true when the attribute is missing from the user data

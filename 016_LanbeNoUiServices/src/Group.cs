@@ -127,7 +127,7 @@ namespace LanbeNo.Ui.Services
 
             // The three permissions go to HasAccess as one combined mask. With no ACL, mode
             // changes are not allowed.
-            _allowModes = group.ACL?.HasAccess(TGroupPermission.Administrator | TGroupPermission.EditGroup | TGroupPermission.ChangeGroupMode) ?? false;
+            _allowModes = group.ACL?.HasAccess(TGroupPermission.Administrator | TGroupPermission.EditGroup | TGroupPermission.SetMode) ?? false;
 
             _availableModes = new SmartCollection<IGroupMode>(availableModes);
 
@@ -282,7 +282,7 @@ namespace LanbeNo.Ui.Services
         {
             // After Dispose _membership is null and modes become disallowed. This handler is only
             // attached when an ACL exists.
-            AllowModes = _membership?.ACL.HasAccess(TGroupPermission.Administrator | TGroupPermission.EditGroup | TGroupPermission.ChangeGroupMode) ?? false;
+            AllowModes = _membership?.ACL.HasAccess(TGroupPermission.Administrator | TGroupPermission.EditGroup | TGroupPermission.SetMode) ?? false;
         }
 
         private void OnAvailableModes_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)

@@ -35,8 +35,8 @@ namespace LanbeNo.Ui.Services
 			this.Title = !string.IsNullOrWhiteSpace(userTitle) ? userTitle : address;
 
 			_isLoggedOn = member.LoggedOn;
-			_canLogOn = member.ACL.HasAccess(TGroupPermission.LogOn);
-			_canLogOff = member.ACL.HasAccess(TGroupPermission.LogOff);
+			_canLogOn = member.ACL.HasAccess(TGroupPermission.Logon);
+			_canLogOff = member.ACL.HasAccess(TGroupPermission.Logoff);
 
 			member.PropertyChanged += OnMember_PropertyChanged;
 
@@ -92,7 +92,7 @@ namespace LanbeNo.Ui.Services
 				if (_canLogOn != value)
 				{
 					_canLogOn = value;
-					OnPropertyChanged("CanLogOn", this);
+					OnPropertyChanged("CanLogOn");
 				}
 			}
 		}
@@ -108,7 +108,7 @@ namespace LanbeNo.Ui.Services
 				if (_canLogOff != value)
 				{
 					_canLogOff = value;
-					OnPropertyChanged("CanLogOff", this);
+					OnPropertyChanged("CanLogOff");
 				}
 			}
 		}
@@ -130,7 +130,7 @@ namespace LanbeNo.Ui.Services
 				if (_isLoggedOn != value)
 				{
 					_isLoggedOn = value;
-					OnPropertyChanged("IsLoggedOn", this);
+					OnPropertyChanged("IsLoggedOn");
 				}
 			}
 		}
@@ -155,8 +155,8 @@ namespace LanbeNo.Ui.Services
 
 				// An ACL change can flip both rights at once, so both are recomputed.
 				case "ACL":
-					this.CanLogOn = member.ACL.HasAccess(TGroupPermission.LogOn);
-					this.CanLogOff = member.ACL.HasAccess(TGroupPermission.LogOff);
+					this.CanLogOn = member.ACL.HasAccess(TGroupPermission.Logon);
+					this.CanLogOff = member.ACL.HasAccess(TGroupPermission.Logoff);
 					break;
 			}
 

@@ -72,6 +72,7 @@ namespace LanbeNo.Ui.Services
                 new HeadsetAssemblyInfo("Kunado BusyLight SDK", "LanbeNo.Ui.KuandoBusyLight.dll", "LanbeNo.Ui.KuandoBusyLight.BusyLight"),
                 new HeadsetAssemblyInfo("Plantronics SDK", "LanbeNo.Ui.Plantronics.dll", "LanbeNo.Ui.Plantronics.Plantronics"),
                 new HeadsetAssemblyInfo("Sennheiser SDK", "LanbeNo.Ui.Sennheiser.dll", "LanbeNo.Ui.Sennheiser.Sennheiser"),
+                new HeadsetAssemblyInfo("Yealink SDK", "LanbeNo.Ui.Yealink.dll", "LanbeNo.Ui.Yealink.Yealink"),
             };
 
             // Read once, and true when the setting is absent; a change needs a new instance.

@@ -140,10 +140,11 @@ namespace LanbeNo.Ui.Services
                 }
 
                 var builder = new UriBuilder(textUri.Trim());
-                // Only the scheme is replaced. Host, port and path are kept as they were.
+                // Only the scheme is replaced, keeping plain or secure. Host, port and path are
+                // kept as they were.
                 if (Platform.Current.Supports(PlatformFeature.WebSocket) == false)
                 {
-                    builder.Scheme = "https";
+                    builder.Scheme = builder.Scheme == "ws" || builder.Scheme == "http" ? "http" : "https";
                 }
 
                 settings.RemoteUri = builder.Uri;

@@ -458,7 +458,7 @@ namespace LanbeNo.Ui.Services
                // No provider matched, so null is returned.
                if (nonEmptySearchResults.Any())
                {
-                   searchResult = nonEmptySearchResults.OrderBy(CompareResolutionItems).First();
+                   searchResult = nonEmptySearchResults.OrderBy(item => item, Comparer<ILanbeNoNameResolutionItem>.Create(CompareResolutionItems)).First();
                }
 
                return searchResult;

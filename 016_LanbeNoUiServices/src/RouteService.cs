@@ -275,12 +275,12 @@ namespace LanbeNo.Ui.Services
             // Loading is fire-and-forget, so the service reports its state change before the
             // routes have arrived.
             this.LoadRoutesAsync().Forget();
-            this.ClientService.ClientContext.SetServiceStateChanged(this);
+            ClientService.ClientContext.SetServiceStateChanged(this);
         }
 
         protected override void OnStopping()
         {
-            this.ClientService.ClientContext.SetServiceStateChanged(this);
+            ClientService.ClientContext.SetServiceStateChanged(this);
         }
 
         /// <summary>

@@ -61,7 +61,7 @@ namespace LanbeNo.Ui.Services
             Extension = string.IsNullOrWhiteSpace(extTitle) ? "" : extTitle;
             // Built from the raw value with null turned into empty, so the object exists even when
             // the group has no extension.
-            ExtensionObj = new Extension(extTitle ?? "", operateable: true);
+            ExtensionObj = new Extension(extTitle ?? "", isPrimary: true);
             
             IsLoggedOn = dataObject.Active;
 

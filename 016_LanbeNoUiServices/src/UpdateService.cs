@@ -64,7 +64,7 @@ namespace LanbeNo.Ui.Services
             _clientService.PropertyChanged += ClientService_PropertyChanged;
             _clientService.LineStateChanged += OnClientServiceLineStateChangedEvent;
             _logUpdate = Platform.Current.GetLogWriter("Update");
-            _logUpdate.Level = Log.LogLevel.All;
+            _logUpdate.Level = Welnolin.Log.LogLevel.All;
 
             _logUpdate.Info($"Starting version '{Assembly.GetEntryAssembly().GetName().Version}'.");
         }

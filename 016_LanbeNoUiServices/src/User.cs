@@ -848,7 +848,7 @@ namespace LanbeNo.Ui.Services
 
             // Without a running presence monitor the user is assumed to be Available. Only the
             // line state can then make them Limited.
-            var status = PresenceStatus.Available;
+            var status = PresenceStatus.Online;
             if (presence != null)
             {
                 if (presence.State == MonitorState.Running)
@@ -891,10 +891,10 @@ namespace LanbeNo.Ui.Services
             // Do not disturb counts as limited whatever the device state. Any presence other than
             // Available counts as limited only while the fixed devices are in service.
             bool haveCellProblems = 
-                   (deviceClass == DeviceClassState.Online && lineState != PresenceStatus.Available) 
+                   (deviceClass == DeviceClassState.Online && lineState != PresenceStatus.Online) 
                 || lineState == PresenceStatus.DoNotDisturb;
             
-            bool haveCellInUse = deviceClass == DeviceClassState.Online && lineState == PresenceStatus.Available;
+            bool haveCellInUse = deviceClass == DeviceClassState.Online && lineState == PresenceStatus.Online;
             bool haveTeamlineCall = lineStates == SPLineState.Connected;
             bool haveChatState = false;
             // A chat-app availability of do not disturb is treated as a call in progress and makes

@@ -214,11 +214,9 @@ namespace LanbeNo.Ui.Services
                     spc = ClientService.ClientContext.SoundManager.Prepare(
                         MediaDeviceKind.Headset,
                         fileName,
-                        startPaused: false,
-                        raiseProgressEvents: true,
                         progressCallback: OnPlayerProgressCallback,
                         propertyChangedCallback: OnPropertyChangedCallback,
-                        playbackPosition: Position);
+                        startPlayingFromPosition: Position);
 
                     if (spc != null)
                     {

@@ -3,7 +3,7 @@ namespace LanbeNo.Ui.Yealink
     /// <summary>
     /// Activating and Inactivating mark transitions between the two settled states.
     /// </summary>
-    public enum DeviceState { Activating, Active, Inactivating, Inactive }
+    public enum DeviceState { Activating, Active, Inactivating, Inactive, Unsupported }
 
     public class DeviceInfo
     {

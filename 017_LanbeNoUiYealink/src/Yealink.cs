@@ -657,7 +657,7 @@ namespace LanbeNo.Ui.Yealink
 
                     if (!TryGetActiveDevice(out var activeDevice)) return;
 
-                    if (activeDevice.State == DeviceState.Active) return;
+                    if (activeDevice.State != DeviceState.Active) return;
 
                     if (TryGetCallSafe(callId, out var call, false)) return;
 
@@ -737,7 +737,7 @@ namespace LanbeNo.Ui.Yealink
                 {
                     if (!TryGetActiveDevice(out var activeDevice)) return;
 
-                    if (activeDevice.State == DeviceState.Active) return;
+                    if (activeDevice.State != DeviceState.Active) return;
 
                     if (TryGetCallSafe(callId, out var call, false)) return;
 
@@ -802,7 +802,7 @@ namespace LanbeNo.Ui.Yealink
 
                     if (!TryGetActiveDevice(out var activeDevice)) return;
 
-                    if (activeDevice.State == DeviceState.Active) return;
+                    if (activeDevice.State != DeviceState.Active) return;
 
                     if (!TryGetCallSafe(callId, out var call, false)) return;
 
@@ -846,7 +846,7 @@ namespace LanbeNo.Ui.Yealink
                 {
                     if (!TryGetActiveDevice(out var activeDevice)) return;
 
-                    if (activeDevice.State == DeviceState.Active) return;
+                    if (activeDevice.State != DeviceState.Active) return;
 
                     if (!TryGetCallSafe(callId, out var call, false))
                     {
@@ -898,7 +898,7 @@ namespace LanbeNo.Ui.Yealink
                 {
                     if (!TryGetActiveDevice(out var activeDevice)) return;
 
-                    if (activeDevice.State == DeviceState.Active) return;
+                    if (activeDevice.State != DeviceState.Active) return;
 
                     if (!TryGetCallSafe(callId, out var call, false))
                     {
@@ -945,7 +945,7 @@ namespace LanbeNo.Ui.Yealink
                 {
                     if (!TryGetActiveDevice(out var activeDevice)) return;
 
-                    if (activeDevice.State == DeviceState.Active) return;
+                    if (activeDevice.State != DeviceState.Active) return;
 
                     if (!TryGetCallSafe(callId, out var call, false))
                     {
@@ -1002,7 +1002,7 @@ namespace LanbeNo.Ui.Yealink
                 {
                     if (!TryGetActiveDevice(out var activeDevice)) return;
 
-                    if (activeDevice.State == DeviceState.Active) return;
+                    if (activeDevice.State != DeviceState.Active) return;
 
                     if (!TryGetCallSafe(callId, out var call, false)) return;
 
@@ -1109,7 +1109,7 @@ namespace LanbeNo.Ui.Yealink
                 {
                     if (!TryGetActiveDevice(out var activeDevice)) return;
 
-                    if (activeDevice.State == DeviceState.Active) return;
+                    if (activeDevice.State != DeviceState.Active) return;
 
                     var returnCode = activeDevice.Device.SetRing(true);
                     LogResult("Start ringing", returnCode);
@@ -1144,7 +1144,7 @@ namespace LanbeNo.Ui.Yealink
                 {
                     if (!TryGetActiveDevice(out var activeDevice)) return;
 
-                    if (activeDevice.State == DeviceState.Active) return;
+                    if (activeDevice.State != DeviceState.Active) return;
 
                     var returnCode = activeDevice.Device.SetRing(false);
                     LogResult("Stop ringing", returnCode);

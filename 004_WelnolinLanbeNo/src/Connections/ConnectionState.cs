@@ -28,6 +28,10 @@ public enum ConnectionState
 	Reconnecting,
 
 	Failed,
+
+	New = Closed,
+
+	Connected = Open,
 }
 
 }

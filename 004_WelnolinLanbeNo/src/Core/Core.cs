@@ -45,6 +45,9 @@ namespace Welnolin.LanbeNo.Core
 		Executable			= 1,
 		MSI					= 2,
 		ZipFile				= 3,
+
+		Exe					= Executable,
+		Msi					= MSI,
 	}
 
 }

@@ -240,5 +240,21 @@ namespace Welnolin.LanbeNo.DataObjects
 
             @this.SetAttributeString(name, uri.ToString(), DataAttributeType.Uri);
         }
+
+        /// <summary>
+        /// A message data object that is not a call recording. A bare reference only tells the
+        /// class, so any message reference counts.
+        /// </summary>
+        public static bool IsMessageDataObject(this DataObjectReference @this)
+            => @this?.ObjectClass == Classes.MessageDataObject.NAME && GetMessageType(@this) != Classes.MessageType.CallRecording;
+
+        /// <summary>
+        /// A message data object holding a call recording; any message reference counts.
+        /// </summary>
+        public static bool IsRecordingDataObject(this DataObjectReference @this)
+            => @this?.ObjectClass == Classes.MessageDataObject.NAME && GetMessageType(@this) is Classes.MessageType.CallRecording or null;
+
+        private static Classes.MessageType? GetMessageType(DataObjectReference reference)
+            => (reference as DataObject)?.GetEnumSafe("messageType", Classes.MessageType.Unknown);
     }
 }

@@ -44,6 +44,9 @@ namespace Welnolin.LanbeNo.Monitoring
 		/// <summary>
 		/// Int32.MaxValue keeps Unknown clear of any values added later.
 		/// </summary>
-		Unknown = Int32.MaxValue
+		Unknown = Int32.MaxValue,
+
+		Active = Online,
+		Running = Online
 	}
 }

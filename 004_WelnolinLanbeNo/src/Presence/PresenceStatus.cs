@@ -18,6 +18,10 @@ using System.ComponentModel;
 			IdleOnline,
 			Unavailable,
 			Unknown,
-			Null
+			Null,
+			AvailableOnExtension,
+			BusyOnExtension,
+			AlwaysOnline,
+			AlwaysAvailable
 		}
 	}

@@ -13,6 +13,9 @@ namespace Welnolin.LanbeNo.Sessions
 		Active,
 		Destroyed,
 		PendingTermination,
-		Unknown
+		Unknown,
+		Invalid,
+
+		Idle = Init
 	}
 }

@@ -17,6 +17,9 @@ namespace Welnolin.LanbeNo.Softphone
 		/// <summary>
 		/// Unknown direction.
 		/// </summary>
-		Unknown
+		Unknown,
+
+		Unspecified = Unknown,
+		None = Unknown
 	}
 }

@@ -56,6 +56,13 @@ namespace Welnolin.LanbeNo.Softphone
 		/// <summary>
 		/// Cause user is not reachable.
 		/// </summary>
-		AddressIncomplete
+		AddressIncomplete,
+
+		Unspecified,
+		CalleeTerminatedCall,
+		Cancelled,
+		Busy = UserBusy,
+		UnallocatedNumber = NotFound,
+		Unreachable = NetworkUnreachable
 	}
 }

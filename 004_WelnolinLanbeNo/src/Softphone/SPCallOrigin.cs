@@ -19,6 +19,9 @@ namespace Welnolin.LanbeNo.Softphone
 		/// <summary>
 		/// Unknown call origin.
 		/// </summary>
-		Unknown = 2
+		Unknown = 2,
+
+		Incoming = Remote,
+		Outgoing = Local
 	}
 }

@@ -41,6 +41,21 @@ namespace Welnolin.LanbeNo.Softphone
 		/// <summary>
 		/// Unknown call state.
 		/// </summary>
-		Unknown
+		Unknown,
+
+		// States of the services' call model; the alerting ones are the server's states.
+		Incoming,
+		Ready,
+		Idle,
+		Lit,
+		DoNotDisturb,
+		CircuitBusy,
+		RemoteConferenceMember,
+		AwayFromPhone,
+		InboundAlerting = Ringing,
+		OutboundAlerting = NetworkReached,
+		OutboundCalling = Dialing,
+		Ringback = Proceeding,
+		RemotelyHeld = Held
 	}
 }

@@ -14,5 +14,8 @@ namespace Welnolin.LanbeNo.Softphone
 		Monitor		= 2,
 		Group		= 3,
 		Queue		= 4,
+
+		Default		= Softphone,
+		UserMonitor	= Monitor,
 	}
 }

@@ -14,6 +14,17 @@ namespace Welnolin.LanbeNo.Softphone
 		Busy,
 		OutOfService,
 		Error,
-		Unknown
+		Unknown,
+		Ringing,
+		Incoming,
+		Outgoing,
+		UnsupportedComm,
+		ReachedMaxCalls,
+
+		Idle = Online,
+		NotInUse = Online,
+		Connected = Busy,
+		UnReachable = OutOfService,
+		InvalidState = Unknown
 	}
 }

@@ -37,6 +37,13 @@ namespace Welnolin.LanbeNo.Softphone
 		MakeCallImpersonate	= 181,
 		[WPToken.Object("SPCallParty", 4)]
 		VerifyEID = 182,
-		Module_CallProfile_View = 190
+		Module_CallProfile_View = 190,
+
+		// Names the services use.
+		AllowMakeCall = MakeCall, AllowBlindTransfer = BlindTransfer, AllowHoldCall = HoldCall, AllowUnholdCall = UnholdCall,
+		AllowTransfer = Transfer, AllowPickCall = PickCall, AllowAcceptCall = AcceptCall, AllowAnswerCall = AnswerCall,
+		AllowDisconnectCall = DisconnectCall, AllowSendDtmf = SendDtmf, AllowHandoff = Handoff, AllowConference = Conference,
+		CreateConference = Conference, StartCallRecording = StartRecording, CallRecording = StartRecording,
+		MakeCall_AnonymousCallerId = MakeCallAnonymous, MakeCall_ImpersonatedCallerId = MakeCallImpersonate
 	}
 }

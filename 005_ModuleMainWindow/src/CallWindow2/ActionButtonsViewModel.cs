@@ -257,7 +257,7 @@ namespace ModuleMainWindow.CallWindow2
 
             // Turning the speaker on or off for an inbound call that is not yet active also
             // answers it, without whisper.
-            if (activeCall is { IsInbound: true } && activeCall.LocalMember?.CallState != SPCallState.Active)
+            if (activeCall is { IsInbound: true } && activeCall.LocalMember?.CallState != SPCallState.Connected)
             {
                 _activeMember?.Answer(null);
             }
@@ -272,7 +272,7 @@ namespace ModuleMainWindow.CallWindow2
                 // Priority order: suspend a member that is recording, otherwise resume a paused
                 // one, otherwise start one that failed or is inactive. Only the first match in
                 // each group is acted on.
-                var members = GetRecordingMembers(SPCallRecordingState.Recording);
+                var members = GetRecordingMembers(SPCallRecordingState.Active);
 
                 if (members.Any())
                 {
@@ -280,7 +280,7 @@ namespace ModuleMainWindow.CallWindow2
                     return ;
                 }
 
-                members = GetRecordingMembers(SPCallRecordingState.Paused);
+                members = GetRecordingMembers(SPCallRecordingState.Suspended);
                 if (members.Any())
                 {
                     await members.FirstOrDefault().ResumeRecordingAsync().ConfigureAwait(false);
@@ -291,7 +291,7 @@ namespace ModuleMainWindow.CallWindow2
                 members = GetRecordingMembers(SPCallRecordingState.StartFailed);
                 if (!members.Any())
                 {
-                    members = GetRecordingMembers(SPCallRecordingState.Inactive);
+                    members = GetRecordingMembers(SPCallRecordingState.None);
                 }
 
                 if (members.Any())
@@ -345,7 +345,7 @@ namespace ModuleMainWindow.CallWindow2
                             // The recording button is only updated while it is enabled; with no
                             // member the record bit is cleared just above, so the button keeps its
                             // current look.
-                            UpdateRecordingState(SPCallRecordingState.Inactive);
+                            UpdateRecordingState(SPCallRecordingState.None);
                         }
                     }
 
@@ -462,7 +462,7 @@ namespace ModuleMainWindow.CallWindow2
                 }
                 // The guard means only the transition into Active re-reads the recording state;
                 // other call state changes are ignored here.
-                case nameof(CallMemberViewModel.CallState) when member.CallState == SPCallState.Active:
+                case nameof(CallMemberViewModel.CallState) when member.CallState == SPCallState.Connected:
                 {
                     // while member is calling, this property will change to disable recording, but this is irrelevant and we can ignore this state change
                     UpdateRecordingState(member.RecordingState);
@@ -651,14 +651,14 @@ namespace ModuleMainWindow.CallWindow2
             var isRecording = false;
             switch (recordingState)
             {
-                case SPCallRecordingState.Recording:
+                case SPCallRecordingState.Active:
                 case SPCallRecordingState.InitStarted:
                 {
                     isRecording = true;
                     break;
                 }
-                case SPCallRecordingState.Inactive:
-                case SPCallRecordingState.Paused:
+                case SPCallRecordingState.None:
+                case SPCallRecordingState.Suspended:
                 case SPCallRecordingState.StartFailed:
                 {
                     isRecording = false;
@@ -666,14 +666,14 @@ namespace ModuleMainWindow.CallWindow2
                 }
                 case SPCallRecordingState.FinishStarted:
                     break;
-                case SPCallRecordingState.Finished:
+                case SPCallRecordingState.Stopped:
                     break;
                 default:
                     break;
             }
 
             // The title and selection only change while the button is enabled. States like
-            // FinishStarted, Finished or unknown values fall through with isRecording false, so an
+            // FinishStarted, Stopped or unknown values fall through with isRecording false, so an
             // enabled button then shows as not recording.
             if (RecordButtonViewModel is { } recordButton && recordButton.IsEnabled)
             {

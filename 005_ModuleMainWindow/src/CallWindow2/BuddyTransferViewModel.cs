@@ -2,8 +2,6 @@ using System;
 using System.ComponentModel;
 using Welnolin;
 using LanbeNo.Ui.Infrastructure;
-using ModuleMainWindow.Buddy2;
-using ModuleMainWindow.Menu;
 using Prism.Commands;
 
 namespace ModuleMainWindow.CallWindow2

@@ -8,16 +8,12 @@ namespace ModuleMainWindow.CallWindow2
     using System.Threading;
     using System.Threading.Tasks;
     using System.Windows.Media.Imaging;
-    using Client.DataService;
-    using DataServices;
     using Welnolin.LanbeNo.Softphone;
     using Welnolin.LanbeNo.Security;
     using Unity;
-    using Models;
     using Prism.Commands;
     using Prism.Mvvm;
     using LanbeNo.Ui.Infrastructure;
-    using LanbeNo.Ui.Services.Contracts;
     using Welnolin;
     using System.Drawing;
     using System.Collections.Generic;
@@ -152,7 +148,7 @@ namespace ModuleMainWindow.CallWindow2
             {
                 // `nameof` gives just the string "HaveMultipleMembers", which is compared with the
                 // property name the parent call raises.
-                case nameof(HaveMultipleMembers):
+                case nameof(CallViewModel.HaveMultipleMembers):
                     RefreshActionButtons();
                     break;
             }
@@ -574,7 +570,7 @@ namespace ModuleMainWindow.CallWindow2
         {
             get
             {
-                return RecordingState == SPCallRecordingState.Started;
+                return RecordingState == SPCallRecordingState.Active;
             }
         }
 
@@ -874,7 +870,7 @@ namespace ModuleMainWindow.CallWindow2
             var imageInstance = ContextMenuIconWrapper.Instance;
             switch (_callState)
             {
-                case SPCallState.Inbound:
+                case SPCallState.Ringing:
                     {
                         var yellow = ContextMenuIconWrapper.Instance[ContextMenuIconWrapper.IconIndex.Answer];
                         var displayName = Resources.CallPartyAnswerCall;
@@ -946,7 +942,7 @@ namespace ModuleMainWindow.CallWindow2
 
             switch (callState)
             {
-                case SPCallState.Inbound:
+                case SPCallState.Ringing:
                     if (isInboundCall)
                     {
                         if (Log.IsVerboseEnabled)

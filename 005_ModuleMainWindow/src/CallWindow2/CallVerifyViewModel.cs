@@ -16,7 +16,6 @@ using Welnolin.LanbeNo.Security;
 using Prism.Commands;
 using Prism.Regions;
 using LanbeNo.Ui.Infrastructure;
-using LanbeNo.Ui.Infrastructure.Prism;
 
 namespace ModuleMainWindow.CallWindow2
 {

@@ -190,7 +190,7 @@ namespace ModuleMainWindow.CallWindow2
             
             switch (e.PropertyName)
             {
-            case nameof(CallPartyBaseViewModel.IsHeld):
+            case nameof(CallMemberViewModel.IsHeld):
                 
                 // Marshalled because HeldMembers is bound to the view and the IsHeld change may be
                 // raised on any thread.
@@ -198,7 +198,7 @@ namespace ModuleMainWindow.CallWindow2
                 
                 break;
 
-            case nameof(CallPartyBaseViewModel.Duration):
+            case nameof(CallMemberViewModel.Duration):
                 
                 // update from member to displayed time
                 OnPropertyChanged(nameof(Duration));
@@ -263,13 +263,13 @@ namespace ModuleMainWindow.CallWindow2
             {
                 foreach (CallMemberViewModel member in Members)
                 {
-                    // Members whose call state is CancelAlerting or CancelAnsweringLocal do not
+                    // Members whose call state is Disconnected or Unknown do not
                     // count; any other state, including held, makes this true. An empty list gives
                     // false.
                     switch (member.CallState)
                     {
-                    case SPCallState.CancelAlerting:
-                    case SPCallState.CancelAnsweringLocal:
+                    case SPCallState.Disconnected:
+                    case SPCallState.Unknown:
                         continue;
                         
                     default:
@@ -484,12 +484,12 @@ namespace ModuleMainWindow.CallWindow2
             if (member != null)
                 return member;
 
-            member = GetMember(SPCallState.Alerting);
+            member = GetMember(SPCallState.Ringing);
 
             if (member != null)
                 return member;
 
-            member = GetMember(SPCallState.Holding);
+            member = GetMember(SPCallState.Held);
 
             if (member != null)
                 return member;

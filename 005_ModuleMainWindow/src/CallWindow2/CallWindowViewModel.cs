@@ -22,6 +22,8 @@ using LanbeNo.Ui.Infrastructure.Helpers;
 
 namespace ModuleMainWindow.CallWindow2
 {
+    using NativeMethods = LanbeNo.Ui.Infrastructure.Helpers.NativeMethods;
+
     /// <summary>
     /// View model for one call window. It holds the call whose id it was built with, tracks that
     /// call's remote members through CallsViewModel, switches the content panel between dialpad and
@@ -1264,7 +1266,7 @@ namespace ModuleMainWindow.CallWindow2
             subSection.Set(name, value);
             // The write starts without being awaited, so SaveSetting returns before the data
             // reaches storage.
-            configuration.WriteAsync();
+            ((ConfigurationStorage)configuration).WriteAsync();
 
             if (log.IsVerboseEnabled)
             {

@@ -112,11 +112,11 @@ namespace ModuleMainWindow.CallWindow2
             {
                 if (call != null)
                 {
-                    member = call.GetMember(SPCallState.spCallStateIncoming);
+                    member = call.GetMember(SPCallState.Incoming);
                     if (member != null)
                         break;
 
-                    member = call.GetMember(SPCallState.spCallStateRinging);
+                    member = call.GetMember(SPCallState.Ringing);
                     if (member != null)
                         break;
                 }

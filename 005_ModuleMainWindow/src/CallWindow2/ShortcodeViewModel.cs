@@ -4,7 +4,6 @@ using Welnolin;
 using Welnolin.CommonControls;
 
 using LanbeNo.Ui.Infrastructure;
-using LanbeNo.Ui.Infrastructure.Prism;
 
 namespace ModuleMainWindow.CallWindow2
 {

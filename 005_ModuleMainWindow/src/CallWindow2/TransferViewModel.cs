@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using Welnolin;
 using Prism.Commands;
-using ModuleMainWindow.Buddy2;
 using LanbeNo.Ui.Infrastructure;
 
 namespace ModuleMainWindow.CallWindow2

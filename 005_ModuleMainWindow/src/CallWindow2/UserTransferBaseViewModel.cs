@@ -1,9 +1,6 @@
 using Prism.Commands;
 using LanbeNo.Ui.Infrastructure;
-using ModuleMainWindow.SpyForm;
-using ModuleMainWindow.Menu;
 using Welnolin;
-using ModuleMainWindow.Buddy2;
 
 namespace ModuleMainWindow.CallWindow2
 {

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Media;
 using Welnolin;
 using Welnolin.LanbeNo.DataObjects.Classes;
-using ModuleMainWindow.History;
 using ModuleMainWindow.Properties;
 using ModuleMainWindow.Voicemail;
 using Prism.Commands;
@@ -78,14 +77,14 @@ namespace ModuleMainWindow.Groups
 			Color background = Gray;
 			switch( history.Type )
 			{
-				// The guarded cases must stay above the plain Received case, because a label
+				// The guarded cases must stay above the plain InboundCall case, because a label
 				// already handled by an earlier case cannot follow. Only missed received or
-				// deviated calls turn red. A missed Deviated call matches no case here and keeps
+				// deviated calls turn red. A missed Redirected call matches no case here and keeps
 				// the gray background with glyph "E".
-				case CallHistoryType.Received  when _missed:
-				case CallHistoryType.Deviated  when _missed: background = Red; break;
-				case CallHistoryType.Received: break;
-				case CallHistoryType.Placed:
+				case CallHistoryType.InboundCall  when _missed:
+				case CallHistoryType.Redirected  when _missed: background = Red; break;
+				case CallHistoryType.InboundCall: break;
+				case CallHistoryType.OutboundCall:
 					glyph = "R";
 					break;
 			}
@@ -702,7 +701,7 @@ namespace ModuleMainWindow.Groups
 
 				switch( _history.Type )
 				{
-					case CallHistoryType.Received:
+					case CallHistoryType.InboundCall:
 					{
 						var fromToolTip = _fromTooltip ?? ( _fromTooltip = new TooltipItemKeyValueViewModel( Resources.HistoryTooltipFrom ) );
 						fromToolTip.Value = GetRemoteAddressTooltipText( _history.RemoteName, _history.RemoteAddress );
@@ -720,14 +719,14 @@ namespace ModuleMainWindow.Groups
 
 						break;
 					}
-					case CallHistoryType.Placed:
+					case CallHistoryType.OutboundCall:
 					{
 						var toTooltip = _toTooltip ?? ( _toTooltip = new TooltipItemKeyValueViewModel( Resources.HistoryTooltipTo ) );
 						toTooltip.Value = GetRemoteAddressTooltipText( _history.RemoteName, _history.RemoteAddress );
 						tooltipItems.Add( toTooltip );
 						break;
 					}
-					case CallHistoryType.Deviated:
+					case CallHistoryType.Redirected:
 						break;
 				}
 
@@ -742,7 +741,7 @@ namespace ModuleMainWindow.Groups
 				tooltipItems.Add( tooltipStatus );
 
 				// duration
-				if( !_history.IsMissedCall || _history.Type == CallHistoryType.Deviated )
+				if( !_history.IsMissedCall || _history.Type == CallHistoryType.Redirected )
 				{
 					if( !string.IsNullOrEmpty( _history.FormattedDuration ) )
 					{
@@ -764,7 +763,7 @@ namespace ModuleMainWindow.Groups
 				}
 
 
-				Tooltip.AddRange( tooltipItems );
+				Tooltip.AddRange( tooltipItems, true );
 
 				Tooltip.Enabled = true;
 			}
@@ -833,7 +832,7 @@ namespace ModuleMainWindow.Groups
 		/// </summary>
 		private static string GetStatusDescription( ICallHistory history )
 		{
-			if( history.Type == CallHistoryType.Deviated && history.Cause == LanbeNo.Ui.Infrastructure.CallHistoryCause.Busy )
+			if( history.Type == CallHistoryType.Redirected && history.Cause == LanbeNo.Ui.Infrastructure.CallHistoryCause.Busy )
 				return Resources.HistoryCallReasonBusy;
 			if( history.IsMissedCall )
 				return Resources.HistoryCallStateUnanswered;
@@ -844,12 +843,12 @@ namespace ModuleMainWindow.Groups
 		{
 			switch( type )
 			{
-				case CallHistoryType.Placed:
+				case CallHistoryType.OutboundCall:
 					return Resources.HistoryCallDirectionOutgoing;
-				case CallHistoryType.Received:
+				case CallHistoryType.InboundCall:
 					return Resources.HistoryCallDirectionIncoming;
-				case CallHistoryType.Deviated:
-					// Deviated calls are shown as incoming.
+				case CallHistoryType.Redirected:
+					// Redirected calls are shown as incoming.
 					return Resources.HistoryCallDirectionIncoming;
 				default: return "";
 			}

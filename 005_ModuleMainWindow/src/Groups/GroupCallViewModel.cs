@@ -65,7 +65,7 @@ namespace ModuleMainWindow.Groups
 			// or remove entries here.
 			if (CanPickCall(null))
 			{
-				Icon icon = ContextMenuIconWrapper.Instance[ContextMenuIconWrapper.IconIndex.Answer];
+				var icon = ContextMenuIconWrapper.Instance[ContextMenuIconWrapper.IconIndex.Answer];
 				string toolTip = LanbeNo.Ui.Infrastructure.Properties.Resources.CallActionAnswerToolTip;
 				var item = new ContextMenuItemViewModel<object>(icon, toolTip, PickCallCommand, this);
 				ContextMenuItems.Add(item);
@@ -75,7 +75,7 @@ namespace ModuleMainWindow.Groups
 
 			if (CanSearchPhonenumber(null))
 			{
-				Icon icon = ContextMenuIconWrapper.Instance[ContextMenuIconWrapper.IconIndex.Search];
+				var icon = ContextMenuIconWrapper.Instance[ContextMenuIconWrapper.IconIndex.Search];
 				string toolTip = LanbeNo.Ui.Infrastructure.Properties.Resources.ClickToSearch + " - " + _phonenumber;
 				var item = new ContextMenuItemViewModel<object>(icon, toolTip, SearchPhonenumberCommand, _phonenumber);
 				ContextMenuItems.Add(item);

@@ -29,6 +29,26 @@ namespace ModuleMainWindow.Groups
         private string _userDisplayname;
         private string _groupDisplayname;
 
+        /// <summary>
+        /// The member must be a user; its log on state and menu follow the member from here on.
+        /// </summary>
+        public GroupMemberViewModel(IGroup group, IGroupMember member)
+            : base(member?.User, ContentItemType.GroupMember)
+        {
+            _group = group ?? throw new ArgumentNullException(nameof(group));
+            _member = member;
+            _userDisplayname = member.User.Title;
+            _groupDisplayname = group.DisplayName;
+            _isLoggedIn = member.IsLoggedOn;
+
+            LogonCommand = new DelegateCommand<object>(OnLogon, OnCanLogon);
+            LogoffCommand = new DelegateCommand<object>(OnLogoff, OnCanLogoff);
+            ToggleLoginCommand = new DelegateCommand<object>(OnToggleLogin, CanToggleLogin);
+
+            member.PropertyChanged += OnMember_PropertyChanged;
+            AddOrUpdateContextMenuItems(member);
+        }
+
         public bool IsLoggedIn
         {
             get => _isLoggedIn;

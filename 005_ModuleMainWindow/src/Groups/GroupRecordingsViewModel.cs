@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using Prism.Commands;
 using Welnolin;
-using ModuleMainWindow.Common;
 using ModuleMainWindow.CommonViews;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Properties;

@@ -1,6 +1,5 @@
 using Prism.Commands;
 using ModuleMainWindow.CommonViews;
-using ModuleMainWindow.Common;
 
 namespace ModuleMainWindow.Groups
 {

@@ -30,7 +30,7 @@ namespace ModuleMainWindow.Helpers
             {
                 // Available turns yellow only when a diversion is active; AvailableOnExtension
                 // stays green whatever isDiverted is.
-                case PresenceStatus.Available: return isDiverted ? Yellow : Green;
+                case PresenceStatus.Online: return isDiverted ? Yellow : Green;
                 case PresenceStatus.AvailableOnExtension: return Green;
                 case PresenceStatus.BusyOnExtension: return Red;
 
@@ -43,7 +43,7 @@ namespace ModuleMainWindow.Helpers
                 // These listed cases give the same result as the default branch and only name the
                 // known values.
                 case PresenceStatus.Offline:
-                case PresenceStatus.PresenceUnknown:
+                case PresenceStatus.Unknown:
                 case PresenceStatus.AlwaysAvailable:
                 case PresenceStatus.AlwaysOnline:
                     return Grey;
@@ -80,9 +80,9 @@ namespace ModuleMainWindow.Helpers
             if (haveDiversionCode)
                 return $"{diversionCode}";
 
-            // Only Available gets fallback text; every other status with no parts gives an empty
+            // Only Online (available) gets fallback text; every other status with no parts gives an empty
             // string.
-            return status == PresenceStatus.Available ? Resources.PresenceStatusOnline : "";
+            return status == PresenceStatus.Online ? Resources.PresenceStatusOnline : "";
         }
 
         /// <summary>
@@ -126,7 +126,7 @@ namespace ModuleMainWindow.Helpers
 
             switch (linestate)
             {
-                case SPLineState.Available:
+                case SPLineState.Online:
                     fillColor = Green;
                     break;
                 case SPLineState.Busy:
@@ -153,7 +153,7 @@ namespace ModuleMainWindow.Helpers
                 case SPLineState.Busy:
                     return "x";
                 case SPLineState.Offline:
-                case SPLineState.Available:
+                case SPLineState.Online:
                 case SPLineState.Unknown:
                 case SPLineState.UnsupportedComm:
                 case SPLineState.ReachedMaxCalls:
@@ -181,7 +181,7 @@ namespace ModuleMainWindow.Helpers
             string description;
             switch (lineState)
             {
-                case SPLineState.Available:
+                case SPLineState.Online:
                     description = Resources.PresenceStatusAvailableOnExtension;
                     break;
                 case SPLineState.Offline:
@@ -293,7 +293,7 @@ namespace ModuleMainWindow.Helpers
         {
             switch (availability)
             {
-                case PresenceStatus.Available:
+                case PresenceStatus.Online:
                 case PresenceStatus.AvailableOnExtension:
                     return Green;
                 case PresenceStatus.BusyOnExtension:
@@ -307,7 +307,7 @@ namespace ModuleMainWindow.Helpers
                 case PresenceStatus.AlwaysOnline:
                 case PresenceStatus.AlwaysAvailable:
                 case PresenceStatus.Offline:
-                case PresenceStatus.PresenceUnknown:
+                case PresenceStatus.Unknown:
                 default:
                     return Grey;
             }
@@ -336,7 +336,7 @@ namespace ModuleMainWindow.Helpers
 
             switch (availability)
             {
-                case PresenceStatus.Available:
+                case PresenceStatus.Online:
                 case PresenceStatus.AvailableOnExtension:
                     return Resources.PresenceStatusAvailableOnTeams;
                 case PresenceStatus.Away:

@@ -8,7 +8,6 @@ using Welnolin;
 using Prism.Commands;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
-using LanbeNo.Ui.Infrastructure.MessageBox;
 using LanbeNo.Ui.Infrastructure.Properties;
 
 namespace ModuleMainWindow.Overview

@@ -5,7 +5,7 @@ namespace ModuleMainWindow.Properties
     /// <summary>
     /// Strongly typed access to Properties/Resources.resx, embedded as
     /// "ModuleMainWindow.Properties.Resources.resources". 005 names this class (the _Resources
-    /// aliases in ContentViewModel.cs and ForgotPasswordViewModel.cs) but reads no string from it.
+    /// aliases in ContentViewModel.cs and ForgotPasswordViewModel.cs) and the view models written for it read their own strings from it.
     /// </summary>
     internal class Resources
     {
@@ -13,5 +13,16 @@ namespace ModuleMainWindow.Properties
 
         internal static ResourceManager ResourceManager =>
             _resourceManager ?? (_resourceManager = new ResourceManager("ModuleMainWindow.Properties.Resources", typeof(Resources).Assembly));
+
+        internal static string RetrieveCallTitle => ResourceManager.GetString("RetrieveCallTitle");
+        internal static string SettingActivatedAfterRestart => ResourceManager.GetString("SettingActivatedAfterRestart");
+        internal static string SettingsCategoryGeneral => ResourceManager.GetString("SettingsCategoryGeneral");
+        internal static string SettingsCategoryWindows => ResourceManager.GetString("SettingsCategoryWindows");
+        internal static string SettingsCategoryCalls => ResourceManager.GetString("SettingsCategoryCalls");
+        internal static string SettingsCategoryIntegrations => ResourceManager.GetString("SettingsCategoryIntegrations");
+        internal static string SettingsCategoryAdvanced => ResourceManager.GetString("SettingsCategoryAdvanced");
+        internal static string KuandoBusyLightTitle => ResourceManager.GetString("KuandoBusyLightTitle");
+        internal static string HotkeyErrorKeyCombinationAlreadyUsed => ResourceManager.GetString("HotkeyErrorKeyCombinationAlreadyUsed");
+        internal static string HotkeyErrorNotEnoughModifiers => ResourceManager.GetString("HotkeyErrorNotEnoughModifiers");
     }
 }

@@ -7,7 +7,6 @@ using System.ComponentModel;
 using System.Linq;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
-using LanbeNo.Ui.Infrastructure.StateObjects;
 using LanbeNo.Ui.Services;
 using ModuleMainWindow.CallWindow2;
 using LanbeNo.Ui.Infrastructure.Properties;
@@ -94,6 +93,11 @@ namespace ModuleMainWindow.Schedule
         public event EventHandler Closing;
 
         #endregion
+
+        /// <summary>
+        /// The schedule page whose modified state follows the edits.
+        /// </summary>
+        public DiversionContentScheduleViewModel Parent { get; set; }
 
         #region Methods
 

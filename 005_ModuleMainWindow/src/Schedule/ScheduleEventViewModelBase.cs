@@ -11,6 +11,24 @@ namespace ModuleMainWindow.Schedule
     {
         private string _description;
 
+        /// <summary>
+        /// An unselectable entry ignores selection from the view; SetSelected still selects it.
+        /// </summary>
+        public bool IsUnselectable { get; set; }
+
+        public override bool IsSelected
+        {
+            get => base.IsSelected;
+            set
+            {
+                if (value && IsUnselectable)
+                    return;
+                base.IsSelected = value;
+            }
+        }
+
+        public void SetSelected(bool selected) => base.IsSelected = selected;
+
         private string _startTime = "";
 
         private string _endTime = "";

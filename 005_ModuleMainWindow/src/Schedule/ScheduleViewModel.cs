@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Welnolin.LanbeNo.Core.WorkSchedule;
+using static Welnolin.LanbeNo.Core.WorkSchedule;
 using Prism.Commands;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Properties;
@@ -102,9 +102,9 @@ namespace ModuleMainWindow.Schedule
 
             StartTime = schemaObject.OpenTime.ToDateTime().ToShortTimeString();
             EndTime = schemaObject.CloseTime.ToDateTime().ToShortTimeString();
-            IsOpenDiversion = schemaObject.Flags.HasFlag(SchemaFlag.OpenDiversion);
-            ForMobileDevices = schemaObject.Flags.HasFlag(SchemaFlag.ProcessMobile);
-            ForFixedDevices = schemaObject.Flags.HasFlag(SchemaFlag.ProcessFixed);
+            IsOpenDiversion = schemaObject.Flags.HasFlag(SchemaFlag.Open);
+            ForMobileDevices = schemaObject.Flags.HasFlag(SchemaFlag.MobileDevices);
+            ForFixedDevices = schemaObject.Flags.HasFlag(SchemaFlag.FixedDevices);
             // The redirect display name must be resolved before UpdateStatusText, because the
             // closed-status text includes it.
             UpdateRedirectNumberDisplayname(destinationProvider);

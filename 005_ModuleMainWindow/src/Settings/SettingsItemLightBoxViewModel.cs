@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using LanbeNo.Ui.Infrastructure;
+using LanbeNo.Ui.Infrastructure.Events;
 
 namespace ModuleMainWindow.Settings
 {

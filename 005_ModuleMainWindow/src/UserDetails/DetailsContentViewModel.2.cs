@@ -1,5 +1,6 @@
 using ModuleMainWindow.CommonViews;
 using System;
+using Welnolin;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
 
@@ -55,7 +56,7 @@ namespace ModuleMainWindow.UserDetails
             if (category is null)
                 throw new ArgumentNullException(nameof(category));
 
-            this.CurrentItem = category.Content;
+            this.CurrentItem = category.Payload as DetailsContentBaseViewModel;
         }
     }
 }

@@ -2,7 +2,6 @@ using Welnolin;
 using Welnolin.LanbeNo.DataObjects.Classes;
 using ModuleMainWindow.Activities;
 using ModuleMainWindow.CommonViews;
-using ModuleMainWindow.UserDetails.Toggables;
 using Prism.Commands;
 using System;
 using System.Collections.ObjectModel;

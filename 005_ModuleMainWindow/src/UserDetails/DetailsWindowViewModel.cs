@@ -363,7 +363,7 @@ namespace ModuleMainWindow.UserDetails
         /// </summary>
         private bool CanSendChatMessage(object number)
         {
-            return Buttons.IM.HasContextMenu;
+            return Buttons.IM.HaveContextMenu;
         }
         private void OnSendChatMessage(object obj)
         {
@@ -376,7 +376,7 @@ namespace ModuleMainWindow.UserDetails
 
         private bool CanSendEmail(object number)
         {
-            return Buttons.Email.HasContextMenu;
+            return Buttons.Email.HaveContextMenu;
         }
         private void OnSendEmail(object obj)
         {

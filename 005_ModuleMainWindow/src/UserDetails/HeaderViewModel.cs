@@ -297,7 +297,7 @@ namespace ModuleMainWindow.UserDetails
 
             var color = DeviceStatusFormatter.GetPresenceStatusColor(presenceStatus, isDiverted);
             var glyph = DeviceStatusFormatter.GetPresenceStatusGlyph(presenceStatus);
-            var description = DeviceStatusFormatter.GetPresenceDescription(presenceStatus, diversionCode, presenceDescription);
+            var description = DeviceStatusFormatter.GetPresenceDescription(presenceStatus, diversionCode, presenceDescription, null);
 
             var presenceViewModel = _presenceViewModel;
             if (presenceViewModel != null)

@@ -46,13 +46,13 @@ namespace ModuleMainWindow.Voicemail
             {
                 MessageStatus.Unknown => Properties.Resources.HistoryUnknown,
                 MessageStatus.New => Properties.Resources.HistoryNew,
-                MessageStatus.MarkedAsOld => Properties.Resources.HistoryMarkedAsOld,
-                MessageStatus.MarkedForDeletion => Properties.Resources.HistoryMarkedForDeletion,
+                MessageStatus.Old => Properties.Resources.HistoryMarkedAsOld,
+                MessageStatus.Removed => Properties.Resources.HistoryMarkedForDeletion,
                 MessageStatus.SavedAsNew => Properties.Resources.HistorySavedAsNew,
                 MessageStatus.Archived => Properties.Resources.HistoryArchived,
                 MessageStatus.CheckedIn => Properties.Resources.HistoryCheckedIn,
                 MessageStatus.CheckedOut => Properties.Resources.HistoryCheckedOut,
-                MessageStatus.ListenedByUser => Properties.Resources.HistoryListenedByUser,
+                MessageStatus.UserListened => Properties.Resources.HistoryListenedByUser,
                 MessageStatus.Forwarded => Properties.Resources.HistoryForwarded,
                 _ => Properties.Resources.HistoryUnknown,
             };

@@ -46,7 +46,7 @@ namespace ModuleMainWindow.Voicemail
             switch (newStatus)
             {
                 case MessageStatus.Old:
-                case MessageStatus.Saved:
+                case MessageStatus.SavedAsNew:
                 {
                     Glyph = "2";
                     // Old, Saved and Archived share a grey background; only New and unknown

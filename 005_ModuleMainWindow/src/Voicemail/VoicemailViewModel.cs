@@ -67,7 +67,7 @@ namespace ModuleMainWindow.Voicemail {
       // None, New and any value not listed fall through to the new-message look; only Old, Deleted
       // and Archived use the grey background.
       switch (newStatus) {
-        case MessageStatus.None: //unknown
+        case MessageStatus.Unknown: //unknown
         case MessageStatus.New: //new
         default:
           ImageBackground = new SolidColorBrush(Color.FromRgb(125, 167, 188));

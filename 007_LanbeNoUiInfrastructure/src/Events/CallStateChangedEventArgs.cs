@@ -25,6 +25,12 @@ namespace LanbeNo.Ui.Infrastructure.Events
         public static CallStateChangedEventArgs CreateEventArgs(ICall call, ICallPartyMember partyMember, SPCallState newCallState, SPCallState oldCallState, SPCallDisconnectCause disconnectCause)
             => new CallStateChangedEventArgs(call, partyMember, newCallState, oldCallState, disconnectCause);
 
+        /// <summary>
+        /// The party is leaving: the new state is Disconnected and the party's current state is the old one.
+        /// </summary>
+        public static CallStateChangedEventArgs CreateDisconnectingEventArgs(ICall call, ICallPartyMember partyMember)
+            => new CallStateChangedEventArgs(call, partyMember, SPCallState.Disconnected, partyMember?.CallState ?? SPCallState.Unknown, partyMember?.DisconnectCause ?? SPCallDisconnectCause.Normal);
+
         public ICall Call { get; }
 
         public ICallPartyMember PartyMember { get; }

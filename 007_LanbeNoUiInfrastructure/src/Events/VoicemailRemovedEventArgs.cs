@@ -7,12 +7,12 @@ namespace LanbeNo.Ui.Infrastructure.Events
     /// </summary>
     public class VoicemailRemovedEventArgs : EventArgs
     {
-        public VoicemailRemovedEventArgs(DataObject dataObject)
+        public VoicemailRemovedEventArgs(DataObjectReference dataObject)
         {
             DataObject = dataObject;
         }
 
-        public DataObject DataObject { get; }
+        public DataObjectReference DataObject { get; }
 
         public string ObjectId => DataObject?.ObjectId;
     }

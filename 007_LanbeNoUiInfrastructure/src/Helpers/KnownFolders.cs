@@ -21,7 +21,7 @@ namespace LanbeNo.Ui.Infrastructure.Helpers
 
         public static string GetPath(KnownFolder folder)
         {
-            var id = DownloadsId;
+            var id = DownloadsId; // Downloads is the only folder asked for
             if (SHGetKnownFolderPath(id, 0, IntPtr.Zero, out var path) == 0)
                 return path;
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), folder.ToString());

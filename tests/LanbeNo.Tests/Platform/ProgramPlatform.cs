@@ -45,7 +45,7 @@ namespace LanbeNo.Tests.Platform
             public string CustomLogPath => Folder;
             public bool LogCurrentWorkingDirectory => true;
             public LogLevel LogLevel => LogLevel.Verbose;
-            public string[] LogSourceNames => new[] { "Tests", "Plantronics", "Sennheiser" };
+            public string[] LogSourceNames => new[] { "Tests", "Plantronics", "Sennheiser", "Outlook", "Health", "ContentService", "LanbeNo", "UI", "Headset", "Jabra", "BusyLight", "Yealink", "MediaPlayerRemote", "Update", "User", "Groups", "Monitor", "Audio", "Settings", "Images", "Calls", "NameResolution", "Search", "Contacts", "Main", "Lib", "Discovery", "Connection" };
         }
     }
 

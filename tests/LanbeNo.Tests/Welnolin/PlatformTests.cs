@@ -15,7 +15,7 @@ namespace LanbeNo.Tests.Welnolin
             Assert.Equal(PlatformConfigureResult.Start, platform.Configure().Value);
             Assert.Same(platform.GetLogWriter("TESTS"), platform.GetLogWriter("tests"));
             Assert.NotNull(platform.GetLogWriter("warning"));
-            Assert.Throws<InvalidOperationException>(() => platform.GetLogWriter("Calls"));
+            Assert.Throws<InvalidOperationException>(() => platform.GetLogWriter("NoSuchSource"));
         }
     }
 }

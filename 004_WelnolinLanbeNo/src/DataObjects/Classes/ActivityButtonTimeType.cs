@@ -13,6 +13,10 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
 		AbsoluteTime,
 		AddMinutes,
 		NextWorkDay,
-		UntilFurtherNotice
+		UntilFurtherNotice,
+
+		None = Unspecific,
+		Clock = AbsoluteTime,
+		Further = AddMinutes
 	}
 }

@@ -13,6 +13,8 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
 		Unknown,
 		Busy,
 		NoAnswer,
-		Activity
+		Activity,
+		Cancel,
+		Unavailable
 	}
 }

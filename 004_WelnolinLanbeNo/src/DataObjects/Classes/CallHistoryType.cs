@@ -27,6 +27,9 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
 		/// <summary>
 		/// The call was an unknown type.
 		/// </summary>
-		UnknownCall = Int32.MaxValue
+		UnknownCall = Int32.MaxValue,
+
+		Missed = 3,
+		Redirected = 4
 	}
 }

@@ -46,5 +46,8 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
 		/// Represents an unknown gateway device class.
 		/// </summary>
 		Unknown		= 7,
+
+		CellPhone		= Mobile,
+		ExternalPhone	= TransferredMobile,
 	}
 }

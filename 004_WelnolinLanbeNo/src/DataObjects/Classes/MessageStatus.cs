@@ -62,5 +62,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
 		[WPToken.DataObject("message", 4)]
 		Forwarded,
 
+		Deleted = Removed,
+
 	}
 }

@@ -11,9 +11,13 @@ namespace LanbeNo.Ui.Sennheiser.Packages.Response {
     public bool MuteBool { get; set; }
 
     /// <summary>
-    /// A get-only property with no setter, so a received Mute value is not read back into MuteBool.
+    /// Written as "Yes" or "No". XmlSerializer writes only properties it can also set, so the
+    /// setter reads the value back the same way.
     /// </summary>
     [XmlElement("Mute")]
-    public String Mute => MuteBool ? "Yes" : "No";
+    public String Mute {
+      get => MuteBool ? "Yes" : "No";
+      set => MuteBool = "yes".Equals(value, StringComparison.OrdinalIgnoreCase);
+    }
   }
 }

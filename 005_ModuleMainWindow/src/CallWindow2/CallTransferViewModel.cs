@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using Prism.Commands;
+using LanbeNo.Ui.Infrastructure;
+
+namespace ModuleMainWindow.CallWindow2
+{
+    /// <summary>
+    /// The transfer panel of the call window: the typed text picks buddies and groups to transfer
+    /// the active party to, and a typed number is offered as a target of its own.
+    /// </summary>
+    public sealed class CallTransferViewModel : CallWindowContentBaseViewModel
+    {
+        private const int MaxGroups = 10;
+        private string _searchText = "";
+
+        public CallTransferViewModel()
+        {
+            IsVisible = false;
+            TransferToNumberCommand = new DelegateCommand<object>(OnTransferToNumber, CanTransferToNumber);
+        }
+
+        public ObservableCollection<TransferViewModel> Targets { get; } = new ObservableCollection<TransferViewModel>();
+
+        public DelegateCommand<object> TransferToNumberCommand { get; }
+
+        public string SearchText
+        {
+            get => _searchText;
+            set
+            {
+                if (Set(ref _searchText, value ?? ""))
+                {
+                    TransferToNumberCommand.RaiseCanExecuteChanged();
+                    LoadTargets();
+                }
+            }
+        }
+
+        private ICallPartyMember ActiveParty => ModuleMainWindowModule.Client.CurrentUser?.CallService.GetActiveParty();
+
+        /// <summary>
+        /// A number is needed; an empty or blank one is refused.
+        /// </summary>
+        private bool CanTransferToNumber(object arg)
+        {
+            return !string.IsNullOrWhiteSpace(arg as string ?? SearchText);
+        }
+
+        private void OnTransferToNumber(object arg)
+        {
+            if (!CanTransferToNumber(arg))
+                return;
+
+            ActiveParty?.BlindTransferTo((arg as string ?? SearchText).Trim());
+        }
+
+        /// <summary>
+        /// Rebuilds the targets for the typed text: matching buddies, matching groups, then the text
+        /// itself as a number, in the targets' order.
+        /// </summary>
+        public void LoadTargets()
+        {
+            ClearTargets();
+
+            var text = SearchText.Trim();
+            var targets = new List<TransferViewModel>();
+            var client = ModuleMainWindowModule.Client;
+
+            var buddies = client.BuddyService?.Buddies ?? Enumerable.Empty<IBuddy>();
+            foreach (var buddy in buddies.Where(b => b?.User != null && Matches(b.User, text)))
+                targets.Add(new BuddyTransferViewModel(buddy));
+
+            if (text.Length > 0)
+            {
+                var groups = client.CurrentUser?.GroupService?.FindGroups(text, MaxGroups, true) ?? Enumerable.Empty<IGroup>();
+                targets.AddRange(groups.Select(g => new GroupTransferBaseViewModel(g)));
+                targets.Add(new DestinationTransferViewModel(new TypedNumber(text)));
+            }
+
+            var window = GetWindowViewModelOrNull();
+            foreach (var target in targets.OrderBy(t => t.OrderPriority))
+            {
+                target.SetWindowViewModel(window);
+                Targets.Add(target);
+            }
+        }
+
+        private static bool Matches(IUser user, string text)
+        {
+            return text.Length == 0
+                   || (user.Title?.IndexOf(text, StringComparison.CurrentCultureIgnoreCase) ?? -1) >= 0
+                   || (user.Extension?.IndexOf(text, StringComparison.InvariantCultureIgnoreCase) ?? -1) >= 0;
+        }
+
+        private void ClearTargets()
+        {
+            var old = Targets.ToArray();
+            Targets.Clear();
+            foreach (var target in old)
+                target.Dispose();
+        }
+
+        protected override void OnActivated()
+        {
+            LoadTargets();
+        }
+
+        protected override void OnDeactivated()
+        {
+            ClearTargets();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                ClearTargets();
+            base.Dispose(disposing);
+        }
+
+        /// <summary>
+        /// A number typed in the transfer panel.
+        /// </summary>
+        private sealed class TypedNumber : IPhonenumber
+        {
+            public TypedNumber(string destination)
+            {
+                Destination = destination;
+            }
+
+            public string Destination { get; }
+
+            public bool HaveDestination => !string.IsNullOrWhiteSpace(Destination);
+
+            public override string ToString() => Destination;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using LanbeNo.Ui.Infrastructure;
+
+namespace ModuleMainWindow
+{
+    /// <summary>
+    /// View model of the diversions page (DiversionContentView).
+    /// </summary>
+    public interface IDiversionContentViewModel : IViewModel
+    {
+    }
+}

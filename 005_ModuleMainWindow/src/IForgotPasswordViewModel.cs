@@ -1,0 +1,11 @@
+using LanbeNo.Ui.Infrastructure;
+
+namespace ModuleMainWindow
+{
+    /// <summary>
+    /// View model of the forgot-password page.
+    /// </summary>
+    public interface IForgotPasswordViewModel : IViewModel
+    {
+    }
+}

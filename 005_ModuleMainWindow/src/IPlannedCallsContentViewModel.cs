@@ -1,0 +1,11 @@
+using LanbeNo.Ui.Infrastructure;
+
+namespace ModuleMainWindow
+{
+    /// <summary>
+    /// View model of the planned calls page.
+    /// </summary>
+    public interface IPlannedCallsContentViewModel : IViewModel
+    {
+    }
+}
