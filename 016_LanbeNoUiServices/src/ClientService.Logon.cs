@@ -10,6 +10,7 @@ using Welnolin;
 using Welnolin.LanbeNo;
 using Welnolin.LanbeNo.Connections;
 using Welnolin.LanbeNo.Core;
+using Welnolin.LanbeNo.DataObjects;
 using Welnolin.LanbeNo.DataObjects.Classes;
 using Welnolin.LanbeNo.Security;
 using Welnolin.LanbeNo.Sessions;
@@ -608,7 +609,8 @@ namespace LanbeNo.Ui.Services
         #endregion
 
         /// <summary>
-        /// A directory search: setting SearchText runs it, and SearchCompleted reports the users found.
+        /// A directory search: setting SearchText runs it, and SearchCompleted reports the users,
+        /// telephony groups and short codes found.
         /// </summary>
         private sealed class LanbeNoSearch : ILanbeNoSearch
         {
@@ -624,7 +626,7 @@ namespace LanbeNo.Ui.Services
 
             public event EventHandler<SearchCompletedEventArgs> SearchCompleted;
 
-            public IReadOnlyList<string> Classes { get; set; } = new[] { UserDataObject.NAME };
+            public IReadOnlyList<string> Classes { get; set; } = new[] { UserDataObject.NAME, TelephonyGroupDataObject.NAME, ShortcodeDataObject.NAME };
 
             public int MaxRows { get; set; }
 
@@ -646,13 +648,38 @@ namespace LanbeNo.Ui.Services
                 {
                     var result = await context.Core.SearchAsync(new SearchArgs { Text = text, Classes = Classes, MaxRows = MaxRows }).SuppressContextFlow();
                     if (result)
-                        foreach (var item in result.Value.Where(i => i.DataObjectReference?.ObjectClass == UserDataObject.NAME))
-                            if (await _client.GetUserWithObjectId(item.DataObjectReference.ObjectId).SuppressContextFlow() is IContentSearch user)
-                                found.Add(user);
+                        foreach (var reference in result.Value.Select(i => i.DataObjectReference).Where(r => r != null))
+                        {
+                            try
+                            {
+                                var item = await CreateItemAsync(context, reference).SuppressContextFlow();
+                                if (item != null) found.Add(item);
+                            }
+                            catch (Exception ex)
+                            {
+                                _client._log.Warn($"Search result {reference} left out", ex);
+                            }
+                        }
                 }
                 // Only the latest search reports.
                 if (generation == _generation)
                     SearchCompleted?.Invoke(this, new SearchCompletedEventArgs(text, found.ToArray()));
+            }
+
+            private async Task<IContentSearch> CreateItemAsync(WPContext context, DataObjectReference reference)
+            {
+                switch (reference.ObjectClass)
+                {
+                    case UserDataObject.NAME:
+                        return await _client.GetUserWithObjectId(reference.ObjectId).SuppressContextFlow();
+                    case TelephonyGroupDataObject.NAME:
+                        return new TelephonyGroupSnapshot(reference);
+                    case ShortcodeDataObject.NAME:
+                        var query = await context.Core.QueryDataObjectAsync(reference).SuppressContextFlow();
+                        return query ? new Shortcode(query.Value.AsShortcode()) : null;
+                    default:
+                        return null;
+                }
             }
 
             public void Dispose()

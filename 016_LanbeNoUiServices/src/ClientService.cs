@@ -552,23 +552,27 @@ namespace LanbeNo.Ui.Services
         public void Shutdown()
         {
             _log.Info("Shutdown()");
+            Dispose();
+        }
+
+        /// <summary>
+        /// Ends the session (waiting at most two seconds, as the program exits right after) and
+        /// releases the services.
+        /// </summary>
+        public void Dispose()
+        {
+            if (_disposed) return;
+            _disposed = true;
             IsClientPendingShutdown = true;
             try
             {
                 if (_context != null)
-                    AsyncHelper.RunSync(() => LogOffAsync());
+                    LogOffAsync().Wait(TimeSpan.FromSeconds(2));
             }
             catch (Exception ex)
             {
                 _log.Error("Log off at shutdown failed", ex);
             }
-            Dispose();
-        }
-
-        public void Dispose()
-        {
-            if (_disposed) return;
-            _disposed = true;
             _dateTimer.Dispose();
             ClearUsers();
             foreach (var disposable in new object[]
