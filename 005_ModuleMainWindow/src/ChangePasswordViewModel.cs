@@ -5,7 +5,6 @@ namespace ModuleMainWindow
     using Prism.Commands;
     using Prism.Events;
     using global::LanbeNo.Ui.Infrastructure.Events;
-    using global::LanbeNo.Ui.Services.Events;
     using System;
     using System.ComponentModel;
     using System.Threading.Tasks;

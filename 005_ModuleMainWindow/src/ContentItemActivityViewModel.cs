@@ -48,6 +48,8 @@ namespace ModuleMainWindow
 
         public ContentItemType ContentType => ContentItemType.Activity;
 
+        public ActivityStatus ActivityStatus => Activity.ActivityStatus;
+
         public DelegateCommand<object> EditCommand { get; }
 
         public DelegateCommand<object> DeleteCommand { get; }
@@ -84,6 +86,7 @@ namespace ModuleMainWindow
                 : activity.From.Date == today ? _upcomingBrush
                 : activity.From.Date > today ? _futureBrush
                 : _passedBrush;
+            OnPropertyChanged(nameof(ActivityStatus));
         }
 
         protected void Activity_PropertyChanged(object sender, PropertyChangedEventArgs e)

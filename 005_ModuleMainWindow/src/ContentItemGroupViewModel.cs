@@ -85,7 +85,8 @@ namespace ModuleMainWindow
             ContextMenuItems.Add(new ContextMenuItemViewModel<object>(ContextMenuIconWrapper.Instance[ContextMenuIconWrapper.IconIndex.Answer],
                 $"{Resources.MenuItemCall} {Group.DisplayName} ({Group.Extension})", CallCommand, this));
             ContextMenuItems.Add(new ContextMenuItemViewModel<object>(ContextMenuIconWrapper.Instance[ContextMenuIconWrapper.IconIndex.Logout],
-                IsLoggedOn ? Resources.GroupContextMenuLogOffMemberFromGroup : Resources.GroupContextMenuLogOnMemberToGroup, ToggleLoginCommand, this));
+                string.Format(IsLoggedOn ? Resources.GroupContextMenuLogOffMemberFromGroup : Resources.GroupContextMenuLogOnMemberToGroup,
+                    ModuleMainWindowModule.Client.CurrentUser?.Title, Group.DisplayName), ToggleLoginCommand, this));
             ContextMenuItems.Add(null);
             ContextMenuItems.Add(new ContextMenuItemViewModel<object>(ContextMenuIconWrapper.Instance[ContextMenuIconWrapper.IconIndex.Info],
                 Resources.ShowUserInfoContextMenu, ShowDetailsCommand, this));

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using Welnolin;
-using Welnolin.LanbeNo.Client2;
 using Welnolin.LanbeNo.Presence;
 using Prism.Commands;
 using LanbeNo.Ui.Infrastructure;
@@ -40,6 +39,14 @@ namespace ModuleMainWindow
         /// </summary>
         public ContentItemUserViewModel(IUser user)
             : this(user ?? throw new ArgumentNullException(nameof(user)), user.ContentType)
+        {
+        }
+
+        /// <summary>
+        /// A buddy's row shows the buddy's user.
+        /// </summary>
+        public ContentItemUserViewModel(IBuddy buddy)
+            : this(buddy?.User ?? throw new ArgumentNullException(nameof(buddy)), buddy.ContentType)
         {
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Welnolin;
-using ModuleMainWindow.Presentation;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
 using LanbeNo.Ui.Infrastructure.Properties;

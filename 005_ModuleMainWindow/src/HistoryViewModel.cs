@@ -88,13 +88,13 @@ namespace ModuleMainWindow
       // Any other type leaves the glyph, background and Sub3title unset.
       switch (history.Type)
       {
-        case CallHistoryType.Voicemail:
+        case CallHistoryType.IvrCall:
           UpdateVoicemailInfo();
           break;
-        case CallHistoryType.Inbound:
+        case CallHistoryType.InboundCall:
           UpdateIncomingCallInfo();
           break;
-        case CallHistoryType.Outbound:
+        case CallHistoryType.OutboundCall:
           UpdateOutboundCallInfo();
           break;
       }
@@ -236,7 +236,7 @@ namespace ModuleMainWindow
 
       {
         var header = Resources.Search + " " + history.RemoteAddress;
-        this.CreateSearchContextMenuItem(header);
+        ContextMenuBuilder.CreateSearchContextMenuItem(this, header);
       }
 
       {
@@ -694,8 +694,8 @@ namespace ModuleMainWindow
       }
 
       var viaText = "";
-      if (_history.Type == CallHistoryType.Inbound
-          || _history.Type == CallHistoryType.Voicemail)
+      if (_history.Type == CallHistoryType.InboundCall
+          || _history.Type == CallHistoryType.IvrCall)
       {
         // Only incoming calls and voicemails show forwarding. A blank forwarding name falls back
         // to the address even when that is blank too.
@@ -764,7 +764,7 @@ namespace ModuleMainWindow
         }
         switch (history.Type)
         {
-          case CallHistoryType.Inbound:
+          case CallHistoryType.InboundCall:
             {
               var fromTooltip = _fromTooltip;
               if (fromTooltip == null)
@@ -789,7 +789,7 @@ namespace ModuleMainWindow
               }
               break;
             }
-          case CallHistoryType.Outbound:
+          case CallHistoryType.OutboundCall:
             {
               var toTooltip = _toTooltip;
               if (toTooltip == null)
@@ -826,7 +826,7 @@ namespace ModuleMainWindow
 
         // Duration is shown for answered calls and for every voicemail, and only when the
         // formatted text is non-empty.
-        if (history.IsMissedCall == false || history.Type == CallHistoryType.Voicemail)
+        if (history.IsMissedCall == false || history.Type == CallHistoryType.IvrCall)
         {
           if (string.IsNullOrEmpty(history.FormattedDuration) == false)
           {
@@ -909,7 +909,7 @@ namespace ModuleMainWindow
     /// </summary>
     private static string GetStatusDescription(ICallHistory history)
     {
-      if (history.Type == CallHistoryType.Voicemail && history.Cause == LanbeNo.Ui.Infrastructure.CallHistoryCause.Busy)
+      if (history.Type == CallHistoryType.IvrCall && history.Cause == LanbeNo.Ui.Infrastructure.CallHistoryCause.Busy)
       {
         return Resources.HistoryCallReasonBusy;
       }
@@ -928,13 +928,13 @@ namespace ModuleMainWindow
       string result;
       switch (type)
       {
-        case CallHistoryType.Inbound:
+        case CallHistoryType.InboundCall:
           result = Resources.HistoryCallDirectionIncoming;
           break;
-        case CallHistoryType.Outbound:
+        case CallHistoryType.OutboundCall:
           result = Resources.HistoryCallDirectionOutgoing;
           break;
-        case CallHistoryType.Voicemail:
+        case CallHistoryType.IvrCall:
           result = Resources.HistoryCallDirectionIncoming;
           break;
         default:

@@ -8,7 +8,6 @@ using Prism.Events;
 using Prism.Regions;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
-using LanbeNo.Ui.Services.Events;
 
 namespace ModuleMainWindow
 {

@@ -2,7 +2,6 @@ using LanbeNo.Ui.Infrastructure;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Interactivity;
 using Unity;
 using LanbeNo.Ui.Services;
 

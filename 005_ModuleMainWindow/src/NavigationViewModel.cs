@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using Welnolin;
-using ModuleMainWindow.ContextMenuItems;
 using Prism.Commands;
 using Prism.Events;
 using LanbeNo.Ui.Infrastructure;
@@ -829,7 +828,7 @@ namespace ModuleMainWindow
         public bool InCall
         {
             get => _inCall;
-            set => SetValue(ref _inCall, value);
+            set => Set(ref _inCall, value);
         }
 
         public AggregatedAvailability Availability
@@ -860,9 +859,9 @@ namespace ModuleMainWindow
             get => _isLoggedOn;
             set
             {
-                // SetValue reports a change, and only then is the Logout button's visibility
+                // Set reports a change, and only then is the Logout button's visibility
                 // updated to match.
-                if (SetValue(ref _isLoggedOn, value))
+                if (Set(ref _isLoggedOn, value))
                 {
                     LogoutButton.IsVisible = value;
                 }

@@ -227,6 +227,14 @@ namespace ModuleMainWindow
          }
       }
 
+      /// <summary>
+      /// A row still marked stale that shows the same object can be shown again.
+      /// </summary>
+      private static ContentItemBaseViewModel FindExistingViewModel(IEnumerable<ContentItemBaseViewModel> oldContent, IContentSearch item)
+      {
+         return oldContent.FirstOrDefault(viewModel => viewModel.IsStale && viewModel.ObjectId == item.ObjectId);
+      }
+
       private Collection<ContentItemBaseViewModel> GetContentViewModels(ICollection<IContentSearch> newContent, IEnumerable<ContentItemBaseViewModel> oldContent, out int cacheHits)
       {
          cacheHits = 0;

@@ -15,7 +15,7 @@ namespace ModuleMainWindow
     /// One planned-call list entry. Identity, hash and ordering all come from ObjectId, which is
     /// copied from the planned call at construction.
     /// </summary>
-    public sealed class PlannedCallViewModel : ContentItemBaseViewModel, IEqualityComparer<PlannedCallViewModel>, IComparable<PlannedCallViewModel>
+    public sealed class PlannedCallViewModel : ContentItemBaseViewModel, IPlannedCallViewModel, IEqualityComparer<PlannedCallViewModel>, IComparable<PlannedCallViewModel>
     {
         private bool _disposed;
         private readonly LogWriter _log;

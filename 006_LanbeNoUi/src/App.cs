@@ -97,7 +97,7 @@ namespace LanbeNo.Ui
             {
                 case PlatformConfigureResult.Start:
                     // A failed cache clear is only logged and does not stop startup.
-                    if (Platform.Current.Networking.ClearHttpCache())
+                    if (Platform.Current.Networking.ClearHttpCache(null, false))
                     {
                         log.Info("Successfully cleared the http cache");
                     }

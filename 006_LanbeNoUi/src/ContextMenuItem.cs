@@ -8,8 +8,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-using Welnolin.Runtime.ExtensionMethods.Base;
-
 using Image = System.Windows.Controls.Image;
 
 using LanbeNo.Ui.Infrastructure;

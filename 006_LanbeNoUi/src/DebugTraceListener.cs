@@ -9,8 +9,6 @@ using LanbeNo.Ui.Infrastructure.Events;
 using Prism.Events;
 using LanbeNo.Ui.Services;
 
-using LanbeNo.Ui.Infrastructure.Data;
-
 namespace LanbeNo.Ui
 {
     /// <summary>

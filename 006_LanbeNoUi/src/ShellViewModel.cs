@@ -1555,7 +1555,7 @@ namespace LanbeNo.Ui
         {
             var hasAnyActivityButtons = activityButtons?.Any() == true;
 
-            _activityButtonContextMenuItem.ClearChildren();
+            _activityButtonContextMenuItem.ClearChildren(null);
 
             if (hasAnyActivityButtons)
             {
@@ -1567,7 +1567,7 @@ namespace LanbeNo.Ui
                         , new SystrayActivityButtonCommand(activityButton)
                         , null, -1, true);
 
-                    _activityButtonContextMenuItem.AddChild(menuItem, ignoreOnPropertyChanged);
+                    _activityButtonContextMenuItem.AddChild(null, menuItem, ignoreOnPropertyChanged);
                 }
             }
 

@@ -580,6 +580,7 @@ namespace LanbeNo.Ui.Services
             {
                 Log.Debug("Event handlers registered");
             }
+            OnNewCall(call);
         }
 
         /// <summary>
@@ -599,6 +600,7 @@ namespace LanbeNo.Ui.Services
                 Calls.Add(call);
                 call.CallStateChanged += OnCall_CallStateChanged;
                 call.ActiveCallPartyChanged += OnCall_ActiveCallPartyChanged;
+                OnNewCall(call);
             }
         }
 

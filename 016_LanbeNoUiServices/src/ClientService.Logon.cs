@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using LanbeNo.Ui.Infrastructure;
@@ -24,10 +26,12 @@ namespace LanbeNo.Ui.Services
     /// </summary>
     public sealed partial class ClientService
     {
+        private const string SoftphoneHealthDomain = "SoftphoneStatus";
         private readonly SemaphoreSlim _logonLock = new SemaphoreSlim(1, 1);
         private CancellationTokenSource _logonCancellation;
         private LogonState _logonState = LogonState.NotLoggedOn;
         private Uri _firstDiscoveredServer;
+        private Uri _server;
 
         public event EventHandler<LogonStateEventArgs> LogonStateChanged;
         public event EventHandler<ServerEventArgs> FirstServerDiscovered;
@@ -110,8 +114,9 @@ namespace LanbeNo.Ui.Services
                     }
                     SetLogonState(LogonState.LoggedOn, null, result);
                 }
-                else if (_logonState != LogonState.InvalidCredentials)
+                else if (result.Result.StatusCode != StatusCode.MustChangePassword && result.Result.StatusCode != StatusCode.MustChangePIN)
                 {
+                    // (A demanded change has set InvalidCredentials already.)
                     SetLogonState(result.CredentialsInvalid ? LogonState.InvalidCredentials :
                         result.NeedsUpgrade ? LogonState.NeedsUpgrade : LogonState.NotLoggedOn,
                         result.Result.StatusDescription, result);
@@ -210,6 +215,7 @@ namespace LanbeNo.Ui.Services
             context.Connection.PropertyChanged += OnConnection_PropertyChanged;
             context.Core.SystemStatusChanged += OnServerSystemStatusChanged;
             session.Value.PropertyChanged += OnSession_PropertyChanged;
+            _server = server;
             return new LoginResult(server);
         }
 
@@ -327,13 +333,53 @@ namespace LanbeNo.Ui.Services
         {
             line.PropertyChanged -= OnSoftphoneLine_PropertyChanged;
             line.PropertyChanged += OnSoftphoneLine_PropertyChanged;
-            LineState = line.State;
+            SetLineState(line);
+            ReportNetworkInterface();
         }
 
         private void OnSoftphoneLine_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(SPLine.State) && sender is SPLine line)
-                LineState = line.State;
+                SetLineState(line);
+        }
+
+        /// <summary>
+        /// Follows the softphone line and shows it on the health page.
+        /// </summary>
+        private void SetLineState(SPLine line)
+        {
+            LineState = line.State;
+            var report = new LineHealthReport("Lines");
+            report.SetLine(line);
+            HealthService?.SetHealthState(SoftphoneHealthDomain, report);
+        }
+
+        /// <summary>
+        /// Shows on the health page the network interface and address the softphone talks to the
+        /// server through.
+        /// </summary>
+        private void ReportNetworkInterface()
+        {
+            try
+            {
+                var server = Dns.GetHostAddresses(_server.Host).First();
+                IPAddress local;
+                using (var socket = new Socket(server.AddressFamily, SocketType.Dgram, ProtocolType.Udp))
+                {
+                    socket.Connect(server, 9);
+                    local = ((IPEndPoint)socket.LocalEndPoint).Address;
+                }
+                var adapter = NetworkInterface.GetAllNetworkInterfaces()
+                    .FirstOrDefault(n => n.GetIPProperties().UnicastAddresses.Any(a => a.Address.Equals(local)));
+                if (adapter == null) return;
+                var report = new NetworkInterfaceHealthReport("NetworkInterfaceInfo");
+                report.SetData(adapter, local);
+                HealthService?.SetHealthState(SoftphoneHealthDomain, report);
+            }
+            catch (Exception ex)
+            {
+                _log.Warn("Unable to find the network interface to the server", ex);
+            }
         }
 
         private void OnSession_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -565,13 +611,13 @@ namespace LanbeNo.Ui.Services
         private async Task RequestCredentialsChangeAsync(bool pin)
         {
             var intent = pin ? SecurityIntent.UserPIN : SecurityIntent.UserPassword;
+            SetLogonState(LogonState.InvalidCredentials, pin ? "PIN change required" : "Password change required");
             var key = await _context.Security.RequestSecurityKeyAsync(intent).SuppressContextFlow();
             if (!key)
             {
                 _log.Warn($"No security key for {intent}: {key.Result}");
                 return;
             }
-            SetLogonState(LogonState.InvalidCredentials, pin ? "PIN change required" : "Password change required");
             EventAggregator.GetEvent<ChangePasswordEvent>().Publish(new ChangePasswordEventArgs
             {
                 ChangePIN = pin,

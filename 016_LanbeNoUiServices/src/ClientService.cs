@@ -271,12 +271,13 @@ namespace LanbeNo.Ui.Services
             if (user != null || context == null) return user;
 
             var query = await context.Core.QueryDataObjectAsync(context.Core.CreateDataObjectReference(UserDataObject.NAME, objectId)).SuppressContextFlow();
-            if (!query || query.Value == null)
+            var dataObject = query ? query.Value?.AsUser() : null;
+            if (dataObject == null)
             {
                 _log.Warn($"GetUserWithObjectId({objectId}): {query.Result}");
                 return null;
             }
-            return AddUser(CreateUser(query.Value.AsUser(), false));
+            return AddUser(CreateUser(dataObject, false));
         }
 
         /// <summary>

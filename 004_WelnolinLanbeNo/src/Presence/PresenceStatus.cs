@@ -22,6 +22,13 @@ using System.ComponentModel;
 			AvailableOnExtension,
 			BusyOnExtension,
 			AlwaysOnline,
-			AlwaysAvailable
+			AlwaysAvailable,
+			// Teams availabilities the client shows for a user's Teams status.
+			Available,
+			AvailableInCall,
+			NotForeground,
+			Custom4512,
+			OffWork,
+			None
 		}
 	}

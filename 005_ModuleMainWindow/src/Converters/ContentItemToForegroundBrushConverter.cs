@@ -20,9 +20,9 @@ namespace ModuleMainWindow.Converters
 
 		private static Brush VoiceMailContextMenuStatusColor( MessageStatus status )
 		{
-			// Only a loaded message gets white text; every other status, including Unknown, gets
-			// black.
-			return status == MessageStatus.Loaded ? White : Black;
+			// Only a new message gets white text, as a missed history row does; every other
+			// status, including Unknown, gets black.
+			return status == MessageStatus.New ? White : Black;
 		}
 
 		private static Brush ActivityContextMenuColor( object value )

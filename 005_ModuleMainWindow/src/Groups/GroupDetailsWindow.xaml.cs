@@ -2,8 +2,6 @@ using Welnolin.LanbeNo;
 using System;
 using System.Windows;
 using System.Windows.Input;
-using LanbeNo.Ui.Infrastructure.Threading;
-using LanbeNo.Ui.Infrastructure.Extensions;
 using System.Windows.Controls;
 
 namespace ModuleMainWindow.Groups {
@@ -23,7 +21,7 @@ namespace ModuleMainWindow.Groups {
         protected override void OnSourceInitialized(EventArgs e) {
             base.OnSourceInitialized(e);
 
-            SetWindowButtonsVisibility(isVisible: true, isVisibleWhenNormalState: true, isVisibleWhenMaximizedState: true);
+            SetWindowButtonsVisibility(minButtonVisibility: true, maxButtonVisibility: true, closeButtonVisibility: true);
         }
 
         private void OnWindow_Closed(object sender, EventArgs e) {

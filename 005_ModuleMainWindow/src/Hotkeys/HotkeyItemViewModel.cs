@@ -29,7 +29,7 @@ namespace ModuleMainWindow.Hotkeys
         {
         }
 
-        public HotkeyItemViewModel(IHotkey hotkey)
+        internal HotkeyItemViewModel(IHotkey hotkey)
         {
             Hotkey = hotkey;
             Title = hotkey.DisplayName;

@@ -12,8 +12,7 @@ namespace LanbeNo.Ui.Services.Calls
     /// <summary>
     /// A call of the soft-phone or of a monitored line over its SPCall: one CallPartyMember per
     /// party at the root of the call (children of a party are followed by its member), the local
-    /// one apart. The members' state changes are passed on as the call's, and the first one tells
-    /// the call service that a new call is there.
+    /// one apart. The members' state changes are passed on as the call's.
     /// </summary>
     public sealed class Call : LanbeNoDataObject, ICall
     {
@@ -21,7 +20,6 @@ namespace LanbeNo.Ui.Services.Calls
         private readonly List<CallPartyMember> _remoteMembers = new List<CallPartyMember>();
         private CallPartyMember _localMember;
         private ICallPartyMember _activeParty;
-        private bool _announced;
         private bool _disposed;
 
         public event EventHandler<CallStateChangedEventArgs> CallStateChanged;
@@ -161,12 +159,6 @@ namespace LanbeNo.Ui.Services.Calls
 
         private void OnMember_CallStateChanged(object sender, CallStateChangedEventArgs e)
         {
-            if (!_announced)
-            {
-                _announced = true;
-                (ClientService.ClientContext?.CurrentUser?.CallService as CallService<IUser>)?.OnNewCall(this);
-            }
-
             var member = e.PartyMember;
             if (member != null && member.IsRemotePart)
             {

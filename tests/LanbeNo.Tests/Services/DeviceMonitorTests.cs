@@ -18,7 +18,7 @@ namespace LanbeNo.Tests.Services
         {
             var log = ProgramPlatform.Start().GetLogWriter("Tests");
             using (var server = new WPServer.WPServer())
-            using (var context = WPPlatform.CreateContext(log, new WPPlatformSettings { RemoteUri = server.HttpUri }))
+            using (var context = WPPlatform.CreateContext(log, new WPPlatformSettings { RemoteUri = server.WebSocketUri }))
             using (var monitor = new DeviceMonitor("u1"))
             {
                 Assert.True(await context.Connection.OpenAsync(new NetworkCredential("anna", "secret")));

@@ -1,7 +1,7 @@
-using System.Collections.Generic;
+using System.Threading;
 using LanbeNo.Tests.Platform;
 using LanbeNo.Ui.Infrastructure;
-using LanbeNo.Ui.OutlookInterop;
+using LanbeNo.Ui.Services.Outlook;
 using Xunit;
 
 namespace LanbeNo.Tests.Services
@@ -12,14 +12,14 @@ namespace LanbeNo.Tests.Services
         public void WithoutOutlookTheProviderFailsAndHoldsNoContacts()
         {
             ProgramPlatform.Start();
-            using (var outlook = new OutlookContactsInterop())
+            using (var outlook = new OutlookContacts())
+            using (var failed = new ManualResetEventSlim())
             {
-                var states = new List<NameLookupProviderState>();
-                outlook.ProviderStateChanged += (s, e) => states.Add(e.State);
-                outlook.InitializeAsync(null).Wait();
+                outlook.ProviderStateChanged += (s, e) => { if (e.State == NameLookupProviderState.Failed) failed.Set(); };
+                outlook.Initialize();
 
-                Assert.Equal(new List<NameLookupProviderState> { NameLookupProviderState.Initializing, NameLookupProviderState.Failed }, states);
-                Assert.False(outlook.IsInitialized);
+                Assert.True(failed.Wait(5000));
+                Assert.Equal(NameLookupProviderState.Failed, outlook.ProviderStatus);
                 Assert.Empty(outlook.Contacts);
                 Assert.False(outlook.AddContact(null).Result);
             }
