@@ -46,6 +46,11 @@ namespace WPServer
         /// </summary>
         public bool Softphone;
 
+        /// <summary>
+        /// Refuses session-start with ChangeUserPassword until a new password is applied.
+        /// </summary>
+        public bool MustChangePassword;
+
         public int Port { get; }
 
         public Uri HttpUri => new Uri("http://127.0.0.1:" + Port + "/api");
@@ -72,6 +77,11 @@ namespace WPServer
 
             m_Http = new HttpServer(IPAddress.Loopback, Port);
             m_Http.Log.Output = (data, file) => { };
+            // Every request logs on with HTTP Digest (the client sends no Basic): a wrong password is
+            // refused with 401.
+            m_Http.AuthenticationSchemes = WebSocketSharp.Net.AuthenticationSchemes.Digest;
+            m_Http.Realm = "api";
+            m_Http.UserCredentialsFinder = identity => new WebSocketSharp.Net.NetworkCredential(identity.Name, Password);
             m_Http.OnGet += (s, e) => Write(e.Response, 200, "{}");
             m_Http.OnPost += OnPost;
             m_Http.AddWebSocketService("/api", () => new Socket(this));
@@ -127,6 +137,8 @@ namespace WPServer
             case "ping":
                 return new JObject { ["Utc"] = DateTime.UtcNow };
             case "session-start":
+                if (MustChangePassword)
+                    return Error(403, "ChangeUserPassword", "password expired");
                 Create("WPSession", "s1", null, new JObject { ["SessionModeName"] = "Default" });
                 var modules = new JArray("Core", "WPSession", "MModule", "security");
                 if (Softphone)
@@ -180,6 +192,7 @@ namespace WPServer
                     return Error(403, "AUTH_FAILURE", "wrong password");
                 var secret = Decrypt((string)p["Content"]);
                 Password = secret.Substring(0, secret.Length - ((string)p["Opaque"]).Length);
+                MustChangePassword = false;
                 return new JObject();
             default:
                 return null;
