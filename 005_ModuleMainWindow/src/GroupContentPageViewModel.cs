@@ -17,7 +17,7 @@ namespace ModuleMainWindow
         public GroupContentPageViewModel(LogWriter log)
             : base(log)
         {
-            NoContentViewModel.Title = Resources.GroupsToolTip;
+            NoContentViewModel.Title = Resources.NoRegisteredGroups;
             Client.CurrentUserInstanceChanged += Client_CurrentUserInstanceChanged;
         }
 

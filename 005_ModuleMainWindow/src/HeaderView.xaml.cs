@@ -1,10 +1,29 @@
+using System.ComponentModel;
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using LanbeNo.Ui.Infrastructure;
 
 namespace ModuleMainWindow {
   public partial class HeaderView : UserControl, IHeaderView {
     public HeaderView() {
       InitializeComponent();
+      DataContextChanged += OnDataContextChanged;
+    }
+
+    /// <summary>
+    /// The view model asks for the search box's focus through IsSearchFilterFocused.
+    /// </summary>
+    private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e) {
+      if (e.OldValue is HeaderViewModel oldViewModel)
+        oldViewModel.PropertyChanged -= OnViewModelPropertyChanged;
+      if (e.NewValue is HeaderViewModel newViewModel)
+        newViewModel.PropertyChanged += OnViewModelPropertyChanged;
+    }
+
+    private void OnViewModelPropertyChanged(object sender, PropertyChangedEventArgs e) {
+      if (e.PropertyName == nameof(HeaderViewModel.IsSearchFilterFocused) && ((HeaderViewModel)sender).IsSearchFilterFocused)
+        Keyboard.Focus(FilterTextBox);
     }
 
     /// <summary>

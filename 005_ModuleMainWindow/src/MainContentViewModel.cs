@@ -429,7 +429,7 @@ namespace ModuleMainWindow
                     }
                     break;
                 case ShellViewVisibleRegion.ForgottenPasswordView:
-                    if (_logonState == LogonState.LoggedOff || _logonState == LogonState.LoggedOff)
+                    if (_logonState != LogonState.LoggedOn)
                     {
                         OverviewVisible = false;
                         MainViewVisible = false;

@@ -48,7 +48,10 @@ namespace LanbeNo.Ui.Services
             _logonState = state;
             _log.Info($"LogonState {old} -> {state} {reason}");
             OnPropertyChanged(nameof(LogonState));
-            LogonStateChanged?.Invoke(this, new LogonStateEventArgs(old, state, reason, LastLoginInitiator, result));
+            var args = new LogonStateEventArgs(old, state, reason, LastLoginInitiator, result);
+            LogonStateChanged?.Invoke(this, args);
+            // The views (shell, main content, navigation, content) follow the logon through this event.
+            EventAggregator?.GetEvent<LoggedOnEvent>().Publish(args);
         }
 
         public Task<ILoginResult> LogonAsync(ICredentialStore credentials, LoginInitiatorSource logonInitiatorSource)
@@ -333,8 +336,20 @@ namespace LanbeNo.Ui.Services
         {
             line.PropertyChanged -= OnSoftphoneLine_PropertyChanged;
             line.PropertyChanged += OnSoftphoneLine_PropertyChanged;
+            line.ChildAddedEvent -= OnSoftphoneLine_ChildAdded;
+            line.ChildAddedEvent += OnSoftphoneLine_ChildAdded;
             SetLineState(line);
             ReportNetworkInterface();
+        }
+
+        /// <summary>
+        /// The softphone's calls arrive as children of its line and go to the identity user's
+        /// call service, which raises NewCall.
+        /// </summary>
+        private void OnSoftphoneLine_ChildAdded(WPObject parent, WPObject child)
+        {
+            if (child is SPCall call)
+                (CurrentUser?.CallService as CallService<IUser>)?.OnCallCreated(call);
         }
 
         private void OnSoftphoneLine_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -490,7 +505,10 @@ namespace LanbeNo.Ui.Services
             {
                 softphone.LineCreated -= OnSoftphoneLineCreated;
                 foreach (var line in softphone.Lines)
+                {
                     line.PropertyChanged -= OnSoftphoneLine_PropertyChanged;
+                    line.ChildAddedEvent -= OnSoftphoneLine_ChildAdded;
+                }
             }
             (MediaDeviceManager as MediaDeviceManager)?.StopSoftphone();
             HeadsetService?.LoggedOff();

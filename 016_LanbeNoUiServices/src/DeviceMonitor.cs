@@ -213,6 +213,14 @@ namespace LanbeNo.Ui.Services
                 LineState = GetAggregatedLineState();
                 UpdateOnlineStatus();
             }
+            else if (monitor is MCallMonitor callMonitor && ClientService.ClientContext?.CurrentUser is IUser user
+                     && user.Extension == Address && user.CallService is CallService<IUser> calls)
+            {
+                // The identity user's own call monitor places the desk-phone calls; its SPCall
+                // children are the user's monitored calls.
+                calls.OnCallMonitorCreated(parent, callMonitor);
+                callMonitor.ChildAddedEvent += (p, child) => { if (child is SPCall call) calls.OnCallCreated(call); };
+            }
         }
 
         private void OnMonitor_MonitorRemoved(MMonitor parent, MMonitorBase monitor)

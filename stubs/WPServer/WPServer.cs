@@ -314,9 +314,10 @@ namespace WPServer
 
         private void OnPost(object sender, HttpRequestEventArgs e)
         {
-            string text;
-            using (var reader = new StreamReader(e.Request.InputStream, Encoding.UTF8))
-                text = reader.ReadToEnd();
+            // The request stream is left open: websocket-sharp reads it to its end before it keeps
+            // the connection alive, and closes the connection when the stream is closed, right
+            // after a reply that promised keep-alive, so the client's next request on it failed.
+            var text = new StreamReader(e.Request.InputStream, Encoding.UTF8).ReadToEnd();
             Write(e.Response, 200, Handle(text, out var notifications));
             // Long polling: the notifications wait for the next poll-notifications.
             lock (m_lock)

@@ -18,7 +18,6 @@ namespace ModuleMainWindow.CallWindow2
 
         public CallTransferViewModel()
         {
-            IsVisible = false;
             TransferToNumberCommand = new DelegateCommand<object>(OnTransferToNumber, CanTransferToNumber);
         }
 
@@ -103,14 +102,12 @@ namespace ModuleMainWindow.CallWindow2
                 target.Dispose();
         }
 
-        protected override void OnActivated()
+        /// <summary>
+        /// The buddies are offered as soon as the panel belongs to a call window.
+        /// </summary>
+        protected override void OnCreated()
         {
             LoadTargets();
-        }
-
-        protected override void OnDeactivated()
-        {
-            ClearTargets();
         }
 
         protected override void Dispose(bool disposing)

@@ -236,6 +236,7 @@ namespace LanbeNo.Ui.Infrastructure.Properties
         public static string NoGroupVoicemailHistoryAvailable => Get(nameof(NoGroupVoicemailHistoryAvailable));
         public static string NoRegisteredCallHistory => Get(nameof(NoRegisteredCallHistory));
         public static string NoRegisteredCallRecordings => Get(nameof(NoRegisteredCallRecordings));
+        public static string NoRegisteredGroups => Get(nameof(NoRegisteredGroups));
         public static string NoRegisteredPlannedCalls => Get(nameof(NoRegisteredPlannedCalls));
         public static string NoRegisteredVoicemail => Get(nameof(NoRegisteredVoicemail));
         public static string NoSearchResult => Get(nameof(NoSearchResult));
