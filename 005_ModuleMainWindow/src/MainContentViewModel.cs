@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Windows;
 using System.Windows.Controls;
+using Unity;
 using Welnolin;
 using Prism.Events;
 using Prism.Regions;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
+using ModuleMainWindow.Hotkeys;
 
 namespace ModuleMainWindow
 {
@@ -69,6 +72,7 @@ namespace ModuleMainWindow
             // System Statistics Console:
             eventAggregator.GetEvent<ShowSystemStatisticsEvent>().Subscribe(OnShowSystemStatistics, ThreadOption.UIThread, true);
             eventAggregator.GetEvent<HideSystemStatisticsEvent>().Subscribe(OnHideSystemStatistics, ThreadOption.UIThread, true);
+            eventAggregator.GetEvent<HotkeysShowConfigurationEvent>().Subscribe(OnShowHotkeyConfiguration, ThreadOption.UIThread, true);
             
             // Kick things off by displaying login screen:
             LogOnVisible = true;
@@ -84,6 +88,16 @@ namespace ModuleMainWindow
             SystemStatisticsConsoleVisible = true;
         }
         
+        /// <summary>
+        /// Published by the settings window's hotkey button; the hotkeys are edited in a window of
+        /// their own.
+        /// </summary>
+        void OnShowHotkeyConfiguration(EventArgs obj)
+        {
+            var view = new HotkeyConfigurationView { ViewModel = ModuleMainWindowModule.Container.Resolve<IHotkeyConfigurationViewModel>() };
+            new Window { Title = LanbeNo.Ui.Infrastructure.Properties.Resources.ConfigureHotkeys, Content = view, SizeToContent = SizeToContent.WidthAndHeight }.Show();
+        }
+
         void OnSessionModeChanged(SessionModeEventArgs e)
         {
             SessionModeName = e.SessionModeName;

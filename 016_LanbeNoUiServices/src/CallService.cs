@@ -45,6 +45,8 @@ namespace LanbeNo.Ui.Services
 
         private ulong _lastCopyPhoneNumberToClipboardCallTickCount;
 
+        private Prism.Events.SubscriptionToken _makeCallToken;
+
         public CallService(TParent owner, bool isIdentityUser) : base(Platform.Current.GetLogWriter("calls")["CallService"])
         {
             Owner = owner;
@@ -53,6 +55,8 @@ namespace LanbeNo.Ui.Services
             {
                 var telephonyService = ClientService.ClientContext.HotkeyService;
                 if (telephonyService != null) telephonyService.HotkeyDetected += HotkeyService_HotkeyDetected;
+                // Calls asked for by a second start of the program (tel: / callto: arguments).
+                _makeCallToken = ClientService.ClientContext.EventAggregator?.GetEvent<MakeCallEvent>().Subscribe(e => OnSingleInstanceMakeCall(this, e), Prism.Events.ThreadOption.BackgroundThread, true);
             }
         }
 
@@ -1566,6 +1570,8 @@ namespace LanbeNo.Ui.Services
 
             if (disposing)
             {
+                _makeCallToken?.Dispose();
+
                 // Handlers are detached before purging, so the CallsCleared raised by the purge
                 // reaches no listener.
                 NewCall = null;

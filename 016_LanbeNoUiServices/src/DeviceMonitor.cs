@@ -217,10 +217,17 @@ namespace LanbeNo.Ui.Services
                      && user.Extension == Address && user.CallService is CallService<IUser> calls)
             {
                 // The identity user's own call monitor places the desk-phone calls; its SPCall
-                // children are the user's monitored calls.
+                // children are the user's monitored calls. (A monitor may be reported twice.)
                 calls.OnCallMonitorCreated(parent, callMonitor);
-                callMonitor.ChildAddedEvent += (p, child) => { if (child is SPCall call) calls.OnCallCreated(call); };
+                callMonitor.ChildAddedEvent -= OnCallMonitor_ChildAdded;
+                callMonitor.ChildAddedEvent += OnCallMonitor_ChildAdded;
             }
+        }
+
+        private static void OnCallMonitor_ChildAdded(WPObject parent, WPObject child)
+        {
+            if (child is SPCall call && ClientService.ClientContext?.CurrentUser?.CallService is CallService<IUser> calls)
+                calls.OnCallCreated(call);
         }
 
         private void OnMonitor_MonitorRemoved(MMonitor parent, MMonitorBase monitor)

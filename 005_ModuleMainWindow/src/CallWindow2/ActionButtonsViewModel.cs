@@ -63,6 +63,11 @@ namespace ModuleMainWindow.CallWindow2
                                                                null,
                                                                new DelegateCommand<object>(OnShowDialpad, CanShowDialpad), true) { IsEnabled = false };
 
+            TransferButtonViewModel = new ActionButtonViewModel(GlyphMapping.MoveCall,
+                                                                Resources.Transfer,
+                                                                null,
+                                                                new DelegateCommand<object>(OnShowTransfer, CanShowDialpad), true) { IsEnabled = false };
+
             ParkButtonViewModel = new ActionButtonViewModel("S",
                                                             Resources.ParkButtonTitle,
                                                             null,
@@ -116,6 +121,7 @@ namespace ModuleMainWindow.CallWindow2
                 AnswerWithWhisperButtonViewModel,
                 HangupButtonViewModel,
                 DialpadButtonViewModel,
+                TransferButtonViewModel,
                 ParkButtonViewModel,
                 MuteButtonViewModel,
                 RecordButtonViewModel,
@@ -132,6 +138,7 @@ namespace ModuleMainWindow.CallWindow2
                 { UiActionType.AnswerWithWhisper, AnswerWithWhisperButtonViewModel },
                 { UiActionType.Hangup, HangupButtonViewModel },
                 { UiActionType.Dialpad, DialpadButtonViewModel },
+                { UiActionType.Forward, TransferButtonViewModel },
                 { UiActionType.Park, ParkButtonViewModel },
                 { UiActionType.Microphone, MuteButtonViewModel },
                 { UiActionType.Record, RecordButtonViewModel },
@@ -227,6 +234,8 @@ namespace ModuleMainWindow.CallWindow2
         private void OnShowDialpad(object obj) => GetWindowViewModelOrNull()?.ToggleDialPadVisibility();
 
         private bool CanShowDialpad(object arg) => HaveActiveMember;
+
+        private void OnShowTransfer(object obj) => GetWindowViewModelOrNull()?.ToggleTransferVisibility();
 
         private void OnMuteCall(object obj)
         {
@@ -381,6 +390,7 @@ namespace ModuleMainWindow.CallWindow2
         public ActionButtonViewModel AnswerWithWhisperButtonViewModel { get; }
         public ActionButtonViewModel HangupButtonViewModel            { get; }
         public ActionButtonViewModel DialpadButtonViewModel           { get; }
+        public ActionButtonViewModel TransferButtonViewModel          { get; }
         public ActionButtonViewModel ParkButtonViewModel              { get; }
         public ActionButtonViewModel MuteButtonViewModel              { get; }
         public ActionButtonViewModel RecordButtonViewModel            { get; }
@@ -616,6 +626,7 @@ namespace ModuleMainWindow.CallWindow2
             // Whisper answering needs both a whisper configuration and the answer capability.
             EnableCallActionType(UiActionType.AnswerWithWhisper,           IsWhisperConfigured && (capabilities & CallCapabilities.Answer) == CallCapabilities.Answer);
             EnableCallActionType(UiActionType.Dialpad,            (capabilities & CallCapabilities.Dtmf) == CallCapabilities.Dtmf);
+            EnableCallActionType(UiActionType.Forward,                (capabilities & CallCapabilities.Forward) == CallCapabilities.Forward);
             // Hold, Conference and Skip have no entry in the button map, so these calls change
             // nothing. Conference follows the hold bit.
             EnableCallActionType(UiActionType.Hold,                   (capabilities & CallCapabilities.Hold) == CallCapabilities.Hold);

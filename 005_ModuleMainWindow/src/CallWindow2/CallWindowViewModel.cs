@@ -258,6 +258,22 @@ namespace ModuleMainWindow.CallWindow2
             }
         }
 
+        /// <summary>
+        /// Shows the transfer panel as the active content, or hides it again, as the dialpad.
+        /// </summary>
+        public void ToggleTransferVisibility()
+        {
+            if (ReferenceEquals(ActiveContentViewModel, TransferViewModel))
+            {
+                ActiveContentViewModel = null;
+                return;
+            }
+
+            TransferViewModel.IsVisible = true;
+            ActiveContentViewModel = TransferViewModel;
+            TransferViewModel.Activated();
+        }
+
         public void ToggleVerifyVisibility()
         {
             if (VerifyViewModel.IsVisible)

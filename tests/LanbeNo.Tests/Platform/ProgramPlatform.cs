@@ -48,12 +48,4 @@ namespace LanbeNo.Tests.Platform
             public string[] LogSourceNames => new[] { "Tests", "Plantronics", "Sennheiser", "Outlook", "Health", "ContentService", "LanbeNo", "UI", "Headset", "Jabra", "BusyLight", "Yealink", "MediaPlayerRemote", "Update", "User", "Groups", "Monitor", "Audio", "Settings", "Images", "Calls", "NameResolution", "Search", "Contacts", "Main", "Lib", "Discovery", "Connection" };
         }
     }
-
-    /// <summary>
-    /// The earlier name of ProgramPlatform, still used by some tests.
-    /// </summary>
-    internal static class TestPlatform
-    {
-        public static global::Welnolin.Platform Start() => ProgramPlatform.Start();
-    }
 }

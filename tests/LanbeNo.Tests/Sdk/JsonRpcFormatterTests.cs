@@ -19,7 +19,7 @@ namespace LanbeNo.Tests.Sdk
 
         public JsonRpcFormatterTests()
         {
-            var log = TestPlatform.Start().GetLogWriter("Tests")["Sdk"];
+            var log = ProgramPlatform.Start().GetLogWriter("Tests")["Sdk"];
             m_Context = WPPlatform.CreateContext(log, new WPPlatformSettings { RemoteUri = new Uri("http://127.0.0.1:1/api") });
             m_Formatter = new JsonRpcFormatter(log, m_Context.Connection, m_Handler);
         }

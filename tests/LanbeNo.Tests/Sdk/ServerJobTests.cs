@@ -34,7 +34,7 @@ namespace LanbeNo.Tests.Sdk
 
         private async Task<WPSession> StartAsync(bool webSocket = false)
         {
-            var log = TestPlatform.Start().GetLogWriter("Tests")["Sdk"];
+            var log = ProgramPlatform.Start().GetLogWriter("Tests")["Sdk"];
             m_Context = WPPlatform.CreateContext(log, new WPPlatformSettings { RemoteUri = webSocket ? m_Server.WebSocketUri : m_Server.HttpUri });
             var open = await m_Context.Connection.OpenAsync(new NetworkCredential("anna", "secret"));
             Assert.True(open, open.Code + " " + open.DetailedText);
