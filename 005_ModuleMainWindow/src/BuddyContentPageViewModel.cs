@@ -44,11 +44,7 @@ namespace ModuleMainWindow
         private void DoLoad(List<IBuddy> buddies)
         {
             var ids = new HashSet<string>(buddies.Where(b => b?.User != null).Select(b => b.User.ObjectId));
-            foreach (var stale in Content.Where(vm => !ids.Contains(vm.ObjectId)).ToList())
-            {
-                Content.Remove(stale);
-                stale.Dispose();
-            }
+            RemoveAllExcept(ids);
 
             foreach (var buddy in buddies)
                 Add(buddy);
@@ -62,11 +58,7 @@ namespace ModuleMainWindow
             if (buddy?.User == null || Content.Any(vm => vm.ObjectId == buddy.User.ObjectId))
                 return;
 
-            var viewModel = new ContentItemUserViewModel(buddy);
-            var index = 0;
-            while (index < Content.Count && string.Compare(Content[index].Title, viewModel.Title, StringComparison.CurrentCultureIgnoreCase) <= 0)
-                index++;
-            Content.Insert(index, viewModel);
+            InsertByTitle(new ContentItemUserViewModel(buddy));
         }
 
         private void Remove(IBuddy buddy)

@@ -38,22 +38,14 @@ namespace ModuleMainWindow
         private void DoLoad(List<ILanbeNoContact> contacts)
         {
             var ids = new HashSet<string>(contacts.Select(c => c.ObjectId));
-            foreach (var stale in Content.Where(vm => !ids.Contains(vm.ObjectId)).ToList())
-            {
-                Content.Remove(stale);
-                stale.Dispose();
-            }
+            RemoveAllExcept(ids);
 
             foreach (var contact in contacts)
             {
                 if (contact.ObjectId == null || Content.Any(vm => vm.ObjectId == contact.ObjectId))
                     continue;
 
-                var viewModel = new ContentItemContactViewModel(contact, "Y");
-                var index = 0;
-                while (index < Content.Count && string.Compare(Content[index].Title, viewModel.Title, StringComparison.CurrentCultureIgnoreCase) <= 0)
-                    index++;
-                Content.Insert(index, viewModel);
+                InsertByTitle(new ContentItemContactViewModel(contact, "Y"));
             }
         }
     }

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Welnolin;
@@ -43,6 +45,29 @@ namespace ModuleMainWindow
                         value.IsSelected = true;
                 }
             }
+        }
+
+        /// <summary>
+        /// Drops, and disposes, the rows whose object is not among the given ids.
+        /// </summary>
+        protected void RemoveAllExcept(HashSet<string> ids)
+        {
+            foreach (var stale in Content.Where(vm => !ids.Contains(vm.ObjectId)).ToList())
+            {
+                Content.Remove(stale);
+                stale.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Inserts the row after the rows whose title sorts before or equal to its own.
+        /// </summary>
+        protected void InsertByTitle(T viewModel)
+        {
+            var index = 0;
+            while (index < Content.Count && string.Compare(Content[index].Title, viewModel.Title, StringComparison.CurrentCultureIgnoreCase) <= 0)
+                index++;
+            Content.Insert(index, viewModel);
         }
 
         public override void SelectFirstItem()

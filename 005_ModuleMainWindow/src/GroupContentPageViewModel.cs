@@ -46,21 +46,14 @@ namespace ModuleMainWindow
         private void DoLoad(List<IGroup> groups)
         {
             var ids = new HashSet<string>(groups.Select(g => g.ObjectId));
-            foreach (var stale in Content.Where(vm => !ids.Contains(vm.ObjectId)).ToList())
-            {
-                Content.Remove(stale);
-                stale.Dispose();
-            }
+            RemoveAllExcept(ids);
 
             foreach (var group in groups.OrderBy(g => g.DisplayName, StringComparer.CurrentCultureIgnoreCase))
             {
                 if (Content.Any(vm => vm.ObjectId == group.ObjectId))
                     continue;
 
-                var index = 0;
-                while (index < Content.Count && string.Compare(Content[index].Title, group.DisplayName, StringComparison.CurrentCultureIgnoreCase) <= 0)
-                    index++;
-                Content.Insert(index, new ContentItemGroupViewModel(p_log, group) { NavigationContext = NavigationContext });
+                InsertByTitle(new ContentItemGroupViewModel(p_log, group) { NavigationContext = NavigationContext });
             }
         }
     }
