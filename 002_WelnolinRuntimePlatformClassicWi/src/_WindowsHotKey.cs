@@ -116,6 +116,12 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop {
 
         private unsafe void Unhook() {
 
+            // A key never hooked (a Desktop-scope key never is) holds nothing to release, so its
+            // finalizer makes no system call.
+            if (this.m_atomName == null) {
+                return;
+            }
+
             bool unregistered = Win32SDK.UnregisterHotKey(this.m_hWnd, this.m_atomId);
 
             this.m_hWnd = null;

@@ -97,8 +97,9 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop {
 
             this.p_Log.Verbose("HandleHotKey");
 
-            // For WM_HOTKEY the atom id passed to RegisterHotKey arrives in the message's lParam.
-            int atomId = (int)msg->lParam;
+            // For WM_HOTKEY the atom id passed to RegisterHotKey arrives in the message's wParam;
+            // lParam holds the modifiers and the key.
+            int atomId = (int)msg->wParam;
 
             _WindowsHotKey[] hotKeys = this.p_Array;
 

@@ -34,6 +34,18 @@ namespace LanbeNo.Ui
         }
 
         /// <summary>
+        /// The client service exists once the modules are loaded; its hotkey service then takes
+        /// the Shell's key presses.
+        /// </summary>
+        protected override void InitializeModules()
+        {
+            base.InitializeModules();
+            var hotkeyService = this.Container.Resolve<IClientService>().HotkeyService;
+            if (hotkeyService != null)
+                hotkeyService.Window = (Window)this.Shell;
+        }
+
+        /// <summary>
         /// Both modules load as soon as they are available, and the services module is added first,
         /// so it is listed ahead of the main-window module.
         /// </summary>

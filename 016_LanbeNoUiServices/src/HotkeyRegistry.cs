@@ -20,7 +20,8 @@ namespace LanbeNo.Ui.Services
         private const string SettingsKey = "Hotkeys";
 
         private readonly List<Hotkey> _hotkeys = new List<Hotkey>();
-        private readonly Dictionary<Hotkey, HotKey> _registrations = new Dictionary<Hotkey, HotKey>();
+        // By the hotkey's Atom: a Hotkey's hash changes with its keys.
+        private readonly Dictionary<ushort, HotKey> _registrations = new Dictionary<ushort, HotKey>();
         private readonly HotKeyManager _manager;
         private readonly LogWriter _log;
         private bool _disposed;
@@ -43,6 +44,7 @@ namespace LanbeNo.Ui.Services
             }
 
             LoadHotkeys();
+            RegisterHotkeys();
         }
 
         public IEnumerable<IHotkey> Hotkeys
@@ -115,7 +117,7 @@ namespace LanbeNo.Ui.Services
         }
 
         /// <summary>
-        /// Stores the hotkeys and registers those not registered yet.
+        /// Stores the hotkeys and registers them again, on their keys as they are now.
         /// </summary>
         public void SaveHotkeys()
         {
@@ -126,6 +128,8 @@ namespace LanbeNo.Ui.Services
             for (var i = 0; i < hotkeys.Length; i++)
                 LanbeNoSettings.SaveSetting(SettingsKey, "Hotkey" + i, hotkeys[i].ToSetting());
 
+            foreach (var hotkey in hotkeys)
+                Unregister(hotkey);
             RegisterHotkeys();
         }
 
@@ -191,9 +195,9 @@ namespace LanbeNo.Ui.Services
                     var platformHotkey = _manager.CreateHotKey(hotkey.Action.ToString(), hotkey.IsGlobal ? HotKeyScope.Global : HotKeyScope.Desktop);
                     platformHotkey.Update(hotkey.Modifiers, (KeyChar) hotkey.VirtualKey);
                     platformHotkey.Triggered += (sender, e) => OnHotkeyTriggered(hotkey);
-                    lock (_registrations)
-                        _registrations[hotkey] = platformHotkey;
                     hotkey.Atom = (ushort) platformHotkey.Id;
+                    lock (_registrations)
+                        _registrations[hotkey.Atom] = platformHotkey;
                     hotkey.IsRegistered = platformHotkey.Register();
                     if (!hotkey.IsRegistered)
                         _log.Warn($"Failed to register hotkey {hotkey} for {hotkey.Action}");
@@ -210,9 +214,9 @@ namespace LanbeNo.Ui.Services
             HotKey platformHotkey;
             lock (_registrations)
             {
-                if (!_registrations.TryGetValue(hotkey, out platformHotkey))
+                if (!_registrations.TryGetValue(hotkey.Atom, out platformHotkey))
                     return;
-                _registrations.Remove(hotkey);
+                _registrations.Remove(hotkey.Atom);
             }
 
             try

@@ -536,10 +536,15 @@ namespace LanbeNo.Ui.Services
 
                 // Preferences go back to "DEFAULT" here, discarding any earlier
                 // SetPreferredDeviceId call. Then the defaults are cached and every kind is
-                // selected from them.
+                // selected from them, and the devices chosen in the settings are applied over them.
                 ResetPreferredDeviceIds();
                 LoadDefaultDevices();
                 ResetSelectedDevicesToDefault();
+                ApplyStoredDevice(SettingsTypeId.PlaybackAudioDevice, MediaDeviceKind.AudioPlayback, false);
+                ApplyStoredDevice(SettingsTypeId.CaptureAudioDevice, MediaDeviceKind.AudioCapture, false);
+                ApplyStoredDevice(SettingsTypeId.RingerAudioDevice, MediaDeviceKind.AudioRinger, false);
+                ApplyStoredDevice(SettingsTypeId.SpeakerPhonePlaybackAudioDevice, MediaDeviceKind.AudioPlayback, true);
+                ApplyStoredDevice(SettingsTypeId.SpeakerPhoneCaptureAudioDevice, MediaDeviceKind.AudioCapture, true);
 
                 // Platform events are attached only after the initial selection exists, so their
                 // handlers start from filled maps.
@@ -802,6 +807,16 @@ namespace LanbeNo.Ui.Services
             }
 
             return effectiveState;
+        }
+
+        /// <summary>
+        /// The device stored by the settings' audio row of the type, chosen as the row chooses it.
+        /// </summary>
+        private void ApplyStoredDevice(SettingsTypeId typeId, MediaDeviceKind kind, bool isSpeakerPhoneDevice)
+        {
+            var deviceId = LanbeNoSettings.GetSetting<string>("Audio", typeId.ToString());
+            if (!string.IsNullOrEmpty(deviceId))
+                _clientService?.SetAudioDevice(kind, deviceId, isSpeakerPhoneDevice);
         }
 
         private void ResetPreferredDeviceIds()

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using CSCore.Codecs.WAV;
 using CSCore.CoreAudioAPI;
 using CSCore.SoundOut;
 using Welnolin.Media;
@@ -101,6 +103,26 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media
                     return device;
 
             return null;
+        }
+
+        /// <summary>
+        /// Rate, channels and length of a local sound file, read with the WAV reader; a file it
+        /// can't read is NotSupported.
+        /// </summary>
+        public override Result<MediaSourceMetadata> GetMediaSourceMetadata(Uri uri)
+        {
+            try
+            {
+                using (var stream = File.OpenRead(uri.LocalPath))
+                using (var reader = new WaveFileReader(stream))
+                    return new Result<MediaSourceMetadata>(new MediaSourceMetadata(reader.WaveFormat.SampleRate, reader.WaveFormat.Channels,
+                        TimeSpan.FromSeconds((double)reader.Length / reader.WaveFormat.BytesPerSecond)));
+            }
+            catch (Exception ex)
+            {
+                p_Log.Info($"no metadata for {uri}: {ex.Message}");
+                return new Result<MediaSourceMetadata>(ErrorCode.NotSupported, ex.Message);
+            }
         }
 
         public override IReadOnlyList<MediaDevice> GetMediaDevices()

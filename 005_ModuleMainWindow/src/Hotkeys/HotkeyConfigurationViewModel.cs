@@ -16,29 +16,46 @@ namespace ModuleMainWindow.Hotkeys
     }
 
     /// <summary>
-    /// Edits the hotkeys of the hotkey service. Saving is refused, with an error to confirm, while
-    /// two hotkeys share a key combination or one lacks the modifiers its scope or action needs.
+    /// Edits the hotkeys of the hotkey service, with an empty row for each action that has none.
+    /// Saving is refused, with an error to confirm, while two hotkeys share a key combination or
+    /// one lacks the modifiers its scope or action needs.
     /// </summary>
     public class HotkeyConfigurationViewModel : BaseViewModel, IHotkeyConfigurationViewModel
     {
+        private readonly Func<IEnumerable<IHotkey>> _hotkeys;
         private readonly IHotkeyActionValidator _validator;
         private readonly Action _saveHotkeys;
+        private readonly Func<bool, bool, bool, bool, bool, uint, HotkeyAction, string, bool> _addHotkey;
         private IHotkeyConfigurationErrorViewModel _errorViewModel;
 
         public HotkeyConfigurationViewModel(IClientService clientService)
-            : this(clientService.HotkeyService.Hotkeys, clientService.HotkeyService.Validator, clientService.HotkeyService.SaveHotkeys)
+            : this(() => clientService.HotkeyService.Hotkeys, clientService.HotkeyService.Validator, clientService.HotkeyService.SaveHotkeys, clientService.HotkeyService.AddHotkey)
         {
         }
 
-        internal HotkeyConfigurationViewModel(IEnumerable<IHotkey> hotkeys, IHotkeyActionValidator validator, Action saveHotkeys)
+        internal HotkeyConfigurationViewModel(Func<IEnumerable<IHotkey>> hotkeys, IHotkeyActionValidator validator, Action saveHotkeys,
+            Func<bool, bool, bool, bool, bool, uint, HotkeyAction, string, bool> addHotkey)
         {
+            _hotkeys = hotkeys;
             _validator = validator;
             _saveHotkeys = saveHotkeys;
-            Items = new ObservableCollection<HotkeyItemViewModel>(hotkeys.Select(h => new HotkeyItemViewModel(h)));
+            _addHotkey = addHotkey;
+            LoadItems();
             SaveCommand = new DelegateCommand(() => Save());
         }
 
-        public ObservableCollection<HotkeyItemViewModel> Items { get; }
+        /// <summary>
+        /// The rows in the order of the actions: the hotkeys of each action, or an empty row.
+        /// </summary>
+        private void LoadItems()
+        {
+            var hotkeys = _hotkeys().ToArray();
+            Items.Clear();
+            foreach (HotkeyAction action in Enum.GetValues(typeof(HotkeyAction)))
+                Items.AddRange(hotkeys.Where(h => h.Action == action).Select(h => new HotkeyItemViewModel(h)).DefaultIfEmpty(new HotkeyItemViewModel(action)));
+        }
+
+        public ObservableCollection<HotkeyItemViewModel> Items { get; } = new ObservableCollection<HotkeyItemViewModel>();
 
         public DelegateCommand SaveCommand { get; }
 
@@ -86,7 +103,8 @@ namespace ModuleMainWindow.Hotkeys
         }
 
         /// <summary>
-        /// Writes the hotkeys and saves them; false, with ErrorViewModel set, when refused.
+        /// Writes the hotkeys, adds those given keys in an empty row, and saves them; false, with
+        /// ErrorViewModel set, when refused.
         /// </summary>
         public bool Save()
         {
@@ -102,8 +120,14 @@ namespace ModuleMainWindow.Hotkeys
             }
 
             foreach (var item in Items)
-                item.Apply();
+            {
+                if (item.Hotkey != null)
+                    item.Apply();
+                else if (!item.IsEmpty)
+                    _addHotkey(item.Scope == AccessibilityScope.Global, item.ShiftKey, item.CtrlKey, item.AltKey, item.WinKey, item.VirtualKey, item.Action, null);
+            }
             _saveHotkeys?.Invoke();
+            LoadItems();
             return true;
         }
     }

@@ -11,8 +11,8 @@ namespace ModuleMainWindow.Hotkeys
     }
 
     /// <summary>
-    /// One hotkey being edited: its key with modifiers and scope, copied from the hotkey and
-    /// written back by Apply.
+    /// One hotkey being edited, titled by its action: its key with modifiers and scope, copied
+    /// from the hotkey and written back by Apply.
     /// </summary>
     public class HotkeyItemViewModel : BaseViewModel, IHotkeyItemViewModel
     {
@@ -29,11 +29,19 @@ namespace ModuleMainWindow.Hotkeys
         {
         }
 
+        /// <summary>
+        /// An empty row for an action with no hotkey.
+        /// </summary>
+        internal HotkeyItemViewModel(HotkeyAction action)
+        {
+            Title = action.ToString();
+            Action = action;
+        }
+
         internal HotkeyItemViewModel(IHotkey hotkey)
+            : this(hotkey.Action)
         {
             Hotkey = hotkey;
-            Title = hotkey.DisplayName;
-            Action = hotkey.Action;
             _ctrlKey = hotkey.CtrlKey;
             _altKey = hotkey.AltKey;
             _shiftKey = hotkey.ShiftKey;

@@ -24,5 +24,11 @@ namespace ModuleMainWindow.Properties
         internal static string KuandoBusyLightTitle => ResourceManager.GetString("KuandoBusyLightTitle");
         internal static string HotkeyErrorKeyCombinationAlreadyUsed => ResourceManager.GetString("HotkeyErrorKeyCombinationAlreadyUsed");
         internal static string HotkeyErrorNotEnoughModifiers => ResourceManager.GetString("HotkeyErrorNotEnoughModifiers");
+        internal static string SettingsCategoryAudio => ResourceManager.GetString("SettingsCategoryAudio");
+        internal static string SettingSpeakerPhonePlaybackTitle => ResourceManager.GetString("SettingSpeakerPhonePlaybackTitle");
+        internal static string SettingSpeakerPhoneCaptureTitle => ResourceManager.GetString("SettingSpeakerPhoneCaptureTitle");
+        internal static string SettingRingToneInboundTitle => ResourceManager.GetString("SettingRingToneInboundTitle");
+        internal static string SettingRingToneOutboundTitle => ResourceManager.GetString("SettingRingToneOutboundTitle");
+        internal static string WhisperImportUnsupported => ResourceManager.GetString("WhisperImportUnsupported");
     }
 }

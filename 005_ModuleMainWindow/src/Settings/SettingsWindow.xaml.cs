@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Windows;
+using LanbeNo.Ui.Infrastructure.Exceptions;
+using Microsoft.Win32;
 
 namespace ModuleMainWindow.Settings
 {
@@ -35,6 +38,25 @@ namespace ModuleMainWindow.Settings
                 Closed -= OnWindow_Closed;
                 viewModel.CloseRequested -= OnViewModel_CloseRequested;
                 viewModel.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// The whisper row's import: the sound file picked in the dialog is imported, and a file
+        /// that can't be played is told to the user.
+        /// </summary>
+        private void OnImportWhisper_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new OpenFileDialog { Filter = "WAV|*.wav" };
+            if (dialog.ShowDialog(this) != true)
+                return;
+            try
+            {
+                ((SettingsItemWhisperViewModel)((FrameworkElement)sender).DataContext).ImportFile(new FileInfo(dialog.FileName));
+            }
+            catch (UnsupportedMediaException)
+            {
+                MessageBox.Show(this, ModuleMainWindow.Properties.Resources.WhisperImportUnsupported, Title);
             }
         }
 

@@ -87,6 +87,18 @@ namespace ModuleMainWindow.Settings
                 new SettingsItemWhisperViewModel(clientService),
             });
 
+            var audio = new SettingsCategoryViewModel(_Resources.SettingsCategoryAudio);
+            audio.Items.AddRange(new SettingsItemViewModel[]
+            {
+                SettingsItemGeneratorAudio.GenerateAudioDevice(clientService, SettingsTypeId.PlaybackAudioDevice, Resources.MediaDeviceKindAudioPlayback, MediaDeviceKind.AudioPlayback, false),
+                SettingsItemGeneratorAudio.GenerateAudioDevice(clientService, SettingsTypeId.CaptureAudioDevice, Resources.MediaDeviceKindAudioCapture, MediaDeviceKind.AudioCapture, false),
+                SettingsItemGeneratorAudio.GenerateAudioDevice(clientService, SettingsTypeId.RingerAudioDevice, Resources.MediaDeviceKindAudioRinger, MediaDeviceKind.AudioRinger, false),
+                SettingsItemGeneratorAudio.GenerateAudioDevice(clientService, SettingsTypeId.SpeakerPhonePlaybackAudioDevice, _Resources.SettingSpeakerPhonePlaybackTitle, MediaDeviceKind.AudioPlayback, true),
+                SettingsItemGeneratorAudio.GenerateAudioDevice(clientService, SettingsTypeId.SpeakerPhoneCaptureAudioDevice, _Resources.SettingSpeakerPhoneCaptureTitle, MediaDeviceKind.AudioCapture, true),
+                SettingsItemGeneratorAudio.GenerateRingTone(clientService, SettingsTypeId.RingToneInbound, _Resources.SettingRingToneInboundTitle),
+                SettingsItemGeneratorAudio.GenerateRingTone(clientService, SettingsTypeId.RingToneOutbound, _Resources.SettingRingToneOutboundTitle),
+            });
+
             var integrations = new SettingsCategoryViewModel(_Resources.SettingsCategoryIntegrations);
             integrations.Items.AddRange(new SettingsItemViewModel[]
             {
@@ -111,7 +123,7 @@ namespace ModuleMainWindow.Settings
                 SettingsItemGeneratorGeneric.GenerateShowConsoleButton(clientService),
             });
 
-            return new[] { general, windows, calls, integrations, advanced };
+            return new[] { general, windows, calls, audio, integrations, advanced };
         }
     }
 

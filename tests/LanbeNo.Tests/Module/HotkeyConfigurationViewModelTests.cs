@@ -39,8 +39,9 @@ namespace LanbeNo.Tests.Module
             var answer = new Hotkey { Action = HotkeyAction.AnswerCall, CtrlKey = true, VirtualKey = 0x41, IsGlobal = true };
             var hangup = new Hotkey { Action = HotkeyAction.HangupCall, AltKey = true, VirtualKey = 0x42, IsGlobal = true };
             var saved = 0;
-            var viewModel = new HotkeyConfigurationViewModel(new[] { answer, hangup }, new Validator(), () => saved++);
-            var hangupItem = viewModel.Items[1];
+            var viewModel = new HotkeyConfigurationViewModel(() => new[] { answer, hangup }, new Validator(), () => saved++, null);
+            var answerItem = viewModel.Items.Single(i => i.Hotkey == answer);
+            var hangupItem = viewModel.Items.Single(i => i.Hotkey == hangup);
 
             // Same key and modifiers as the answer hotkey.
             hangupItem.AltKey = false;
@@ -57,14 +58,14 @@ namespace LanbeNo.Tests.Module
             hangupItem.ShiftKey = true;
             Assert.Equal(HotkeyConfigurationErrorCode.NotEnoughModifiersForScope, viewModel.Validate());
             hangupItem.Scope = AccessibilityScope.Local;
-            viewModel.Items[0].CtrlKey = false;
-            viewModel.Items[0].AltKey = true;
+            answerItem.CtrlKey = false;
+            answerItem.AltKey = true;
             Assert.False(viewModel.Save());
-            Assert.Equal(HotkeyConfigurationErrorCode.NotEnoughModifiersForScope, viewModel.Items[0].Error);
+            Assert.Equal(HotkeyConfigurationErrorCode.NotEnoughModifiersForScope, answerItem.Error);
             Assert.Equal(0, saved);
             Assert.Equal(0x42u, hangup.VirtualKey);
 
-            viewModel.Items[0].CtrlKey = true;
+            answerItem.CtrlKey = true;
             Assert.True(viewModel.Save());
             Assert.Equal(1, saved);
             Assert.True(hangup.ShiftKey && !hangup.IsGlobal && hangup.VirtualKey == 0x41);
