@@ -8,7 +8,7 @@ using Welnolin.Web.Sockets;
 namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop {
   /// <summary>
   /// Windows desktop networking: clears this product's own WinINet cache entries and creates the
-  /// socket, HTTP, DNS and port-mapping helpers.
+  /// socket, HTTP, DNS, port-mapping and firewall helpers.
   /// </summary>
   internal sealed class _Networking : Welnolin.Runtime.Platform.Common._Networking {
     #region public .ctor, methods
@@ -115,6 +115,10 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop {
         p_Log.Info(String.Format("{0} cache entries processed; {1} removed", entryCount, removedCount));
       }
       return true;
+    }
+
+    public override Welnolin.Net.FirewallManager CreateFirewallManager(RuntimeObjectArgs args) {
+      return new _Net._FirewallManager(args["Firewall"]);
     }
 
     public override HttpClient CreateHttpClient() {

@@ -200,6 +200,14 @@ namespace Welnolin.Log
 		}
 
 		/// <summary>
+		/// A base address from the configuration's "LogService" section, or the given default.
+		/// </summary>
+		private static String GetUrl(String name, String defaultUrl)
+		{
+			return Platform.Current.Configuration.GetSubSection("LogService").TryGetValue(name, out String url) ? url : defaultUrl;
+		}
+
+		/// <summary>
 		/// Critical shares 'E' with Error, and any value not listed maps to 'I'.
 		/// </summary>
 		private static Char GetLevel(LogLevel level)
@@ -300,7 +308,7 @@ namespace Welnolin.Log
 		{
 			m_Log.Verbose("CallHome()");
 			// The application name must not be null; it is lower-cased into the path.
-			String url = "https://services.welnolin.example/callhome/" + Platform.Current.Settings.ApplicationName!.ToLower();
+			String url = GetUrl("CallHomeUrl", "https://services.welnolin.example/callhome/") + Platform.Current.Settings.ApplicationName!.ToLower();
 			try
 			{
 				HttpRequest request = m_HttpClient.CreateRequest("GET", url);
@@ -318,7 +326,7 @@ namespace Welnolin.Log
 		private async Task<Result> SendLogServiceRequest(Stream? stream, IEnumerable<KeyValuePair<String, String>>? parameters, String? userDescription, String action, IProgress<StreamProgress>? progress)
 		{
 			m_Log.Verbose("SendLogServiceRequest()");
-			String url = "https://logservice.welnolin.example/" + action;
+			String url = GetUrl("Url", "https://logservice.welnolin.example/") + action;
 
 			Boolean useCompression = true;
 #pragma warning disable CS0162
