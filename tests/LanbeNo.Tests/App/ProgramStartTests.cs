@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
-using System.Threading.Tasks;
+using System.Threading;
 using LanbeNo.Ui;
 using LanbeNo.Ui.Services;
 using Welnolin.Runtime.Platform.ClassicWindowsDesktop;
@@ -51,15 +51,21 @@ namespace LanbeNo.Tests.App
                 var secondProgram = Create(second);
 
                 Assert.Equal("Start", firstProgram.Start(programPath, name));
-                Assert.Equal("Exit", Task.Run(() => secondProgram.Start(programPath, name)).Result);
+                string result = null;
+                var thread = new Thread(() => result = secondProgram.Start(programPath, name));
+                thread.Start();
+                thread.Join();
+                Assert.Equal("Exit", result);
 
                 secondProgram.Stop();
                 firstProgram.Stop();
             }
             finally
             {
-                AppDomain.Unload(second);
-                AppDomain.Unload(first);
+                // The domains stay loaded (their platforms are stopped): Mono 6.8's AppDomain.Unload
+                // frees what a domain compiled for a delegate in shared generic code while other
+                // domains still use it, and the test domain's own platform (_CSCoreRenderDevice<T>)
+                // then crashes.
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
                 Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Welnolin\" + name, false);
             }
