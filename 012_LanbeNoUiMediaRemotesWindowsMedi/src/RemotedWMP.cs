@@ -1,42 +1,48 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 using Welnolin;
 
 namespace LanbeNo.Ui.Media.Remotes.WindowsMediaPlayer
 {
     /// <summary>
-    /// Hosts the Windows Media Player control and remotes it: the control asks its client site for
-    /// IWMPRemoteMediaServices, and the service type "Remote" makes it attach to the player the
-    /// user runs instead of playing on its own. CreateControl, GetOcx and Dispose come from AxHost.
+    /// The player object of the WMPLib type library, remoted: a COM player asks its client site
+    /// for IWMPRemoteMediaServices, and the service type "Remote" makes it attach to the player the
+    /// user runs instead of playing on its own. A player that is no COM object has no client site.
     /// </summary>
-    public class RemotedWMP : AxHost, IOleServiceProvider, IOleClientSite, IWMPRemoteMediaServices
+    public class RemotedWMP : IOleServiceProvider, IOleClientSite, IWMPRemoteMediaServices
     {
         private const int S_OK = 0;
         private const int E_NOINTERFACE = unchecked((int)0x80004002);
         private const int E_NOTIMPL = unchecked((int)0x80004001);
 
         private readonly LogWriter _log;
+        private WMPLib.WindowsMediaPlayer _player;
 
-        public RemotedWMP(LogWriter log) : base("6bf52a52-394a-11d3-b153-00c04f79faa6")
+        public RemotedWMP(LogWriter log)
         {
             _log = log;
         }
 
         /// <summary>
-        /// The client site is set as soon as the control exists, before it runs.
+        /// Creates the player once; the client site is set as soon as it exists.
         /// </summary>
-        protected override void AttachInterfaces()
+        public void CreateControl()
         {
+            if (_player != null) return;
+            _player = new WMPLib.WindowsMediaPlayer();
             try
             {
-                ((IOleObject)GetOcx()).SetClientSite(this);
+                (_player as IOleObject)?.SetClientSite(this);
             }
             catch (Exception ex)
             {
                 _log.Error("Failed to set the client site of the player control", ex);
             }
         }
+
+        public object GetOcx() => _player;
+
+        public void Dispose() => _player = null;
 
         int IOleServiceProvider.QueryService(ref Guid guidService, ref Guid riid, out IntPtr ppvObject)
         {

@@ -87,6 +87,7 @@ namespace LanbeNo.Ui.Services
             {
                 _log.Error("Unable to start the media device monitors", ex);
             }
+            StartHeadsets();
 
             // Services that follow the day (activities, call history) listen for
             // DateChangedProperty; the date is checked once a minute.
@@ -468,6 +469,81 @@ namespace LanbeNo.Ui.Services
                 foreach (var file in Directory.GetFiles(folder, "*.wav").OrderBy(f => f))
                     result[file] = Path.GetFileNameWithoutExtension(file);
             return result;
+        }
+
+        #endregion
+
+        #region Headsets
+
+        /// <summary>
+        /// Joins the headset plug-ins to the program, then loads them (unless the Headset /
+        /// ServiceActivated setting is off): the current user's calls, their ringing and the
+        /// microphone's mute go to the headsets, and the headsets' buttons act on the calls.
+        /// </summary>
+        private void StartHeadsets()
+        {
+            var headsets = HeadsetService;
+            if (headsets == null) return;
+            headsets.HeadsetEvent += OnHeadsetEvent;
+            if (MediaDeviceManager != null)
+                MediaDeviceManager.MicrophoneStateChanged += (s, e) => headsets.MuteCall(CurrentUser?.CallService.ActiveCall?.CallId, e.IsMuted);
+            CurrentUserInstanceChanged += (s, e) =>
+            {
+                var calls = e.NewInstance?.CallService;
+                if (calls == null) return;
+                calls.NewCall += (c, n) =>
+                {
+                    var call = n.NewCall;
+                    if (call.IsInbound) headsets.IncomingCall(call.CallId, call.ActiveMemberAddress, call.ActiveMemberName);
+                    else headsets.OutgoingCall(call.CallId, call.ActiveMemberAddress, call.ActiveMemberName);
+                    // A party that leaves hold is resumed; any other that connects answers.
+                    call.CallStateChanged += (p, a) =>
+                    {
+                        if (a.NewCallState == SPCallState.Held) headsets.CallHeld(call.CallId);
+                        else if (a.NewCallState == SPCallState.Connected && a.OldCallState == SPCallState.Held) headsets.CallResumed(call.CallId);
+                        else if (a.NewCallState == SPCallState.Connected) headsets.CallAnswered(call.CallId);
+                    };
+                };
+                calls.CallEnded += (c, n) => headsets.CallTerminated(n.CallId);
+                // The call service rings while a call party is alerting.
+                calls.PropertyChanged += (c, n) =>
+                {
+                    if (n.PropertyName != nameof(ICallService.HasRingingCallPartyMembers)) return;
+                    if (calls.HasRingingCallPartyMembers) headsets.StartSoundPlayback();
+                    else headsets.StopSoundPlayback();
+                };
+            };
+            headsets.Activate();
+        }
+
+        /// <summary>
+        /// A headset's button acts on the call it names, else on the active party's call. Jabra's
+        /// hook button sends AnswerButton both off and on hook, so on a connected call it hangs up.
+        /// The server's hold request toggles (the call window's hold and resume both send it), so
+        /// hold and resume are the same request.
+        /// </summary>
+        private void OnHeadsetEvent(object sender, HeadsetActionEventArgs e)
+        {
+            var calls = CurrentUser?.CallService;
+            var callId = e.HaveCallId ? e.CallId : calls?.GetActiveParty()?.Call?.CallId;
+            switch (e.Action)
+            {
+                case HeadsetAction.AnswerButton when calls?.GetCallWithId(callId)?.LocalMember?.IsConnected != true:
+                    calls?.AnswerCall(callId);
+                    break;
+                case HeadsetAction.AnswerButton:
+                case HeadsetAction.HangupButton:
+                    calls?.HangupCall(callId);
+                    break;
+                case HeadsetAction.MuteActivated:
+                case HeadsetAction.MuteDeactivated:
+                    MediaDeviceManager?.MuteMicrophone(e.Action == HeadsetAction.MuteActivated);
+                    break;
+                case HeadsetAction.ParkButton:
+                case HeadsetAction.UnparkButton:
+                    calls?.ParkCall(callId);
+                    break;
+            }
         }
 
         #endregion

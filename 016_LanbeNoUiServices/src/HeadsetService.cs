@@ -165,9 +165,9 @@ namespace LanbeNo.Ui.Services
                         }
                         else
                         {
-                            // This is a relative path, so LoadFrom resolves it against the
-                            // process's current directory, not _applicationDirectory.
-                            assembly = Assembly.LoadFrom(assemblyName.Name + ".dll");
+                            // By name, as the runtime binds it: the framework's assemblies, then
+                            // the application's folder, whatever the current directory.
+                            assembly = Assembly.Load(assemblyName);
                         }
 
                         if (assembly != null)

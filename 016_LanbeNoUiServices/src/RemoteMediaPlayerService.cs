@@ -382,14 +382,8 @@ namespace LanbeNo.Ui.Services
 
             lock (_playersStoppedByUs)
             {
-
-                if (_log.IsVerboseEnabled)
-                    _log.Verbose("Clearing players stopped by us");
-                // The record is replaced on every Stop, even when nothing is playing. After two
-                // Stops in a row, the second finds nothing playing and leaves the record empty, so
-                // the next Play resumes nothing.
-                _playersStoppedByUs.Clear();
-
+                // Added to the record, which only Play clears: a second call's Stop that finds
+                // nothing playing keeps the players the first one paused.
                 if (weStoppedSomething)
                 {
                     _playersStoppedByUs.AddRange(remoteMediaPlayersPlaying);

@@ -1,10 +1,8 @@
-using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using JabraHidTelephonyApi;
 using LanbeNo.Tests.Platform;
 using LanbeNo.Ui.Infrastructure;
-using LanbeNo.Ui.Infrastructure.Events;
 using LanbeNo.Ui.Services;
 using Prism.Events;
 using Xunit;
@@ -14,7 +12,7 @@ namespace LanbeNo.Tests.Plugins
     public class JabraTests
     {
         [Fact]
-        public void HeadsetServiceLoadsJabraWhichRingsAnswersAndReportsOutOfRange()
+        public void TheProgramLoadsJabraWhichRingsMutesTheMicrophoneAndReportsOutOfRange()
         {
             ProgramPlatform.Start();
             ProgramEntry.Start("LanbeNo.Ui.Jabra.dll", "JabraHidTelephonyApi.dll");
@@ -22,21 +20,20 @@ namespace LanbeNo.Tests.Plugins
             ServiceFactory.AttachDevice(device);
             try
             {
+                // The client service starts the headsets itself.
                 using (var client = new ClientService(new EventAggregator(), new MonitorService(), null))
                 {
-                    var headsets = (HeadsetService)client.HeadsetService;
-                    var actions = new BlockingCollection<HeadsetActionEventArgs>();
-                    headsets.HeadsetEvent += (s, e) => actions.Add(e);
-                    headsets.Activate();
+                    var headsets = client.HeadsetService;
                     Assert.True(SpinWait.SpinUntil(() => headsets.IsHeadsetActive("Jabra SDK"), 10000));
 
                     headsets.IncomingCall("c1", "100", "Bob");
                     Assert.True(device.IsRinging);
                     Assert.Equal("Bob", device.CallerId);
 
-                    device.PressButton(ButtonId.OnOff, true);
-                    Assert.True(actions.TryTake(out var answer, 5000));
-                    Assert.Equal(HeadsetAction.AnswerButton, answer.Action);
+                    // The headset's mute button mutes (or unmutes) the program's microphone.
+                    var muted = !client.MediaDeviceManager.MicrophoneMuted;
+                    device.PressButton(ButtonId.MicMute, muted);
+                    Assert.True(SpinWait.SpinUntil(() => client.MediaDeviceManager.MicrophoneMuted == muted, 5000));
 
                     device.ChangeState(StateId.OutOfRange, true);
                     Assert.Equal(HealthStatus.Warning, client.HealthService.Domains.Single(d => d.ObjectId == "Jabra").Status);

@@ -1,6 +1,8 @@
+using System.Threading;
 using Busylight;
-using LanbeNo.Tests.Headsets;
 using LanbeNo.Tests.Platform;
+using LanbeNo.Ui.Services;
+using Prism.Events;
 using Xunit;
 
 namespace LanbeNo.Tests.Plugins
@@ -8,26 +10,28 @@ namespace LanbeNo.Tests.Plugins
     public class KuandoBusyLightTests
     {
         [Fact]
-        public void LightFollowsTheCallState()
+        public void TheProgramLoadsTheLightWhichFollowsTheCallState()
         {
             ProgramPlatform.Start();
+            ProgramEntry.Start("LanbeNo.Ui.KuandoBusyLight.dll", "BusylightSDK.dll");
             var light = new BusylightDevice();
             SDK.AttachDevice(light);
             try
             {
-                using (var busyLight = new LanbeNo.Ui.KuandoBusyLight.BusyLight())
+                using (var client = new ClientService(new EventAggregator(), new MonitorService(), null))
                 {
-                    Assert.True(busyLight.Initialize(new RecordingHeadsetContext()));
+                    var headsets = client.HeadsetService;
+                    Assert.True(SpinWait.SpinUntil(() => headsets.IsHeadsetActive("Kunado BusyLight SDK"), 10000));
 
-                    busyLight.IncomingCall("c1", "100", "Bob");
+                    headsets.IncomingCall("c1", "100", "Bob");
                     Assert.Equal("Blink", light.Effect);
                     Assert.Equal(255, light.Color.RedRgbValue);
 
-                    busyLight.HoldCall("c1");
+                    headsets.CallHeld("c1");
                     Assert.Equal("Pulse", light.Effect);
                     Assert.Equal(255, light.Color.BlueRgbValue);
 
-                    busyLight.TerminateCall("c1");
+                    headsets.CallTerminated("c1");
                     Assert.Equal(0, light.Color.RedRgbValue + light.Color.GreenRgbValue + light.Color.BlueRgbValue);
                 }
             }
