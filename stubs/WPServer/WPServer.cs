@@ -1,14 +1,17 @@
 // Stand-in for the telephony/presence server that the client library (Welnolin.LanbeNo) talks to:
 // JSON-RPC 2.0 over WebSocket (sub-protocol vnd.welnolin.wp-api+json-rpc) or HTTP long polling on
-// http://127.0.0.1:<port>/api. It answers the requests the client's jobs send from the input it
-// gets, keeps the objects it created and the presence it was told, and sends the object-created /
-// object-changed notifications the client waits for. Any other method answers error -32601.
+// http://127.0.0.1:<port>/api, with HTTP Digest log-on of the users in its data file. This file holds
+// the transport: connections, sessions with their own notification queues, the dispatch of the
+// requests the client's jobs send (any other method answers error -32601), the HTTP GETs (channel
+// list for discovery, files of the data folder) and the password reset without a session. It also
+// runs as a program: WPServer.exe [port].
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -16,40 +19,25 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using WebSocketSharp;
 using WebSocketSharp.Server;
+using AuthenticationSchemes = WebSocketSharp.Net.AuthenticationSchemes;
 
 namespace WPServer
 {
-    public sealed class WPServer : IDisposable
+    public sealed partial class WPServer : IDisposable
     {
         private const string SubProtocol = "vnd.welnolin.wp-api+json-rpc";
+        private const string ResetPath = "/api/sec/reset/";
 
         private readonly HttpServer m_Http;
         private readonly object m_lock = new object();
-        private readonly object m_state = new object();
-        private List<string[]> m_Pending;
-        private readonly List<string[]> m_Queue = new List<string[]>();
-        private readonly Dictionary<string, JObject> m_Objects = new Dictionary<string, JObject>();
-        private readonly Dictionary<string, JObject> m_DataObjects = new Dictionary<string, JObject>();
-        private readonly Dictionary<string, string> m_Presence = new Dictionary<string, string>();
-        private readonly JArray m_Directory;
+        private readonly string m_Folder = Path.GetDirectoryName(typeof(WPServer).Assembly.Location);
+        private readonly List<Session> m_Sessions = new List<Session>();
+        private readonly Dictionary<long, Key> m_Keys = new Dictionary<long, Key>();
         private readonly RSACryptoServiceProvider m_Rsa = new RSACryptoServiceProvider(2048);
+        private TextWriter m_Output;
         private bool m_stopped;
+        private int m_sessions;
         private int m_counter;
-
-        /// <summary>
-        /// The user's password; a password change must name it as the old one.
-        /// </summary>
-        public string Password = "secret";
-
-        /// <summary>
-        /// Enables the soft-phone module in the sessions it starts (the client then opens its RTP sockets).
-        /// </summary>
-        public bool Softphone;
-
-        /// <summary>
-        /// Refuses session-start with ChangeUserPassword until a new password is applied.
-        /// </summary>
-        public bool MustChangePassword;
 
         public int Port { get; }
 
@@ -57,32 +45,48 @@ namespace WPServer
 
         public Uri WebSocketUri => new Uri("ws://127.0.0.1:" + Port + "/api");
 
-        public WPServer()
+        public static void Main(string[] args)
         {
-            using (var stream = typeof(WPServer).Assembly.GetManifestResourceStream("directory.json"))
-            using (var reader = new StreamReader(stream))
-                m_Directory = JArray.Parse(reader.ReadToEnd());
+            var server = new WPServer(args.Length > 0 ? int.Parse(args[0]) : 8080) { m_Output = Console.Out };
+            Console.WriteLine("Listening on " + server.HttpUri + " (web socket " + server.WebSocketUri + "); users: " + string.Join(", ", server.m_Accounts.Select(a => a.UserName)) + ". Ctrl+C stops.");
+            Thread.Sleep(Timeout.Infinite);
+        }
 
-            foreach (var entry in m_Directory)
+        /// <summary>
+        /// Listens on 127.0.0.1 at the given port, or at a free one; reads wpserver.json beside it.
+        /// </summary>
+        public WPServer(int port = 0)
+        {
+            if (port == 0)
             {
-                m_Presence[(string)entry["ObjectId"]] = "Online";
-                AddDataObject((string)entry["ObjectClass"], (string)entry["ObjectId"], new JObject { ["cn"] = new JArray("String", entry["CommonName"]), ["ipPhone"] = new JArray("PhoneNumber", entry["PrimaryPhoneNumber"]) });
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
             }
-            AddDataObject("activity-button", "b1", new JObject { ["fnActivate"] = new JArray("Function", ""), ["status"] = new JArray("String", "Away"), ["subject"] = new JArray("String", "Lunch") });
-
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = port;
+            using (var reader = new JsonTextReader(File.OpenText(Path.Combine(m_Folder, "wpserver.json"))) { DateParseHandling = DateParseHandling.None })
+                Load(JObject.Load(reader));
 
             m_Http = new HttpServer(IPAddress.Loopback, Port);
             m_Http.Log.Output = (data, file) => { };
-            // Every request logs on with HTTP Digest (the client sends no Basic): a wrong password is
-            // refused with 401.
-            m_Http.AuthenticationSchemes = WebSocketSharp.Net.AuthenticationSchemes.Digest;
+            // Requests log on with HTTP Digest (the client sends no Basic); a wrong password is
+            // refused with 401. Plain GETs (channel list, files) and the password reset of a user
+            // who cannot log on go without: HttpServer offers no per-request choice, its listener does.
+            m_Http.AuthenticationSchemes = AuthenticationSchemes.Digest;
             m_Http.Realm = "api";
-            m_Http.UserCredentialsFinder = identity => new WebSocketSharp.Net.NetworkCredential(identity.Name, Password);
-            m_Http.OnGet += (s, e) => Write(e.Response, 200, "{}");
+            m_Http.UserCredentialsFinder = identity =>
+            {
+                lock (m_lock)
+                {
+                    var account = AccountNamed(identity.Name);
+                    return account == null ? null : new WebSocketSharp.Net.NetworkCredential(account.UserName, account.Password);
+                }
+            };
+            var listener = (WebSocketSharp.Net.HttpListener)typeof(HttpServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_Http);
+            listener.AuthenticationSchemeSelector = r => (r.HttpMethod == "GET" && !r.IsWebSocketRequest) || r.Url.AbsolutePath.Contains(ResetPath)
+                ? AuthenticationSchemes.Anonymous : AuthenticationSchemes.Digest;
+            m_Http.OnGet += OnGet;
             m_Http.OnPost += OnPost;
             m_Http.AddWebSocketService("/api", () => new Socket(this));
             m_Http.Start();
@@ -100,24 +104,27 @@ namespace WPServer
         }
 
         /// <summary>
-        /// Answers one JSON-RPC message, and returns the notifications it causes as [method, params].
+        /// Answers one JSON-RPC message of a logged-on user (and of the session of its web socket).
         /// </summary>
-        private string Handle(string text, out List<string[]> notifications)
+        private string Handle(string text, string userName, Socket socket)
         {
-            var request = JObject.Parse(text);
+            JObject request;
+            using (var reader = new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None })
+                request = JObject.Load(reader);
             var method = (string)request["method"];
             var p = request["params"] as JObject ?? new JObject();
             JObject result;
-            notifications = new List<string[]>();
             try
             {
                 if (method == "poll-notifications")
-                    result = Poll((int?)p["TimeoutSeconds"] ?? 20);
+                    result = Poll(userName, (int?)p["TimeoutSeconds"] ?? 20);
                 else
-                    lock (m_state)
+                    lock (m_lock)
                     {
-                        m_Pending = notifications;
-                        result = Dispatch(method, p);
+                        var account = AccountNamed(userName);
+                        var session = socket != null ? socket.Session : m_Sessions.LastOrDefault(s => s.User == account && s.Socket == null);
+                        result = Dispatch(method, p, account, session, socket);
+                        SyncAll();
                     }
             }
             catch (Exception ex)
@@ -130,170 +137,194 @@ namespace WPServer
             return reply.ToString(Formatting.None);
         }
 
-        private JObject Dispatch(string method, JObject p)
+        private JObject Dispatch(string method, JObject p, Account account, Session session, Socket socket)
         {
             switch (method)
             {
             case "ping":
                 return new JObject { ["Utc"] = DateTime.UtcNow };
             case "session-start":
-                if (MustChangePassword)
-                    return Error(403, "ChangeUserPassword", "password expired");
-                Create("WPSession", "s1", null, new JObject { ["SessionModeName"] = "Default" });
-                var modules = new JArray("Core", "WPSession", "MModule", "security");
-                if (Softphone)
-                    modules.Add("SPModule");
-                return new JObject
-                {
-                    ["SessionId"] = "s1",
-                    ["EnabledModules"] = modules,
-                    ["IdentityDataObject"] = m_DataObjects["user|u1"]
-                };
+                return StartSession(p, account, socket);
+            case "sec-key":
+                return CreateKey(p, account);
+            case "sec-secret-apply":
+                return ApplySecret(p);
+            case "sec-reset":
+                return Reset((string)p["Tokens"]?[0], (int?)p["Intent"] ?? 1) ?? new JObject();
+            case "app-info":
+                return new JObject { ["Application"] = UpdateFor(p["App"]) };
+            }
+            if (session == null)
+                return Error(403, "Forbidden", "no session");
+            var pov = (string)p["PointOfView"] ?? session.User.Ref;
+            switch (method)
+            {
+            case "session-stop":
+                EndSession(session);
+                return new JObject();
             case "data-search":
-                return Search(p);
+                return Search(p, pov);
             case "data-object-query":
-                return new JObject { ["Result"] = new JArray(p["Queries"].Select(q => new JObject
-                {
-                    ["ObjectClass"] = q["ObjectClass"],
-                    ["Objects"] = new JArray(m_DataObjects.Values.Where(o => (string)o["__class"][1] == (string)q["ObjectClass"] && (q["ObjectId"].Type == JTokenType.Null || (string)o["__id"][1] == (string)q["ObjectId"])))
-                })) };
+                return Query(p, pov);
             case "data-object-create":
-                AddDataObject((string)p["ObjectClass"], (string)p["ObjectId"] ?? "n" + (++m_counter), (JObject)p["Attributes"]);
-                return new JObject();
+                return CreateDataObject(p, pov);
+            case "data-object-update":
+                return UpdateDataObject(p, pov);
+            case "data-object-delete":
+                return DeleteDataObject(p, pov);
             case "data-object-invoke":
-                return Invoke(p);
+                return Invoke(p, pov);
+            case "xml-get":
+                return m_Documents.TryGetValue(((string)p["POV"] ?? session.User.Ref) + "/" + p["Key"], out var xml)
+                    ? new JObject { ["XmlString"] = xml } : Error(404, "ObjectNotFound", "no document " + p["Key"]);
+            case "xml-post":
+                m_Documents[((string)p["POV"] ?? session.User.Ref) + "/" + p["Key"]] = (string)p["XmlString"];
+                return new JObject();
             case "monitor-start":
-                return StartMonitor(p);
+                return StartMonitor(p, session);
+            case "monitor-target-add":
+            case "monitor-target-remove":
+                return ChangeMonitorTargets(p, session, method == "monitor-target-add");
+            case "monitor-stop":
+                return session.Monitors.RemoveAll(m => m.Id == (string)p["MonitorId"]) > 0 ? new JObject() : Error(404, "ObjectNotFound", "no monitor " + p["MonitorId"]);
             case "presence-clear":
-                SetPresence(UserOf((string)p["Target"]["ObjectId"]), "Online");
-                return new JObject();
-            case "sp-start":
-                Create("SPComponent", "sp1", null, new JObject { ["Features"] = new JArray(p["Features"]) });
-                Create("SPLine", "l1", "sp1", new JObject { ["Name"] = (string)p["Lines"]?[0]?["Name"], ["State"] = "Online" });
-                Create("SPRtpLine", "r1", "l1", new JObject { ["PayloadType"] = 8, ["SSRC"] = 4660 });
-                return new JObject();
-            case "sp-make-call":
-                var call = "c" + (++m_counter);
-                Create("SPCall", call, "l1", new JObject());
-                Create("SPCallParty", call + "-p", call, new JObject { ["Address"] = (string)p["DestinationUri"], ["Origin"] = "Local", ["Direction"] = "Outbound", ["State"] = "Connected" });
-                return new JObject();
-            case "sp-disconnect":
-                Change((string)p["Target"]["ObjectId"], new JObject { ["State"] = "Disconnected" });
-                return new JObject();
+                return ClearPresence(p, session);
             case "t-group-logon":
             case "t-group-logoff":
-                var master = (string)m_Objects[(string)p["Target"]["ObjectId"]]["Parent"]["ObjectId"];
-                Change(master, new JObject { ["LoggedOn"] = method == "t-group-logon" });
-                return new JObject();
-            case "sec-key":
-                return new JObject { ["Algorithm"] = "RSA", ["CspBlob"] = Hex(m_Rsa.ExportCspBlob(false)), ["KeyId"] = 1, ["Opaque"] = "o1", ["RequireToken"] = true, ["ExpiresUtc"] = DateTime.UtcNow.AddMinutes(5) };
-            case "sec-secret-apply":
-                if (Decrypt((string)p["Token"]) != Password + p["Opaque"])
-                    return Error(403, "AUTH_FAILURE", "wrong password");
-                var secret = Decrypt((string)p["Content"]);
-                Password = secret.Substring(0, secret.Length - ((string)p["Opaque"]).Length);
-                MustChangePassword = false;
-                return new JObject();
+                return LogOnGroups(p, session, method == "t-group-logon");
             default:
-                return null;
+                return DispatchCall(method, p, session);
             }
         }
 
-        private JObject Search(JObject p)
+        private JObject StartSession(JObject p, Account account, Socket socket)
         {
-            var text = (string)p["Text"];
-            var phone = (string)p["PhoneNumber"];
-            var entries = m_Directory.Where(e =>
-                (!string.IsNullOrEmpty(text) && ((string)e["CommonName"]).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0) ||
-                (!string.IsNullOrEmpty(phone) && ((string)e["PrimaryPhoneNumber"]).EndsWith(phone))).ToList();
-            if (entries.Count == 0)
-                return Error(404, "ObjectNotFound", "no match");
-            return new JObject { ["Entries"] = new JArray(entries), ["HasMore"] = false };
-        }
-
-        private JObject Invoke(JObject p)
-        {
-            var obj = m_DataObjects[p["ObjectClass"] + "|" + p["ObjectId"]];
-            var name = (string)p["AttributeName"];
-            if (obj[name] == null || (string)obj[name][0] != "Function")
-                return Error(404, "ObjectNotFound", "no function " + name);
-            // An activity button sets the session user's presence to the button's status.
-            if (name == "fnActivate")
-                SetPresence("u1", (string)obj["status"][1]);
-            return new JObject { ["Result"] = new JArray() };
-        }
-
-        private JObject StartMonitor(JObject p)
-        {
-            var monitor = "m" + (++m_counter);
-            Create("MMonitor", monitor, null, new JObject { ["State"] = "Online" });
-            foreach (var target in p["Targets"])
+            if (account.MustChangePassword)
+                return Error(403, "ChangeUserPassword", "password expired");
+            var session = new Session { Id = "s" + ++m_sessions, User = account, Socket = socket };
+            if (socket != null)
+                socket.Session = session;
+            else
+                // The user's polls go to the newest long-polling session, so an older one is over.
+                foreach (var old in m_Sessions.Where(s => s.User == account && s.Socket == null).ToList())
+                    EndSession(old);
+            m_Sessions.Add(session);
+            var modules = new JArray("Core/7", "WPSession", "MModule", "security");
+            if (account.Softphone)
+                modules.Add("SPModule");
+            return new JObject
             {
-                var user = UserOf((string)target);
-                var entry = m_Directory.First(e => (string)e["ObjectId"] == user);
-                Create("MMasterMonitor", monitor + "-" + user, monitor, new JObject { ["DisplayName"] = entry["CommonName"], ["Extension"] = user, ["LoggedOn"] = false });
-                Create("MPresenceMonitor", monitor + "-" + user + "-presence", monitor + "-" + user, new JObject { ["Status"] = m_Presence[user] });
-                Create("MTGroupMonitor", monitor + "-" + user + "-groups", monitor + "-" + user, new JObject());
-            }
-            return new JObject { ["MonitorId"] = monitor };
+                ["SessionId"] = session.Id,
+                ["EnabledModules"] = modules,
+                ["EnabledDataObjects"] = new JArray(m_Classes),
+                ["IdentityDataObject"] = Find(account.Ref, "user", account.Id).A,
+                ["AppInfo"] = UpdateFor(p["App"])
+            };
         }
 
         /// <summary>
-        /// A target is a user id, a monitor object id ending in it, or a URI ending in ":id" or "/id".
+        /// A closed socket or a session-stop ends the session: its soft-phone line leaves its calls,
+        /// and a poll still waiting on it returns.
         /// </summary>
-        private string UserOf(string target)
+        private void EndSession(Session session)
         {
-            return m_Presence.Keys.First(u => target == u || target.EndsWith("-" + u + "-presence") || target.EndsWith(":" + u) || target.EndsWith("/" + u));
+            session.Ended = true;
+            m_Sessions.Remove(session);
+            if (session.Socket != null)
+                session.Socket.Session = null;
+            LineGone(session);
+            Monitor.PulseAll(m_lock);
         }
 
-        private void SetPresence(string user, string status)
+        private JObject CreateKey(JObject p, Account account)
         {
-            m_Presence[user] = status;
-            foreach (var id in m_Objects.Keys.Where(k => k.EndsWith("-" + user + "-presence")).ToList())
-                Change(id, new JObject { ["Status"] = status });
+            var key = new Key { Id = ++m_counter, User = account, Intent = (int?)p["Intent"] ?? 1, Opaque = "o" + m_counter };
+            m_Keys[key.Id] = key;
+            return new JObject { ["Algorithm"] = "RSA", ["CspBlob"] = Hex(m_Rsa.ExportCspBlob(false)), ["KeyId"] = key.Id, ["Opaque"] = key.Opaque, ["RequireToken"] = true, ["ExpiresUtc"] = DateTime.UtcNow.AddMinutes(5) };
         }
 
-        private void AddDataObject(string cls, string id, JObject attributes)
+        /// <summary>
+        /// Applies a new password or PIN (by the key's intent); the token must be the current one.
+        /// </summary>
+        private JObject ApplySecret(JObject p)
         {
-            var obj = new JObject { ["__class"] = new JArray("String", cls), ["__id"] = new JArray("String", id) };
-            foreach (var a in attributes ?? new JObject())
-                obj[a.Key] = a.Value;
-            m_DataObjects[cls + "|" + id] = obj;
+            if (!m_Keys.TryGetValue((long)p["KeyId"], out var key))
+                return Error(403, "AUTH_FAILURE", "unknown key");
+            var pin = key.Intent == 2;
+            if (Decrypt((string)p["Token"]) != (pin ? key.User.PIN : key.User.Password) + key.Opaque)
+                return Error(403, "AUTH_FAILURE", pin ? "wrong PIN" : "wrong password");
+            var secret = Decrypt((string)p["Content"]);
+            secret = secret.Substring(0, secret.Length - key.Opaque.Length);
+            if (pin)
+                key.User.PIN = secret;
+            else
+            {
+                key.User.Password = secret;
+                key.User.MustChangePassword = false;
+            }
+            m_Keys.Remove(key.Id);
+            return new JObject();
         }
 
-        private void Create(string type, string id, string parent, JObject data)
+        /// <summary>
+        /// Forgot password: the user gets a new one-time password (written to the console of the
+        /// program) that must be changed at the next log-on; a PIN reset sets a new PIN.
+        /// </summary>
+        private JObject Reset(string userName, int intent)
         {
-            var obj = new JObject { ["ObjectType"] = type, ["ObjectId"] = id, ["CreatedUTC"] = DateTime.UtcNow, ["Data"] = data };
-            if (parent != null)
-                obj["Parent"] = new JObject { ["ObjectType"] = (string)m_Objects[parent]["ObjectType"], ["ObjectId"] = parent };
-            m_Objects[id] = obj;
-            Notify("object-created", new JObject { ["Object"] = obj });
+            var account = AccountNamed(userName);
+            if (account == null)
+                return Error(404, "ObjectNotFound", "unknown user " + userName);
+            var secret = new Random().Next(100000, 999999).ToString();
+            if (intent == 2)
+                account.PIN = secret;
+            else
+            {
+                account.Password = secret;
+                account.MustChangePassword = true;
+            }
+            m_Output?.WriteLine((intent == 2 ? "New PIN of " : "New password of ") + account.UserName + ": " + secret);
+            return null;
         }
 
-        private void Change(string id, JObject data)
-        {
-            var obj = m_Objects[id];
-            foreach (var d in data)
-                obj["Data"][d.Key] = d.Value;
-            Notify("object-changed", new JObject { ["Object"] = new JObject { ["ObjectType"] = obj["ObjectType"], ["ObjectId"] = id, ["Data"] = data } });
-        }
-
-        private void Notify(string method, JObject p)
-        {
-            m_Pending.Add(new[] { method, p.ToString(Formatting.None) });
-        }
-
-        private JObject Poll(int timeoutSeconds)
+        /// <summary>
+        /// Waits for the notifications of the long-polling session of the user; a poll left over
+        /// from a session that has ended takes nothing from the next one.
+        /// </summary>
+        private JObject Poll(string userName, int timeoutSeconds)
         {
             var end = DateTime.UtcNow.AddSeconds(timeoutSeconds);
             lock (m_lock)
             {
-                while (m_Queue.Count == 0 && !m_stopped && DateTime.UtcNow < end)
+                var account = AccountNamed(userName);
+                var session = m_Sessions.LastOrDefault(s => s.User == account && s.Socket == null);
+                if (session == null)
+                    return Error(403, "Forbidden", "no session");
+                while (session.Queue.Count == 0 && !session.Ended && !m_stopped && DateTime.UtcNow < end)
                     Monitor.Wait(m_lock, end - DateTime.UtcNow);
-                var list = new JArray(m_Queue.Select(n => new JArray(n[0], n[1])));
-                m_Queue.Clear();
+                var list = new JArray(session.Queue.Select(n => new JArray(n[0], n[1])));
+                session.Queue.Clear();
                 return new JObject { ["FormatToString"] = true, ["Notifications"] = list };
             }
+        }
+
+        /// <summary>
+        /// Sends a notification to a session: at once over its web socket, else into its queue.
+        /// </summary>
+        private void Notify(Session session, string method, JObject p)
+        {
+            if (session.Socket != null)
+                session.Socket.SendText("{\"jsonrpc\":\"2.0\",\"method\":\"" + method + "\",\"params\":" + p.ToString(Formatting.None) + "}");
+            else
+            {
+                session.Queue.Add(new[] { method, p.ToString(Formatting.None) });
+                Monitor.PulseAll(m_lock);
+            }
+        }
+
+        private Account AccountNamed(string userName)
+        {
+            return m_Accounts.FirstOrDefault(a => string.Equals(a.UserName, userName, StringComparison.OrdinalIgnoreCase));
         }
 
         private static JObject Error(int code, string cause, string message)
@@ -318,27 +349,97 @@ namespace WPServer
             // the connection alive, and closes the connection when the stream is closed, right
             // after a reply that promised keep-alive, so the client's next request on it failed.
             var text = new StreamReader(e.Request.InputStream, Encoding.UTF8).ReadToEnd();
-            Write(e.Response, 200, Handle(text, out var notifications));
-            // Long polling: the notifications wait for the next poll-notifications.
-            lock (m_lock)
+            var path = e.Request.Url.AbsolutePath;
+            if (path.Contains(ResetPath))
             {
-                m_Queue.AddRange(notifications);
-                Monitor.PulseAll(m_lock);
+                // The client puts the reset path after the server's API path (/api/api/sec/reset/<user>).
+                JObject error;
+                lock (m_lock)
+                    error = Reset(Uri.UnescapeDataString(path.Substring(path.IndexOf(ResetPath) + ResetPath.Length)), 1);
+                Write(e.Response, error == null ? 200 : 404, "application/json", Encoding.UTF8.GetBytes(error?.ToString(Formatting.None) ?? "{}"));
             }
+            else
+                Write(e.Response, 200, "application/vnd.welnolin.wp-api+json", Encoding.UTF8.GetBytes(Handle(text, e.User.Identity.Name, null)));
         }
 
-        private static void Write(WebSocketSharp.Net.HttpListenerResponse response, int status, string text)
+        /// <summary>
+        /// The channel list that discovery reads, and the files that objects point at.
+        /// </summary>
+        private void OnGet(object sender, HttpRequestEventArgs e)
         {
-            var data = Encoding.UTF8.GetBytes(text);
+            var path = e.Request.Url.AbsolutePath;
+            if (path == "/api/channels")
+            {
+                var channels = new JObject
+                {
+                    ["Version"] = 2,
+                    ["Channels"] = new JArray(
+                        new JObject { ["Name"] = "websocket", ["Uri"] = "/api", ["Weight"] = 10, ["Protocols"] = new JArray(SubProtocol), ["AuthSchemes"] = new JArray("Digest") },
+                        new JObject { ["Name"] = "longpolling", ["Uri"] = "/api", ["Weight"] = 5, ["Accept"] = new JArray("application/vnd.welnolin.wp-api+json-rpc"), ["AuthSchemes"] = new JArray("Digest") })
+                };
+                Write(e.Response, 200, "application/json", Encoding.UTF8.GetBytes(channels.ToString(Formatting.None)));
+                return;
+            }
+            var file = path.StartsWith("/files/") ? Path.Combine(m_Folder, "files", Path.GetFileName(Uri.UnescapeDataString(path))) : null;
+            if (file == null || !File.Exists(file))
+            {
+                Write(e.Response, 404, "text/plain", Encoding.UTF8.GetBytes("not found"));
+                return;
+            }
+            var type = Path.GetExtension(file) == ".wav" ? "audio/wav" : Path.GetExtension(file) == ".png" ? "image/png" : "application/octet-stream";
+            e.Response.AddHeader("Content-Disposition", "attachment; filename=" + Path.GetFileName(file));
+            Write(e.Response, 200, type, File.ReadAllBytes(file));
+        }
+
+        private static void Write(WebSocketSharp.Net.HttpListenerResponse response, int status, string type, byte[] data)
+        {
             response.StatusCode = status;
-            response.ContentType = "application/vnd.welnolin.wp-api+json";
+            response.ContentType = type;
             response.ContentLength64 = data.Length;
             response.OutputStream.Write(data, 0, data.Length);
+        }
+
+        private sealed class Account
+        {
+            public string Id, UserName, Password, PIN, SSN;
+            public bool Softphone, MustChangePassword;
+            public string Status = "Online", Subject;
+
+            public string Ref => "user|" + Id;
+        }
+
+        private sealed class Key
+        {
+            public long Id;
+            public Account User;
+            public int Intent;
+            public string Opaque;
+        }
+
+        /// <summary>
+        /// A session: its notification queue (long polling) or socket, its soft-phone line, its
+        /// monitors, and the objects it was last sent (by id, in the order they were created).
+        /// </summary>
+        private sealed class Session
+        {
+            public string Id;
+            public Account User;
+            public Socket Socket;
+            public bool Ended;
+            public string LineName;
+            public JToken Features;
+            public string CallProfileId;
+            public readonly List<string[]> Queue = new List<string[]>();
+            public readonly List<MonitorEntry> Monitors = new List<MonitorEntry>();
+            public readonly Dictionary<string, JObject> Shown = new Dictionary<string, JObject>();
+            public readonly List<string> Order = new List<string>();
         }
 
         private sealed class Socket : WebSocketBehavior
         {
             private readonly WPServer m_Server;
+
+            public Session Session;
 
             public Socket(WPServer server)
             {
@@ -346,14 +447,30 @@ namespace WPServer
                 Protocol = SubProtocol;
             }
 
+            public void SendText(string text)
+            {
+                if (State == WebSocketState.Open)
+                    Send(text);
+            }
+
             protected override void OnMessage(MessageEventArgs e)
             {
-                // The objects a request creates arrive before its reply, as they do over long
-                // polling, where the first poll runs before session-start returns.
-                var reply = m_Server.Handle(e.Data, out var notifications);
-                foreach (var n in notifications)
-                    Send("{\"jsonrpc\":\"2.0\",\"method\":\"" + n[0] + "\",\"params\":" + n[1] + "}");
-                Send(reply);
+                // The notifications a request causes are sent during it, so they arrive before
+                // its reply, as they do over long polling, where the first poll runs before
+                // session-start returns.
+                Send(m_Server.Handle(e.Data, Context.User.Identity.Name, this));
+            }
+
+            protected override void OnClose(CloseEventArgs e)
+            {
+                lock (m_Server.m_lock)
+                {
+                    if (Session != null && !Session.Ended)
+                    {
+                        m_Server.EndSession(Session);
+                        m_Server.SyncAll();
+                    }
+                }
             }
         }
     }

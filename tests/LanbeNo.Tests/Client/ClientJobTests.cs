@@ -39,9 +39,9 @@ namespace LanbeNo.Tests.Client
             m_Server.Dispose();
         }
 
-        private Task<ILoginResult> LogonAsync(string password = "secret")
+        private Task<ILoginResult> LogonAsync(string password = "secret", string user = "anna")
         {
-            return m_Client.LogonAsync(m_Server.HttpUri.ToString(), "anna", password, false, LoginInitiatorSource.User);
+            return m_Client.LogonAsync(m_Server.HttpUri.ToString(), user, password, false, LoginInitiatorSource.User);
         }
 
         [Fact]
@@ -64,27 +64,25 @@ namespace LanbeNo.Tests.Client
         [Fact]
         public async Task OpensTheMandatoryPasswordChangeAndLogsOnWithTheNewOne()
         {
-            m_Server.MustChangePassword = true;
             ChangePasswordEventArgs change = null;
             m_Client.EventAggregator.GetEvent<ChangePasswordEvent>().Subscribe(e => change = e, ThreadOption.PublisherThread, true);
 
-            var refused = await LogonAsync();
+            var refused = await LogonAsync(user: "lena");
 
             Assert.False(refused.Success);
             Assert.Equal(LogonState.InvalidCredentials, m_Client.LogonState);
             Assert.True(change.ChangeIsMandatory);
             Assert.True((await change.ChangePasswordPinObject.ChangePassword("secret", "new1")).Success);
-            Assert.True((await LogonAsync("new1")).Success);
+            Assert.True((await LogonAsync("new1", "lena")).Success);
         }
 
         [Fact]
         public async Task FollowsTheSoftphoneLine()
         {
-            m_Server.Softphone = true;
             var states = new List<SPLineState>();
             m_Client.LineStateChanged += (s, e) => states.Add(e.LineState);
 
-            await LogonAsync();
+            await LogonAsync(user: "erik");
             for (int i = 0; i < 100 && !states.Contains(SPLineState.Online); i++)
                 await Task.Delay(50);
 
@@ -122,7 +120,7 @@ namespace LanbeNo.Tests.Client
 
             Assert.Equal(StatusCode.CouldNotChangePassword, wrong.StatusCode);
             Assert.True(right.Success, right.StatusDescription);
-            Assert.Equal("new1", m_Server.Password);
+            Assert.True((await LogonAsync("new1")).Success);
         }
     }
 }

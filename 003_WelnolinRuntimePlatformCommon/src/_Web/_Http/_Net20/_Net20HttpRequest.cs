@@ -85,6 +85,10 @@ namespace Welnolin.Runtime.Platform.Common._Web._Http._Net20
 
                     if (m_Body != null)
                         await WriteBodyAsync().SuppressContextFlow();
+                    else if (Method == "POST" || Method == "PUT")
+                        // Mono sends a body-less POST without Content-Length, which a server may
+                        // refuse with 411 Length Required.
+                        m_Request.ContentLength = 0;
 
                     var response = (HttpWebResponse)await m_Request.GetResponseAsync().SuppressContextFlow();
                     return new Result<HttpResponse>(new _Net20HttpResponse(response));
