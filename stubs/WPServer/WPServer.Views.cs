@@ -32,7 +32,7 @@ namespace WPServer
             var monitor = session.Monitors.FirstOrDefault(m => m.Id == (string)p["MonitorId"]);
             if (monitor == null)
                 return Error(404, "ObjectNotFound", "no monitor " + p["MonitorId"]);
-            var users = Users(p["Targets"] ?? new JArray(p["Target"]), out var error);
+            var users = Users(p["Targets"] as JArray ?? new JArray(p["Target"]), out var error);
             if (users == null)
                 return error;
             monitor.Users.RemoveAll(users.Contains);
@@ -104,7 +104,7 @@ namespace WPServer
         /// </summary>
         private static JObject Shown(Session session, JToken target, string type)
         {
-            var id = (string)target?["ObjectId"];
+            var id = (string)(target as JObject)?["ObjectId"];
             return id != null && session.Shown.TryGetValue(id, out var view) && (type == null || (string)view["ObjectType"] == type) ? view : null;
         }
 
@@ -114,11 +114,13 @@ namespace WPServer
         }
 
         /// <summary>
-        /// Sends every session what changed in what it sees; legs that were sent as disconnected
-        /// then leave their calls, and the sessions are told once more.
+        /// Ends the calls left with one party and sends every session what changed in what it
+        /// sees; legs that were sent as disconnected then leave their calls, and the sessions are
+        /// told once more.
         /// </summary>
         private void SyncAll()
         {
+            EndLoneCalls();
             foreach (var session in m_Sessions.ToList())
                 Sync(session);
             if (Purge())
@@ -284,6 +286,8 @@ namespace WPServer
                 view["User"] = member.Ref;
                 view["Group"] = group.Id;
             }
+            foreach (var call in m_Calls.Where(c => c.Queued && c.Group == group.Id))
+                AddCall(list, membership, call, null);
         }
 
         private static JObject View(List<JObject> list, string type, string id, JObject parent, JObject data)

@@ -63,6 +63,26 @@ namespace LanbeNo.Tests.Sdk
             return context.Session.Current.Monitoring.StartMonitorAsync(new[] { new MonitorTarget(new Uri(target)) }, filters.Length == 0 ? null : filters);
         }
 
+        /// <summary>
+        /// Erik calls Maria from his soft-phone; returns her party of the ringing call. (Both over
+        /// web sockets: the client's HTTP connections to a server are two, each held by a poll.)
+        /// </summary>
+        private async Task<(WPContext Erik, WPContext Maria, SPCallParty Ringing)> CallMariaAsync()
+        {
+            var erik = await StartAsync("erik", webSocket: true);
+            var maria = await StartAsync("maria", webSocket: true);
+            WaitFor(() => erik.Session.Softphone.Lines.Count == 1 && maria.Session.Softphone.Lines.Count == 1);
+            var made = await erik.Session.Softphone.Lines[0].MakeCallAsync(new Uri("tel:+4611203"));
+            Assert.True(made, made.ToString());
+            WaitFor(() => Party(maria, SPCallOrigin.Local)?.State == SPCallState.Ringing);
+            return (erik, maria, Party(maria, SPCallOrigin.Local));
+        }
+
+        private static SPCallParty Party(WPContext context, SPCallOrigin origin)
+        {
+            return context.Objects.GetAll<SPCallParty>(p => p.Origin == origin).FirstOrDefault();
+        }
+
         private static void WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 200 && !condition(); i++)
@@ -173,21 +193,6 @@ namespace LanbeNo.Tests.Sdk
         }
 
         [Fact]
-        public async Task MakesCallOnSoftphoneLineAndHangsUp()
-        {
-            var context = await StartAsync("erik");
-            WaitFor(() => context.Session.Softphone.Lines.Count == 1);
-
-            Assert.True(await context.Session.Softphone.Lines[0].MakeCallAsync(new Uri("tel:+4611900")));
-            WaitFor(() => context.Objects.GetAll<SPCallParty>(p => p.Origin == SPCallOrigin.Remote && p.State == SPCallState.Connected).Count == 1);
-            var party = context.Objects.GetAll<SPCallParty>().Single(p => p.Origin == SPCallOrigin.Remote);
-            Assert.Equal("Support", party.DisplayName);
-
-            Assert.True(await party.DisconnectAsync());
-            WaitFor(() => party.State == SPCallState.Disconnected);
-        }
-
-        [Fact]
         public async Task LogsOnAndOffGroupsAndReadsTheGroupsVoicemailAndHistory()
         {
             var context = await StartAsync();
@@ -286,6 +291,103 @@ namespace LanbeNo.Tests.Sdk
 
             using (var context = WPPlatform.CreateContext(log, new WPPlatformSettings { RemoteUri = m_Server.HttpUri }))
                 Assert.Equal(ErrorCode.Unauthorized, (await context.Connection.OpenAsync(new NetworkCredential("erik", "secret"))).Code);
+        }
+    
+        [Fact]
+        public async Task CallsAUserWhoAnswersHoldsAndRetrievesUntilTheCallerHangsUp()
+        {
+            var (erik, maria, ringing) = await CallMariaAsync();
+            var callee = Party(erik, SPCallOrigin.Remote);
+            Assert.Equal(new[] { "+4611202", "Erik Berg" }, new[] { Party(maria, SPCallOrigin.Remote).Address, Party(maria, SPCallOrigin.Remote).DisplayName });
+            Assert.Equal(SPCallState.Ringing, callee.State);
+
+            Assert.True(await ringing.AnswerAsync());
+            WaitFor(() => ringing.State == SPCallState.Connected && callee.State == SPCallState.Connected && Party(erik, SPCallOrigin.Local).State == SPCallState.Connected);
+            Assert.True(await ringing.HoldAsync());
+            WaitFor(() => callee.State == SPCallState.Held);
+            Assert.True(await ringing.HoldAsync(new HoldOptions { Intent = HoldIntent.UnHold }));
+            WaitFor(() => callee.State == SPCallState.Connected);
+            Assert.True(await callee.Call.DisconnectAsync());
+
+            WaitFor(() => ringing.State == SPCallState.Disconnected && maria.Objects.GetAll<SPCall>().Count == 0);
+        }
+
+        [Fact]
+        public async Task BlindTransfersTheCallerToAnotherNumber()
+        {
+            var (erik, maria, ringing) = await CallMariaAsync();
+            Assert.True(await ringing.AnswerAsync());
+            WaitFor(() => Party(erik, SPCallOrigin.Remote).State == SPCallState.Connected);
+
+            Assert.True(await Party(maria, SPCallOrigin.Remote).MakeCallAsync(new Uri("tel:+4611900"), new MakeCallOptions { Intent = MakeCallIntent.BlindTransfer }));
+
+            WaitFor(() => maria.Objects.GetAll<SPCall>().Count == 0 && Party(erik, SPCallOrigin.Remote)?.Address == "+4611900");
+            Assert.Equal("Support", Party(erik, SPCallOrigin.Remote).DisplayName);
+            Assert.Equal(SPCallState.Connected, Party(erik, SPCallOrigin.Remote).State);
+            Assert.Single(erik.Objects.GetAll<SPCall>());
+        }
+
+        [Fact]
+        public async Task WritesAnUnansweredCallIntoBothUsersHistory()
+        {
+            var (erik, maria, ringing) = await CallMariaAsync();
+            Assert.True(await Party(erik, SPCallOrigin.Local).Call.DisconnectAsync());
+
+            var caller = (await erik.Core.QueryDataObjectsAsync<CallHistoryDataObject>()).Value.Single();
+            var callee = (await maria.Core.QueryDataObjectsAsync<CallHistoryDataObject>()).Value.Single();
+            Assert.Equal(new object[] { CallHistoryType.OutboundCall, "+4611203", "Maria Holm" }, new object[] { caller.CallType, caller.OtherParty, caller.GetStringSafe("name") });
+            Assert.Equal(new object[] { CallHistoryType.Missed, "+4611202", "u2" }, new object[] { callee.CallType, callee.OtherParty, callee.DataObjectReference.ObjectId });
+        }
+
+        [Fact]
+        public async Task SendsDigitsRecordsAndVerifiesTheOtherParty()
+        {
+            var (erik, maria, ringing) = await CallMariaAsync();
+            Assert.True(await ringing.AnswerAsync());
+            WaitFor(() => Party(erik, SPCallOrigin.Remote).State == SPCallState.Connected);
+            var digits = new List<char>();
+            Party(maria, SPCallOrigin.Remote).DtmfDigitReceived += (s, e) => digits.Add(e.DigitChar);
+            var callee = Party(erik, SPCallOrigin.Remote);
+
+            Assert.True(await Party(erik, SPCallOrigin.Local).SendDtmfAsync("12"));
+            Assert.True(await callee.StartRecordingAsync());
+            Assert.False(await callee.VerifyEIDAsync(EIDProvider.BankID, "197501011234"));
+            Assert.True(await callee.VerifyEIDAsync(EIDProvider.BankID, "198503033456"));
+
+            WaitFor(() => digits.Count == 2 && callee.RecordingState == SPCallRecordingState.Active && callee.EIDIdentity.IsValid);
+            Assert.Equal("12", new string(digits.ToArray()));
+            Assert.Equal("Maria Holm", callee.EIDIdentity.Name);
+        }
+
+        [Fact]
+        public async Task PicksACallFromTheGroupsQueueAndSetsTheGroupsMode()
+        {
+            var erik = await StartAsync("erik", webSocket: true);
+            var maria = await StartAsync("maria", webSocket: true);
+            await MonitorAsync(maria, "user:u3", new TGroupMonitorFilter());
+            WaitFor(() => erik.Session.Softphone.Lines.Count == 1 && maria.Session.Softphone.Lines.Count == 1 && maria.Objects.GetAll<TGroupStatus>().Count == 1);
+            Assert.True(await erik.Session.Softphone.Lines[0].MakeCallAsync(new Uri("tel:+4611300")));
+            WaitFor(() => maria.Objects.GetAll<SPCall>(c => c.Type == SPCallType.Group).Count == 1);
+
+            Assert.True(await maria.Objects.GetAll<SPCall>().Single().Parties.Single().PickCallAsync());
+            Assert.True(await maria.Objects.GetAll<TGroupStatus>().Single().SetMode("gm2"));
+
+            WaitFor(() => Party(maria, SPCallOrigin.Local)?.State == SPCallState.Connected && Party(erik, SPCallOrigin.Remote)?.Address == "+4611203");
+            WaitFor(() => maria.Objects.GetAll<TGroupStatus>().Single().ModeId == "gm2");
+            Assert.Equal("Closed", maria.Objects.GetAll<TGroupStatus>().Single().Title);
+        }
+
+        [Fact]
+        public async Task SelectsTheCallProfileOfTheLine()
+        {
+            var erik = await StartAsync("erik", webSocket: true);
+            WaitFor(() => erik.Session.Softphone.Lines.Count == 1);
+            var profiles = await erik.Core.QueryDataObjectsAsync("call-profile", DataObjectContext.WithPointOfView(erik.Session.Current.IdentityDataObject));
+            var line = erik.Session.Softphone.Lines[0];
+
+            Assert.True(await line.SetActiveCallProfileIdAsync(profiles.Value.Single(p => p.CommonName == "Support queue").ObjectId));
+
+            WaitFor(() => line.ActiveCallProfileId == "cp4");
         }
     }
 }
