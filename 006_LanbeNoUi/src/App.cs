@@ -173,6 +173,8 @@ namespace LanbeNo.Ui
             var bootstrapper = new Bootstrapper();
             // Credentials are saved only after the bootstrapper has run and the shell is up.
             bootstrapper.Run();
+            // The first start's tel: / callto: arguments go the way a later start's do.
+            settings.Application.ArgumentsReceived(e.Args);
 
             // If --login switch, update local credentialstore with specified arguments
             if (e.Args.Contains("--login"))

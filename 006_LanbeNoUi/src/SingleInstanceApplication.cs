@@ -1,22 +1,37 @@
 using System;
+using System.Collections.Generic;
 
 using Prism.Events;
 
 using Welnolin;
 
+using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
 
 namespace LanbeNo.Ui
 {
     /// <summary>
-    /// The program as the platform sees it: one instance per session and name. A later start hands
-    /// its command line to this one (SingleInstanceBroker), which brings the main window forward and
-    /// asks for a call to every tel: or callto: address on that line. Until the shell sets the
-    /// event aggregator, received arguments are dropped.
+    /// The program as the platform sees it: one instance per session and name. The first start's
+    /// command line, and a later start's (SingleInstanceBroker), bring the main window forward and
+    /// ask for a call to every tel: or callto: address on that line; while logged off the calls
+    /// wait for the log-on. Until the shell sets the event aggregator, received arguments are
+    /// dropped.
     /// </summary>
     public class SingleInstanceApplication : PlatformApplication
     {
-        public IEventAggregator EventAggregator { get; set; }
+        private readonly List<string> _pendingCalls = new List<string>();
+        private IEventAggregator _eventAggregator;
+        private bool _loggedOn;
+
+        public IEventAggregator EventAggregator
+        {
+            get => _eventAggregator;
+            set
+            {
+                _eventAggregator = value;
+                value?.GetEvent<LoggedOnEvent>().Subscribe(OnLogonStateChanged, ThreadOption.PublisherThread, true);
+            }
+        }
 
         public override void ArgumentsReceived(string[] args)
         {
@@ -33,8 +48,39 @@ namespace LanbeNo.Ui
                 var destination = GetCallDestination(arg);
                 if (!string.IsNullOrWhiteSpace(destination))
                 {
+                    lock (_pendingCalls)
+                    {
+                        if (!_loggedOn)
+                        {
+                            _pendingCalls.Add(destination);
+                            continue;
+                        }
+                    }
                     eventAggregator.GetEvent<MakeCallEvent>().Publish(new MakeCallEventArgs("", destination));
                 }
+            }
+        }
+
+        /// <summary>
+        /// At log-on the call service is there: the calls that waited are asked for.
+        /// </summary>
+        private void OnLogonStateChanged(LogonStateEventArgs e)
+        {
+            string[] calls;
+            lock (_pendingCalls)
+            {
+                _loggedOn = e.NewState == LogonState.LoggedOn;
+                if (!_loggedOn)
+                {
+                    return;
+                }
+                calls = _pendingCalls.ToArray();
+                _pendingCalls.Clear();
+            }
+
+            foreach (var destination in calls)
+            {
+                _eventAggregator.GetEvent<MakeCallEvent>().Publish(new MakeCallEventArgs("", destination));
             }
         }
 

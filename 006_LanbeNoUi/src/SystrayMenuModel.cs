@@ -1,6 +1,7 @@
 using Unity;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using LanbeNo.Ui.Infrastructure;
@@ -8,7 +9,8 @@ using LanbeNo.Ui.Infrastructure;
 namespace LanbeNo.Ui
 {
     /// <summary>
-    /// Provides the activity buttons of the taskbar service to the systray menu
+    /// Provides the activity buttons of the taskbar service to the systray menu, and whether a
+    /// presence is set that can be cleared
     /// </summary>
     public class SystrayMenuModel : ISystrayMenuModel, IDisposable
     {
@@ -74,6 +76,8 @@ namespace LanbeNo.Ui
                 {
                     ActivityButtons = taskbarService.ActivityButtons;
                     taskbarService.ActivityButtonsChanged += OnActivityButtonsChanged;
+                    taskbarService.PropertyChanged += OnTaskbarServicePropertyChanged;
+                    SetHasPresenceSet(taskbarService);
                 }
             }
 
@@ -99,6 +103,21 @@ namespace LanbeNo.Ui
             ActivityButtons = taskbarService.ActivityButtons?.ToArray();
         }
 
+        private void OnTaskbarServicePropertyChanged(Object sender, PropertyChangedEventArgs e)
+        {
+            var taskbarService = _taskbarService;
+            if (taskbarService != null && e.PropertyName == "PresenceStatus")
+                LanbeNoObject.RunOnUiThread(SetHasPresenceSet, taskbarService, nameof(OnTaskbarServicePropertyChanged));
+        }
+
+        /// <summary>
+        /// As for the taskbar's Clear button: a busy presence is one set that can be cleared.
+        /// </summary>
+        private void SetHasPresenceSet(ITaskbarService taskbarService)
+        {
+            HasPresenceSet = taskbarService.PresenceStatus == Welnolin.LanbeNo.Presence.PresenceStatus.Busy;
+        }
+
         protected virtual void Dispose(Boolean dispose)
         {
             if (_disposed)
@@ -114,6 +133,7 @@ namespace LanbeNo.Ui
                 if (taskbarService != null)
                 {
                     taskbarService.ActivityButtonsChanged -= OnActivityButtonsChanged;
+                    taskbarService.PropertyChanged -= OnTaskbarServicePropertyChanged;
                     taskbarService.Dispose();
                 }
 

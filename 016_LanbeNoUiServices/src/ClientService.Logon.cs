@@ -14,6 +14,8 @@ using Welnolin.LanbeNo.Connections;
 using Welnolin.LanbeNo.Core;
 using Welnolin.LanbeNo.DataObjects;
 using Welnolin.LanbeNo.DataObjects.Classes;
+using Welnolin.LanbeNo.Monitoring;
+using Welnolin.LanbeNo.Monitoring.Filters;
 using Welnolin.LanbeNo.Security;
 using Welnolin.LanbeNo.Sessions;
 using Welnolin.LanbeNo.Softphone;
@@ -303,6 +305,37 @@ namespace LanbeNo.Ui.Services
             HeadsetService?.LoggedOn();
             PlaySound(ApplicationSound.Login);
             UsersLoaded?.Invoke(this, EventArgs.Empty);
+            if (CurrentUser != null)
+                await StartDataObjectMonitorsAsync(session, CurrentUser).SuppressContextFlow();
+        }
+
+        /// <summary>
+        /// Monitors, for the identity user, the data object classes the services list, and hands
+        /// each class's data object monitor to the services of that class, so they see the objects
+        /// created, changed and deleted elsewhere.
+        /// </summary>
+        private async Task StartDataObjectMonitorsAsync(WPSession session, IUser user)
+        {
+            var services = new (object Service, string Class)[]
+            {
+                (user.ActivityService, "activity"), (user.ActivityService, "activity-template"), (user.ActivityButtonService, "activity-button"),
+                (user.CallProfileService, "call-profile"), (user.CallHistoryService, "call-history"), (user.RouteService, "telephony-route"),
+                (user.VoicemailService, "message"), (user.CallRecordingService, "recording"), (BuddyService, "buddy")
+            }.Where(s => s.Service is ILanbeNoService).ToList();
+            var filters = services.Select(s => new DataObjectMonitorFilter(s.Class)).ToArray();
+            var output = await session.Monitoring.StartMonitorAsync(new[] { new MonitorTarget(new Uri("tel:" + user.Extension)) }, filters).SuppressContextFlow();
+            if (!output)
+            {
+                _log.Warn("Failed to start the data object monitors: " + output.Result);
+                return;
+            }
+            // MonitorAdded replays the monitors already known.
+            output.Value.MonitorAdded += (parent, monitor) =>
+            {
+                if (monitor is MDataObjectMonitor dataMonitor)
+                    foreach (var s in services.Where(s => s.Class == dataMonitor.ObjectClass))
+                        ((ILanbeNoService)s.Service).RegisterDataObjectMonitor(dataMonitor);
+            };
         }
 
         /// <summary>

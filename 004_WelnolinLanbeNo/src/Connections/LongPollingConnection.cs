@@ -50,6 +50,13 @@ namespace Welnolin.LanbeNo.Connections
             get { return m_HttpClient.Credentials; }
         }
 
+        internal override void UpdateCredentialsSecret(String secret)
+        {
+            base.UpdateCredentialsSecret(secret);
+            if (m_HttpClient?.Credentials is NetworkCredential nc)
+                m_HttpClient.Credentials = new NetworkCredential(nc.UserName, secret, nc.Domain);
+        }
+
         public override Task<WPResult> CloseAsync()
         {
             if (State == ConnectionState.Closed)

@@ -8,13 +8,16 @@ using LanbeNo.Ui.Infrastructure;
 namespace ModuleMainWindow.CallWindow2
 {
     /// <summary>
-    /// The transfer panel of the call window: the typed text picks buddies and groups to transfer
-    /// the active party to, and a typed number is offered as a target of its own.
+    /// The transfer panel of the call window: the typed text picks buddies, contacts, directory
+    /// users and groups to transfer the active party to, and a typed number is offered as a target
+    /// of its own.
     /// </summary>
     public sealed class CallTransferViewModel : CallWindowContentBaseViewModel
     {
         private const int MaxGroups = 10;
+        private const int MaxRows = 10;
         private string _searchText = "";
+        private ILanbeNoSearch _search;
 
         public CallTransferViewModel()
         {
@@ -57,8 +60,9 @@ namespace ModuleMainWindow.CallWindow2
         }
 
         /// <summary>
-        /// Rebuilds the targets for the typed text: matching buddies, matching groups, then the text
-        /// itself as a number, in the targets' order.
+        /// Rebuilds the targets for the typed text: matching buddies, contacts, groups, then the text
+        /// itself as a number, in the targets' order; the directory's users that are no buddies join
+        /// when its search completes.
         /// </summary>
         public void LoadTargets()
         {
@@ -77,13 +81,27 @@ namespace ModuleMainWindow.CallWindow2
                 var groups = client.CurrentUser?.GroupService?.FindGroups(text, MaxGroups, true) ?? Enumerable.Empty<IGroup>();
                 targets.AddRange(groups.Select(g => new GroupTransferBaseViewModel(g)));
                 targets.Add(new DestinationTransferViewModel(new TypedNumber(text)));
+                var contacts = client.ContactService?.FindContacts(text, MaxRows, true) ?? Enumerable.Empty<ILanbeNoContact>();
+                targets.AddRange(contacts.Select(c => new ContactTransferViewModel(c)));
+                var search = _search = client.GetLanbeNoSearch(client.MonitorService, MaxRows);
+                search.SearchCompleted += (s, e) => RunOnUiThread(() =>
+                {
+                    if (ReferenceEquals(search, _search))
+                        AddTargets(e.SearchResult.OfType<IUser>().Where(u => !buddies.Any(b => b?.User?.ObjectId == u.ObjectId)).Select(u => new UserTransferViewModel(u)));
+                });
+                search.SearchText = text;
             }
 
+            AddTargets(targets);
+        }
+
+        private void AddTargets(IEnumerable<TransferViewModel> targets)
+        {
             var window = GetWindowViewModelOrNull();
             foreach (var target in targets.OrderBy(t => t.OrderPriority))
             {
                 target.SetWindowViewModel(window);
-                Targets.Add(target);
+                Targets.Insert(Targets.TakeWhile(t => t.OrderPriority <= target.OrderPriority).Count(), target);
             }
         }
 
@@ -96,6 +114,8 @@ namespace ModuleMainWindow.CallWindow2
 
         private void ClearTargets()
         {
+            _search?.Dispose();
+            _search = null;
             var old = Targets.ToArray();
             Targets.Clear();
             foreach (var target in old)

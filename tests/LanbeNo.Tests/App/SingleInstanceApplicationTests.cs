@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using LanbeNo.Ui;
+using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
 using Prism.Events;
 using Xunit;
@@ -9,9 +10,9 @@ namespace LanbeNo.Tests.App
     public class SingleInstanceApplicationTests
     {
         /// <summary>
-        /// A second start hands its command line to the first (SingleInstanceBroker splits it on
-        /// tabs): the first one's window is brought forward and each tel: / callto: address is
-        /// asked to be called.
+        /// A second start hands its command line to the first, logged on one (SingleInstanceBroker
+        /// splits it on tabs): the first one's window is brought forward and each tel: / callto:
+        /// address is asked to be called.
         /// </summary>
         [Fact]
         public void ArgumentsOfASecondStartActivateTheShellAndAskForTheirCalls()
@@ -27,6 +28,7 @@ namespace LanbeNo.Tests.App
             Assert.Empty(calls);
 
             application.EventAggregator = events;
+            events.GetEvent<LoggedOnEvent>().Publish(new LogonStateEventArgs(LogonState.LogOnCompletedLoadingData, LogonState.LoggedOn, null, LoginInitiator.UserInitiated));
             application.ArgumentsReceived("C:\\LanbeNo\\LanbeNo.Ui.exe\t--appname\tWork\ttel:%2B46812345\tcallto://555".Split('\t'));
 
             Assert.Equal(1, activations);

@@ -17,7 +17,7 @@ namespace LanbeNo.Tests.Client
     /// program builds it: ServicesModule.Initialize on a Unity container, against the server
     /// stand-in on 127.0.0.1.
     /// </summary>
-    public class ClientJobTests : IDisposable
+    public partial class ClientJobTests : IDisposable
     {
         private readonly WPServer.WPServer m_Server = new WPServer.WPServer();
         private readonly IClientService m_Client;
