@@ -201,10 +201,10 @@ namespace ModuleMainWindow
                 try
                 {
                     var handleCount = process.HandleCount;
-                    processInfo.Add(new KeyValuePair<string, string>("X-Welnolin-ProcessHandleCount", handleCount.ToString()));
+                    processInfo.Add(new KeyValuePair<string, string>("ProcessHandleCount", handleCount.ToString()));
                     // Round-trip style timestamp with seven fractional digits and the UTC offset.
-                    processInfo.Add(new KeyValuePair<string, string>("X-Welnolin-ProcessStartTime", process.StartTime.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz")));
-                    processInfo.Add(new KeyValuePair<string, string>("X-Welnolin-ProcessUpTime", (DateTime.Now - process.StartTime).ToString()));
+                    processInfo.Add(new KeyValuePair<string, string>("ProcessStartTime", process.StartTime.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz")));
+                    processInfo.Add(new KeyValuePair<string, string>("ProcessUpTime", (DateTime.Now - process.StartTime).ToString()));
                 }
                 catch (Exception e)
                 {

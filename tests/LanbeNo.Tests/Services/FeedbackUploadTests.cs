@@ -41,6 +41,7 @@ namespace LanbeNo.Tests.Services
                     Assert.True(completed.Wait(30000), feedback.ErrorDescription);
                     var upload = receiver.Received.Single(r => r.Action == "upload");
                     Assert.Equal("The headset rings twice", upload.Headers["X-Welnolin-userDescription"]);
+                    Assert.True(upload.Headers.ContainsKey("X-Welnolin-ProcessUpTime"));
                     Assert.Contains("CLR version", upload.Body);
                 }
                 finally
