@@ -329,13 +329,17 @@ namespace LanbeNo.Ui.Services
                 _log.Warn("Failed to start the data object monitors: " + output.Result);
                 return;
             }
-            // MonitorAdded replays the monitors already known.
-            output.Value.MonitorAdded += (parent, monitor) =>
+            // MonitorAdded replays the monitors already known, and may deliver one twice: each is
+            // unregistered before it is registered, and a removed one is unregistered.
+            output.Value.MonitorAdded += (parent, monitor) => ForDataObjectMonitor(monitor, (s, m) => { s.UnregisterDataObjectMonitor(m); s.RegisterDataObjectMonitor(m); });
+            output.Value.MonitorRemoved += (parent, monitor) => ForDataObjectMonitor(monitor, (s, m) => s.UnregisterDataObjectMonitor(m));
+
+            void ForDataObjectMonitor(MMonitorBase monitor, Action<ILanbeNoService, MDataObjectMonitor> action)
             {
                 if (monitor is MDataObjectMonitor dataMonitor)
                     foreach (var s in services.Where(s => s.Class == dataMonitor.ObjectClass))
-                        ((ILanbeNoService)s.Service).RegisterDataObjectMonitor(dataMonitor);
-            };
+                        action((ILanbeNoService)s.Service, dataMonitor);
+            }
         }
 
         /// <summary>

@@ -505,11 +505,12 @@ namespace LanbeNo.Ui.Services
                     };
                 };
                 calls.CallEnded += (c, n) => headsets.CallTerminated(n.CallId);
-                // The call service rings while a call party is alerting.
+                // The call service rings while a call party is alerting; the headset rings while an
+                // inbound call's local party is (an outbound call's ringback is not its ring).
                 calls.PropertyChanged += (c, n) =>
                 {
                     if (n.PropertyName != nameof(ICallService.HasRingingCallPartyMembers)) return;
-                    if (calls.HasRingingCallPartyMembers) headsets.StartSoundPlayback();
+                    if (calls.Calls.Any(call => call.IsInbound && call.LocalMember?.IsRinging == true)) headsets.StartSoundPlayback();
                     else headsets.StopSoundPlayback();
                 };
             };

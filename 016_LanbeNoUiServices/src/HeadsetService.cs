@@ -173,8 +173,8 @@ namespace LanbeNo.Ui.Services
                         if (assembly != null)
                         {
                             var name = assembly.GetName();
-                            // Loading by file name says nothing about identity, so the loaded
-                            // assembly is checked against the same name and version rule as above.
+                            // The assembly the runtime bound is checked against the same name and
+                            // version rule as above.
                             if (name.Name == assemblyName.Name && name.Version >= assemblyName.Version)
                                 result = true;
                             else if (name.Name != assemblyName.Name)

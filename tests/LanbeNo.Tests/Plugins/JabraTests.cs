@@ -15,7 +15,7 @@ namespace LanbeNo.Tests.Plugins
         public void TheProgramLoadsJabraWhichRingsMutesTheMicrophoneAndReportsOutOfRange()
         {
             ProgramPlatform.Start();
-            ProgramEntry.Start("LanbeNo.Ui.Jabra.dll", "JabraHidTelephonyApi.dll");
+            using var plugins = ProgramEntry.Start("LanbeNo.Ui.Jabra.dll", "JabraHidTelephonyApi.dll");
             var device = new HidTelephonyDevice("Jabra Test");
             ServiceFactory.AttachDevice(device);
             try

@@ -13,7 +13,7 @@ namespace LanbeNo.Tests.Plugins
         public void TheProgramLoadsTheLightWhichFollowsTheCallState()
         {
             ProgramPlatform.Start();
-            ProgramEntry.Start("LanbeNo.Ui.KuandoBusyLight.dll", "BusylightSDK.dll");
+            using var plugins = ProgramEntry.Start("LanbeNo.Ui.KuandoBusyLight.dll", "BusylightSDK.dll");
             var light = new BusylightDevice();
             SDK.AttachDevice(light);
             try

@@ -17,7 +17,7 @@ namespace LanbeNo.Tests.Plugins
         public void TwoCallsStopThePlayingPlayersAndTheEndOfBothResumesThem()
         {
             ProgramPlatform.Start();
-            ProgramEntry.Start("LanbeNo.Ui.Media.Remotes.ITunes.dll", "Interop.iTunesLib.dll", "LanbeNo.Ui.Media.Remotes.WindowsMediaPlayer.dll", "Interop.WMPLib.dll");
+            using var plugins = ProgramEntry.Start("LanbeNo.Ui.Media.Remotes.ITunes.dll", "Interop.iTunesLib.dll", "LanbeNo.Ui.Media.Remotes.WindowsMediaPlayer.dll", "Interop.WMPLib.dll");
             // The iTunes remote connects only while a process named iTunes runs.
             var program = Path.Combine(ProgramPlatform.Folder, "iTunes");
             File.Copy("/bin/sleep", program, true);

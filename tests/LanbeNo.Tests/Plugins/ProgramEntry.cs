@@ -11,14 +11,15 @@ namespace LanbeNo.Tests.Plugins
     /// beside it. Start writes an empty program (version 1.0.0.0) into a folder of its own and runs
     /// it once, which makes it the domain's entry assembly, then copies the given plug-ins beside
     /// it. Only these load: under Mono a plug-in's instance lock outlives its Dispose, so a plug-in
-    /// loaded here could not be started again by its own tests.
+    /// loaded here could not be started again by its own tests. Disposing what Start returns removes
+    /// the copies, so the clients of later tests load none of them.
     /// </summary>
     internal static class ProgramEntry
     {
         public static readonly string Folder = Path.Combine(ProgramPlatform.Folder, "Program");
         private static readonly object ms_lock = new object();
 
-        public static void Start(params string[] plugins)
+        public static IDisposable Start(params string[] plugins)
         {
             lock (ms_lock)
             {
@@ -38,6 +39,20 @@ namespace LanbeNo.Tests.Plugins
                 }
                 foreach (var plugin in plugins)
                     File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, plugin), Path.Combine(Folder, plugin), true);
+            }
+            return new Copies(plugins);
+        }
+
+        private sealed class Copies : IDisposable
+        {
+            private readonly string[] m_Plugins;
+
+            public Copies(string[] plugins) => m_Plugins = plugins;
+
+            public void Dispose()
+            {
+                foreach (var plugin in m_Plugins)
+                    File.Delete(Path.Combine(Folder, plugin));
             }
         }
     }

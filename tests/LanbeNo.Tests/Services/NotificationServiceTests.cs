@@ -24,29 +24,22 @@ namespace LanbeNo.Tests.Services
         public void ShowsAToastWhoseClickBringsTheProgramForward()
         {
             ProgramPlatform.Start();
-            ProgramEntry.Start("LanbeNo.Ui.Notifications.dll");
-            try
+            // Later tests' clients find no helper, so they show no toasts.
+            using var helper = ProgramEntry.Start("LanbeNo.Ui.Notifications.dll");
+            using (var client = new ClientService(new EventAggregator(), new MonitorService(), null))
+            using (var activated = new ManualResetEventSlim())
             {
-                using (var client = new ClientService(new EventAggregator(), new MonitorService(), null))
-                using (var activated = new ManualResetEventSlim())
-                {
-                    client.EventAggregator.GetEvent<ActivateApplicationEvent>().Subscribe(e => { if (e.ForceActivateMainView) activated.Set(); }, ThreadOption.PublisherThread, true);
-                    // The helper is loaded in the background; until then Show returns false.
-                    Assert.True(SpinWait.SpinUntil(() => client.NotificationService.Show(NotificationLevel.Information, "Call from Anna"), 10000));
+                client.EventAggregator.GetEvent<ActivateApplicationEvent>().Subscribe(e => { if (e.ForceActivateMainView) activated.Set(); }, ThreadOption.PublisherThread, true);
+                // The helper is loaded in the background; until then Show returns false.
+                Assert.True(SpinWait.SpinUntil(() => client.NotificationService.Show(NotificationLevel.Information, "Call from Anna"), 10000));
 
-                    Form toast = null;
-                    Assert.True(SpinWait.SpinUntil(() => (toast = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Call from Anna")) != null, 10000));
-                    var onClick = typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic);
-                    toast.Invoke((Action)(() => onClick.Invoke(toast, new object[] { EventArgs.Empty })));
+                Form toast = null;
+                Assert.True(SpinWait.SpinUntil(() => (toast = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Call from Anna")) != null, 10000));
+                var onClick = typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic);
+                toast.Invoke((Action)(() => onClick.Invoke(toast, new object[] { EventArgs.Empty })));
 
-                    Assert.True(activated.Wait(10000));
-                    Assert.True(SpinWait.SpinUntil(() => toast.IsDisposed, 10000));
-                }
-            }
-            finally
-            {
-                // Later tests' clients find no helper, so they show no toasts.
-                File.Delete(Path.Combine(ProgramEntry.Folder, "LanbeNo.Ui.Notifications.dll"));
+                Assert.True(activated.Wait(10000));
+                Assert.True(SpinWait.SpinUntil(() => toast.IsDisposed, 10000));
             }
         }
     }
