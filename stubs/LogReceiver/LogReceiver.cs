@@ -3,12 +3,13 @@
 // http://127.0.0.1:<port>/ and keeps every request LogService sends: log upload, log write and
 // prepare (POST /upload, /write, /prepare) and call-home (GET /callhome/<app>), with their headers
 // (the X-Welnolin-* values Base64-decoded) and their body (un-gzipped when sent gzip-encoded).
-// Any other request gets 404. It reads HTTP/1.1 itself, one request per connection, because
-// Mono's client sends a POST without a body with no Content-Length, which HttpListener refuses.
+// Any other request gets 404. It also runs as a program: LogReceiver.exe [port], printing each
+// request it keeps.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -18,9 +19,10 @@ namespace LogReceiver
 {
     public sealed class LogReceiver : IDisposable
     {
-        private readonly TcpListener m_Listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly HttpListener m_Listener = new HttpListener();
         private readonly List<Request> m_Received = new List<Request>();
         private readonly Thread m_Thread;
+        private TextWriter m_Output;
 
         /// <summary>
         /// The log service's base address (LogService/Url).
@@ -37,17 +39,35 @@ namespace LogReceiver
             get { lock (m_Received) return m_Received.ToArray(); }
         }
 
-        public LogReceiver()
+        public static void Main(string[] args)
         {
+            var receiver = new LogReceiver(args.Length > 0 ? int.Parse(args[0]) : 8081) { m_Output = Console.Out };
+            Console.WriteLine("Listening on " + receiver.Uri + " (LogService/Url; CallHomeUrl " + receiver.CallHomeUri + "). Ctrl+C stops.");
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        /// <summary>
+        /// Listens on 127.0.0.1 at the given port, or at a free one.
+        /// </summary>
+        public LogReceiver(int port = 0)
+        {
+            if (port == 0)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
+            Uri = new Uri("http://127.0.0.1:" + port + "/");
+            m_Listener.Prefixes.Add(Uri.ToString());
             m_Listener.Start();
-            Uri = new Uri("http://127.0.0.1:" + ((IPEndPoint)m_Listener.LocalEndpoint).Port + "/");
             m_Thread = new Thread(Run) { IsBackground = true, Name = "LogReceiver" };
             m_Thread.Start();
         }
 
         public void Dispose()
         {
-            m_Listener.Stop();
+            m_Listener.Close();
             m_Thread.Join();
         }
 
@@ -55,86 +75,57 @@ namespace LogReceiver
         {
             while (true)
             {
-                TcpClient client;
+                HttpListenerContext context;
                 try
                 {
-                    client = m_Listener.AcceptTcpClient();
+                    context = m_Listener.GetContext();
                 }
-                catch (SocketException)
+                catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException)
                 {
                     // Stopped by Dispose.
                     return;
                 }
-                using (client)
-                using (NetworkStream stream = client.GetStream())
-                    Answer(stream);
+                try
+                {
+                    Answer(context);
+                }
+                catch (Exception ex)
+                {
+                    // A bad request (a client gone early, a header not in Base64) ends only itself.
+                    m_Output?.WriteLine("Bad request: " + ex.Message);
+                    context.Response.Abort();
+                }
             }
         }
 
-        private void Answer(NetworkStream stream)
+        private void Answer(HttpListenerContext context)
         {
-            string[] lines = ReadHead(stream).Split(new[] { "\r\n" }, StringSplitOptions.None);
-            string[] requestLine = lines[0].Split(' ');
-            string method = requestLine[0];
-            string action = requestLine[1].Split('?')[0].TrimStart('/');
+            var request = context.Request;
+            string action = request.Url.AbsolutePath.TrimStart('/');
 
             var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            for (int i = 1; i < lines.Length; i++)
-            {
-                int colon = lines[i].IndexOf(':');
-                string name = lines[i].Substring(0, colon);
-                string value = lines[i].Substring(colon + 1).Trim();
-                // LogService sends every X-Welnolin-* value Base64-encoded (log URLs say so with ?base64).
-                headers[name] = name.StartsWith("X-Welnolin-", StringComparison.OrdinalIgnoreCase) ? Encoding.UTF8.GetString(Convert.FromBase64String(value)) : value;
-            }
+            // LogService sends every X-Welnolin-* value Base64-encoded (log URLs say so with ?base64).
+            foreach (string name in request.Headers)
+                headers[name] = name.StartsWith("X-Welnolin-", StringComparison.OrdinalIgnoreCase) ? Encoding.UTF8.GetString(Convert.FromBase64String(request.Headers[name])) : request.Headers[name];
 
-            string text = "";
-            if (headers.TryGetValue("Content-Length", out string length))
-            {
-                if (headers.ContainsKey("Expect"))
-                    Write(stream, "HTTP/1.1 100 Continue\r\n\r\n");
-                var body = new byte[int.Parse(length)];
-                for (int read = 0; read < body.Length;)
-                    read += stream.Read(body, read, body.Length - read);
-                Stream content = new MemoryStream(body);
-                if (headers.TryGetValue("Content-Encoding", out string encoding) && encoding == "gzip")
-                    content = new GZipStream(content, CompressionMode.Decompress);
-                using (var reader = new StreamReader(content, Encoding.UTF8))
-                    text = reader.ReadToEnd();
-            }
+            Stream content = request.InputStream;
+            if (headers.TryGetValue("Content-Encoding", out string encoding) && encoding == "gzip")
+                content = new GZipStream(content, CompressionMode.Decompress);
+            string text;
+            using (var reader = new StreamReader(content, Encoding.UTF8))
+                text = reader.ReadToEnd();
 
-            bool known = method == "POST"
+            bool known = request.HttpMethod == "POST"
                 ? action == "upload" || action == "write" || action == "prepare"
-                : method == "GET" && action.StartsWith("callhome/", StringComparison.Ordinal);
+                : request.HttpMethod == "GET" && action.StartsWith("callhome/", StringComparison.Ordinal);
             if (known)
             {
                 lock (m_Received)
-                    m_Received.Add(new Request(method, action, headers, text));
+                    m_Received.Add(new Request(request.HttpMethod, action, headers, text));
+                m_Output?.WriteLine(request.HttpMethod + " " + action + ", body " + text.Length + " characters" + string.Concat(headers.Select(h => "\n  " + h.Key + ": " + h.Value)));
             }
-            Write(stream, (known ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-        }
-
-        /// <summary>
-        /// The request line and headers, read byte by byte up to the empty line so that no body
-        /// byte is taken.
-        /// </summary>
-        private static string ReadHead(NetworkStream stream)
-        {
-            var head = new StringBuilder();
-            while (!head.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal))
-            {
-                int b = stream.ReadByte();
-                if (b < 0)
-                    throw new IOException("connection closed inside the request head");
-                head.Append((char)b);
-            }
-            return head.ToString(0, head.Length - 4);
-        }
-
-        private static void Write(NetworkStream stream, string text)
-        {
-            byte[] bytes = Encoding.ASCII.GetBytes(text);
-            stream.Write(bytes, 0, bytes.Length);
+            context.Response.StatusCode = known ? 200 : 404;
+            context.Response.Close();
         }
 
         /// <summary>

@@ -379,7 +379,7 @@ namespace WPServer
                     ["RecordingState"] = leg.Recording,
                     ["DeviceClass"] = leg.Device,
                     ["DataObject"] = leg.User?.Ref,
-                    ["EIDProviders"] = leg.User != null && leg != own ? new JArray("BankID") : new JArray(),
+                    ["EIDProviders"] = leg.User != null && leg != own ? new JArray(leg.User.EIDProviders) : new JArray(),
                     ["EIDIdentity"] = leg.Eid,
                     ["ACL"] = CallAcl
                 });

@@ -15,6 +15,7 @@ namespace WPServer
     {
         private List<Account> m_Accounts;
         private string[] m_Classes;
+        private ILookup<string, string> m_Functions;
         private readonly List<Item> m_Items = new List<Item>();
         private List<GroupEntry> m_Groups;
         private readonly Dictionary<string, string> m_Documents = new Dictionary<string, string>();
@@ -37,6 +38,8 @@ namespace WPServer
                 }
                 m_Items.Add(new Item { Owner = (string)o["Owner"], A = attributes });
             }
+            // A created object gets the functions that the objects of its class carry here.
+            m_Functions = m_Items.SelectMany(i => i.A.Properties().Where(a => (string)a.Value[0] == "Function").Select(a => new { i.Class, a.Name })).Distinct().ToLookup(f => f.Class, f => f.Name);
             m_Groups = data["Groups"].ToObject<List<GroupEntry>>();
             foreach (var d in data["Documents"])
                 m_Documents[d["Owner"] + "/" + d["Key"]] = (string)d["Xml"];
@@ -158,6 +161,8 @@ namespace WPServer
                 return Error(400, "BadRequest", cls + "|" + id + " exists");
             var item = new Item { Owner = pov, A = new JObject { ["__class"] = new JArray("String", cls), ["__id"] = new JArray("String", id), ["__acl"] = new JArray("String", "du") } };
             Merge(item, (JObject)p["Attributes"]);
+            foreach (var name in m_Functions[cls])
+                Set(item, name, "Function", "");
             m_Items.Add(item);
             NotifyDataObject("data-object-created", item);
             return new JObject();

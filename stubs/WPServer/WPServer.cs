@@ -315,8 +315,8 @@ namespace WPServer
                 var session = m_Sessions.LastOrDefault(s => s.User == account && s.Socket == null);
                 if (session == null)
                     return Error(403, "Forbidden", "no session");
-                while (session.Queue.Count == 0 && !session.Ended && !m_stopped && DateTime.UtcNow < end)
-                    Monitor.Wait(m_lock, end - DateTime.UtcNow);
+                for (var left = end - DateTime.UtcNow; session.Queue.Count == 0 && !session.Ended && !m_stopped && left > TimeSpan.Zero; left = end - DateTime.UtcNow)
+                    Monitor.Wait(m_lock, left);
                 var list = new JArray(session.Queue.Select(n => new JArray(n[0], n[1])));
                 session.Queue.Clear();
                 return new JObject { ["FormatToString"] = true, ["Notifications"] = list };
@@ -361,8 +361,8 @@ namespace WPServer
         private void OnPost(object sender, HttpRequestEventArgs e)
         {
             // The request stream is left open: websocket-sharp reads it to its end before it keeps
-            // the connection alive, and closes the connection when the stream is closed, right
-            // after a reply that promised keep-alive, so the client's next request on it failed.
+            // the connection alive, and closing it would close the connection that the reply
+            // promises to keep alive for the client's next request.
             var text = new StreamReader(e.Request.InputStream, Encoding.UTF8).ReadToEnd();
             var path = e.Request.Url.AbsolutePath;
             if (path.Contains(ResetPath))
@@ -417,6 +417,7 @@ namespace WPServer
         private sealed class Account
         {
             public string Id, UserName, Password, PIN, SSN;
+            public string[] EIDProviders = { };
             public bool Softphone, MustChangePassword;
             public string Status = "Online", Subject;
 

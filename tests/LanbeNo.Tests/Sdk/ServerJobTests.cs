@@ -190,6 +190,9 @@ namespace LanbeNo.Tests.Sdk
             WaitFor(() => events.Contains("deleted " + stored.ObjectId));
 
             Assert.DoesNotContain((await context.Core.QueryDataObjectsAsync("contact")).Value, c => c.ObjectId == stored.ObjectId);
+            // A button made in the program carries the function that activates it.
+            Assert.True(await context.Core.CreateDataObjectAsync(context.Core.CreateDataObjectInstance("activity-button")));
+            Assert.True(await (await context.Core.QueryDataObjectsAsync<ActivityButtonDataObject>()).Value.Single(b => b.ObjectId != "b1").ActivateAsync());
         }
 
         [Fact]
