@@ -631,6 +631,10 @@ namespace LanbeNo.Ui.Services
             bag.TryGetString(LookupDisplayName, out var displayName);
 
             bag.TryGetString(ExternalDisplayname, out var externalDisplayName);
+            // A key the bag lacks reads as empty.
+            company = company ?? string.Empty;
+            displayName = displayName ?? string.Empty;
+            externalDisplayName = externalDisplayName ?? string.Empty;
 
             if(externalDisplayName.Any())
                 _log.Verbose($"Debug - ExternalDisplayName from propertybag [{externalDisplayName}]");

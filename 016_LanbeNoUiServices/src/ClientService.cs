@@ -446,7 +446,8 @@ namespace LanbeNo.Ui.Services
             if (includeSystemDefaultDevice)
                 result["DEFAULT"] = "Default";
 
-            var kind = Services.MediaDeviceManager.LanbeNoDeviceKindToWelnolinDeviceKind(deviceKind);
+            // The ringer plays on a playback device.
+            var kind = deviceKind == MediaDeviceKind.AudioRinger ? Welnolin.Media.MediaDeviceKind.AudioPlayback : Services.MediaDeviceManager.LanbeNoDeviceKindToWelnolinDeviceKind(deviceKind);
             var devices = ((MediaDeviceManager)MediaDeviceManager).KnownDevices ?? Array.Empty<Welnolin.Media.MediaDevice>();
             foreach (var device in devices.Where(d => d.Kind == kind))
             {
@@ -494,8 +495,17 @@ namespace LanbeNo.Ui.Services
                 calls.NewCall += (c, n) =>
                 {
                     var call = n.NewCall;
-                    if (call.IsInbound) headsets.IncomingCall(call.CallId, call.ActiveMemberAddress, call.ActiveMemberName);
-                    else headsets.OutgoingCall(call.CallId, call.ActiveMemberAddress, call.ActiveMemberName);
+                    // The caller id is the call's first remote party: the headsets learn of the call once it is there.
+                    var announced = false;
+                    void Announce()
+                    {
+                        if (announced || !call.GetRemoteMembers().Any()) return;
+                        announced = true;
+                        if (call.IsInbound) headsets.IncomingCall(call.CallId, call.ActiveMemberAddress, call.ActiveMemberName);
+                        else headsets.OutgoingCall(call.CallId, call.ActiveMemberAddress, call.ActiveMemberName);
+                    }
+                    call.MemberCollectionChanged += (m, a) => Announce();
+                    Announce();
                     // A party that leaves hold is resumed; any other that connects answers.
                     call.CallStateChanged += (p, a) =>
                     {
@@ -504,7 +514,13 @@ namespace LanbeNo.Ui.Services
                         else if (a.NewCallState == SPCallState.Connected) headsets.CallAnswered(call.CallId);
                     };
                 };
-                calls.CallEnded += (c, n) => headsets.CallTerminated(n.CallId);
+                calls.CallEnded += (c, n) =>
+                {
+                    // The microphone is unmuted after the last call ends and the active call is cleared:
+                    // the headsets are unmuted for the ending call.
+                    if (MediaDeviceManager?.MicrophoneMuted == true && !calls.Calls.Any()) headsets.MuteCall(n.CallId, false);
+                    headsets.CallTerminated(n.CallId);
+                };
                 // The call service rings while a call party is alerting; the headset rings while an
                 // inbound call's local party is (an outbound call's ringback is not its ring).
                 calls.PropertyChanged += (c, n) =>

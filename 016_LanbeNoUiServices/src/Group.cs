@@ -33,6 +33,8 @@ namespace LanbeNo.Ui.Services
         private readonly List<ICallHistory> _history;
 
         private readonly LogWriter _log;
+        // Any one of these lets the user set the group's mode.
+        private static readonly TGroupPermission[] ModePermissions = { TGroupPermission.Administrator, TGroupPermission.EditGroup, TGroupPermission.SetMode };
         /// <summary>
         /// Every access to _members and _membersLoading takes lock(_members), including the
         /// duplicate check in OnGroup_MemberAdded.
@@ -125,9 +127,8 @@ namespace LanbeNo.Ui.Services
 
             _objectId = group.GroupId ?? "";
 
-            // The three permissions go to HasAccess as one combined mask. With no ACL, mode
-            // changes are not allowed.
-            _allowModes = group.ACL?.HasAccess(TGroupPermission.Administrator | TGroupPermission.EditGroup | TGroupPermission.SetMode) ?? false;
+            // With no ACL, mode changes are not allowed.
+            _allowModes = ModePermissions.Any(p => group.ACL?.HasAccess(p) == true);
 
             _availableModes = new SmartCollection<IGroupMode>(availableModes);
 
@@ -282,7 +283,7 @@ namespace LanbeNo.Ui.Services
         {
             // After Dispose _membership is null and modes become disallowed. This handler is only
             // attached when an ACL exists.
-            AllowModes = _membership?.ACL.HasAccess(TGroupPermission.Administrator | TGroupPermission.EditGroup | TGroupPermission.SetMode) ?? false;
+            AllowModes = ModePermissions.Any(p => _membership?.ACL.HasAccess(p) == true);
         }
 
         private void OnAvailableModes_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)

@@ -10,9 +10,10 @@ namespace LanbeNo.Ui.Notifications
 {
     /// <summary>
     /// The helper NotificationService loads from LanbeNo.Ui.Notifications.dll beside the program.
-    /// Each toast is a small borderless window at the bottom right of the primary screen that
-    /// closes after ShowTime, or on a click, which raises Clicked. The toasts run on one thread of
-    /// their own, started by the first toast and ended when the last open toast closes.
+    /// Each toast is a small borderless window at the bottom right of the primary screen, above the
+    /// toasts still shown, that closes after ShowTime, or on a click, which raises Clicked. The
+    /// toasts run on one thread of their own, started by the first toast and ended when the last
+    /// open toast closes.
     /// </summary>
     public class NotficationHelper : INotificationHelper
     {
@@ -81,7 +82,11 @@ namespace LanbeNo.Ui.Notifications
         private Form CreateToast(string message, string image)
         {
             var toast = new Form { Text = message, FormBorderStyle = FormBorderStyle.None, ShowInTaskbar = false, TopMost = true, StartPosition = FormStartPosition.Manual, Size = new Size(320, 80) };
-            toast.Location = new Point(_area.Right - toast.Width, _area.Bottom - toast.Height);
+            // A new toast opens above those still shown.
+            var bottom = _area.Bottom;
+            foreach (Form shown in Application.OpenForms)
+                bottom = Math.Min(bottom, shown.Top);
+            toast.Location = new Point(_area.Right - toast.Width, bottom - toast.Height);
             toast.Controls.Add(new Label { Text = message, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft });
             if (image != null)
                 toast.Controls.Add(new PictureBox { Image = Image.FromFile(image), Dock = DockStyle.Left, Width = 80, SizeMode = PictureBoxSizeMode.Zoom });

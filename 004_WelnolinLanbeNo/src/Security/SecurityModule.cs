@@ -98,13 +98,11 @@ namespace Welnolin.LanbeNo.Security
                 key.Dispose();
                 if (key.Intent != null)
                 {
-                    if (key.Intent.Value == SecurityIntent.UserPassword
-                        || key.Intent.Value == SecurityIntent.UserPIN)
+                    if (key.Intent.Value == SecurityIntent.UserPassword)
                     {
                         p_Log.Verbose("updating security information for current connection"); // NOI18N
-                        // Only password and PIN intents update the live connection's stored
-                        // credentials, so they match the secret just applied. Other intents leave
-                        // them unchanged.
+                        // Only the password is the live connection's secret: a new one updates its
+                        // stored credentials. Other intents (the PIN among them) leave them unchanged.
                         Context.Connection.UpdateCredentialsSecret(secret);
                     }
                 }
@@ -261,7 +259,8 @@ namespace Welnolin.LanbeNo.Security
             fqHost += "/api/sec/reset/" + tokens[0]; // NOI18N
             using(var http = Platform.Current.Networking.CreateHttpClient())
             {
-                var result = await http.CreateRequest("POST", fqHost).SendAsync().SuppressContextFlow(); // NOI18N
+                using var request = http.CreateRequest("POST", fqHost); // NOI18N
+                var result = await request.SendAsync().SuppressContextFlow();
                 // A false result here means no HTTP response was received.
                 if (result == false) // i.e. failed to establish a connection to the target host...
                 {
@@ -269,7 +268,7 @@ namespace Welnolin.LanbeNo.Security
                     return new WPResult(result.Code, result.Message);
                 }
 
-                var response = result.Value;
+                using var response = result.Value;
                 // Any status other than 200 is treated as a failure, including other 2xx codes. It
                 // is mapped to a WPResult code.
                 if (response.StatusCode != 200)

@@ -155,6 +155,8 @@ namespace LanbeNo.Ui.Services.Calls
             if (_log?.IsVerboseEnabled == true)
                 _log.Verbose($"Member added: {member}");
             MemberCollectionChanged?.Invoke(this, new CollectionChangedEventArgs<ICallPartyMember>(Operation.Add, member));
+            // The state the party was created in is handed on once.
+            OnMember_CallStateChanged(member, new CallStateChangedEventArgs(this, member));
         }
 
         private void OnMember_CallStateChanged(object sender, CallStateChangedEventArgs e)
