@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using LanbeNo.Tests.Platform;
+using LanbeNo.Ui;
 using LanbeNo.Ui.Infrastructure;
 using LanbeNo.Ui.Infrastructure.Events;
 using LanbeNo.Ui.Services;
@@ -13,11 +14,11 @@ using Xunit;
 namespace LanbeNo.Tests.Client
 {
     /// <summary>
-    /// Job 3 (log on, log off, passwords) and the softphone line through the client facade as the
-    /// program builds it: ServicesModule.Initialize on a Unity container, against the server
-    /// stand-in on 127.0.0.1.
+    /// Job 3 (log on, log off, passwords), the softphone line and a call handed over while logged
+    /// off, through the client facade as the program builds it: ServicesModule.Initialize on a
+    /// Unity container, against the server stand-in on 127.0.0.1.
     /// </summary>
-    public partial class ClientJobTests : IDisposable
+    public class ClientJobTests : IDisposable
     {
         private readonly WPServer.WPServer m_Server = new WPServer.WPServer();
         private readonly IClientService m_Client;
@@ -121,6 +122,34 @@ namespace LanbeNo.Tests.Client
             Assert.Equal(StatusCode.CouldNotChangePassword, wrong.StatusCode);
             Assert.True(right.Success, right.StatusDescription);
             Assert.True((await LogonAsync("new1")).Success);
+        }
+
+        [Fact]
+        public async Task ChangesThePasswordThenThePinAndLogsOff()
+        {
+            await LogonAsync();
+
+            var password = await m_Client.ChangePasswordAsync("secret", "new1", null);
+            var pin = await m_Client.ChangePinAsync("1234", "5678", null);
+            await m_Client.LogOffAsync();
+
+            Assert.True(password.Success, password.StatusDescription);
+            Assert.True(pin.Success, pin.StatusDescription);
+            Assert.Equal(LogonState.LoggedOff, m_Client.LogonState);
+        }
+
+        [Fact]
+        public async Task ACallHandedOverWhileLoggedOffIsAskedForAtLogOn()
+        {
+            var calls = new List<string>();
+            m_Client.EventAggregator.GetEvent<MakeCallEvent>().Subscribe(e => calls.Add(e.Destination), ThreadOption.PublisherThread, true);
+            var application = new SingleInstanceApplication { EventAggregator = m_Client.EventAggregator };
+
+            application.ArgumentsReceived(new[] { "LanbeNo.Ui.exe", "tel:555" });
+            Assert.Empty(calls);
+            await LogonAsync();
+
+            Assert.Equal(new[] { "555" }, calls);
         }
     }
 }

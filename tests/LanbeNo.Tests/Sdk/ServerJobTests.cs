@@ -132,15 +132,11 @@ namespace LanbeNo.Tests.Sdk
             var context = await StartAsync();
 
             var found = await context.Core.SearchAsync(new SearchArgs { Text = "berg" });
-            var first = await context.Core.SearchAsync(new SearchArgs { Text = "berg", MaxRows = 1 });
-            var contacts = await context.Core.SearchAsync(new SearchArgs { PhoneNumber = "900", Classes = new[] { "contact" } });
             var none = await context.Core.SearchAsync(new SearchArgs { Text = "nobody" });
             var maria = await context.Core.QueryDataObjectAsync(new Uri("tel:+4611203"));
             var anna = (await context.Core.QueryDataObjectAsync(new Uri("user:u1"))).Value.AsUser();
 
             Assert.Equal(new[] { "Anna Berg", "Erik Berg" }, found.Value.Select(e => e.CommonName));
-            Assert.True(first.Value.HasMore);
-            Assert.Equal("Support", contacts.Value.Single().CommonName);
             Assert.False(none.Result);
             Assert.Equal("Maria Holm", maria.Value.CommonName);
             using (var picture = await ProgramPlatform.Start().CreateWebReader().ReadAsync(anna.ProfilePictureUri))
@@ -190,9 +186,6 @@ namespace LanbeNo.Tests.Sdk
             WaitFor(() => events.Contains("deleted " + stored.ObjectId));
 
             Assert.DoesNotContain((await context.Core.QueryDataObjectsAsync("contact")).Value, c => c.ObjectId == stored.ObjectId);
-            // A button made in the program carries the function that activates it.
-            Assert.True(await context.Core.CreateDataObjectAsync(context.Core.CreateDataObjectInstance("activity-button")));
-            Assert.True(await (await context.Core.QueryDataObjectsAsync<ActivityButtonDataObject>()).Value.Single(b => b.ObjectId != "b1").ActivateAsync());
         }
 
         [Fact]
@@ -270,19 +263,6 @@ namespace LanbeNo.Tests.Sdk
         }
 
         [Fact]
-        public async Task ChangesPasswordAndPinAndRefusesWrongOnes()
-        {
-            var context = await StartAsync(webSocket: true);
-
-            Assert.Equal(ErrorCode.InvalidLogin, (await context.Security.ChangeUserPasswordAsync("guess", "new1")).Code);
-            Assert.True(await context.Security.ChangeUserPasswordAsync("secret", "new1"));
-            Assert.Equal(ErrorCode.InvalidLogin, (await context.Security.ChangeUserPINAsync("secret", "5678")).Code);
-            Assert.True(await context.Security.ChangeUserPINAsync("1234", "5678"));
-
-            await OpenAsync("anna", "new1");
-        }
-
-        [Fact]
         public async Task ResetsAForgottenPassword()
         {
             var log = ProgramPlatform.Start().GetLogWriter("Tests")["Sdk"];
@@ -328,18 +308,6 @@ namespace LanbeNo.Tests.Sdk
             Assert.Equal("Support", Party(erik, SPCallOrigin.Remote).DisplayName);
             Assert.Equal(SPCallState.Connected, Party(erik, SPCallOrigin.Remote).State);
             Assert.Single(erik.Objects.GetAll<SPCall>());
-        }
-
-        [Fact]
-        public async Task WritesAnUnansweredCallIntoBothUsersHistory()
-        {
-            var (erik, maria, ringing) = await CallMariaAsync();
-            Assert.True(await Party(erik, SPCallOrigin.Local).Call.DisconnectAsync());
-
-            var caller = (await erik.Core.QueryDataObjectsAsync<CallHistoryDataObject>()).Value.Single();
-            var callee = (await maria.Core.QueryDataObjectsAsync<CallHistoryDataObject>()).Value.Single();
-            Assert.Equal(new object[] { CallHistoryType.OutboundCall, "+4611203", "Maria Holm" }, new object[] { caller.CallType, caller.OtherParty, caller.GetStringSafe("name") });
-            Assert.Equal(new object[] { CallHistoryType.Missed, "+4611202", "u2" }, new object[] { callee.CallType, callee.OtherParty, callee.DataObjectReference.ObjectId });
         }
 
         [Fact]

@@ -21,8 +21,9 @@ namespace LanbeNo.Tests.Services
         public void AFeedbackWithItsLogsArrivesAtTheConfiguredLogService()
         {
             ProgramPlatform.Start();
-            // The client's NotificationService looks for its helper beside the program.
-            ProgramEntry.Start();
+            // ClientService's services find the program's folder from the entry assembly, which the
+            // test domain lacks: give it one, with no plug-ins beside it.
+            using var program = ProgramEntry.Start();
             ConfigurationStorageSection section = global::Welnolin.Platform.Current.Configuration.GetSubSection("LogService");
             var property = typeof(ModuleMainWindowModule).GetProperty(nameof(ModuleMainWindowModule.Client));
             using (var receiver = new LogReceiver.LogReceiver())
