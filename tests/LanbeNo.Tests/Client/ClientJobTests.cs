@@ -131,10 +131,13 @@ namespace LanbeNo.Tests.Client
 
             var password = await m_Client.ChangePasswordAsync("secret", "new1", null);
             var pin = await m_Client.ChangePinAsync("1234", "5678", null);
+            // The PIN is not the connection's secret: the session goes on after it changes.
+            var next = await m_Client.ChangePinAsync("5678", "1234", null);
             await m_Client.LogOffAsync();
 
             Assert.True(password.Success, password.StatusDescription);
             Assert.True(pin.Success, pin.StatusDescription);
+            Assert.True(next.Success, next.StatusDescription);
             Assert.Equal(LogonState.LoggedOff, m_Client.LogonState);
         }
 

@@ -41,6 +41,7 @@ namespace LanbeNo.Tests.Module
             File.Delete(Path.Combine(AppInfo.GetWhisperMediaDirectory().FullName, "whisper_01.wav"));
             LanbeNoSettings.DeleteSetting("Audio", "WhisperFilename01");
             LanbeNoSettings.DeleteSetting("Audio", nameof(SettingsTypeId.PlaybackAudioDevice));
+            LanbeNoSettings.DeleteSetting("Audio", nameof(SettingsTypeId.RingerAudioDevice));
             LanbeNoSettings.DeleteSetting("Hotkeys");
         }
 
@@ -96,6 +97,16 @@ namespace LanbeNo.Tests.Module
             client = StartClient();
             Assert.Equal("WaveOut:0", client.MediaDeviceManager.GetSelectedDeviceForKind(MediaDeviceKind.AudioPlayback).DeviceId);
             Assert.Equal("WaveOut:0", SettingsItemGeneratorAudio.GenerateAudioDevice(client, SettingsTypeId.PlaybackAudioDevice, "Playback", MediaDeviceKind.AudioPlayback, false).SelectedItem.Key);
+        }
+
+        [Fact]
+        public void TheRingerRowListsThePlaybackDevicesItPlaysOn()
+        {
+            var client = StartClient();
+            var row = SettingsItemGeneratorAudio.GenerateAudioDevice(client, SettingsTypeId.RingerAudioDevice, "Ringer", MediaDeviceKind.AudioRinger, false);
+
+            row.SelectedItem = row.Items.Single(i => i.Key == "WaveOut:0");
+            Assert.Equal("WaveOut:0", client.MediaDeviceManager.GetSelectedDeviceForKind(MediaDeviceKind.AudioRinger).DeviceId);
         }
 
         /// <summary>
