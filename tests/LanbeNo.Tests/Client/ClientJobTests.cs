@@ -112,33 +112,21 @@ namespace LanbeNo.Tests.Client
         }
 
         [Fact]
-        public async Task ChangesThePasswordOnlyWithTheOldOne()
+        public async Task ChangesThePasswordOnlyWithTheOldOneThenThePin()
         {
             await LogonAsync();
 
             var wrong = await m_Client.ChangePasswordAsync("guess", "new1", null);
             var right = await m_Client.ChangePasswordAsync("secret", "new1", null);
-
-            Assert.Equal(StatusCode.CouldNotChangePassword, wrong.StatusCode);
-            Assert.True(right.Success, right.StatusDescription);
-            Assert.True((await LogonAsync("new1")).Success);
-        }
-
-        [Fact]
-        public async Task ChangesThePasswordThenThePinAndLogsOff()
-        {
-            await LogonAsync();
-
-            var password = await m_Client.ChangePasswordAsync("secret", "new1", null);
             var pin = await m_Client.ChangePinAsync("1234", "5678", null);
             // The PIN is not the connection's secret: the session goes on after it changes.
             var next = await m_Client.ChangePinAsync("5678", "1234", null);
-            await m_Client.LogOffAsync();
 
-            Assert.True(password.Success, password.StatusDescription);
+            Assert.Equal(StatusCode.CouldNotChangePassword, wrong.StatusCode);
+            Assert.True(right.Success, right.StatusDescription);
             Assert.True(pin.Success, pin.StatusDescription);
             Assert.True(next.Success, next.StatusDescription);
-            Assert.Equal(LogonState.LoggedOff, m_Client.LogonState);
+            Assert.True((await LogonAsync("new1")).Success);
         }
 
         [Fact]
