@@ -121,7 +121,7 @@ namespace LogReceiver
             if (known)
             {
                 lock (m_Received)
-                    m_Received.Add(new Request(request.HttpMethod, action, headers, text));
+                    m_Received.Add(new Request(action, headers, text));
                 m_Output?.WriteLine(request.HttpMethod + " " + action + ", body " + text.Length + " characters" + string.Concat(headers.Select(h => "\n  " + h.Key + ": " + h.Value)));
             }
             context.Response.StatusCode = known ? 200 : 404;
@@ -129,20 +129,18 @@ namespace LogReceiver
         }
 
         /// <summary>
-        /// One request as received: its method, its path without the leading slash and the query
+        /// One request as received: its path without the leading slash and the query
         /// ("upload", "callhome/&lt;app&gt;"), its headers and its body text.
         /// </summary>
         public sealed class Request
         {
-            public Request(string method, string action, IDictionary<string, string> headers, string body)
+            public Request(string action, IDictionary<string, string> headers, string body)
             {
-                Method = method;
                 Action = action;
                 Headers = headers;
                 Body = body;
             }
 
-            public string Method { get; }
             public string Action { get; }
             public IDictionary<string, string> Headers { get; }
             public string Body { get; }

@@ -37,8 +37,9 @@ namespace WPServer
             if (method == "sp-pick-call")
                 return Pick(Shown(session, p["Target"], null), session);
             var target = Target(session, p["Target"]);
+            // A call request on no call is refused; any other method is unknown (-32601).
             if (target.Call == null)
-                return Error(404, "ObjectNotFound", "no call " + p["Target"]);
+                return method.StartsWith("sp-") || method == "sec-eid-verify" ? Error(404, "ObjectNotFound", "no call " + p["Target"]) : null;
             var own = target.Call.Legs.FirstOrDefault(l => l.User == session.User && l.State != "Disconnected");
             // A request on a call works on the session user's leg, one on a party on that party.
             var leg = target.Leg ?? own;
@@ -46,7 +47,9 @@ namespace WPServer
             {
             case "sp-answer":
             case "sp-accept":
-                leg = target.Leg ?? target.Call.Legs.FirstOrDefault(l => l.User == session.User && l.State == "Ringing");
+                // The session user's ringing leg of the call answers, also when the request names
+                // the caller's party (the callee's call window answers on it); else the party.
+                leg = target.Call.Legs.FirstOrDefault(l => l.User == session.User && l.State == "Ringing") ?? target.Leg;
                 if (leg?.State != "Ringing")
                     return Error(409, "CommandFailed", "not ringing");
                 Answer(target.Call, leg);
@@ -193,6 +196,8 @@ namespace WPServer
         private void History(Call call, Leg leg)
         {
             var other = call.Legs.FirstOrDefault(l => l != leg && l.Direction != leg.Direction) ?? call.Legs.FirstOrDefault(l => l != leg);
+            // A caller left waiting in a group's queue was connected to the group.
+            var group = Find(null, "telephony-group", call.Group);
             var owners = new List<string>();
             if (leg.User != null)
                 owners.Add(leg.User.Ref);
@@ -206,8 +211,8 @@ namespace WPServer
                 var answered = user ? leg.Answered : call.Legs.Where(l => l.Direction == "Outbound").Select(l => l.Answered).Max();
                 var item = new Item { Owner = owner, A = new JObject { ["__class"] = new JArray("String", "call-history"), ["__id"] = new JArray("String", "h" + ++m_counter), ["__acl"] = new JArray("String", "d") } };
                 Set(item, "callType", "Enum", user && leg.Direction == "Inbound" ? "OutboundCall" : answered != null ? "InboundCall" : "Missed");
-                Set(item, "otherParty", "String", party?.Address);
-                Set(item, "name", "String", party?.Name);
+                Set(item, "otherParty", "String", party?.Address ?? Value(group, "ipPhone"));
+                Set(item, "name", "String", party?.Name ?? Value(group, "cn"));
                 if (party?.User != null)
                     Set(item, "dataObjectReference", "DataObjectReference", party.User.Ref);
                 Set(item, "dateCreatedUtc", "DateTimeUtc", call.Started.ToString("o"));
@@ -221,7 +226,6 @@ namespace WPServer
         {
             if (from == null || string.IsNullOrEmpty(digits))
                 return Error(400, "BadInput", "no digits");
-            call.Digits += digits;
             // The other legs' soft-phones hear the digits.
             foreach (var leg in call.Legs.Where(l => l != from && l.Line != null))
                 foreach (var digit in digits)
@@ -374,7 +378,10 @@ namespace WPServer
                     ["DisplayName"] = leg.Name,
                     ["Origin"] = leg == own ? "Local" : "Remote",
                     ["Direction"] = leg.Direction,
-                    ["State"] = leg.State,
+                    // While the leg the call is seen from rings, the other parties wait for it to
+                    // answer: they show as ringing, so the callee's call window takes one and
+                    // answers on it; the caller's own side stays Proceeding (ringback).
+                    ["State"] = own?.State == "Ringing" && leg != own && leg.State != "Disconnected" ? "Ringing" : leg.State,
                     ["DisconnectCause"] = leg.Cause ?? "Normal",
                     ["RecordingState"] = leg.Recording,
                     ["DeviceClass"] = leg.Device,
@@ -390,7 +397,7 @@ namespace WPServer
 
         /// <summary>
         /// A call: its legs, the group it came in through (and whether it still waits in the
-        /// group's queue), and the DTMF digits sent on it.
+        /// group's queue).
         /// </summary>
         private sealed class Call
         {
@@ -398,7 +405,6 @@ namespace WPServer
             public DateTime Started;
             public string Group;
             public bool Queued;
-            public string Digits = "";
             public readonly List<Leg> Legs = new List<Leg>();
         }
 

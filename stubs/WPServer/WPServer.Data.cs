@@ -53,6 +53,7 @@ namespace WPServer
                         ["Version"] = update["Version"],
                         ["FileType"] = update["FileType"],
                         ["Severity"] = update["Severity"],
+                        ["RunArguments"] = update["RunArguments"],
                         ["ChecksumMd5"] = Hex(md5.ComputeHash(File.ReadAllBytes(file))).ToLowerInvariant(),
                         ["Locations"] = new JArray("http://127.0.0.1:" + Port + "/files/" + update["File"])
                     };
@@ -96,7 +97,7 @@ namespace WPServer
 
         private static string Value(Item item, string name)
         {
-            return (string)item.A[name]?[1];
+            return (string)item?.A[name]?[1];
         }
 
         private static void Set(Item item, string name, string type, string value)

@@ -28,19 +28,6 @@ namespace WPServer
         private const string SubProtocol = "vnd.welnolin.wp-api+json-rpc";
         private const string ResetPath = "/api/sec/reset/";
 
-        /// <summary>
-        /// The requests the client's jobs send; any other answers JSON-RPC error -32601.
-        /// </summary>
-        private static readonly HashSet<string> ms_Methods = new HashSet<string>
-        {
-            "ping", "poll-notifications", "session-start", "session-stop", "sec-key", "sec-secret-apply", "sec-reset", "app-info",
-            "data-search", "data-object-query", "data-object-create", "data-object-update", "data-object-delete", "data-object-invoke",
-            "xml-get", "xml-post", "monitor-start", "monitor-target-add", "monitor-target-remove", "monitor-stop", "presence-clear",
-            "t-group-logon", "t-group-logoff", "t-group-set-mode", "object-modify", "sp-start", "sp-make-call", "sp-answer", "sp-accept",
-            "sp-disconnect", "sp-hold", "sp-send-dtmf", "sp-transfer", "sp-pick-call", "sp-start-recording", "sp-stop-recording",
-            "sp-suspend-recording", "sp-resume-recording", "sec-eid-verify"
-        };
-
         private readonly HttpServer m_Http;
         private readonly object m_lock = new object();
         private readonly string m_Folder = Path.GetDirectoryName(typeof(WPServer).Assembly.Location);
@@ -152,8 +139,6 @@ namespace WPServer
 
         private JObject Dispatch(string method, JObject p, Account account, Session session, Socket socket)
         {
-            if (!ms_Methods.Contains(method))
-                return null;
             switch (method)
             {
             case "ping":
@@ -402,7 +387,7 @@ namespace WPServer
                 return;
             }
             var type = Path.GetExtension(file) == ".wav" ? "audio/wav" : Path.GetExtension(file) == ".png" ? "image/png" : "application/octet-stream";
-            e.Response.AddHeader("Content-Disposition", "attachment; filename=" + Path.GetFileName(file));
+            e.Response.AddHeader("Content-Disposition", "attachment; filename=\"" + Path.GetFileName(file) + "\"");
             Write(e.Response, 200, type, File.ReadAllBytes(file));
         }
 

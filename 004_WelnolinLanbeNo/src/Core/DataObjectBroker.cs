@@ -179,7 +179,7 @@ namespace Welnolin.LanbeNo.Core
                     }
 
                     (m_WaitList ?? (m_WaitList = new List<PCL.AsyncLock2>()))
-                        .Add(lockObject = new PCL.AsyncLock2());
+                        .Add(lockObject = new PCL.AsyncLock2(false));
                 }
                 // Completes when Dispose exits this lock; cancellation ends only this caller's
                 // wait.

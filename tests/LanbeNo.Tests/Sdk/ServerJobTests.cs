@@ -157,6 +157,7 @@ namespace LanbeNo.Tests.Sdk
             var anna = context.Objects.GetAll<MPresenceMonitor>().Single(p => p.Master.Extension == "+4611201");
 
             var button = (await context.Core.QueryDataObjectsAsync<ActivityButtonDataObject>()).Value.Single();
+            Assert.Equal("Meeting", (await context.Core.QueryDataObjectAsync(button.ActivityTemplate)).Value.AsActivityTemplate().CommonName);
             Assert.True(await button.ActivateAsync());
             WaitFor(() => erik.Status == PresenceStatus.Busy && erik.Title == "Meeting");
             Assert.Equal(PresenceStatus.Online, anna.Status);
@@ -213,6 +214,7 @@ namespace LanbeNo.Tests.Sdk
             WaitFor(() => !master.LoggedOn && !membership.LoggedOn);
 
             var group = DataObjectContext.WithPointOfView(context.Core.CreateDataObjectReference("telephony-group", membership.GroupId));
+            Assert.True(context.Session.Current.IdentityDataObject.IsGWUser);
             Assert.Equal(new[] { "vm3" }, (await context.Core.QueryDataObjectsAsync("message", group)).Value.Select(m => m.ObjectId));
             Assert.Equal(new[] { "h1" }, (await context.Core.QueryDataObjectsAsync("call-history", group)).Value.Select(m => m.ObjectId));
         }
@@ -233,7 +235,7 @@ namespace LanbeNo.Tests.Sdk
             var erik = await StartAsync("erik", webSocket: true);
             Assert.Equal("+4611202", (await erik.Core.QueryDataObjectsAsync<MessageDataObject>()).Value.Single().From);
             using (var audio = await ProgramPlatform.Start().CreateWebReader().ReadAsync(message.LocationUri))
-                Assert.Equal("audio/wav", audio.ContentType);
+                Assert.Equal(new[] { "audio/wav", "message.wav" }, new[] { audio.ContentType, audio.FileName });
         }
 
         [Fact]
@@ -302,9 +304,10 @@ namespace LanbeNo.Tests.Sdk
             var (erik, maria, ringing) = await CallMariaAsync();
             var callee = Party(erik, SPCallOrigin.Remote);
             Assert.Equal(new[] { "+4611202", "Erik Berg" }, new[] { Party(maria, SPCallOrigin.Remote).Address, Party(maria, SPCallOrigin.Remote).DisplayName });
-            Assert.Equal(SPCallState.Ringing, callee.State);
+            Assert.Equal(new[] { SPCallState.Ringing, SPCallState.Ringing }, new[] { callee.State, Party(maria, SPCallOrigin.Remote).State });
 
-            Assert.True(await ringing.AnswerAsync());
+            // The callee's call window answers on the caller's party.
+            Assert.True(await Party(maria, SPCallOrigin.Remote).AnswerAsync());
             WaitFor(() => ringing.State == SPCallState.Connected && callee.State == SPCallState.Connected && Party(erik, SPCallOrigin.Local).State == SPCallState.Connected);
             Assert.True(await ringing.HoldAsync());
             WaitFor(() => callee.State == SPCallState.Held);
