@@ -2,9 +2,9 @@
 // JSON-RPC 2.0 over WebSocket (sub-protocol vnd.welnolin.wp-api+json-rpc) or HTTP long polling on
 // http://127.0.0.1:<port>/api, with HTTP Digest log-on of the users in its data file. This file holds
 // the transport: connections, sessions with their own notification queues, the dispatch of the
-// requests the client's jobs send (any other method answers error -32601), the HTTP GETs (channel
-// list for discovery, files of the data folder) and the password reset without a session. It also
-// runs as a program: WPServer.exe [port].
+// requests the client's jobs send (any other method answers error -32601 in a session), the HTTP
+// GETs (channel list for discovery, files of the data folder) and the password reset without a
+// session. It also runs as a program: WPServer.exe [port].
 using System;
 using System.Collections.Generic;
 using System.IO;
