@@ -13,12 +13,15 @@ namespace LanbeNo.Ui.Infrastructure
         /// The prefix and the day of the date, with the time of day when includeTime is set. The
         /// day reads Today, Yesterday or Tomorrow when relativeDays is set; a date less than a
         /// week away reads as its weekday when includeWeekday is set; any other as the short date.
+        /// No date (default(DateTime)) gives no text.
         /// </summary>
         public static string FriendlyDateTimeFromDate(string prefix, DateTime date, bool includeTime = true, bool relativeDays = true, bool includeWeekday = true)
             => FriendlyDateTimeFromDate(prefix, date, DateTime.Now, includeTime, relativeDays, includeWeekday);
 
         internal static string FriendlyDateTimeFromDate(string prefix, DateTime date, DateTime now, bool includeTime, bool relativeDays, bool includeWeekday)
         {
+            if (date == default(DateTime))
+                return string.Empty;
             var local = date.Kind == DateTimeKind.Utc ? date.ToLocalTime() : date;
             var days = (local.Date - now.Date).Days;
             string day;

@@ -447,7 +447,9 @@ namespace LanbeNo.Ui.Services
                 result["DEFAULT"] = "Default";
 
             // The ringer plays on a playback device.
-            var kind = deviceKind == MediaDeviceKind.AudioRinger ? Welnolin.Media.MediaDeviceKind.AudioPlayback : Services.MediaDeviceManager.LanbeNoDeviceKindToWelnolinDeviceKind(deviceKind);
+            var kind = deviceKind == MediaDeviceKind.AudioRinger
+                ? Welnolin.Media.MediaDeviceKind.AudioPlayback
+                : Services.MediaDeviceManager.LanbeNoDeviceKindToWelnolinDeviceKind(deviceKind);
             var devices = ((MediaDeviceManager)MediaDeviceManager).KnownDevices ?? Array.Empty<Welnolin.Media.MediaDevice>();
             foreach (var device in devices.Where(d => d.Kind == kind))
             {
@@ -487,7 +489,13 @@ namespace LanbeNo.Ui.Services
             if (headsets == null) return;
             headsets.HeadsetEvent += OnHeadsetEvent;
             if (MediaDeviceManager != null)
-                MediaDeviceManager.MicrophoneStateChanged += (s, e) => headsets.MuteCall(CurrentUser?.CallService.ActiveCall?.CallId, e.IsMuted);
+                MediaDeviceManager.MicrophoneStateChanged += (s, e) =>
+                {
+                    // ActiveCall is set once the local party is connected; until then the active
+                    // party's call is muted, as a headset's button acts on it.
+                    var callService = CurrentUser?.CallService;
+                    headsets.MuteCall((callService?.ActiveCall ?? callService?.GetActiveParty()?.Call)?.CallId, e.IsMuted);
+                };
             CurrentUserInstanceChanged += (s, e) =>
             {
                 var calls = e.NewInstance?.CallService;
@@ -495,7 +503,8 @@ namespace LanbeNo.Ui.Services
                 calls.NewCall += (c, n) =>
                 {
                     var call = n.NewCall;
-                    // The caller id is the call's first remote party: the headsets learn of the call once it is there.
+                    // The caller id is the call's first remote party: the headsets learn of the
+                    // call once it is there.
                     var announced = false;
                     void Announce()
                     {
@@ -516,8 +525,8 @@ namespace LanbeNo.Ui.Services
                 };
                 calls.CallEnded += (c, n) =>
                 {
-                    // The microphone is unmuted after the last call ends and the active call is cleared:
-                    // the headsets are unmuted for the ending call.
+                    // The microphone is unmuted after the last call ends and the active call is
+                    // cleared: the headsets are unmuted for the ending call.
                     if (MediaDeviceManager?.MicrophoneMuted == true && !calls.Calls.Any()) headsets.MuteCall(n.CallId, false);
                     headsets.CallTerminated(n.CallId);
                 };

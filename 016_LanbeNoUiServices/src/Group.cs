@@ -34,7 +34,8 @@ namespace LanbeNo.Ui.Services
 
         private readonly LogWriter _log;
         // Any one of these lets the user set the group's mode.
-        private static readonly TGroupPermission[] ModePermissions = { TGroupPermission.Administrator, TGroupPermission.EditGroup, TGroupPermission.SetMode };
+        private static readonly TGroupPermission[] _modePermissions =
+            { TGroupPermission.Administrator, TGroupPermission.EditGroup, TGroupPermission.SetMode };
         /// <summary>
         /// Every access to _members and _membersLoading takes lock(_members), including the
         /// duplicate check in OnGroup_MemberAdded.
@@ -128,7 +129,7 @@ namespace LanbeNo.Ui.Services
             _objectId = group.GroupId ?? "";
 
             // With no ACL, mode changes are not allowed.
-            _allowModes = ModePermissions.Any(p => group.ACL?.HasAccess(p) == true);
+            _allowModes = _modePermissions.Any(p => group.ACL?.HasAccess(p) == true);
 
             _availableModes = new SmartCollection<IGroupMode>(availableModes);
 
@@ -283,7 +284,7 @@ namespace LanbeNo.Ui.Services
         {
             // After Dispose _membership is null and modes become disallowed. This handler is only
             // attached when an ACL exists.
-            AllowModes = ModePermissions.Any(p => _membership?.ACL.HasAccess(p) == true);
+            AllowModes = _modePermissions.Any(p => _membership?.ACL.HasAccess(p) == true);
         }
 
         private void OnAvailableModes_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -1269,6 +1270,9 @@ namespace LanbeNo.Ui.Services
                         // Without ConfigureAwait, continuations return to the constructor's
                         // synchronization context.
                         var user = await ClientService.ClientContext.GetUserWithAddressAsync(member.Address);
+                        // A group disposed while its members load has no membership left.
+                        if (_membership == null)
+                            return;
 
                         if (user == null)
                             user = new MonitoredEndpointUser(member.Address);

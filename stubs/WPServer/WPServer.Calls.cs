@@ -212,7 +212,7 @@ namespace WPServer
                 var item = new Item { Owner = owner, A = new JObject { ["__class"] = new JArray("String", "call-history"), ["__id"] = new JArray("String", "h" + ++m_counter), ["__acl"] = new JArray("String", "d") } };
                 Set(item, "callType", "Enum", user && leg.Direction == "Inbound" ? "OutboundCall" : answered != null ? "InboundCall" : "Missed");
                 Set(item, "otherParty", "String", party?.Address ?? Value(group, "ipPhone"));
-                Set(item, "name", "String", party?.Name ?? Value(group, "cn"));
+                Set(item, "cn", "String", party?.Name ?? Value(group, "cn"));
                 if (party?.User != null)
                     Set(item, "dataObjectReference", "DataObjectReference", party.User.Ref);
                 Set(item, "dateCreatedUtc", "DateTimeUtc", call.Started.ToString("o"));

@@ -163,7 +163,7 @@ namespace WPServer
             var item = new Item { Owner = pov, A = new JObject { ["__class"] = new JArray("String", cls), ["__id"] = new JArray("String", id), ["__acl"] = new JArray("String", "du") } };
             Merge(item, (JObject)p["Attributes"]);
             foreach (var name in m_Functions[cls])
-                Set(item, name, "Function", "");
+                Set(item, name, "Function", "()");
             m_Items.Add(item);
             NotifyDataObject("data-object-created", item);
             return new JObject();

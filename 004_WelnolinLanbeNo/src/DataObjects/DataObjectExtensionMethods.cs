@@ -249,10 +249,10 @@ namespace Welnolin.LanbeNo.DataObjects
             => @this?.ObjectClass == Classes.MessageDataObject.NAME && GetMessageType(@this) != Classes.MessageType.CallRecording;
 
         /// <summary>
-        /// A message data object holding a call recording; any message reference counts.
+        /// A recording data object (class recording).
         /// </summary>
         public static bool IsRecordingDataObject(this DataObjectReference @this)
-            => @this?.ObjectClass == Classes.MessageDataObject.NAME && GetMessageType(@this) is Classes.MessageType.CallRecording or null;
+            => @this?.ObjectClass == Classes.RecordingDataObject.NAME;
 
         private static Classes.MessageType? GetMessageType(DataObjectReference reference)
             => (reference as DataObject)?.GetEnumSafe("messageType", Classes.MessageType.Unknown);

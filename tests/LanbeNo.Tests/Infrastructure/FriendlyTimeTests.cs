@@ -32,6 +32,7 @@ namespace LanbeNo.Tests.Infrastructure
             Assert.Equal("At Tomorrow", Friendly(new DateTime(2026, 12, 11), includeTime: false));
             Assert.Equal("At Saturday", Friendly(new DateTime(2026, 12, 5), includeTime: false));
             Assert.Equal("At 12/03/2026", Friendly(new DateTime(2026, 12, 3), includeTime: false));
+            Assert.Equal("", Friendly(default(DateTime)));
         }
 
         [Fact]

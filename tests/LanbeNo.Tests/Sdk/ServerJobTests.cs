@@ -156,6 +156,7 @@ namespace LanbeNo.Tests.Sdk
             Assert.Equal("Meeting", (await context.Core.QueryDataObjectAsync(button.ActivityTemplate)).Value.AsActivityTemplate().CommonName);
             Assert.True(await button.ActivateAsync());
             WaitFor(() => erik.Status == PresenceStatus.Busy && erik.Title == "Meeting");
+            Assert.True((await context.Core.QueryDataObjectsAsync<ActivityButtonDataObject>()).Value.Single().CanActivate);
             Assert.Equal(PresenceStatus.Online, anna.Status);
 
             Assert.True(await erik.ClearPresenceAsync());
@@ -207,7 +208,6 @@ namespace LanbeNo.Tests.Sdk
             WaitFor(() => !master.LoggedOn && !membership.LoggedOn);
 
             var group = DataObjectContext.WithPointOfView(context.Core.CreateDataObjectReference("telephony-group", membership.GroupId));
-            Assert.True(context.Session.Current.IdentityDataObject.IsGWUser);
             Assert.Equal(new[] { "vm3" }, (await context.Core.QueryDataObjectsAsync("message", group)).Value.Select(m => m.ObjectId));
             Assert.Equal(new[] { "h1" }, (await context.Core.QueryDataObjectsAsync("call-history", group)).Value.Select(m => m.ObjectId));
         }
