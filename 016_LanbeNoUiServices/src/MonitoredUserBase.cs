@@ -293,7 +293,7 @@ namespace LanbeNo.Ui.Services
         /// </summary>
         protected virtual void OnComposePresenceDescription(DateTime date)
         {
-            PresenceDescription = date == default(DateTime) ? "" : FriendlyTime.FriendlyDateTimeFromDate("", date, false);
+            PresenceDescription = FriendlyTime.FriendlyDateTimeFromDate("", date, false);
         }
 
         /// <summary>
