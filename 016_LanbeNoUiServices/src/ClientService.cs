@@ -515,12 +515,18 @@ namespace LanbeNo.Ui.Services
                     }
                     call.MemberCollectionChanged += (m, a) => Announce();
                     Announce();
-                    // A party that leaves hold is resumed; any other that connects answers.
+                    // A party that leaves hold is resumed; the first other that connects answers
+                    // the call, once, as its parties all connect.
+                    var answered = false;
                     call.CallStateChanged += (p, a) =>
                     {
                         if (a.NewCallState == SPCallState.Held) headsets.CallHeld(call.CallId);
                         else if (a.NewCallState == SPCallState.Connected && a.OldCallState == SPCallState.Held) headsets.CallResumed(call.CallId);
-                        else if (a.NewCallState == SPCallState.Connected) headsets.CallAnswered(call.CallId);
+                        else if (a.NewCallState == SPCallState.Connected && !answered)
+                        {
+                            answered = true;
+                            headsets.CallAnswered(call.CallId);
+                        }
                     };
                 };
                 calls.CallEnded += (c, n) =>

@@ -224,10 +224,13 @@ namespace WPServer
             var message = item.Class == "message" || item.Class == "recording";
             if (item.Class == "activity-button" && name == "fnActivate")
             {
-                // The button sets its owner's presence.
+                // The button sets its owner's presence: its status, its template's name, its
+                // subject and the return time its time part gives.
                 var owner = AccountOf(item.Owner);
                 owner.Status = Value(item, "status");
                 owner.Subject = Value(item, "subject");
+                owner.Activity = Value(Find(null, "activity-template", Value(item, "activityTemplate")?.Split('|')[1]), "cn");
+                owner.Returns = ReturnTime(item);
             }
             else if (item.Class == "telephony-route" && name == "fnActivate")
             {
@@ -263,6 +266,34 @@ namespace WPServer
             else
                 return Error(501, "NotImplemented", name + " of " + item.Class);
             return new JObject { ["Result"] = new JArray() };
+        }
+
+        /// <summary>
+        /// The local time a button's "timePart" gives: Int32 or TimeSpan minutes from now, a Time
+        /// of day today or, once past, tomorrow, "NWD" the next weekday; "UFN" or none gives none.
+        /// </summary>
+        private static DateTime? ReturnTime(Item button)
+        {
+            var value = Value(button, "timePart");
+            var now = DateTime.Now;
+            switch ((string)button.A["timePart"]?[0])
+            {
+            case "Int32":
+                return int.TryParse(value, out var minutes) ? now.AddMinutes(minutes) : (DateTime?)null;
+            case "TimeSpan":
+                return TimeSpan.TryParse(value, out var span) ? now.AddMinutes((int)span.TotalMinutes) : (DateTime?)null;
+            case "Time":
+                if (!TimeSpan.TryParse(value, out var time))
+                    return null;
+                return now.Date + time > now ? now.Date + time : now.Date.AddDays(1) + time;
+            case "String" when value == "NWD":
+                var day = now.Date.AddDays(1);
+                while (day.DayOfWeek == DayOfWeek.Saturday || day.DayOfWeek == DayOfWeek.Sunday)
+                    day = day.AddDays(1);
+                return day;
+            default:
+                return null;
+            }
         }
 
         /// <summary>

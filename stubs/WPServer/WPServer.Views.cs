@@ -75,6 +75,8 @@ namespace WPServer
             var user = AccountOf((string)view["User"]);
             user.Status = "Online";
             user.Subject = null;
+            user.Activity = null;
+            user.Returns = null;
             return new JObject();
         }
 
@@ -211,7 +213,15 @@ namespace WPServer
             switch (filter)
             {
             case "presence":
-                View(list, "MPresenceMonitor", id + "-presence", master, new JObject { ["State"] = "Online", ["Status"] = user.Status, ["Title"] = user.Subject })["User"] = user.Ref;
+                View(list, "MPresenceMonitor", id + "-presence", master, new JObject
+                {
+                    ["State"] = "Online",
+                    ["Status"] = user.Status,
+                    ["Title"] = user.Subject,
+                    ["StatusTitle"] = user.Activity,
+                    ["UserTitle"] = user.Subject,
+                    ["Time"] = user.Returns?.ToString("s")
+                })["User"] = user.Ref;
                 break;
             case "call":
                 var calls = View(list, "MCallMonitor", id + "-calls", master, new JObject { ["State"] = "Online", ["ACL"] = "{MakeCall,CreateCallProfile}" });

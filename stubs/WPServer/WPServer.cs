@@ -404,7 +404,8 @@ namespace WPServer
             public string Id, UserName, Password, PIN, SSN;
             public string[] EIDProviders = { };
             public bool Softphone, MustChangePassword;
-            public string Status = "Online", Subject;
+            public string Status = "Online", Subject, Activity;
+            public DateTime? Returns;
 
             public string Ref => "user|" + Id;
         }
