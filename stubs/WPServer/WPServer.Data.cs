@@ -269,7 +269,7 @@ namespace WPServer
         }
 
         /// <summary>
-        /// The local time a button's "timePart" gives: Int32 or TimeSpan minutes from now, a Time
+        /// The time a button's "timePart" gives: Int32 or TimeSpan minutes from now, a Time
         /// of day today or, once past, tomorrow, "NWD" the next weekday; "UFN" or none gives none.
         /// </summary>
         private static DateTime? ReturnTime(Item button)

@@ -220,7 +220,7 @@ namespace WPServer
                     ["Title"] = user.Subject,
                     ["StatusTitle"] = user.Activity,
                     ["UserTitle"] = user.Subject,
-                    ["Time"] = user.Returns?.ToString("s")
+                    ["Time"] = user.Returns?.ToString("o")
                 })["User"] = user.Ref;
                 break;
             case "call":
