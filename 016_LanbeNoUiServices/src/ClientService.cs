@@ -515,8 +515,8 @@ namespace LanbeNo.Ui.Services
                     }
                     call.MemberCollectionChanged += (m, a) => Announce();
                     Announce();
-                    // A party that leaves hold is resumed; the first other that connects answers
-                    // the call, once, as its parties all connect.
+                    // A party that leaves hold is resumed. Every party of the call connects, so
+                    // only the first one to do so answers it.
                     var answered = false;
                     call.CallStateChanged += (p, a) =>
                     {
