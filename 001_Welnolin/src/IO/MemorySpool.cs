@@ -171,7 +171,7 @@ namespace Welnolin.IO
 				{
 					case SeekOrigin.Begin:
 						// Reduces n by the length until n is no more than it; n equal to the
-						// length is kept, not wrapped to 0.
+						// length is wrapped to 0 below.
 						while(n > r)
 							n -= r;
 
@@ -193,6 +193,10 @@ namespace Welnolin.IO
 					default:
 						throw new System.ArgumentOutOfRangeException(nameof(origin));
 				}
+
+				n %= r;
+				if(n < 0)
+					n += r;
 
 				p_index = n;
 				return n;
