@@ -283,8 +283,11 @@ namespace Welnolin.Log
 			try
 			{
 				// Swap the buffers over
-				m_SendWriter = Interlocked.Exchange(ref m_BufferWriter, m_SendWriter);
-				m_SendWriter.Flush();
+				lock(m_lock)
+				{
+					m_SendWriter = Interlocked.Exchange(ref m_BufferWriter, m_SendWriter);
+					m_SendWriter.Flush();
+				}
 				Stream stream = m_SendWriter.BaseStream;
 				// The stream is rewound so the upload reads from the first buffered byte.
 				stream.Seek(0, SeekOrigin.Begin);
@@ -297,10 +300,17 @@ namespace Welnolin.Log
 			}
 			finally
 			{
-				// Clearing the timer here lets the next Write schedule a new one.
-				m_Timer?.Dispose();
-				m_Timer = default;
-				m_sendLock = 0;
+				// Clearing the timer here lets the next Write schedule a new one; lines buffered
+				// during the upload get a new one scheduled here.
+				lock(m_lock)
+				{
+					m_Timer?.Dispose();
+					m_Timer = default;
+					m_sendLock = 0;
+					m_BufferWriter.Flush();
+					if(!m_disposed && m_BufferWriter.BaseStream.Length > 0)
+						StartTimer();
+				}
 			}
 		}
 
