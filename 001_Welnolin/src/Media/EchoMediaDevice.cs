@@ -419,7 +419,7 @@ namespace Welnolin.Media
             /// <summary>
             /// Default codec
             /// </summary>
-            private static readonly PCMCodec ms_Codec = new PCMCodec(16000, sizeof(short) * 8, 8, true, false);
+            private static readonly PCMCodec ms_Codec = new PCMCodec(16000, sizeof(short) * 8, 1, true, false);
 
             public PCMCodec Codec
             {
