@@ -36,8 +36,8 @@ namespace Welnolin.Media {
 			this.m_channels = channels;
 
 			this.m_blockAlignment = this.m_bytesPerSample * this.m_channels;
-			// Integer division, so a rate below 1000 Hz gives zero, and every
-			// millisecond-to-sample conversion and the interpolation buffer size become zero.
+			// Integer division, so a rate below 1000 Hz gives zero, and the jitter bounds
+			// and the interpolation buffer size become zero.
 			// 44100 Hz gives 44, not 44.1.
 			this.m_samplesPerMillisecond = sampleRate / 1000;
 			this.m_interpolationBuffer = new byte[m_samplesPerMillisecond * this.m_bytesPerSample * this.m_interpolationTimeMilliseconds];
@@ -215,7 +215,7 @@ namespace Welnolin.Media {
 		}
 
 		long GetSamplesFromMilliseconds(long ms) {
-			return ms * this.m_samplesPerMillisecond;
+			return ms * this.m_sampleRate / 1000;
 		}
 
 		long GetWriterTimestamp(MediaFrame frame) {
@@ -470,6 +470,7 @@ namespace Welnolin.Media {
 			// end is written from offset 0 instead.
 			int offset = (int)(this.m_writeByteCount % this.m_bufferLength);
 			if(offset + buffer.Count >= this.m_bufferLength) {
+				this.m_writeByteCount += this.m_bufferLength - offset;
 				offset = 0;
 			}
 
@@ -491,6 +492,8 @@ namespace Welnolin.Media {
 				}
 
 				if(previous.Seqno == current.Seqno) {
+					Interlocked.Decrement(ref m_frameCount);
+					current.Clear();
 					return WriteResult(MediaFrameResult.Dropped);
 				}
 
