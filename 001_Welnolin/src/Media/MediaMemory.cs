@@ -86,13 +86,16 @@ namespace Welnolin.Media
 		public ArraySegment<Int32> ToInt32Segment(Int32 offset=0, Int32 count=0)
 		{
 			// A count of zero or less selects the full element count without subtracting offset,
-			// so a nonzero offset with the default count goes past the end and the constructor
+			// so a nonzero offset with the default count goes past the end and this
 			// throws.
+			Int32 length = count > 0 ? count : Int32Length;
+			if (offset > Int32Length - length)
+				throw new ArgumentException("Offset and count exceed the element count.");
 			return new ArraySegment<Int32>
 				(
 					Int32,
 					offset,
-					count > 0 ? count : Int32Length
+					length
 				);
 		}
 
