@@ -451,8 +451,8 @@ namespace Welnolin.Media
 				m_writeFirstTs				= frame.Timestamp;
 			} else if (m_writeFirstTs > frame.Timestamp) {
 				// A timestamp smaller than the origin is taken as a 32-bit counter wrap, so the
-				// origin is shifted by 2^32 - 1 instead of producing a large negative time.
-				m_writeFirstTs			+= 0xFFFFFFFF;			// Handle wrap around.
+				// origin is moved back by 2^32 - 1 instead of producing a large negative time.
+				m_writeFirstTs			-= 0xFFFFFFFF;			// Handle wrap around.
 			}
 
 			return frame.Timestamp - m_writeFirstTs + m_writeTsOffset;
