@@ -31,9 +31,9 @@ namespace Welnolin.Net
         public int CompareTo(TransportAddress other)
         {
             int r;
-            // Hosts are compared by culture-aware string comparison, then ports. Comparing an
-            // invalid address throws because its Host is null.
-            if ((r = Host.CompareTo(other.Host)) == 0)
+            // Hosts are compared by culture-aware string comparison, then ports. An invalid
+            // address has a null Host, which sorts before any other host.
+            if ((r = string.Compare(Host, other.Host)) == 0)
                 if ((r = Port.CompareTo(other.Port)) == 0)
                     return r;
 
