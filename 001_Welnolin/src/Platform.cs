@@ -384,7 +384,7 @@ namespace Welnolin {
 						}
 					}
 					list.Clear();
-					list.AddRange(logNames);
+					list.AddRange(Array.FindAll(logNames, p => !String.IsNullOrEmpty(p)));
 
 					if(enablePlatformLog && !containsPlatform)
 						list.Add(PlatformSourceName);
