@@ -7,7 +7,6 @@ namespace Welnolin.Runtime.Platform
     public enum KeyChar : uint
     {
         Null = 0,
-        Zero = Null,
 
         Backspace = 0x08,
         /// <summary>

@@ -115,13 +115,13 @@ namespace Welnolin.Runtime.Platform {
 		}
 
 		/// <summary>
-		/// With KeyChar.Zero nothing is registered and false is returned.
+		/// With KeyChar.Null (no key) nothing is registered and false is returned.
 		/// </summary>
 		public bool Register() {
 			p_Log.Verbose(nameof(Register) + "()");
 
 			//skip if this shortcut cant be registered
-			if (p_keyChar == KeyChar.Zero)
+			if (p_keyChar == default(KeyChar))
 				return false;
 
 			//////////
