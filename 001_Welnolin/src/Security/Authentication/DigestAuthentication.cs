@@ -44,19 +44,23 @@ namespace Welnolin.Security.Authentication
             kv.Add("username", credentials.UserName);
             kv.Add("realm", optRealm);
             kv.Add("uri", uri);
-            // qop is sent as auth, but no cnonce or nc is added and the response hash leaves them
-            // out.
+            // qop is sent as auth, with a fresh cnonce and an nc of 00000001, and the response hash
+            // includes them.
+            var optCnonce = System.Guid.NewGuid().ToString("N");
+            var optNc = "00000001";
             kv.Add("qop", "auth");
+            kv.Add("nc", optNc);
+            kv.Add("cnonce", optCnonce);
 
             using (var cp = Platform.Current.Security.GetCryptoProvider(optAlgorithm, null, CipherMode.None))
             {
                 using (var transform = cp.CreateTransform(CryptoTransformKind.HashFunction))
                 {
                     // The response is HA1 = H(user:realm:password), HA2 = H(method:uri), then
-                    // H(HA1:nonce:HA2). Each hex digest feeds into the next string.
+                    // H(HA1:nonce:nc:cnonce:qop:HA2). Each hex digest feeds into the next string.
                     var ha1 = transform.TransformHexString(credentials.UserName + ":" + optRealm + ":" + credentials.Password);
                     var ha2 = transform.TransformHexString(method + ":" + uri);
-                    var response = transform.TransformHexString(ha1 + ":" + optNonce + ":" + ha2);
+                    var response = transform.TransformHexString(ha1 + ":" + optNonce + ":" + optNc + ":" + optCnonce + ":auth:" + ha2);
                     kv.Add("response", response);
                 }
             }
