@@ -95,7 +95,7 @@ namespace Welnolin.Web
 					sb.Append('&');
 				}
 		
-				sb.Append(Uri.EscapeUriString(current.Key));
+				sb.Append(Uri.EscapeDataString(current.Key));
 		
 				if (current.Value != null)
 				{
@@ -103,7 +103,7 @@ namespace Welnolin.Web
 		
 					if (current.Value.Length != 0)
 					{
-						sb.Append(Uri.EscapeUriString(current.Value));
+						sb.Append(Uri.EscapeDataString(current.Value));
 					}
 				}
 			}
@@ -121,7 +121,7 @@ namespace Welnolin.Web
 		
 		private async Task<WebResult> ReadHttpAsync(Uri uri, WebReaderOptions? options, IProgress<StreamProgress>? progress, CancellationToken cancellationToken)
 		{
-			using Web.Http.HttpClient client = Platform.Current.Networking.CreateHttpClient();
+			Web.Http.HttpClient client = Platform.Current.Networking.CreateHttpClient();
 			if ((this.m_flags & WebReaderFlag.DisableCache) == WebReaderFlag.DisableCache)
 			{
 				client.CacheEnabled = false;
@@ -174,6 +174,7 @@ namespace Welnolin.Web
 		
 				// The send failed without a response, so the failure's code and message are passed
 				// on.
+				client.Dispose();
 				return new FailedWebResult(result.Code, result.Message!);
 			}
 			catch
