@@ -286,7 +286,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop {
 			public ulong sin_zero;
 
 			/// <summary>
-			/// Port is stored as given, without conversion to network byte order; sin_family 2 is
+			/// Port is stored in network byte order; sin_family 2 is
 			/// the IPv4 family. The address must be IPv4 or the indexing below fails for shorter
 			/// arrays and reads the wrong bytes for longer ones.
 			/// </summary>
@@ -295,7 +295,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop {
 				addrBytes = ipEndPoint.Address.GetAddressBytes();
 				return new SOCKADDR_4 {
 					sin_family = 2,
-					sin_port = (ushort)ipEndPoint.Port,
+					sin_port = unchecked((ushort)IPAddress.HostToNetworkOrder((short)ipEndPoint.Port)),
 					sin_addr_b1 = addrBytes[0],
 					sin_addr_b2 = addrBytes[1],
 					sin_addr_b3 = addrBytes[2],
@@ -338,13 +338,13 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop {
 
 			/// <summary>
 			/// Expects a 16-byte IPv6 address; an IPv4 address throws IndexOutOfRangeException. The
-			/// port is not byte-swapped.
+			/// port is stored in network byte order.
 			/// </summary>
 			public static SOCKADDR_6 Create(IPEndPoint ipEndPoint) {
 				byte[] addrBytes = ipEndPoint.Address.GetAddressBytes();
 				return new SOCKADDR_6 {
 					sin6_family = 23,
-					sin6_port = (ushort)ipEndPoint.Port,
+					sin6_port = unchecked((ushort)IPAddress.HostToNetworkOrder((short)ipEndPoint.Port)),
 					sin6_addr_b1 = addrBytes[0],
 					sin6_addr_b2 = addrBytes[1],
 					sin6_addr_b3 = addrBytes[2],
