@@ -47,6 +47,9 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._IO
 
 				lock (m_Sections)
 				{
+					if (m_RemovedSections.Count > 0)
+						return true;
+
 					foreach (var item in m_Sections)
 						if (item.Value.HasBeenModified)
 							return true;
@@ -73,6 +76,8 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._IO
 					return section;
 
 				section = new RegistryConfigurationStorageSection(p_Log[name], SubKeyName + "\\" + NormalizeSubSectionName(name));
+
+				m_RemovedSections.RemoveAll(removed => removed.ToLower() == name.ToLower());
 
 				m_Sections.Add(name.ToLower(), section);
 
@@ -115,7 +120,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._IO
 			p_Log.Verbose("WriteAsync()");
 
 			// Root values go first, then sections, then removed subkeys; a section removed and
-			// re-added before a write is deleted last.
+			// re-added before a write is kept.
 			lock (m_Sections)
 			{
 				WriteToRegistry();
