@@ -92,6 +92,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._IO
 			lock (m_Configuration)
 			{
 				m_Configuration.Clear();
+				m_RemovedKeys.Clear();
 				ReadRegistry(SubKeyName, m_Configuration);
 
 				m_hasBeenModified = false;
@@ -279,15 +280,15 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._IO
 
 			lock (m_Configuration)
 			{
-				// A set cancels a pending delete of the same key.
-				m_RemovedKeys.Remove(key);
+				// A non-null set cancels a pending delete of the same key.
+				var wasPending = m_RemovedKeys.Remove(key);
 
-				// Null removes the key from the cache but queues no registry delete, so a stored
-				// value persists.
+				// Null removes the key from the cache and queues a registry delete.
 				if (value == null)
 				{
-					if (m_Configuration.Remove(key))
+					if (m_Configuration.Remove(key) || wasPending)
 					{
+						m_RemovedKeys.Add(key);
 						m_hasBeenModified = true;
 					}
 
