@@ -44,9 +44,9 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Log
 				}
 			}
 
-			// Unless LogCurrentWorkingDirectory is set, the custom path is replaced by the roaming
+			// Unless LogCurrentWorkingDirectory is set, a missing custom path is replaced by the roaming
 			// AppData folder.
-			if (!m_Settings.LogCurrentWorkingDirectory)
+			if (string.IsNullOrEmpty(path) && !m_Settings.LogCurrentWorkingDirectory)
 			{
 				path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 			}
