@@ -32,11 +32,12 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Log
 
 			m_disposed = true;
 
-			// The queue is disposed after the writer, since the nested using blocks unwind inner
-			// first.
-			using (m_Queue)
+			// The queue is flushed and disposed before the writer is flushed and closed, so that
+			// queued lines reach the stream first.
 			using (m_StreamWriter)
 			{
+				m_Queue.Flush();
+				m_Queue.Dispose();
 				m_StreamWriter.Flush();
 				m_StreamWriter.Close();
 			}
