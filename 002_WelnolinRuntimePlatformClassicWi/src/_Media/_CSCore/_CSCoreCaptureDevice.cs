@@ -118,7 +118,8 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
 			if (this.m_enabled = enabled)
 			{
 				_Events.MediaDeviceEnabled(this);
-				this.StartCapture();
+				if (!this.StartCapture())
+					this.m_enabled = false;
 			}
 			else
 			{
@@ -146,7 +147,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
 			try
 			{
 				if (this.m_samplesPerMillisecond == 0)
-					this.m_samplesPerMillisecond = (float)(this.m_CaptureStream.OutputSampleRate / 1000); // hopefully never changes
+					this.m_samplesPerMillisecond = (float)(this.m_CaptureStream.OutputSampleRate / 1000f); // hopefully never changes
 
 				// The DSP chain is rebuilt only when the reported format differs from the one
 				// already stored.
@@ -197,7 +198,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
 
 				// With an error, UnexpectedStopOccured handles the state update, so disabling here
 				// would duplicate it.
-				if (e.HasError == false) // if this.UnexpectedStopOccured() will be invoked it will take care of state update
+				if (e.HasError == false && stopRequested == false) // if this.UnexpectedStopOccured() will be invoked it will take care of state update
 				{
 					try
 					{
