@@ -23,12 +23,12 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
     private const int Timing = 20; // Milliseconds
 
     /// <summary>
-    /// Holds file data read in Write at the caller's offset, so the offset plus the converted count
-    /// must fit within its length.
+    /// Holds file data read in Write, or the silence queued while muted, at the caller's offset, so
+    /// the offset plus the converted count must fit within its length.
     /// </summary>
     private readonly byte[] m_sourceBuffer = new byte[32767];
     /// <summary>
-    /// Holds the single outgoing frame and is reused on every tick.
+    /// Holds the outgoing frame when it fits and is reused on every such tick.
     /// </summary>
     private readonly byte[] m_writeBuffer = new byte[1500];
     private readonly LogWriter m_Log;
@@ -130,9 +130,9 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
         m_Resampler.Dispose();
         m_Resampler = null;
       }
-      // Clearing the raw format and the resampler makes the next Write rebuild them through
-      // SetResampler.
-      m_RawFormat = null;
+      // Clearing the resampler, and the raw format unless a source is playing, makes the next
+      // Write rebuild them through SetResampler.
+      m_RawFormat = m_Source?.WaveFormat;
     }
 
     public void DeviceCaptureStart()
@@ -252,6 +252,8 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
           }
           player.Dispose();
           m_Source = player = null;
+          m_RawFormat = m_OriginalRawFormat;
+          SetResampler();
           m_WriteMetrics.Increment(MediaFrameResult.NotInitialized);
           return MediaFrameResult.NotInitialized;
         }
@@ -268,7 +270,10 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
       // timer keeps sending frames at the same pace.
       if (m_isMuted)
       {
-        count = resultLength;
+        var inFormat = player != null ? player.WaveFormat : m_OriginalRawFormat;
+        var outCodec = m_Encoder.Codec;
+        array = m_sourceBuffer;
+        count = (int)((long)(count / (inFormat.BytesPerSample * inFormat.Channels)) * outCodec.SampleRate / inFormat.SampleRate) * outCodec.BytesPerSample * outCodec.Channels;
         for (int i = offset, l = offset + count; i < l; ++i)
           array[i] = 0;
       }
@@ -329,8 +334,8 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
       // sending leaves a gap in the timestamps.
       int timestamp = this.m_timerCounter * sampleCount;
 
-      byte[] sendBuffer = this.m_writeBuffer;
       int sendLength = sampleCount * codec.BitsPerSampleAligned / 8;
+      byte[] sendBuffer = sendLength <= this.m_writeBuffer.Length ? this.m_writeBuffer : new byte[sendLength];
       int originalSendLength = sendLength;
       var stateRead = jitterBuffer.Read(sendBuffer, 0, ref sendLength);
 
