@@ -131,12 +131,11 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Net
                         m_Log.Info($"neither static or dynamic port mapping present; unable to remove: {map}");
                         return;
                     }
-                    // Removal keys on the remote host and port, unlike Add, which uses the local
-                    // port.
-                    dynamicMaps.Remove(map.Remote.Host, map.Remote.Port, map.Transport.ToString());
+                    // Removal keys on the remote host and the local port, matching Add.
+                    dynamicMaps.Remove(map.Remote.Host, map.Local.Port, map.Transport.ToString());
                     m_Log.Info($"removed dynamic port mapping: {map}");
                 } else {
-                    staticMaps.Remove(map.Remote.Port, map.Transport.ToString());
+                    staticMaps.Remove(map.Local.Port, map.Transport.ToString());
                     m_Log.Info($"removed static port mapping: {map}");
                 }
             } catch(COMException comException) {
