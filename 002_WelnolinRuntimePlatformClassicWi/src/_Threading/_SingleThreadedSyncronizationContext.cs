@@ -76,7 +76,10 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Threading
 
 			// Only Send gets a wait handle; Post items carry null and nobody is signalled.
 			if (isSend)
+			{
 				pulseObject = new object();
+				Monitor.Enter(pulseObject);
+			}
 
 			lock (m_Queue)
 			{
@@ -103,8 +106,8 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Threading
 			{
 				// wait until processed
 
-				lock (pulseObject)
-					Monitor.Wait(pulseObject, 30000);
+				Monitor.Wait(pulseObject, 30000);
+				Monitor.Exit(pulseObject);
 			}
 		}
 
@@ -115,7 +118,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Threading
 				if (m_threadAffinity)
 					Thread.BeginThreadAffinity();
 
-				while (m_running)
+				while (true)
 				{
 					QueueItem item;
 
