@@ -14,7 +14,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Web._Http._Net45
 
         /// <summary>
         /// The proxy is disabled and responses are decompressed automatically. The Timeout read
-        /// here is still the initializer value of 20000 ms; setting Timeout later does not change
+        /// here is still the initializer value of 20000 ms; setting Timeout later also updates
         /// the HttpClient.
         /// </summary>
         public _Net45HttpClient(LogWriter log)
@@ -52,8 +52,17 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Web._Http._Net45
             set { m_Handler.PreAuthenticate = value; }
         }
 
+        private int m_Timeout = 20000;
+
         public int Timeout
-        { get; set; } = 20000;
+        {
+            get { return m_Timeout; }
+            set
+            {
+                m_Timeout = value;
+                m_Client.Timeout = TimeSpan.FromMilliseconds(value);
+            }
+        }
 
         public bool UseDefaultCredentials
         {
