@@ -18,7 +18,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Web._Http._Net45
                 // the message, where content-only headers would throw.
                 if (entry.Key.ToLower() == "content-type")
                 {
-                    if (headers != null) headers.ContentType = new MediaTypeHeaderValue(entry.Value);
+                    if (headers != null) headers.ContentType = MediaTypeHeaderValue.Parse(entry.Value);
                 }
                 else
                 {
