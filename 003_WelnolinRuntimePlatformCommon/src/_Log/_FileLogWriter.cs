@@ -175,19 +175,29 @@ namespace Welnolin.Runtime.Platform.Common._Log
         switch (level)
         {
         case LogLevel.Warn:
-          // Writes straight to the other writer's stream without its lock. A null writer there
+          // Writes to the other writer's stream under its lock. A null writer there
           // skips the copy.
-          m_WarningLog?.m_Writer?.WriteLine(text);
+          WriteShared(m_WarningLog, text);
           break;
         // Warn goes to the warning log only, Error and Critical to the error log; other levels
         // stay local.
         case LogLevel.Error:
         case LogLevel.Critical:
-          m_ErrorLog?.m_Writer?.WriteLine(text);
+          WriteShared(m_ErrorLog, text);
           break;
         }
       }
       catch { }
+    }
+
+    private static void WriteShared(_FileLogWriter log, string text)
+    {
+      if (log == null)
+        return;
+      lock (log.m_lock)
+      {
+        log.m_Writer?.WriteLine(text);
+      }
     }
 
     private void Close(object state)
