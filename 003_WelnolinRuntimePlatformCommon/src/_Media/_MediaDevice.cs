@@ -186,7 +186,15 @@ namespace Welnolin.Runtime.Platform.Common._Media
         // count.
         if (Interlocked.Increment(ref m_enableCount) == 1)
         {
-          StartInternal();
+          try
+          {
+            StartInternal();
+          }
+          catch
+          {
+            Interlocked.Decrement(ref m_enableCount);
+            throw;
+          }
           InvokePropertyChanged("Enabled");
         }
       }
