@@ -48,8 +48,8 @@ namespace Welnolin.Runtime.Platform.Common._Net
 					IPAddress[] addresses = Dns.GetHostAddresses(host);
 					if (addresses.Length == 0)
 						return Task.FromResult(new Result(ErrorCode.UnknownHost));
-					// Only the first resolved address is used for the bind family.
-					ip = addresses[0];
+					// The first resolved address of the socket's family is used, else the first one.
+					ip = Array.Find(addresses, a => a.AddressFamily == p_Socket.AddressFamily) ?? addresses[0];
 				}
 
 				IPEndPoint remoteEP = new IPEndPoint(ip, port);
@@ -63,15 +63,17 @@ namespace Welnolin.Runtime.Platform.Common._Net
 					IPEndPoint localEPx = p_Socket.LocalEndPoint as IPEndPoint;
 					m_PortMapping = new PortMapping(localEPx.ToTransportAddress(), remoteEP.ToTransportAddress(), Transport.TCP, "Welnolin " + Welnolin.Platform.Current.Settings.ApplicationName);
 					this.PortMapper.Add(m_PortMapping);
-					SetupPortMapping();
 				}
-
-				if (this.UseQoS)
-					SetupQoS();
 
 				// Connects by host name, which resolves again rather than reusing the address
 				// chosen above.
 				p_Socket.Connect(host, port);
+
+				if (this.UsePortMapper)
+					SetupPortMapping();
+
+				if (this.UseQoS)
+					SetupQoS();
 
 				StartReceiving();
 
