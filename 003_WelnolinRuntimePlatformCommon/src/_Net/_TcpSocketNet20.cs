@@ -9,6 +9,7 @@ namespace Welnolin.Runtime.Platform.Common._Net
 	{
 		private readonly byte[] m_receiveBuffer = new byte[4096];
 		private readonly AsyncCallback m_OnReceive;
+		private bool m_keepReceiving;
 
 		public override byte[] ReceiveBuffer
 		{
@@ -34,13 +35,14 @@ namespace Welnolin.Runtime.Platform.Common._Net
 			IAsyncResult ar = null;
 			do
 			{
+				m_keepReceiving = false;
 				ar = p_Socket.BeginReceive(m_receiveBuffer, 0, m_receiveBuffer.Length, SocketFlags.None, out errorCode, m_OnReceive, null);
 				if (errorCode != SocketError.Success)
 				{
 					ConnectionClosed(errorCode);
 					return;
 				}
-			} while (ar.IsCompleted && ar.CompletedSynchronously);
+			} while (ar.IsCompleted && ar.CompletedSynchronously && m_keepReceiving);
 		}
 
 		private void OnReceive(IAsyncResult ar)
@@ -61,7 +63,8 @@ namespace Welnolin.Runtime.Platform.Common._Net
 				count = 0;
 			}
 
-			if (ProcessData(errorCode, count) && !ar.CompletedSynchronously)
+			m_keepReceiving = ProcessData(errorCode, count);
+			if (m_keepReceiving && !ar.CompletedSynchronously)
 				BeginReceive();
 		}
 
