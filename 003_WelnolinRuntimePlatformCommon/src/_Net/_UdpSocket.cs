@@ -122,7 +122,9 @@ namespace Welnolin.Runtime.Platform.Common._Net
 			{
 				// Fire and forget: no callback is given, so a later failure is not seen and count
 				// is reported as sent.
-				p_Socket.BeginSendTo(m_sendBuffer, 0, count, SocketFlags.None, remoteEP, null, null);
+				byte[] data = new byte[count];
+				Buffer.BlockCopy(m_sendBuffer, 0, data, 0, count);
+				p_Socket.BeginSendTo(data, 0, count, SocketFlags.None, remoteEP, null, null);
 			}
 			catch (Exception ex)
 			{
