@@ -137,19 +137,19 @@ namespace Welnolin.Runtime.Platform.Common._Reflection
 					else if (type == typeof(TimeSpan))
 					{
 						string s = value as string;
-						value = ((s != null) && !string.IsNullOrEmpty(s)) ? ((TimeSpan.TryParse((s), out TimeSpan result)) ? result : TimeSpan.Zero) : TimeSpan.Zero;
+						value = (value is TimeSpan) ? value : ((s != null) && !string.IsNullOrEmpty(s)) ? ((TimeSpan.TryParse((s), out TimeSpan result)) ? result : TimeSpan.Zero) : TimeSpan.Zero;
 					}
 					else if (type == typeof(Uri))
 					{
 						string s = value as string;
-						value = string.IsNullOrEmpty(s) ? null : new Uri(s);
+						value = (value is Uri) ? value : string.IsNullOrEmpty(s) ? null : new Uri(s);
 					}
-					else if (!assigned && type != typeof(string))
+					else if (!assigned && type != typeof(string) && !(nullable && value == null))
 					{
 						value = Convert.ChangeType(value, type);
 					}
 
-					if (nullable)
+					if (nullable && value != null)
 						value = Activator.CreateInstance(info.PropertyType, new object[] { value });
 
 					info.SetValue(target, value);
