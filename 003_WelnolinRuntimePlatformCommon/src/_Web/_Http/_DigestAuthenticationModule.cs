@@ -46,7 +46,7 @@ namespace Welnolin.Runtime.Platform.Common._Web._Http
 			if (string.IsNullOrEmpty(response)) return null;
 
 			var authorization = new Authorization(AuthenticationType + " " + response, finished: true);
-			m_Cache[GetKey(request.RequestUri)] = new CacheEntry(request.RequestUri, credentials, authorization);
+			lock (m_Cache) m_Cache[GetKey(request.RequestUri)] = new CacheEntry(request.RequestUri, credentials, authorization);
 
 			return authorization;
 		}
@@ -86,9 +86,9 @@ namespace Welnolin.Runtime.Platform.Common._Web._Http
 			{
 				var key = GetKey(requestUri);
 
-				foreach (var kvp in this)
+				lock (this) foreach (var kvp in this)
 				{
-					if (KeyEquals(key, kvp.Key))
+					if (KeyEquals(key, kvp.Key) && Equals(kvp.Value.Credentials, credentials))
 					{
 						entry = kvp.Value;
 						return true;
@@ -104,7 +104,7 @@ namespace Welnolin.Runtime.Platform.Common._Web._Http
 				List<string> removeKeys = null;
 				var cacheKey = GetKey(requestUri);
 
-				foreach (var kvp in this)
+				lock (this) foreach (var kvp in this)
 				{
 					var entryKey = kvp.Key;
 					if (KeyEquals(cacheKey, entryKey) || KeyEquals(entryKey, cacheKey)) (removeKeys ?? (removeKeys = new List<string>())).Add(entryKey);
@@ -112,7 +112,7 @@ namespace Welnolin.Runtime.Platform.Common._Web._Http
 
 				if (removeKeys == null) return false;
 
-				for (int i = 0, n = removeKeys.Count; i < n; i++) Remove(removeKeys[i]);
+				lock (this) for (int i = 0, n = removeKeys.Count; i < n; i++) Remove(removeKeys[i]);
 				return true;
 			}
 		}
