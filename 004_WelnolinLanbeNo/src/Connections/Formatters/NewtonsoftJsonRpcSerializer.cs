@@ -21,8 +21,8 @@ internal sealed class NewtonsoftJsonRpcSerializer : JsonRpcSerializer
 		TypeNameHandling = TypeNameHandling.None,
 	};
 	/// <summary>
-	/// These static dictionaries are not synchronized, so concurrent first lookups on several
-	/// threads can race on Add.
+	/// These static dictionaries are not synchronized themselves, so every lookup and Add takes
+	/// a lock on the dictionary.
 	/// </summary>
 	private static readonly IDictionary<String, Type> ms_NotificationTypes = new Dictionary<String, Type>();
 	private static readonly IDictionary<Type, Type> ms_ResponseTypes = new Dictionary<Type, Type>();
@@ -36,9 +36,13 @@ internal sealed class NewtonsoftJsonRpcSerializer : JsonRpcSerializer
 	public override WPResult Deserialize(Stream stream, Type responseType, out JsonRpcResponse response)
 	{
 		// lookup
-		if (!ms_ResponseTypes.TryGetValue(responseType, out var type))
+		Type type;
+		lock (ms_ResponseTypes)
 		{
-			ms_ResponseTypes.Add(responseType, type = typeof(JsonRpcResponse<>).MakeGenericType(responseType));
+			if (!ms_ResponseTypes.TryGetValue(responseType, out type))
+			{
+				ms_ResponseTypes.Add(responseType, type = typeof(JsonRpcResponse<>).MakeGenericType(responseType));
+			}
 		}
 
 		// Disposing the reader also disposes the MemoryStream, which only wraps the caller's
@@ -60,15 +64,19 @@ internal sealed class NewtonsoftJsonRpcSerializer : JsonRpcSerializer
 	public override WPResult Deserialize(Stream stream, String methodName, out JsonRpcNotification notification)
 	{
 		// lookup
-		if (!ms_NotificationTypes.TryGetValue(methodName, out var type))
+		Type type;
+		lock (ms_NotificationTypes)
 		{
-			// Method names with no registered atom type yield NotFound rather than throwing.
-			if (!Schema.WPAtom.TryGetAtomType(methodName, out var atomType))
+			if (!ms_NotificationTypes.TryGetValue(methodName, out type))
 			{
-				notification = null;
-				return new WPResult(ErrorCode.NotFound, $"unknown notification: {methodName}");
+				// Method names with no registered atom type yield NotFound rather than throwing.
+				if (!Schema.WPAtom.TryGetAtomType(methodName, out var atomType))
+				{
+					notification = null;
+					return new WPResult(ErrorCode.NotFound, $"unknown notification: {methodName}");
+				}
+				ms_NotificationTypes.Add(methodName, type = typeof(JsonRpcNotification<>).MakeGenericType(atomType));
 			}
-			ms_NotificationTypes.Add(methodName, type = typeof(JsonRpcNotification<>).MakeGenericType(atomType));
 		}
 
 		using (var reader = new StreamReader(stream))
