@@ -29,7 +29,7 @@ namespace Welnolin.LanbeNo.Connections
         private const int RequestTimeout = 600000; // 10 min
         private HttpClient m_HttpClient;
         // cancel all worker threads on trasport close or context close
-        private readonly CancellationTokenSource
+        private CancellationTokenSource
             m_CancellationTokenSource = new CancellationTokenSource();
 
         private readonly Formatter m_Formatter;
@@ -84,6 +84,8 @@ namespace Welnolin.LanbeNo.Connections
         {
             if (State == ConnectionState.Open)
                 return new WPResult(ErrorCode.None, "Already connected");
+            if (m_CancellationTokenSource.IsCancellationRequested)
+                m_CancellationTokenSource = new CancellationTokenSource();
             // The client is kept across reopen calls and is only recreated after Close or a
             // bad-cookie reset cleared it.
             if (m_HttpClient == null)
