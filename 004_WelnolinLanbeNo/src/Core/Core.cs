@@ -61,8 +61,8 @@ namespace Welnolin.LanbeNo.Schema.Core
 	[DataContract]
 	enum SystemStatus
 	{
-		Normal				= 0,
-		Shutdown			= 1,
-		PendingShutdown		= 2,
+		[EnumMember] Normal				= 0,
+		[EnumMember] Shutdown			= 1,
+		[EnumMember] PendingShutdown		= 2,
 	}
 }
