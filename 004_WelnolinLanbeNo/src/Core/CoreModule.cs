@@ -487,9 +487,15 @@ namespace Welnolin.LanbeNo.Core
 				}
 				
 				// Only the first object of the first result is returned; any extra results or
-				// objects are ignored. An empty object list from CreateDataObjects would throw
-				// here.
-				DataObject o = result.Response.Result[0].CreateDataObjects(Context, cx)[0];
+				// objects are ignored. An empty object list from CreateDataObjects is reported
+				// as NotFound.
+				IReadOnlyList<DataObject> objects = result.Response.Result[0].CreateDataObjects(Context, cx);
+				if (objects.Count == 0)
+				{
+					p_Log.Info($"no data object found for URI: {uri}");
+					return new WPOutput<DataObject>(WPResult.FromCode(ErrorCode.NotFound));
+				}
+				DataObject o = objects[0];
 				if (p_Log.IsDebugEnabled)
 					p_Log.Debug($"QueryUriDataObjectAsync({uri}): {o}");
 				return new WPOutput<DataObject>(o);
