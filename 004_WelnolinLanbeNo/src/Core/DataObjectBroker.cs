@@ -103,7 +103,7 @@ namespace Welnolin.LanbeNo.Core
                 long povKey = GetKey(pointOfView.ObjectClass, pointOfView.ObjectId);
                 // XOR folds in the point of view so the same object seen from different users gets
                 // a separate request.
-                return key ^ povKey;
+                return unchecked(key * 397) ^ povKey;
             }
         }
 
