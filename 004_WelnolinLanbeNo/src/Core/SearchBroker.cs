@@ -119,7 +119,7 @@ namespace Welnolin.LanbeNo.Core
             if (!String.IsNullOrEmpty(args.Text))
                 key |= (long)args.Text.GetHashCode() << 32;
             if (!String.IsNullOrEmpty(args.PhoneNumber))
-                key |= (long)args.PhoneNumber.GetHashCode();
+                key |= (long)(uint)args.PhoneNumber.GetHashCode();
             key ^= (long)args.MaxRows << 32;
             key ^= (long)args.Offset;
             if (args.ExactPhoneNumberMatch)
