@@ -254,12 +254,12 @@ namespace Welnolin.LanbeNo.Core
         public bool VerifyChecksum(Stream stream)
         {
             Constraints.NotNull(stream, nameof(stream));
-            if (string.IsNullOrEmpty(m_Info.ChecksumMd5))
+            if (string.IsNullOrEmpty(m_checksumMD5))
             {
                 m_Log.Info("no checksum present in app info to verify");
                 return false;
             }
-            return Platform.Current.Security.VerifyChecksum(stream, m_Info.ChecksumMd5);
+            return Platform.Current.Security.VerifyChecksum(stream, m_checksumMD5);
         }
     }
 }
