@@ -21,8 +21,15 @@ namespace Welnolin.LanbeNo.Core
 
         internal override void Deserialize(XmlReader xr)
         {
+            xr.MoveToContent();
+            var isEmpty = xr.IsEmptyElement;
             xr.ReadStartElement("schemas");
             var schemas = new List<Schema>();
+            if (isEmpty)
+            {
+                this.Schemas = schemas;
+                return;
+            }
             // Loops until the closing </schemas>; unknown child elements are skipped whole.
             while (xr.NodeType != XmlNodeType.EndElement)
             {
