@@ -54,9 +54,9 @@ namespace Welnolin.LanbeNo {
 
 
         public CustomActionType(CustomActionTypeId id) {
-            // An id missing from the table leaves the name null, and then Id, IsEvent and
-            // GetHashCode throw.
-            m_name = Get(id);
+            // An id missing from the table takes the enum member's own name, which is not in the
+            // table and so maps back to Unknown.
+            m_name = Get(id) ?? id.ToString();
         }
 
         public CustomActionType(string name) {
