@@ -37,6 +37,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 				{ "master", "MasterActivity" },
 				{ "deviceForwarding", "DeviceForwardingClass" },
 				{ "callProfile", "CallProfile" },
+				{ "title", "Title" },
 			}
 		;
 		/// <summary>
@@ -339,8 +340,8 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 		/// </summary>
 		/// <param name="name">Name of the attribute that changed.</param>
 		protected override void OnAttributeChanged(string name) {
-			// The base raises changes for mapped properties. DeviceForwardingUri, IsRecurring and
-			// UntilFurtherNotice are derived and missing from the map, so their notifications are
+			// The base raises changes for mapped properties. DeviceForwardingUri, HaveTitle, IsRecurring
+			// and UntilFurtherNotice are derived and missing from the map, so their notifications are
 			// raised here after the base call.
 			base.OnAttributeChanged(name);
 			switch (name) {
@@ -349,6 +350,9 @@ namespace Welnolin.LanbeNo.DataObjects.Classes {
 					break;
 				case "master":
 					InvokePropertyChanged("IsRecurring");
+					break;
+				case "title":
+					InvokePropertyChanged("HaveTitle");
 					break;
 				case "toDateTimeUtc":
 					InvokePropertyChanged("UntilFurtherNotice");
