@@ -3,6 +3,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
     using Schema.Core;
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Threading.Tasks;
 
     /// <summary>
@@ -158,7 +159,7 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
                         DataObjectReference reference;
                         DateTime createdUtc;
                         if (DataObjectReference.TryParse(this.Context, items[0], out reference) &&
-                            DateTime.TryParse(items[1], out createdUtc))
+                            DateTime.TryParse(items[1], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out createdUtc))
                         {
                             MessageStatus status;
                             // Case-insensitive match so "read" and "Read" both map to the same
