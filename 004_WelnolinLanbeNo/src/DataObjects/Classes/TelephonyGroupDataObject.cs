@@ -187,8 +187,8 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
 					{
 						var val = value[i];
 
-						// Writes only the first six fields plus a trailing empty one, so fields 6
-						// and 7 read back by the getter are not round-tripped through this setter.
+						// Writes field 6 as an empty one, so field 6 read back by the getter is
+						// not round-tripped through this setter.
 						stra[i] =
 							val.Address + ";" +
 							val.ObjectId + ";" +
@@ -196,7 +196,8 @@ namespace Welnolin.LanbeNo.DataObjects.Classes
 							val.MemberPriority.ToString() + ";" +
 							val.UserId.ToString() + ";" +
 							val.RouteExpires.ToString() + ";" +
-							String.Empty;
+							String.Empty + ";" +
+							( val.IsAvailable ? "1" : "0" );
 					}
 
 					SetAttributeString( "members", stra, DataAttributeType.String );
