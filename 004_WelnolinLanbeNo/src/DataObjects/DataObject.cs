@@ -314,12 +314,25 @@ namespace Welnolin.LanbeNo.DataObjects
                 return WPResult.NotModified;
             }
             CheckUpdatePermissions(null);
+            var sent = m_List;
             var result = await Context.Core.UpdateDataObjectAsync(this);
             // Local edits are cleared only on success. After a failure IsModified stays true, so
             // the update can be retried.
             if ((bool)result)
             {
-                MakeImmutable(false);
+                EnterMutableRegion();
+                try
+                {
+                    if (m_List == sent)
+                    {
+                        m_isModifiedChanged = true;
+                        MakeImmutable(false);
+                    }
+                }
+                finally
+                {
+                    ExitMutableRegion();
+                }
             }
             return result;
         }
@@ -680,11 +693,9 @@ namespace Welnolin.LanbeNo.DataObjects
         private IList<DataAttribute> MakeMutable(string name, bool checkUpdatePermissions = true)
         {
             if (checkUpdatePermissions) CheckUpdatePermissions(name);
-            var list = m_List;
-            if (list != null) return list;
-            // Copy-on-write. The first edit copies the current snapshot, and afterwards m_List and
-            // m_Attributes refer to the same list. Enumerators already taken over the old snapshot
-            // never see these edits. IsModified stays true while m_List is set.
+            // Copy-on-write. Every edit copies the current snapshot, and afterwards m_List and
+            // m_Attributes refer to the same new list. Enumerators already taken over an older
+            // snapshot never see these edits. IsModified stays true while m_List is set.
             var newList = new List<DataAttribute>(m_Attributes);
             m_List = newList;
             m_Attributes = newList;
