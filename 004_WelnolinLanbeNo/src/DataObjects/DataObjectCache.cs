@@ -302,18 +302,18 @@ namespace Welnolin.LanbeNo.DataObjects
           // A new entry keeps the caller's instance, which becomes the cached object from now on.
           m_Entries.Add(key, entry = new Entry(obj, pointOfView));
         }
-      }
 
-      // existing
+        // existing
 
-      if (contains)
-      {
-        // For an existing key, the incoming data is copied into the cached instance and the
-        // caller's reference is switched to it, so every holder shares one object.
-        obj.CopyTo(entry.DataObject, partial); //refresh
-        obj = entry.DataObject; //switch
+        if (contains)
+        {
+          // For an existing key, the incoming data is copied into the cached instance and the
+          // caller's reference is switched to it, so every holder shares one object.
+          obj.CopyTo(entry.DataObject, partial); //refresh
+          obj = entry.DataObject; //switch
 
-        return;
+          return;
+        }
       }
 
       // new
@@ -377,7 +377,7 @@ namespace Welnolin.LanbeNo.DataObjects
 
       return pointOfView is null
         ? key
-        : getKey(pointOfView.ObjectClass, pointOfView.ObjectId) << 32 | key;
+        : getKey(pointOfView.ObjectClass, pointOfView.ObjectId) << 32 ^ key;
     }
   }
 }
