@@ -208,7 +208,7 @@ namespace Welnolin.LanbeNo.DataObjects
                     if (ap.IsValid)
                     {
                         if (count > 0)
-                            valueString += ',';
+                            valueString += ';';
 
                         valueString += ap.ToString();
 
@@ -536,7 +536,7 @@ namespace Welnolin.LanbeNo.DataObjects
                         if (ap.IsValid)
                         {
                             if (count > 0)
-                                resultString += ',';
+                                resultString += ';';
                             else
                                 resultString += '{';
 
