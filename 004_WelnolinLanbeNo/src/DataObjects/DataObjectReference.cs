@@ -148,6 +148,13 @@ namespace Welnolin.LanbeNo.DataObjects
         }
 
         [TODO]
-        int IComparable.CompareTo(object obj) => Equals(obj as DataObjectReference) ? 0 : 1;
+        int IComparable.CompareTo(object obj)
+        {
+            var other = obj as DataObjectReference;
+            Constraints.NotNull(other, nameof(obj));
+
+            int c = String.CompareOrdinal(m_objectClass, other.m_objectClass);
+            return c != 0 ? c : String.CompareOrdinal(m_objectId, other.m_objectId);
+        }
     }
 }
