@@ -229,7 +229,7 @@ namespace Welnolin.LanbeNo.Monitoring
 				DataObjectDeleted = null;
 				DataObjectUpdated = null;
 
-				m_Collection.Clear();
+				m_Collection?.Clear();
 			}
 
 			base.Dispose(disposing);
@@ -258,7 +258,7 @@ namespace Welnolin.LanbeNo.Monitoring
 
 			// Fills only an empty collection, so going online again does not reattach objects that
 			// are already present.
-			if (0 == m_Collection.Count && MonitorState.Online == State && !String.IsNullOrEmpty(m_objectClass))
+			if (!String.IsNullOrEmpty(m_objectClass) && MonitorState.Online == State && 0 == m_Collection.Count)
 			{
 				var dataObjects = Context.DataObjectCache.GetAll(m_objectClass, GetDataObjectContext().PointOfView);
 
