@@ -159,6 +159,7 @@ namespace Welnolin.LanbeNo.Monitoring
 
 			List<MonitorTarget> targetList = null;
 			List<Task<SendResult<MonitorTargetAddResponse>>> taskList = null;
+			Task<SendResult<MonitorTargetAddResponse>> batchTask = null;
 			lock (m_RequestedTargets)
 			{
 				for (int i = 0, l = targets.Count; i < l; i++)
@@ -182,16 +183,26 @@ namespace Welnolin.LanbeNo.Monitoring
 						MonitorId = ObjectId,
 						Targets = array,
 					};
-					Task<SendResult<MonitorTargetAddResponse>> task = Context.Connection.SendAsync<MonitorTargetAddResponse>(this, req);
+					Task<SendResult<MonitorTargetAddResponse>> task = batchTask = Context.Connection.SendAsync<MonitorTargetAddResponse>(this, req);
 					// All new targets share one task, so a later single add of any of them awaits
-					// this batch. Entries stay as the task even after completion; a failed batch
-					// is never removed.
+					// this batch. Once it completes, entries become null on success or are removed
+					// on failure.
 					for (int i = 0, l = targetList.Count; i < l; i++)
 						m_RequestedTargets.Add(targetList[i], task);
 					(taskList = taskList ?? new List<Task<SendResult<MonitorTargetAddResponse>>>()).Add(task);
 				}
 			}
 			if (taskList != null) await Task.WhenAll(taskList).SuppressContextFlow();
+			if (batchTask != null) lock (m_RequestedTargets)
+			{
+				for (int i = 0, l = targetList.Count; i < l; i++)
+				{
+					Task<SendResult<MonitorTargetAddResponse>> current;
+					if (!m_RequestedTargets.TryGetValue(targetList[i], out current) || current != batchTask) continue;
+					if (batchTask.Result.Result) m_RequestedTargets[targetList[i]] = null;
+					else m_RequestedTargets.Remove(targetList[i]);
+				}
+			}
 			return WPResult.Success;
 		}
 		public IReadOnlyList<MMonitorBase> GetMonitors()
