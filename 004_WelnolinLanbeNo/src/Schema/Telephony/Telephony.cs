@@ -27,6 +27,7 @@ namespace Welnolin.LanbeNo.Schema.Telephony
 	[DataContract]
 	internal sealed class TGroupLogoffResponse : WPResponse
 	{
+		[DataMember]
 		public string[] Groups;
 	}
 
