@@ -124,9 +124,11 @@ namespace Welnolin.LanbeNo.Schema
 
             if (null == other.Address) { return -1; }
 
-            // Sums three comparison results, so the sign alone is meaningful only when one part
-            // differs.
-            return this.Address.CompareTo(other.Address) + this.Port.CompareTo(other.Port) + (this.Transport ?? "").CompareTo(other.Transport ?? "");
+            // Compares the address first, then the port, then the transport.
+            int result = this.Address.CompareTo(other.Address);
+            if (result == 0) { result = this.Port.CompareTo(other.Port); }
+            if (result == 0) { result = (this.Transport ?? "").CompareTo(other.Transport ?? ""); }
+            return result;
         }
 
         #endregion Methods
