@@ -138,13 +138,12 @@ namespace Welnolin.LanbeNo.Sessions
 				}
 
 				var identity_dob = send.Response.IdentityDataObject;
+				var created = identity_dob != null ? DataObjects.DataObject.CreateObject(Context, identity_dob, false, DataObjects.DataObjectContext.Default) : null;
 
 				if (identity_dob != null)
 				{
 					// The identity is attached through Current, which needs the session object to
-					// be loaded already. If it is not, the identity is skipped here.
-					var created = DataObjects.DataObject.CreateObject(Context, identity_dob, false, DataObjects.DataObjectContext.Default);
-
+					// be loaded already. If it is not, the identity is attached once the object arrives.
 					if (created != null)
 					{
 						var current = Current;
@@ -182,6 +181,11 @@ namespace Welnolin.LanbeNo.Sessions
 						// Per-session module flags and token lists are applied only after the
 						// object exists, and before the logon custom action runs.
 						obj.UpdateSession(send.Response);
+
+						if (created != null)
+						{
+							obj.IdentityDataObject = created.AsUser();
+						}
 
 						Context.CustomActionBroker.Execute((CustomActionType) CustomActionTypeId.WPAppLogonEvent, obj);
 
