@@ -130,12 +130,11 @@ namespace Welnolin.LanbeNo.Softphone.Rtp
 				marker);
 
 			// The receiver report, LastReceiverReport and the UI statistics only refresh when
-			// PacketReceived returns true and debug logging is enabled.
-			if (m_Statistics.PacketReceived(sequenceNo, timestamp, (uint)data.Count) &&
-				m_Log.IsDebugEnabled)
+			// PacketReceived returns true.
+			if (m_Statistics.PacketReceived(sequenceNo, timestamp, (uint)data.Count))
 			{
 				m_LastReceiveReport = m_Statistics.GetReceiverStatistics();
-				m_Log.Debug("Receiver statistics: " + m_LastReceiveReport?.ToString());
+				if (m_Log.IsDebugEnabled) { m_Log.Debug("Receiver statistics: " + m_LastReceiveReport?.ToString()); }
 
 				m_AudioStatistics.Update(m_Context, m_LastReceiveReport);
 			}
