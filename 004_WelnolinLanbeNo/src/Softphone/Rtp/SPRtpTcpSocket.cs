@@ -426,6 +426,7 @@ internal sealed class SPRtpTcpSocket : SPRtpSocket, TcpSocketDataHandler
 
     private void ResetVariables()
     {
+        m_ready = false;
         m_frameSize = 0;
         m_frameCount = 0;
         m_FrameBuffer.Dispose();
@@ -485,8 +486,11 @@ internal sealed class SPRtpTcpSocket : SPRtpSocket, TcpSocketDataHandler
                 int payloadLength = m_frameSize;
                 if (payloadLength == 0)
                 {
-                    // This assumes both prefix bytes are already buffered. m_frameCount may go
-                    // negative by one when only one byte has arrived.
+                    // Both prefix bytes must be buffered before the length is read; otherwise
+                    // wait for more data.
+                    if (m_frameCount < framePrefixSize)
+                        break;
+
                     payloadLength = m_frameSize = (frameBuffer.ReadByte() << 8) + frameBuffer.ReadByte();
                     m_frameCount -= framePrefixSize;
                 }
