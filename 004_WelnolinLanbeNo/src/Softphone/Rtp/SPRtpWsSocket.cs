@@ -67,6 +67,7 @@ namespace Welnolin.LanbeNo.Softphone.Rtp
 					return;
 				}
 
+				m_Client = null;
 				client.Dispose();
 			}
 
