@@ -669,6 +669,8 @@ namespace Welnolin.LanbeNo.Softphone
 
 		protected override void OnPropertyChanged(string propertyName)
 		{
+			base.OnPropertyChanged(propertyName);
+
 			// If the audio codec has changed and this is the local party then
 			// inform the media handler.
 			if (propertyName == "AudioCodec")
