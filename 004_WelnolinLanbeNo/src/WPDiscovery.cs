@@ -147,7 +147,7 @@ namespace Welnolin.LanbeNo {
 		/// A read-only list containing the candidates detected or available during the current discover operation.
 		/// </summary>
 		public IReadOnlyList<Candidate> Candidates {
-			get { return m_Candidates; }
+			get { lock(this.m_Candidates) { return this.m_Candidates.ToArray(); } }
 		}
 
 		/// <summary>
@@ -185,7 +185,9 @@ namespace Welnolin.LanbeNo {
 			try {
 				// Candidates from an earlier run are dropped here, so the Candidates list only
 				// ever reflects the current run.
-				this.m_Candidates.Clear();
+				lock(this.m_Candidates) {
+					this.m_Candidates.Clear();
+				}
 
 				//
 				//	prepare: for each discover method, a task is started
@@ -255,8 +257,8 @@ namespace Welnolin.LanbeNo {
 		}
 
 		private void CandidateDetectedCallback(Candidate candidate) {
-			// Method tasks can report candidates concurrently; the lock serialises writes, though
-			// Candidates readers do not take it.
+			// Method tasks can report candidates concurrently; the lock serialises writes, and
+			// Candidates readers take it to copy the list.
 			lock(this.m_Candidates) {
 				this.m_Candidates.Add(candidate);
 			}
