@@ -171,6 +171,7 @@ namespace Welnolin.LanbeNo {
 			case 407:
 				code = ErrorCode.AUTH_FAILURE;
 				break;
+			case 400:
 			case 421:
 				code = ErrorCode.INVALID_REQUEST;
 				break;
