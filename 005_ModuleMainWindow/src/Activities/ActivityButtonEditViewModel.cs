@@ -157,6 +157,17 @@ namespace ModuleMainWindow.Activities
             }
             try
             {
+                string redirectNumber = _redirectNumber;
+                switch (_selectedDestination?.DestinationType)
+                {
+                    case DivertDestinationType.AddToMenu:
+                        redirectNumber = _selectedDestination.Destination;
+                        break;
+                    case DivertDestinationType.Voicemail:
+                        redirectNumber = null;
+                        break;
+                }
+
                 bool fixedDevices = ForFixedDevices;
                 bool mobileDevices = ForMobileDevices;
                 // When neither device class is chosen, the button is saved for fixed devices.
@@ -174,7 +185,7 @@ namespace ModuleMainWindow.Activities
                     _openPhone.GetValueOrDefault(),
                     _returnsInMinutes.GetValueOrDefault(),
                     returnTime,
-                    _redirectNumber,
+                    redirectNumber,
                     _subject,
                     fixedDevices,
                     mobileDevices,
@@ -805,6 +816,10 @@ namespace ModuleMainWindow.Activities
             ForMobileDevices = mobileDevices;
 
             // Forces the dynamic fields to be read again for this edit.
+            foreach (var dynamicItem in _dynamicFieldDestinationItems)
+            {
+                Destinations.Remove(dynamicItem);
+            }
             _dynamicFieldsAdded = false;
             _dynamicFieldsLoaded = false;
             LoadPossibleDestinations();
