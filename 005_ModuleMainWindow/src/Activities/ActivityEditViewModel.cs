@@ -160,9 +160,13 @@ namespace ModuleMainWindow.Activities
         private async void LoadAndSelectActivityTemplates(IActivityTemplate template)
         {
             var templates = _targetUser.ActivityService.ActivityTemplates;
+            // The activity being edited, if any, when the load starts.
+            var editedActivity = _activity;
+            bool loadedLater = false;
 
             if (!templates.Any())
             {
+                loadedLater = true;
                 bool query = await _targetUser.ActivityService.LoadActivityTemplatesAsync();
                 if (query)
                 {
@@ -177,8 +181,22 @@ namespace ModuleMainWindow.Activities
             {
                 template = templates.FirstOrDefault();
             }
+            if (loadedLater && editedActivity != null && editedActivity == _activity)
+            {
+                // The activity values are already shown, so only the selection, the template used
+                // for saving and the call profiles are set, without the template defaults.
+                var listedTemplate = ActivityTemplates.FirstOrDefault(a => a.ObjectId == template?.ObjectId) ?? template;
+                _activityTemplate = listedTemplate;
+                _selectedActivityTemplate = listedTemplate;
+                OnPropertyChanged(nameof(SelectedActivityTemplate));
+                if (listedTemplate != null)
+                    LoadCallProfiles(listedTemplate);
+                return;
+            }
             // A changed selection runs LoadActivityTemplateAsync through the setter, which resets
-            // the editor to that template's defaults.
+            // the editor to that template's defaults. Cleared first, so a template that is still
+            // selected from an earlier session is loaded too.
+            SelectedActivityTemplate = null;
             SelectedActivityTemplate = template;
         }
 
@@ -443,7 +461,7 @@ namespace ModuleMainWindow.Activities
             get { return _toDate?.ToLocalTime(); }
             set
             {
-                if (Set(ref _toDate, value))
+                if (Set(ref _toDate, value?.ToUniversalTime()))
                 {
                     if (_log.IsVerboseEnabled)
                         _log.Verbose($"set ToDate = {value}");
@@ -906,11 +924,10 @@ namespace ModuleMainWindow.Activities
 
             if (!foundDynamicFieldDestination)
             {
-                // DestinationSpecificVisible is only true here when Specific is already selected.
-                // So this never changes the selection from voicemail to Specific, and the setter
-                // does not clear the text set above. In every other case voicemail is chosen, and
-                // a changed selection clears that text.
-                SelectDestinationWithType((DestinationSpecificVisible && !string.IsNullOrWhiteSpace(DestinationSpecific)) ? DivertDestinationType.Specific : DivertDestinationType.Voicemail);
+                // A typed override selects Specific when the activity allows one, otherwise
+                // voicemail is chosen. The text is kept only when Specific is selected.
+                SelectDestinationWithType((activity.DestinationOverrideAllowed && !string.IsNullOrWhiteSpace(activity.DestinationOverride)) ? DivertDestinationType.Specific : DivertDestinationType.Voicemail);
+                DestinationSpecific = SelectedDestination.DestinationType == DivertDestinationType.Specific ? activity.DestinationOverride : "";
             }
 
             // Subscribed after all values are loaded. The handler is removed in Uninitialize.
@@ -1011,10 +1028,14 @@ namespace ModuleMainWindow.Activities
 
             var profileViewModels = new List<CallProfileViewModel> { _defaultCallProfileMenuItem };
             var userCallProfiles = _targetUser?.CallProfileService.CallProfiles;
+            // The activity being edited, if any, when the load starts.
+            var editedActivity = _activity;
+            bool loadedLater = false;
             // Loads from the service only when the cached list is empty. If loading fails, only
             // "Standard" is offered.
             if (!userCallProfiles.Any())
             {
+                loadedLater = true;
                 bool query = await _targetUser.CallProfileService.LoadCallProfilesAsync();
                 if (query)
                 {
@@ -1035,6 +1056,10 @@ namespace ModuleMainWindow.Activities
             CallProfiles.AddRange(profileViewModels);
 
             var defaultProfile = template.CallProfile;
+            // While editing, the activity's own profile is kept when the profiles arrive later or
+            // the template is the activity's own.
+            if (editedActivity?.CallProfile != null && editedActivity == _activity && (loadedLater || editedActivity.ActivityTemplate?.ObjectId == template.ObjectId))
+                defaultProfile = editedActivity.CallProfile;
             if (defaultProfile != null)
             {
                 // Select default profile.
