@@ -287,13 +287,20 @@ namespace ModuleMainWindow
         private void SortChildrenAccordingToOrder()
         {
             // Orders children by ascending priority, so -1 sorts before 0. List.Sort is not
-            // stable, so children with equal priority may not keep their insertion order.
-            Children.Sort((x, y) =>
+            // stable, so children with equal priority may not keep their insertion order. Null
+            // entries stay in place and only the children between them are sorted.
+            for (int start = 0, end; start < Children.Count; start = end + 1)
             {
-                if (x.Priority != y.Priority)
-                    return x.Priority >= y.Priority ? 1 : -1;
-                return 0;
-            });
+                end = Children.IndexOf(null, start);
+                if (end < 0)
+                    end = Children.Count;
+                Children.Sort(start, end - start, Comparer<BaseContextMenuItem>.Create((x, y) =>
+                {
+                    if (x.Priority != y.Priority)
+                        return x.Priority >= y.Priority ? 1 : -1;
+                    return 0;
+                }));
+            }
         }
 
         #region Functions for children modification
@@ -305,7 +312,7 @@ namespace ModuleMainWindow
                 id = FixIdString(id);
                 // Both sides are normalised, so plain equality matches case-insensitively. Only
                 // direct children are searched.
-                foundItem = Children.FirstOrDefault(x => x.Id == id);
+                foundItem = Children.FirstOrDefault(x => x != null && x.Id == id);
             }
             return foundItem;
         }
@@ -320,13 +327,13 @@ namespace ModuleMainWindow
                 {
                     // Depth-first search in child order: a child is checked before its
                     // descendants, and the first match wins.
-                    if (String.Equals(child.Id, id, StringComparison.InvariantCultureIgnoreCase))
+                    if (String.Equals(child?.Id, id, StringComparison.InvariantCultureIgnoreCase))
                     {
                         foundItem = child;
                         break;
                     }
 
-                    BaseContextMenuItem childItem = child.GetItemWithId(id); // See if this child has a child we need.
+                    BaseContextMenuItem childItem = child?.GetItemWithId(id); // See if this child has a child we need.
                     if (childItem != null)
                     {
                         foundItem = childItem;
@@ -357,8 +364,8 @@ namespace ModuleMainWindow
                     bool madeChange = false;
                     if (child == null)
                     {
-                        // A null entry skips the duplicate check and the re-sort, so it stays
-                        // where it was appended until a later add sorts the list.
+                        // A null entry skips the duplicate check and the re-sort, and it stays
+                        // where it was appended.
                         Children.Add(null);
                         madeChange = true;
                     }
@@ -393,7 +400,7 @@ namespace ModuleMainWindow
 
                 foreach (var child in Children)
                 {
-                    if (child.Id.Equals(id, StringComparison.InvariantCultureIgnoreCase))
+                    if (child != null && child.Id.Equals(id, StringComparison.InvariantCultureIgnoreCase))
                     {
                         hasFound = true;
                         break;
@@ -420,7 +427,7 @@ namespace ModuleMainWindow
             {
                 foreach (var child in Children)
                 {
-                    child.RemoveChild(id);
+                    child?.RemoveChild(id);
                 }
             }
 
@@ -436,7 +443,7 @@ namespace ModuleMainWindow
             {
                 foreach (BaseContextMenuItem child in Children)
                 {
-                    child.Dispose();
+                    child?.Dispose();
                 }
                 Children.Clear();
                 OnPropertyChanged(nameof(Children));
@@ -482,7 +489,7 @@ namespace ModuleMainWindow
                 (_commandParameters as IDisposable)?.Dispose();
                 _commandParameters = null;
                 // Disposal cascades through the whole subtree before the list is emptied.
-                foreach (BaseContextMenuItem child in Children) { child.Dispose(); }
+                foreach (BaseContextMenuItem child in Children) { child?.Dispose(); }
                 Children.Clear();
             }
 
