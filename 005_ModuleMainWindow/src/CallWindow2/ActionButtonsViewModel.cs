@@ -221,13 +221,20 @@ namespace ModuleMainWindow.CallWindow2
         /// </summary>
         private bool CanForwardCallToMobile(object arg) => ModuleMainWindowModule.Client.CurrentUser?.HaveMobile ?? false;
         /// <summary>
-        /// This is async void, so an exception thrown by SendCallToMobileAsync is not caught here.
+        /// This is async void, so an exception thrown by SendCallToMobileAsync is caught and logged here.
         /// </summary>
         private async void OnForwardCallToMobile(object obj)
         {
-            if (ModuleMainWindowModule.Client.CurrentUser.CallService is {} callService)
+            try
             {
-                await callService.SendCallToMobileAsync();
+                if (ModuleMainWindowModule.Client.CurrentUser.CallService is {} callService)
+                {
+                    await callService.SendCallToMobileAsync();
+                }
+            }
+            catch (Exception e)
+            {
+                _log.Error("Failed to send call to mobile", e);
             }
         }
 
