@@ -133,8 +133,8 @@ namespace ModuleMainWindow.CallWindow2
             if (o == null)
             {
                 // With no parameter, the button's call state follows the extension's
-                // AllowBlindTransfer flag, not a call permission.
-                return _buddy?.User?.ExtensionObj.AllowBlindTransfer ?? false;
+                // call permission.
+                return _buddy?.User?.ExtensionObj.AllowCall ?? false;
             }
 
             var media = o as ICallable;
