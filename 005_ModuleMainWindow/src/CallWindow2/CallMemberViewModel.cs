@@ -866,7 +866,6 @@ namespace ModuleMainWindow.CallWindow2
             // Held gives resume, Connected gives park, and any other state leaves the menu empty.
             ContextMenuItems.Clear();
 
-            var menuItemViewModels = new List<ContextMenuItemViewModel<object>>();
             var imageInstance = ContextMenuIconWrapper.Instance;
             switch (_callState)
             {
@@ -902,7 +901,7 @@ namespace ModuleMainWindow.CallWindow2
                     break;
             }
 
-            HasContextMenu = menuItemViewModels.Any();
+            HasContextMenu = ContextMenuItems.Any();
         }
 
         /// <summary>
@@ -1136,6 +1135,7 @@ namespace ModuleMainWindow.CallWindow2
                 {
                     _verificationFailedMessage = "";
                     VerificationState = VerificationState.Verified;
+                    return true;
                 }
                 else
                 {
