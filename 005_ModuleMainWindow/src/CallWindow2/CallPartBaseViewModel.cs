@@ -111,7 +111,12 @@ namespace ModuleMainWindow.CallWindow2
         public bool HideAddress
         {
             get => _hideAddress;
-            protected set => Set(ref _hideAddress, value);
+            protected set
+            {
+                Set(ref _hideAddress, value);
+                OnPropertyChanged(nameof(Address));
+                OnPropertyChanged(nameof(HaveAddress));
+            }
         }
 
         /// <summary>
