@@ -76,9 +76,8 @@ namespace ModuleMainWindow.CallWindow2
                     if (member == null)
                         continue;
                     
-                    // This tests the member passed to the constructor, not the loop item, so when
-                    // that member is the local part no remote member is added at all.
-                    if (callPartyMember.IsLocalPart)
+                    // The local part is skipped, so only remote members are added.
+                    if (member.IsLocalPart)
                         continue;
                     
                     // AddMember returns null for a member whose ObjectId is already listed, so
@@ -546,6 +545,8 @@ namespace ModuleMainWindow.CallWindow2
             
             Members.Add(memberViewModel);
             
+            EvaluateIsGroupCall();
+            
             // Records a member that is already held when added, because no IsHeld change event
             // will follow for it.
             UpdateHeldMemberState(memberViewModel);
@@ -581,6 +582,10 @@ namespace ModuleMainWindow.CallWindow2
             HeldMembers.Remove(memberViewModel);
             
             EvaluateIsGroupCall();
+
+            OnPropertyChanged(nameof(HaveMembers));
+            OnPropertyChanged(nameof(HaveMultipleMembers));
+            OnPropertyChanged(nameof(HaveHeldMembers));
         }
 
         public CallMemberViewModel FindViewModelFor(ICallPartyMember memberToFind)
