@@ -129,12 +129,14 @@ namespace ModuleMainWindow.CallWindow2
         public void AddCallViewModel(CallViewModel callViewModel)
         {
             if (_log.IsVerboseEnabled) _log.Verbose($"AddCallViewModel({callViewModel})");
+            callViewModel.PropertyChanged += OnCall_PropertyChanged;
             Calls.Add(callViewModel);
         }
 
         public void RemoveCallViewModel(CallViewModel callViewModel)
         {
             if (_log.IsVerboseEnabled) _log.Verbose($"RemoveCallViewModel({callViewModel})");
+            callViewModel.PropertyChanged -= OnCall_PropertyChanged;
             Calls.Remove(callViewModel);
         }
 
