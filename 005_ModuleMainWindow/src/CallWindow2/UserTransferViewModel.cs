@@ -25,9 +25,10 @@ namespace ModuleMainWindow.CallWindow2
             var title = user.Title;
             var dest = user.ExtensionObj.DestinationOrEmpty;
             Glyph = "a";
-            // The picture is read here but Image is set only when the user raises a Picture
-            // change, so the image stays empty until then.
+            // The picture is read here and later kept current when the user raises a Picture
+            // change.
             var image = user.Picture;
+            Image = image;
 
             // Register for changed events.
             ((INotifyPropertyChanged) user).PropertyChanged += OnUser_PropertyChanged;
