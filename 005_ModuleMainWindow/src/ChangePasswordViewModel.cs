@@ -475,15 +475,25 @@ namespace ModuleMainWindow
 
             ILanbeNoResult result;
 
-            if(_changePin)
+            try
             {
-                // ConfigureAwait(true) resumes on the captured context, since the code after the
-                // call updates bound properties and publishes events.
-                result = await _changePasswordAndPinObject.ChangePin(OldPassword, NewPassword).ConfigureAwait(true);
+                if(_changePin)
+                {
+                    // ConfigureAwait(true) resumes on the captured context, since the code after the
+                    // call updates bound properties and publishes events.
+                    result = await _changePasswordAndPinObject.ChangePin(OldPassword, NewPassword).ConfigureAwait(true);
+                }
+                else
+                {
+                    result = await _changePasswordAndPinObject.ChangePassword(OldPassword, NewPassword).ConfigureAwait(true);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                result = await _changePasswordAndPinObject.ChangePassword(OldPassword, NewPassword).ConfigureAwait(true);
+                this.InformationTextLevel = MessageInfoLevel.Error;
+                this.InformationText = ex.Message;
+                ResetingPasswordStarted = false;
+                return true;
             }
             
             if (result.StatusCode == StatusCode.Success)
