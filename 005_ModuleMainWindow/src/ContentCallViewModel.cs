@@ -64,8 +64,11 @@ namespace ModuleMainWindow
             {
                 // Each new subscription replaces the previous one, which is cancelled so only the
                 // latest stays alive.
-                _nameSubscription?.Cancel();
-                _nameSubscription = subscription;
+                if (!ReferenceEquals(_nameSubscription, subscription))
+                {
+                    _nameSubscription?.Cancel();
+                    _nameSubscription = subscription;
+                }
                 var name = e?.Result?.Name;
 
                 // An empty name leaves the current contact name and title unchanged; likewise a
