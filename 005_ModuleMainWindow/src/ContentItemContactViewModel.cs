@@ -115,7 +115,7 @@ namespace ModuleMainWindow
         private void LoadContactDefaultPhoneNumber()
         {
             // The list is copied so all three passes walk the same snapshot of the numbers.
-            var phoneNumbers = new List<IContactPhoneNumber>(_wpContact.Phonenumbers);
+            var phoneNumbers = new List<IContactPhoneNumber>((_wpContact.Phonenumbers ?? Enumerable.Empty<IContactPhoneNumber>()).Where(p => p != null));
             IContactPhoneNumber tempPhone = null;
 
             foreach (var phoneNumber in phoneNumbers)
