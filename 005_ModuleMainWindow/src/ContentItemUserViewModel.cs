@@ -522,7 +522,7 @@ namespace ModuleMainWindow
                 default:
                     // The log parameter defaults to null, and every call in this class passes
                     // none.
-                    log.Debug($"Unsupported lync availability received '{status}'");
+                    log?.Debug($"Unsupported lync availability received '{status}'");
                     return Resources.Available;
             }
         }
