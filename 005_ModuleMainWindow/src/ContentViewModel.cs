@@ -56,6 +56,8 @@ namespace ModuleMainWindow
             _contentService.FilterChanged += OnContentFilterChanged;
 
             DisplayItemContextMenuKey = new ShortcutKey(Key.Return);
+            _selectFirstListItemKey = new ShortcutKey(Key.Home);
+            SelectNextListItemKey = new ShortcutKey(Key.Down);
 
             var eventAggregator = clientService.EventAggregator;
             // Subscribed with keepSubscriberReferenceAlive true, so the aggregator holds this
