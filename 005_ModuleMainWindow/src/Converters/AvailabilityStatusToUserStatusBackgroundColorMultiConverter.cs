@@ -30,13 +30,13 @@ namespace ModuleMainWindow.Converters
 			{
 				if( value == null ) continue;
 
-				// Exact type matches only; GetType never returns an interface, so the IActivity
-				// and IActivityButton branches never match.
+				// Exact type matches for the enums; activities and activity buttons are matched
+				// by the interfaces they implement.
 				var t = value.GetType();
 				if     ( t == typeof(ContentItemType)  ) type           = (ContentItemType)value;
 				else if( t == typeof(ActivityStatus)   ) activityStatus = (ActivityStatus)value;
-				else if( t == typeof(IActivity)        ) activityStatus = ((IActivity)value).ActivityStatus;
-				else if( t == typeof(IActivityButton ) ) type           = ContentItemType.ActivityButton;
+				else if( value is IActivity            ) activityStatus = ((IActivity)value).ActivityStatus;
+				else if( value is IActivityButton      ) type           = ContentItemType.ActivityButton;
 			}
 
 			// Switches on the enum name, so renaming a member silently routes it to the default
