@@ -30,8 +30,13 @@ namespace ModuleMainWindow.Converters
         /// <inheritdoc cref="IMultiValueConverter"/>
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
-            // Only the first bound value is read. It must be a boxed DownloadStatus, because null
-            // or another type throws on this cast.
+            // Only the first bound value is read. Anything other than a boxed DownloadStatus,
+            // such as null or an unset placeholder, is collapsed.
+            if (!(values[0] is DownloadStatus))
+            {
+                return Visibility.Collapsed;
+            }
+
             DownloadStatus status = (DownloadStatus)values[0];
             switch (status)
             {
