@@ -480,7 +480,7 @@ namespace ModuleMainWindow
                     var close = new Welnolin.LanbeNo.Core.WorkSchedule.Close
                     {
                         Name = ev.Description,
-                        PABXCode = ev.ActivityTemplate.PabxCode,
+                        PABXCode = ev.ActivityTemplate?.PabxCode ?? 0,
                         CallProfileId = ev.CallProfile?.ObjectId,
                         RedirectNumber = ev.RedirectNumber,
                         FromTime = TryParseTime(ev.StartTime),
