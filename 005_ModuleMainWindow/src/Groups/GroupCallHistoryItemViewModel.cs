@@ -163,13 +163,20 @@ namespace ModuleMainWindow.Groups
 		/// </summary>
 		private async void OnReserveHistoryItem( object obj )
 		{
-			if( _history.IsReservedByMe )
+			try
 			{
-				await _history.UnreserveAsync();
+				if( _history.IsReservedByMe )
+				{
+					await _history.UnreserveAsync();
+				}
+				else if( !_history.IsReserved )
+				{
+					await _history.ReserveAsync();
+				}
 			}
-			else if( !_history.IsReserved )
+			catch( Exception x )
 			{
-				await _history.ReserveAsync();
+				_log.Error( "Failed to change reservation of call history item", x );
 			}
 		}
 
