@@ -131,6 +131,7 @@ namespace ModuleMainWindow.Groups
           if (memberVm != null)
           {
             memberVm.PropertyChanged -= MemberVm_PropertyChanged;
+            (memberVm as IDisposable)?.Dispose();
           }
         }
 
@@ -139,6 +140,7 @@ namespace ModuleMainWindow.Groups
           if (memberVm != null)
           {
             memberVm.PropertyChanged -= MemberVm_PropertyChanged;
+            (memberVm as IDisposable)?.Dispose();
           }
         }
       }
