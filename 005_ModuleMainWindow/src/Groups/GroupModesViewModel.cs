@@ -48,9 +48,9 @@ namespace ModuleMainWindow.Groups
             // showing an empty list.
             IGroup group = GroupContext?.Group ?? throw new InvalidOperationException("Unable to retrieve GroupContext since current reference is null.");
             IActiveGroupMode activeMode = group.ActiveMode;
-            // Reads ActiveMode without a null check, unlike the loop below, so a group must have
-            // an active mode when loaded.
-            bool isScheduleActive = !group.ActiveMode.CanRevertToSchema;
+            // Reads the same ActiveMode as the loop below; a group without an active mode loads
+            // with no item marked active.
+            bool isScheduleActive = activeMode != null && !activeMode.CanRevertToSchema;
             GroupModeViewModel activeGroupModeVm = null;
 
             var modeVms = new List<GroupModeViewModel>();
