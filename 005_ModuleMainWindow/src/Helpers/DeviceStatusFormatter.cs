@@ -227,7 +227,7 @@ namespace ModuleMainWindow.Helpers
 
                 // A tel URI is shown without its scheme. This check comes before the voicemail
                 // check, which tests the whole string.
-                if (uri.Scheme == "tel")
+                if (uri.IsAbsoluteUri && uri.Scheme == "tel")
                 {
                     return uri.LocalPath;
                 }
