@@ -187,8 +187,10 @@ namespace ModuleMainWindow.Overview
                     LoadDisplayname(newUser.Title);
                     LoadAddress(newUser.Extension);
 
-                    // Presence and line state are not loaded here; they fill in only once the user
-                    // raises a matching property change.
+                    // Presence and line state are loaded here and then follow the user's matching
+                    // property changes.
+                    UpdateFixedDevicePresence(newUser);
+                    UpdateFixedDeviceLineState(newUser);
                     UpdateTeamsStatus(newUser);
                     _callStatisticsSummary.LoadStatistics(newUser.Statistics);
 
@@ -286,17 +288,23 @@ namespace ModuleMainWindow.Overview
         }
 
         /// <summary>
-        /// Assumes a current user is loaded; it is only called after LoadUser or from a service
-        /// that belongs to that user.
+        /// Does nothing when no current user is loaded; it is called after LoadUser or from a
+        /// service that belongs to that user.
         /// </summary>
         private void UpdatGroupsVisibility()
         {
-            _groupsOverview.IsVisible = _currentUser.GroupService.IsStarted;
+            IUser user = _currentUser;
+            if (user == null)
+                return;
+            _groupsOverview.IsVisible = user.GroupService.IsStarted;
         }
 
         private void UpdateNewVoicemailsVisibility()
         {
-            _newVoicemailsViewModel.IsVisible = _currentUser.VoicemailService.IsStarted;
+            IUser user = _currentUser;
+            if (user == null)
+                return;
+            _newVoicemailsViewModel.IsVisible = user.VoicemailService.IsStarted;
         }
 
         /// <summary>
