@@ -194,7 +194,14 @@ namespace ModuleMainWindow.Overview
 
             if (route != null)
             {
-                await route.ActivateAsync().ConfigureAwait(false);
+                try
+                {
+                    await route.ActivateAsync().ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    _log?.Info($"Toggling twinning failed: {ex}");
+                }
             }
         }
     }
