@@ -59,20 +59,26 @@ namespace ModuleMainWindow
         {
             var fct = new ActionContext(action, runOnUiThread);
 
-            // Actions run while the lock is held, so an action that calls Add, Start or Pause on
-            // this instance re-enters on the same thread without blocking.
+            // The running state is read under the lock, but the action runs after the lock is
+            // released, so an action that calls Add, Start or Pause on this instance does not block.
+            bool execute;
             lock (_lock)
             {
-                if (_isRunning)
+                execute = _isRunning;
+                if (execute)
                 {
                     if (_log.IsVerboseEnabled) _log.Verbose("IsRunning = [true] executing Action()");
-                    fct.Execute();
                 }
                 else
                 {
                     if (_log.IsVerboseEnabled) _log.Verbose("IsRunning = [false] queueing action");
                     _queue.Enqueue(fct);
                 }
+            }
+
+            if (execute)
+            {
+                fct.Execute();
             }
         }
 
