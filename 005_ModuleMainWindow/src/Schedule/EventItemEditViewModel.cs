@@ -146,7 +146,7 @@ namespace ModuleMainWindow.Schedule
                 var description = Description;
                 // An empty or null description is stored as the template title.
                 if (string.IsNullOrEmpty(description))
-                    description = template.Title;
+                    description = template?.Title;
 
                 item.Description = description;
                 item.IsOpenDiversion = OpenPhone;
@@ -154,7 +154,7 @@ namespace ModuleMainWindow.Schedule
                 item.ForFixedDevices = ForFixedDevices;
                 item.ForMobileDevices = ForMobileDevices;
 
-                item.CallProfile = SelectedCallProfile.CallProfile;
+                item.CallProfile = SelectedCallProfile?.CallProfile;
 
                 var destinationItem = SelectedDestination;
 
@@ -559,11 +559,29 @@ namespace ModuleMainWindow.Schedule
 
             if (!templates.Any())
             { 
+                var eventItem = EventItem;
                 var result = await _targetUser.ActivityService.LoadActivityTemplatesAsync();
 
                 if (result)
                 { 
                     templates = _targetUser.ActivityService.ActivityTemplates;
+                }
+
+                // Open has already applied the event's own values; load the same event again now
+                // that templates are cached, so its values are applied over the template defaults.
+                if (result && templates.Any() && eventItem != null && EventItem == eventItem)
+                {
+                    eventItem.PropertyChanged -= OnEventItem_PropertyChanged;
+                    try
+                    {
+                        IsInitialized = false;
+                        OpenInternal(_targetUser, eventItem);
+                    }
+                    finally
+                    {
+                        IsInitialized = true;
+                    }
+                    return;
                 }
             }
             
@@ -634,6 +652,8 @@ namespace ModuleMainWindow.Schedule
         /// </summary>
         private async void LoadCallProfiles(IActivityTemplate template)
         {
+            // While Open runs, the event's stored profile takes precedence over the template default.
+            var storedProfileId = IsInitialized ? null : EventItem?.CallProfile?.ObjectId;
 
             IsCallProfileVisible = _targetUser?.ActivityService?.SupportsCallProfiles == true;
 
@@ -667,8 +687,13 @@ namespace ModuleMainWindow.Schedule
             CallProfiles.AddRange(profileViewModels);
 
             var defaultProfile = template.CallProfile;
+            var storedProfile = string.IsNullOrWhiteSpace(storedProfileId) ? null : CallProfiles.FirstOrDefault(p => p.ObjectId == storedProfileId);
 
-            if (defaultProfile != null)
+            if (storedProfile != null)
+            {
+                SelectedCallProfile = storedProfile;
+            }
+            else if (defaultProfile != null)
             {
                 // Matched by ObjectId, because the list holds new view models built from the
                 // service's profiles.
