@@ -162,6 +162,7 @@ namespace ModuleMainWindow.Schedule
                 if (_isOpenDiversion != value)
                 {
                     Set(ref _isOpenDiversion, value);
+                    UpdateStatusText();
                 }
             }
         }
