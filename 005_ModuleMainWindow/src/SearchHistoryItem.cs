@@ -42,7 +42,7 @@ namespace ModuleMainWindow {
 
 
     public bool Equals(SearchHistoryItem other) {
-      return (SearchTerm == other.SearchTerm) || string.Equals(SearchTerm, other.SearchTerm, StringComparison.InvariantCulture) && When.Equals(other.When);
+      return ((SearchTerm == other.SearchTerm) || string.Equals(SearchTerm, other.SearchTerm, StringComparison.InvariantCulture)) && When.Equals(other.When);
     }
 
     public override bool Equals(object o) {
