@@ -58,6 +58,7 @@ namespace ModuleMainWindow.Settings
                 {
                     _value = value;
                     OnPropertyChanged();
+                    OnPropertyChanged(nameof(HaveValue));
                 }
             }
         }
