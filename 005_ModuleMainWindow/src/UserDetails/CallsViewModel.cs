@@ -15,8 +15,7 @@ namespace ModuleMainWindow.UserDetails
 
         /// <summary>
         /// Throws when there is no context or no current user, so Context must only be set once a
-        /// user is available. Each load adds one placeholder item; only OnUnload could remove it,
-        /// and it removes nothing.
+        /// user is available. Each load replaces the items with one placeholder item.
         /// </summary>
         protected override void OnLoad()
         {
@@ -25,6 +24,7 @@ namespace ModuleMainWindow.UserDetails
             if (user is null)
                 throw new InvalidOperationException("No user to load");
 
+            Items.Clear();
             Items.Add(new MissingContentItemViewModel("The current user does not have any active calls.."));
 
         }
