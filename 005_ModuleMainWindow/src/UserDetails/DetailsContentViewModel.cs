@@ -192,6 +192,10 @@ namespace ModuleMainWindow.UserDetails
             var activityService = user.ActivityService;
             activityService.ActivitiesLoaded -= ActivityService_ActivitiesLoaded;
             activityService.ActivitiesLoaded += ActivityService_ActivitiesLoaded;
+            EditActivityViewModel.Opening -= EditActivityViewModel_Opening;
+            EditActivityViewModel.Opening += EditActivityViewModel_Opening;
+            EditActivityViewModel.Closing -= EditActivityViewModel_Closing;
+            EditActivityViewModel.Closing += EditActivityViewModel_Closing;
             // The load runs in the background; the lists are filled only when ActivitiesLoaded
             // fires.
             activityService.LoadActivitiesAsync().Forget();
