@@ -337,11 +337,12 @@ namespace ModuleMainWindow.UserDetails
             }
         }
         /// <summary>
-        /// Only the flag is recorded; the image argument is not applied to the header here.
+        /// Records the flag and shows the received image in the header.
         /// </summary>
         private void SetHaveRealPhoto(bool confirm, BitmapImage image)
         {
             _haveRealPhoto = confirm;
+            Header.Image = image;
         }
 
         private bool CanCallPhonenumber(object obj)
@@ -660,6 +661,7 @@ namespace ModuleMainWindow.UserDetails
                 if (user is object)
                 {
                     user.DetailedActivityStatusEnabled = false;
+                    user.PropertyChanged -= UserToLoad_PropertyChanged;
                 }
 
                 var client = ModuleMainWindowModule.Client;
