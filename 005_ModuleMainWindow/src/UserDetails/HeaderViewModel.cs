@@ -184,12 +184,15 @@ namespace ModuleMainWindow.UserDetails
         {
             var user = Context?.CurrentUser ?? throw new InvalidOperationException("There is no user to load");
 
-            // A user without a picture keeps whatever image was shown before rather than clearing
-            // it.
+            // A user without a picture clears whatever image was shown before.
             var image = user.Picture;
             if (image != null)
             {
                 Image = image;
+            }
+            else
+            {
+                Image = null;
             }
 
             InCall = user.HaveCall;
