@@ -179,7 +179,7 @@ namespace ModuleMainWindow
 
         private bool CanInitiateCall(object obj)
         {
-            return CanMakeCall();
+            return _callEnabled && CanMakeCall();
         }
 
         private void OnInitiateCall(object obj)
