@@ -229,8 +229,9 @@ namespace LanbeNo.Ui
 
         private static void SortChildren(List<IContextMenuItem> children)
         {
-            // Higher priority sorts first, for example 5 before 0 before -1; nulls sort ahead of
-            // everything. List.Sort is unstable, so items of equal priority may change order.
+            // Higher priority sorts first, for example 5 before 0 before -1; nulls stay in place and
+            // only the items between them are sorted. List.Sort is unstable, so items of equal
+            // priority may change order.
             int Comparer(IContextMenuItem x, IContextMenuItem y)
             {
                 if (x == null && y == null)
@@ -256,7 +257,15 @@ namespace LanbeNo.Ui
                 return x.Priority == y.Priority ? 0 : 1;
             }
 
-            children.Sort(Comparer);
+            var start = 0;
+            for (var i = 0; i <= children.Count; i++)
+            {
+                if (i == children.Count || children[i] == null)
+                {
+                    children.Sort(start, i - start, System.Collections.Generic.Comparer<IContextMenuItem>.Create(Comparer));
+                    start = i + 1;
+                }
+            }
         }
 
         public IContextMenuItem GetChildWithId(string id)
