@@ -75,6 +75,7 @@ namespace LanbeNo.Ui
         private ulong _windowWidthTickCount;
         private ulong _windowPosTickCount;
         private Timer _windowMoveTimer;
+        private Timer _shutdownTimer;
         private double _savedWindowHeight;
         private double _savedWindowWidth;
         private double _savedWindowTop;
@@ -528,19 +529,17 @@ namespace LanbeNo.Ui
         }
 
         /// <summary>
-        /// A one-shot 2.5 s timer calls Environment.Exit(-1) if it fires before it is disposed. The
-        /// client service is disposed before Application.Shutdown is requested.
+        /// A one-shot 2.5 s timer, kept in a field, calls Environment.Exit(-1) if the process has not
+        /// ended by then. The client service is disposed before Application.Shutdown is requested.
         /// </summary>
         private void QuitExecuted(object obj)
         {
             _log.Info("Initiating application shutdown as requested by user");
 
             // Terminate application after 2.5 seconds if the application does not close on it's own.
-            using (new Timer(OnShutdownTimerElapsed, null, 2500, 0))
-            {
-                _container.Resolve<IClientService>()?.Dispose();
-                Application.Current.Shutdown();
-            }
+            _shutdownTimer = new Timer(OnShutdownTimerElapsed, null, 2500, 0);
+            _container.Resolve<IClientService>()?.Dispose();
+            Application.Current.Shutdown();
         }
 
         /// <summary>
@@ -1698,8 +1697,8 @@ namespace LanbeNo.Ui
         }
 
         /// <summary>
-        /// Windows opened here are never added to _userDetailWindows, so FindWindowForUserObjectId
-        /// does not return them, and logging off does not close them.
+        /// Windows opened here are added to _userDetailWindows under the loaded user, so
+        /// FindWindowForUserObjectId returns them, and logging off closes them.
         /// </summary>
         public async Task ShowUserDetailsWindowAsync(string userObjectId)
         {
@@ -1716,6 +1715,9 @@ namespace LanbeNo.Ui
                     Window owner = Application.Current.MainWindow;
 
                     await viewModel.LoadUserAsync(userObjectId);
+
+                    if (viewModel.CurrentUser != null)
+                        _userDetailWindows[viewModel.CurrentUser] = window;
 
                     window.Closing += UserDetailsWindow_Closing;
                     window.Show();
