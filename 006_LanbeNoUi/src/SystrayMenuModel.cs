@@ -100,7 +100,7 @@ namespace LanbeNo.Ui
             }
             // Copying yields a new instance, so the setter always raises ActivityButtonsChanged
             // for a non-null list. A null list from the service is stored as null.
-            ActivityButtons = taskbarService.ActivityButtons?.ToArray();
+            ActivityButtons = taskbarService.ActivityButtons?.ToList();
         }
 
         private void OnTaskbarServicePropertyChanged(Object sender, PropertyChangedEventArgs e)
