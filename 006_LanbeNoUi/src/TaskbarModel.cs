@@ -107,6 +107,8 @@ namespace LanbeNo.Ui
 			// Built once and reused, so the Contains checks in SetPresenceStatus can match this
 			// exact instance.
 			m_clearButton = CreateButton(OverlayImageSourceFromName("clear_presence_thumbinfo"), "Clear", m_clearButtonCommand);
+			// Applies the seeded presence and state so the buttons and icons match the service.
+			LanbeNoObject.RunOnUiThread<Welnolin.LanbeNo.Presence.PresenceStatus>(SetPresenceStatus, m_presenceStatus, "Initialize");
 		}
 
 		private void OnTaskbarService_PropertyChanged(object sender, PropertyChangedEventArgs e)
