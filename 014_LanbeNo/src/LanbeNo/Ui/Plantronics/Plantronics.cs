@@ -133,7 +133,13 @@ namespace LanbeNo.Ui.Plantronics
 
             var handler = HeadsetEvent;
 
-            handler?.BeginInvoke(sender ?? this, e, ar => { }, null);
+            if (handler == null)
+                return;
+
+            foreach (EventHandler<HeadsetActionEventArgs> subscriber in handler.GetInvocationList())
+            {
+                subscriber.BeginInvoke(sender ?? this, e, ar => { }, null);
+            }
         }
 
 
