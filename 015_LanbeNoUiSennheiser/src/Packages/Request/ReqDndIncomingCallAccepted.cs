@@ -9,11 +9,11 @@ namespace LanbeNo.Ui.Sennheiser.Packages.Request {
   [XmlRoot("ReqDNDIncomingCallAccepted")]
   public class ReqDndIncomingCallAccepted : ReqSfBase<AckInCallAccepted> {
     /// <summary>
-    /// Sent as 1 when HsStatusIsSennheiser is set, else 0. Being get-only, it is not read back when
+    /// Sent as 1 when HsStatusIsSennheiser is set, else 0. Its setter is empty, so it is not read back when
     /// deserializing.
     /// </summary>
     [XmlElement("HSSTATUS")]
-    public int HsStatus { get { return HsStatusIsSennheiser ? 1 : 0; } }
+    public int HsStatus { get { return HsStatusIsSennheiser ? 1 : 0; } set { } }
 
     [XmlIgnore]
     public bool HsStatusIsSennheiser { get; set; }
