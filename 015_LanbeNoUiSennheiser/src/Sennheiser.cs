@@ -650,12 +650,12 @@ namespace LanbeNo.Ui.Sennheiser {
                 }
                 else if (!info.IsMuted && mute) {
                     ReqMuteHeadset request = new ReqMuteHeadset();
-                    _session.Send<AckMuteHeadset>(request);
+                    _session?.Send<AckMuteHeadset>(request);
                     info.IsMuted = true;
                 }
                 else if (info.IsMuted && !mute) {
                     ReqUnmuteHeadset request = new ReqUnmuteHeadset();
-                    _session.Send<AckUnmuteHeadset>(request);
+                    _session?.Send<AckUnmuteHeadset>(request);
                     info.IsMuted = false;
                 }
                 else {
@@ -854,7 +854,7 @@ namespace LanbeNo.Ui.Sennheiser {
                     UpdateCallState(callId, WPSPCallState.Held);
 
                     string sennheiserId = GetSennheiserIdForCallId(callId);
-                    _session.Send<AckCallHeld>(new ReqCallHeld(sennheiserId));
+                    _session?.Send<AckCallHeld>(new ReqCallHeld(sennheiserId));
                     if (p_log.IsDebugEnabled) p_log.Debug("HoldCall() completed");
                 }
             }
@@ -878,7 +878,7 @@ namespace LanbeNo.Ui.Sennheiser {
                     UpdateCallState(callId, WPSPCallState.Connected);
 
                     string sennheiserId = GetSennheiserIdForCallId(callId);
-                    _session.Send<AckHeldCallResumed>(new ReqHeldCallResumed(sennheiserId));
+                    _session?.Send<AckHeldCallResumed>(new ReqHeldCallResumed(sennheiserId));
                 }
                 if (p_log.IsDebugEnabled) p_log.Debug("ResumeCall() completed");
             }
