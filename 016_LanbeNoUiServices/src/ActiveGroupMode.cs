@@ -290,7 +290,7 @@ namespace LanbeNo.Ui.Services
         public void RevertToSchedule()
         {
             var status = _status;
-            if (CanRevertToSchedule(status)) 
+            if (status != null && CanRevertToSchedule(status)) 
             {
                 // Fire and forget: the result comes back later through the status Source and
                 // ModeId change events, not through this call.
@@ -326,7 +326,7 @@ namespace LanbeNo.Ui.Services
         public bool Equals(IGroupMode other)
         {
             return ((other != null) && !string.IsNullOrWhiteSpace(ActiveModeId) &&
-                    _status.ModeId.Equals(other.ObjectId, StringComparison.InvariantCulture));
+                    ActiveModeId.Equals(other.ObjectId, StringComparison.InvariantCulture));
         }
 
         public override string ToString() => $"'{Title}':'{ActiveModeId}'";
