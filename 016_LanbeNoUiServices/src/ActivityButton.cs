@@ -47,9 +47,8 @@ namespace LanbeNo.Ui.Services
             this.Title = buttonObject.CommonName;
             this.Explanation = buttonObject.HaveExplanation ? buttonObject.Explanation : "";
 
-            // ActivityTemplate is dereferenced without a null check here, unlike the change
-            // handler, so a button built from an object with no template throws.
-            this.ActivityTemplateId = buttonObject.ActivityTemplate.ObjectId;
+            // As in the change handler, a missing template leaves ActivityTemplateId null.
+            this.ActivityTemplateId = buttonObject.ActivityTemplate?.ObjectId;
 
             // LoadStatus only sets OpenPhone for Available or Busy. Any other status leaves it
             // false, the field default.
@@ -81,7 +80,7 @@ namespace LanbeNo.Ui.Services
         }
 
         /// <summary>
-        /// async void: exceptions from ResolveAsync are not observed by any caller.
+        /// async void: no caller observes exceptions from ResolveAsync, so they are logged here.
         /// ConfigureAwait(false) means _callProfile may be assigned off the UI thread.
         /// </summary>
         private async void ResolveCallProfile()
@@ -91,11 +90,18 @@ namespace LanbeNo.Ui.Services
             var callProfileReference = this._dataObject?.CallProfile;
             if (callProfileReference != null)
             {
-                var callProfile = await callProfileReference.ResolveAsync().ConfigureAwait(false);
-                if (callProfile != null)
+                try
                 {
-                    var callProfileDataObject = callProfile.AsCallProfile();
-                    this._callProfile = new CallProfile(callProfileDataObject);
+                    var callProfile = await callProfileReference.ResolveAsync().ConfigureAwait(false);
+                    if (callProfile != null)
+                    {
+                        var callProfileDataObject = callProfile.AsCallProfile();
+                        this._callProfile = new CallProfile(callProfileDataObject);
+                    }
+                }
+                catch (Exception error)
+                {
+                    Platform.Current.GetLogWriter("error").Error("Exception trying to resolve activity button CallProfile", error);
                 }
             }
         }
