@@ -132,7 +132,7 @@ namespace LanbeNo.Ui.Services
                     return new LanbeNoAsyncResult(new LanbeNoResult(StatusCode.Success, ""));
                 }
 
-                return new LanbeNoAsyncResult(new LanbeNoResult(StatusCode.Success, result.DetailedText));
+                return new LanbeNoAsyncResult(new LanbeNoResult(StatusCode.NotInitialized, result.DetailedText));
             }
             catch (Exception ex)
             {
