@@ -75,9 +75,9 @@ namespace LanbeNo.Ui.Services
             {
                 // Simple hash for a buddy.
                 var hash = 13;
-                // The hash comes from the object's own GetHashCode, not its ObjectId. Equal-by-id
-                // buddies that are different instances may therefore hash differently.
-                hash = hash * 7 + obj.GetHashCode();
+                // The hash comes from the ObjectId, using the same culture comparison as Equals,
+                // so equal-by-id buddies that are different instances hash alike.
+                hash = hash * 7 + StringComparer.InvariantCulture.GetHashCode(obj.ObjectId ?? string.Empty);
                 return hash;
             }
         }
