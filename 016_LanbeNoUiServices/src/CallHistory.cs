@@ -521,8 +521,11 @@ namespace LanbeNo.Ui.Services
             {
                 if (!string.IsNullOrWhiteSpace(_remoteAddress))
                 {
-                    // Each call to InitDataObject asks for a new subscription. Only the first
-                    // subscription delivered to the callback is kept for cancellation in Dispose.
+                    // Each call to InitDataObject asks for a new subscription, so the previous one
+                    // is cancelled first. The latest subscription delivered to the callback is kept
+                    // for cancellation in Dispose.
+                    _aniNameSubscription?.Cancel();
+                    _aniNameSubscription = null;
                     ClientService.ClientContext.NameResolutionService.Subscribe(_remoteAddress,
                         historyObj.DataObjectReference, OnAniSearchResultChanged);
                 }
@@ -530,6 +533,8 @@ namespace LanbeNo.Ui.Services
 
             if (!string.IsNullOrWhiteSpace(_completaryAddress))
             {
+                _cmpNameSubscription?.Cancel();
+                _cmpNameSubscription = null;
                 ClientService.ClientContext.NameResolutionService.Subscribe(_completaryAddress,
                     historyObj.CompletaryDataObjectReference,OnCmpSearchResultChanged);
             }
@@ -615,10 +620,10 @@ namespace LanbeNo.Ui.Services
                 return;
             }
 
-            // Keeps only the first subscription seen. Later callbacks still update the name but
-            // are not stored.
-            if (_aniNameSubscription == null)
+            // Keeps the latest subscription seen and cancels the one it replaces.
+            if (_aniNameSubscription != subscription)
             {
+                _aniNameSubscription?.Cancel();
                 _aniNameSubscription = subscription;
             }
 
@@ -648,8 +653,9 @@ namespace LanbeNo.Ui.Services
 
             // Same pattern as the caller lookup, except only CompletaryName is updated and Title
             // is left alone.
-            if (_cmpNameSubscription == null)
+            if (_cmpNameSubscription != subscription)
             {
+                _cmpNameSubscription?.Cancel();
                 _cmpNameSubscription = subscription;
             }
 
