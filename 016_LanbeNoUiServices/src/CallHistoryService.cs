@@ -421,8 +421,8 @@ namespace LanbeNo.Ui.Services
                 Clear();
             }
 
-            _disposed = disposing;
-            Dispose();
+            _disposed = true;
+            base.Dispose(disposing);
         }
     }
 }
