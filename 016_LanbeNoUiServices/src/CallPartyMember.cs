@@ -1227,6 +1227,7 @@ namespace LanbeNo.Ui.Services
                 catch (Exception err)
                 {
                     _log?.Error("Failed to verify person identifier", err);
+                    result = err.Message;
                 }
             }
             return result;
