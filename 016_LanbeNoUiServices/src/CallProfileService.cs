@@ -305,11 +305,11 @@ namespace LanbeNo.Ui.Services
                 }
                 else
                 {
-                    // A failed query is only logged. Execution continues with the empty list, so
-                    // the local collection is cleared and the method still returns true.
+                    // A failed query is logged and the existing list is left untouched.
                     Log.Error(
                         $"Failed to query callprofiles, " +
                         $"[{callProfileResult.Result.Code}] {callProfileResult.Result.DetailedText}.");
+                    return false;
                 }
             }
             catch (Exception e)
@@ -330,7 +330,7 @@ namespace LanbeNo.Ui.Services
                 if (!string.IsNullOrWhiteSpace(profileId))
                 {
                     _overriddenProfileIdAwaitingActivation = null;
-                    SetOverriddenFixedProfile(profileId);
+                    OverriddenFixedProfile = _callProfiles.FirstOrDefault(c => c.ObjectId == profileId);
                 }
             }
 
