@@ -151,7 +151,7 @@ namespace LanbeNo.Ui.Services
                     break;
 
                 case nameof(MessageDataObject.Note):
-                    Comment = _message.Note;
+                    OnPropertyChanged(nameof(Comment));
                     break;
 
                 case "History":
