@@ -191,9 +191,10 @@ namespace LanbeNo.Ui.Services
                 {
                     // The body is copied into memory before the web result is disposed at the end
                     // of the using block. The caller owns the returned stream, and its position is
-                    // left at the end of the copied data.
+                    // reset to the start of the copied data.
                     var audioStream = new MemoryStream();
                     await result.Stream.CopyToAsync(audioStream);
+                    audioStream.Position = 0;
                     return new AudioDownloadResult(true, result.ContentType, result.FileName, audioStream);
                 }
                 
@@ -256,16 +257,16 @@ namespace LanbeNo.Ui.Services
             if (message == null)
             {
                 Log.Warn("No Message exists with id " + objectId + ", unable to set message status.");
-                // The early exits here pass true as the first argument, unlike the final return,
-                // which passes the server result code.
-                return new AudioForwardResult(true, null, false);
+                // The early exits here pass false as the first argument, while the final return
+                // passes the server result code.
+                return new AudioForwardResult(false, null, false);
             }
      
             var userDataForwardDestination = ClientService.ClientContext.UserObjectWithExtension(destination);
             if (userDataForwardDestination == null)
             {
                 Log.Warn("No User exists with extension " + destination + " when forwarding message with id " + objectId + ", unable to forward message.");
-                return new AudioForwardResult(true, null, false);
+                return new AudioForwardResult(false, null, false);
             }
 
             Log.Info($"Forwarding VoiceMail with id '{objectId}' to '{destination}'.");
@@ -498,15 +499,18 @@ namespace LanbeNo.Ui.Services
         {
             ICallRecording match = null;
 
-            // The search runs without the lock, and only the removal is locked. Remove returns
+            // The search and the removal each take the lock. Remove returns
             // false if another thread has already taken the entry out.
-            foreach (var vm in _callRecordings)
+            lock (_callRecordings)
             {
-                if (vm.ObjectId == objectId)
+                foreach (var vm in _callRecordings)
                 {
-                    match = vm;
+                    if (vm.ObjectId == objectId)
+                    {
+                        match = vm;
 
-                    break;
+                        break;
+                    }
                 }
             }
 
