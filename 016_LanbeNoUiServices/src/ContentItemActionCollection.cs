@@ -158,6 +158,8 @@ namespace LanbeNo.Ui.Services
         if (firstOrDefault != null)
         {
           Actions.Remove(firstOrDefault);
+          ActionRemoved?.Invoke(this, new ContentItemMenuActionEventArgs(firstOrDefault));
+          firstOrDefault.Dispose();
         }
       }
       catch (Exception x)
