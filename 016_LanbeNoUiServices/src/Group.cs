@@ -415,9 +415,9 @@ namespace LanbeNo.Ui.Services
                     if (groupMember != null)
                     {
                         _members.Add(groupMember);
-
-                        _membersLoading.Remove(tMember.Address);
                     }
+
+                    _membersLoading.Remove(tMember.Address);
                 }
             }
 
@@ -1409,6 +1409,9 @@ namespace LanbeNo.Ui.Services
                     if (member.IsLoggedOn)
                     {
                         anyLoggedIn = true;
+
+                        if (member.IsFree)
+                            anyFree = true;
                     }
                 }
 
