@@ -648,7 +648,7 @@ namespace LanbeNo.Ui.Services
         /// <param name="whisper"></param>
         public void Answer(Whisper whisper = null)
         {
-            if (!AllowAcceptCall)
+            if (!AllowAnswerCall)
             {
                 return;
             }
@@ -682,7 +682,7 @@ namespace LanbeNo.Ui.Services
 
 	        // This runs only when the party is currently Held. The same HoldAsync call is used for
 	        // both directions, so the state check decides the meaning.
-	        if (callParty == null || !AllowHoldCall || callParty.State != SPCallState.Held)
+	        if (callParty == null || !AllowUnholdCall || callParty.State != SPCallState.Held)
 	        {
 		        return;
 	        }
