@@ -117,7 +117,7 @@ namespace LanbeNo.Ui.Services
 
 		public string Address { get; }
 
-		public TGroupMember Member { get; }
+		public TGroupMember Member => _member;
 
 		public bool IsLoggedOn
 		{
