@@ -87,7 +87,7 @@ namespace LanbeNo.Ui.Services
 
             Status = newState;
             // Information is not an error, so a domain that is all Information has HasError false.
-            HasError = newState != HealthStatus.Ok && newState != HealthStatus.Information;
+            HasError = fullList.Length > 0 && newState != HealthStatus.Ok && newState != HealthStatus.Information;
         }
 
         public void ChangeTitle(string title)
@@ -96,8 +96,7 @@ namespace LanbeNo.Ui.Services
         }
 
         /// <summary>
-        /// Clear and RemoveHealthItem leave Status and HasError unchanged until the next
-        /// SetHealthState.
+        /// Clear and RemoveHealthItem recompute Status and HasError from the remaining reports.
         /// </summary>
         public void Clear()
         {
@@ -105,7 +104,8 @@ namespace LanbeNo.Ui.Services
             {
                 _items.Clear();
             }
-            
+
+            UpdateAgregateState();
         }
 
 
@@ -115,6 +115,8 @@ namespace LanbeNo.Ui.Services
             {
                 _items.Remove(id);
             }
+
+            UpdateAgregateState();
         }
 
         public IHealthReport GetItemWithId(string id)
