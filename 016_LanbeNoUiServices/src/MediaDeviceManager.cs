@@ -590,8 +590,7 @@ namespace LanbeNo.Ui.Services
                 if (_log.IsDebugEnabled) _log.Debug($"MuteMicrophone({muted}) : Muting speakerphone device");
                 MuteMicrophone(mediaDevice, muted);
             }
-            else if (_isSpeakerphoneActive == false &&
-                _selectedDevices != null &&
+            else if (_selectedDevices != null &&
                 _selectedDevices.TryGetValue(MediaDeviceKind.AudioCapture, out mediaDevice))
             {
                 if (_log.IsDebugEnabled) _log.Debug($"MuteMicrophone({muted}) : Muting device");
@@ -797,8 +796,9 @@ namespace LanbeNo.Ui.Services
                 // Turning on applies the speakerphone playback and capture entries. Turning off
                 // runs normal selection again for both kinds, which brings back the preferred or
                 // default devices.
-                SetSpeakerPhoneDeviceForKind(MediaDeviceKind.AudioPlayback);
-                SetSpeakerPhoneDeviceForKind(MediaDeviceKind.AudioCapture);
+                effectiveState = SetSpeakerPhoneDeviceForKind(MediaDeviceKind.AudioPlayback);
+                if (effectiveState)
+                    SetSpeakerPhoneDeviceForKind(MediaDeviceKind.AudioCapture);
             }
             else
             {
