@@ -363,6 +363,10 @@ namespace LanbeNo.Ui.Services
 
             foreach (var chunk in _plannedCalls.Chunks)
             {
+                // A group emptied by a delete is left out, as its object is deleted.
+                if (chunk.Items.Count == 0)
+                    continue;
+
                 // Every group's number is raised in memory each time the index is written, but the
                 // group objects themselves are not saved here.
                 chunk.Meta.SequenceNumber++;
@@ -430,7 +434,8 @@ namespace LanbeNo.Ui.Services
             ExtensionMethods2.Info(Log, "Saving planned call information to server");
             var chunksToSave = new List<ChunkInfo>();
             // Starts at -1 so the first group gets suffix "_0"; the suffix is the group's
-            // position, so groups that already have keys keep them.
+            // position, or the next free number when another group already uses that key, and
+            // groups that already have keys keep them.
             var chunkNo = -1;
             foreach (var chunk in _plannedCalls.Chunks)
             {
@@ -440,16 +445,20 @@ namespace LanbeNo.Ui.Services
                 if (string.IsNullOrEmpty(chunk.Meta.ChunkKey))
                 {
                     var newKey = PlannedCallsListConfigKey + $"_{chunkNo}";
+                    for (var n = chunkNo; _plannedCalls.Chunks.Any(c => string.Equals(c.Meta.ChunkKey, newKey, StringComparison.InvariantCultureIgnoreCase)); n++)
+                        newKey = PlannedCallsListConfigKey + $"_{n + 1}";
                     chunk.Meta.ChunkKey = newKey;    
                 }
 
-                chunksToSave.Add(chunk);
+                // A group emptied by a delete stays deleted, as the index leaves it out.
+                if (chunk.Items.Count > 0)
+                    chunksToSave.Add(chunk);
             }
 
             try
             {
-                // The index is written before the groups, and its result is not checked.
-                await SaveUpdatedMetaData();
+                // The index is written before the groups; any failure makes the result false.
+                var success = await SaveUpdatedMetaData();
 
                 foreach (var chunk in chunksToSave)
                 {
@@ -488,13 +497,14 @@ namespace LanbeNo.Ui.Services
                     else
                     {
                         ExtensionMethods2.Error(Log, $"Failed to create ConfigDataObject for chunk: '{actualChunkDO.Key}', {updateResult.Code} : '{updateResult.DetailedText}'");
+                        success = false;
                     }
 
                     actualChunkDO = null;
                 }
 
-                // True once the loop ends, even if some group updates failed and were only logged.
-                return true;
+                // True only when the index and every group update succeeded.
+                return success;
             }
             catch (Exception ex)
             {
@@ -669,11 +679,11 @@ namespace LanbeNo.Ui.Services
                 {
                     if (deleteChunk)
                     {
-                        // The whole index object is deleted, not rewritten, and both delete
-                        // results are ignored.
+                        // The index object is rewritten without the emptied group, not deleted,
+                        // and both results are ignored.
                         if (deletedFromMeta == false && string.Equals(PlannedCallChunksMetaDataKey, configObject.Key, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            var removeMetaResult = await configObject.DeleteAsync();
+                            var removeMetaResult = await SaveUpdatedMetaData();
                             deletedFromMeta = true;
                         }
                         
@@ -689,7 +699,7 @@ namespace LanbeNo.Ui.Services
                 }
             }
 
-            // True whether or not the query or either delete succeeded.
+            // True whether or not the query, the index rewrite or the delete succeeded.
             return true;
         }
 
