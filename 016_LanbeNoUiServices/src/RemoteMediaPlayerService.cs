@@ -25,6 +25,8 @@ namespace LanbeNo.Ui.Services
         private readonly List<IMediaPlayerRemote> _remoteMediaPlayers = new List<IMediaPlayerRemote>();
         // List of playerTypes stopped byt us...
         private readonly List<IMediaPlayerRemote> _playersStoppedByUs = new List<IMediaPlayerRemote>();
+        // Last queued Play/Stop work; guarded by the _remoteMediaPlayers lock so calls run in order.
+        private Task _lastMediaTask = Task.CompletedTask;
         private readonly DirectoryInfo _applicationDirectory;
         private bool _disposed;
 
@@ -281,7 +283,8 @@ namespace LanbeNo.Ui.Services
                 if (_remoteMediaPlayers.Any())
                 {
                     _log?.Verbose("Play()");
-                    PlayAsync().Forget();
+                    _lastMediaTask = _lastMediaTask.ContinueWith(_ => PlayAsync(), TaskScheduler.Default).Unwrap();
+                    _lastMediaTask.Forget();
                 }
             }
         }
@@ -346,7 +349,8 @@ namespace LanbeNo.Ui.Services
                     if (_log.IsVerboseEnabled)
                         _log.Verbose("Stop()");
                     // Returns at once; players are queried and stopped on a pool thread.
-                    Task.Run(async () => { await StopAsync(); }).Forget();
+                    _lastMediaTask = _lastMediaTask.ContinueWith(_ => StopAsync(), TaskScheduler.Default).Unwrap();
+                    _lastMediaTask.Forget();
                 }
             }
         }
