@@ -60,7 +60,7 @@ namespace LanbeNo.Ui.Services
 			// Dispose clears the data object, so activating after disposal returns false.
 			if (_routeDataObject != null)
 			{
-				var result = await _routeDataObject.ActivateAsync().ConfigureAwait(continueOnCapturedContext: false);
+				var result = await _routeDataObject.ActivateAsync().ConfigureAwait(continueOnCapturedContext: true);
 				// Any result code other than ErrorCode.Ok leaves the route shown as not activated.
 				Activated = result.Code == ErrorCode.Ok;
 				return result.Code == ErrorCode.Ok;
@@ -101,6 +101,8 @@ namespace LanbeNo.Ui.Services
 
 			if (disposing)
 			{
+				if (_routeDataObject != null)
+					_routeDataObject.PropertyChanged -= OnRouteDataObjectPropertyChangedEvent;
 				_routeDataObject = null;
 			}
 
