@@ -152,7 +152,7 @@ namespace LanbeNo.Ui.Services
                 Log.Verbose("ProfileDataObject created");
             }
             var telephonyRouteDataObject = dataObject.AsTelephonyRoute();
-            if (this.AddTelephonyRoute(telephonyRouteDataObject) || this.UpdateTelephonyRouteProfile(telephonyRouteDataObject))
+            if (telephonyRouteDataObject != null && (this.AddTelephonyRoute(telephonyRouteDataObject) || this.UpdateTelephonyRouteProfile(telephonyRouteDataObject)))
             {
                 this.RoutesLoaded?.Invoke(this, EventArgs.Empty);
             }
@@ -164,7 +164,8 @@ namespace LanbeNo.Ui.Services
             {
                 Log.Verbose("ProfileDataObject updated");
             }
-            if (this.UpdateTelephonyRouteProfile(dataObject.AsTelephonyRoute()))
+            var telephonyRouteDataObject = dataObject.AsTelephonyRoute();
+            if (telephonyRouteDataObject != null && this.UpdateTelephonyRouteProfile(telephonyRouteDataObject))
             {
                 this.RoutesLoaded?.Invoke(this, EventArgs.Empty);
             }
