@@ -1028,10 +1028,12 @@ namespace LanbeNo.Ui.Services
             unchecked
             {
                 int hash = 13;
-                // The hash uses the object's own hash code, not ObjectId, even though Equals
-                // compares ObjectId. Because of this, two distinct users with the same id can hash
-                // differently.
-                hash = hash * 7 + obj.GetHashCode();
+                // The hash uses ObjectId, as Equals does. A user without an id matches only
+                // itself, so its own hash code is used instead.
+                var objectId = obj.ObjectId;
+                hash = hash * 7 + (string.IsNullOrEmpty(objectId)
+                    ? obj.GetHashCode()
+                    : StringComparer.InvariantCulture.GetHashCode(objectId));
                 return hash;
             };
         }
