@@ -126,8 +126,8 @@ namespace LanbeNo.Ui.Services
 
         /// <summary>
         /// Serves the image for a user data object, using the cache when it already holds an image.
-        /// A cached entry with a picture URI is downloaded again, and a new empty entry is cached
-        /// when none exists.
+        /// A cached entry with a picture URI is downloaded again, and a new entry built from the
+        /// object is cached when none exists.
         /// </summary>
         public async Task<BitmapImage> GetImageForUserDataObjectAsync(UserDataObject userDataObject)
         {
@@ -167,6 +167,9 @@ namespace LanbeNo.Ui.Services
                 knownUserData = new UserData()
                 {
                     Extension = extension,
+                    Email = userDataObject.MailAddress,
+                    ProfilePictureUri = userDataObject.ProfilePictureUri,
+                    UserObjectId = userDataObject.ObjectId,
                 };
                 // The indexer replaces any existing entry rather than throwing as Add would. This
                 // matters when HaveExtension is false and the cache lookup was skipped.
