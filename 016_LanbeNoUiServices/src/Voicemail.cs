@@ -372,6 +372,7 @@ namespace LanbeNo.Ui.Services
 					// the using block ends; the caller owns the returned stream.
 					var audioStream = new MemoryStream();
 					await result.Stream.CopyToAsync(audioStream).ConfigureAwait(true);
+					audioStream.Position = 0;
 
 					return new AudioDownloadResult(true, result.ContentType, result.FileName, audioStream);
 				}
