@@ -271,9 +271,9 @@ namespace LanbeNo.Ui.Services
                 notifications.Error(Properties.Resources.RecordingForwardingFailedNotice);
                 Log.Warn($"Failed to forward recording with id {objectId} to {destination} "
                          +"because it could not be located.");    
-                // These early failures still build the result with true. Only the server result
-                // below maps to false.
-                return new AudioForwardResult(true);
+                // These early failures build the result with false, as does a failed server result
+                // below.
+                return new AudioForwardResult(false);
             }
             
             // The destination is resolved as an extension to a user object. An unknown extension
@@ -284,7 +284,7 @@ namespace LanbeNo.Ui.Services
                 notifications.Error(Properties.Resources.RecordingForwardingFailedNotice);
                 Log.Warn($"Failed to forward recording with id {objectId} to: {destination} "
                          +"because no user matching that destination could be found.");    
-                return new AudioForwardResult(true);
+                return new AudioForwardResult(false);
             }
             
             Log.Info($"Forwarding recording with id '{objectId}' to '{destination}'.");
@@ -319,9 +319,9 @@ namespace LanbeNo.Ui.Services
             Log.Info($"Deleteing VoiceMail with id '{objectId}'.");
             // Only the server object is deleted here. The local entry is removed when the monitor
             // reports the deletion.
-            await message.MessageDataObject.DeleteAsync().ConfigureAwait(false);
+            var result = await message.MessageDataObject.DeleteAsync().ConfigureAwait(false);
             Log.Info("Delete completed.");
-            return new AudioDeleteResult(true);
+            return new AudioDeleteResult(result.Code == ErrorCode.None);
         }
 
         #region Methods
