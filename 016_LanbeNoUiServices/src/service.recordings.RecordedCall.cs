@@ -49,7 +49,7 @@ namespace LanbeNo.Ui.Services
             get { return _fromAddress; }
             set
             { if (SetValue(ref _fromAddress, value, nameof(FromAddress)))
-                if (string.IsNullOrWhiteSpace(value)) { Title = FromAddress; } }
+                if (!string.IsNullOrWhiteSpace(value) && string.IsNullOrWhiteSpace(FromName)) { Title = value; } }
         }
 
         public string FromName
