@@ -296,7 +296,6 @@ namespace Welnolin.Media
 		private long						m_readWriteTsDiff;
 		private int							m_resetState;
 		private int							m_sampleRate;
-		private int							m_samplesPerMillisecond;
 		private int							m_slowStart = InitialSlowStart;
 		private readonly MemorySpool		m_Spool;
 		private readonly MediaSourceClock	m_SourceClock;
@@ -317,10 +316,6 @@ namespace Welnolin.Media
 			m_bitsPerSample				= bitsPerSample;
 			m_channels					= channels;
 			m_bytesPerSample			= bitsPerSample / 8;
-
-			// Integer division: rates below 1000 give zero, and 44100 gives 44, so millisecond
-			// conversions round down.
-			m_samplesPerMillisecond		= sampleRate / 1000;
 
 			m_Spool						= new MemorySpool(65535);
 			m_SourceClock				= clock ?? new DefaultMediaSourceClock();
@@ -356,8 +351,6 @@ namespace Welnolin.Media
 			m_bitsPerSample				= bitsPerSample;
 			m_channels					= channels;
 			m_bytesPerSample			= bitsPerSample / 8;
-
-			m_samplesPerMillisecond		= sampleRate / 1000;
 
 			// Format changes take effect through the reset path: the next Read clears the buffer
 			// and returns Reset.
@@ -433,7 +426,7 @@ namespace Welnolin.Media
 
 		private long						GetSamplesFromMilliseconds(long count)
 		{
-			return count * m_samplesPerMillisecond;
+			return count * m_sampleRate / 1000;
 		}
 
 		private long						GetWriteTimestamp(MediaFrame frame, bool start)
