@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using LanbeNo.Tests.Platform;
+using Welnolin.Security.Authentication;
 using Welnolin.Security.Cryptography;
 using Welnolin.Text;
 using Xunit;
@@ -30,6 +31,23 @@ namespace LanbeNo.Tests.PlatformCommon
                 Assert.Equal("900150983cd24fb0d6963f7d28e17f72", transform.TransformHexString("abc"));
                 Assert.Equal("900150983cd24fb0d6963f7d28e17f72", transform.TransformHexString("abc"));
             }
+        }
+
+        // Digest log-on to a challenge with qop=auth (RFC 2617): the answer carries nc and cnonce
+        // and its hash covers them, as the server computes it.
+        [Fact]
+        public void DigestAnswerToQopAuthHashesNcAndCnonce()
+        {
+            ProgramPlatform.Start();
+            var answer = global::Welnolin.Web.WebUtility.ParseParameterList(DigestAuthentication.CreateResponse(
+                "realm=\"api\",nonce=\"n1\",qop=\"auth\"", new System.Net.NetworkCredential("anna", "secret"), "GET", "/"), ',');
+
+            string H(string s)
+            {
+                using (var md5 = MD5.Create())
+                    return System.BitConverter.ToString(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(s))).Replace("-", "").ToLowerInvariant();
+            }
+            Assert.Equal(H(H("anna:api:secret") + ":n1:" + answer["nc"] + ":" + answer["cnonce"] + ":auth:" + H("GET:/")), answer["response"]);
         }
 
         [Fact]

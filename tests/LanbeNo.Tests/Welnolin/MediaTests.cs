@@ -118,6 +118,29 @@ namespace LanbeNo.Tests.Welnolin
             Assert.Equal(MediaFrameResult.TooLate, jitter.Test(new MediaFrame(new byte[320], 0, 320, 1320, 9)));
         }
 
+        // RTP timestamps are 32 bits and wrap; frames across the wrap play on in order.
+        [Fact]
+        public void PlaybackJitterBufferPlaysOnAcrossTimestampWrap()
+        {
+            var clock = new Clock();
+            MediaJitterBuffer jitter = new MediaPlaybackJitterBuffer(8000, 16, 1, clock);
+            for (ushort s = 1; s <= 3; s++)
+            {
+                var f = new MediaFrame(new byte[320], 0, 320, (0xFFFFFF00L + 160 * s) & 0xFFFFFFFF, s);
+                f.Data.Array[0] = (byte)s;
+                Assert.Equal(MediaFrameResult.Success, jitter.Write(f));
+            }
+
+            var buffer = new byte[320];
+            for (byte s = 1; s <= 3; s++)
+            {
+                clock.ElapsedMilliseconds = 80 + 20 * s;
+                int count = 320;
+                Assert.Equal(MediaFrameResult.Success, jitter.Read(buffer, 0, ref count));
+                Assert.Equal(s, buffer[0]);
+            }
+        }
+
         // Silence is passed on for the hangover (300 ms), then dropped; the first sound after it
         // carries the marker of a new talk spurt.
         [Fact]
