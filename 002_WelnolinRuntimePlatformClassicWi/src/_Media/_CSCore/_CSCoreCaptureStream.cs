@@ -327,9 +327,9 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
       var receiver = m_ReceiverStream;
       var jitterBuffer = m_JitterBuffer;
       if (encoder == null || receiver == null || jitterBuffer == null || codec == null) return;
-      // The frame size comes from whole kilohertz, so 8000 Hz gives 160 samples and 44100 Hz gives
-      // 880 rather than 882.
-      int sampleCount = (codec.SampleRate/1000)*Timing;
+      // The frame size is the samples in one period, so 8000 Hz gives 160 samples and 44100 Hz
+      // gives 882.
+      int sampleCount = codec.SampleRate*Timing/1000;
       // Timestamps advance by one frame per tick, including ticks that send nothing, so a gap in
       // sending leaves a gap in the timestamps.
       int timestamp = this.m_timerCounter * sampleCount;
