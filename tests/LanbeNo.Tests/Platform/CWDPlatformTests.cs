@@ -1,7 +1,9 @@
 using System;
+using System.Threading;
 using Microsoft.Win32;
 using Welnolin.IO;
 using Welnolin.Media;
+using Welnolin.Threading;
 using Welnolin.Runtime.Platform.ClassicWindowsDesktop;
 using Xunit;
 
@@ -61,6 +63,44 @@ namespace LanbeNo.Tests.Platform
         }
 
         [Fact]
+        public void CapturedOpusFramesReachTheReceiver()
+        {
+            var platform = ProgramPlatform.Start();
+            var device = platform.Media.GetDefaultMediaDevice(MediaDeviceKind.AudioCapture, MediaDeviceRole.Communications);
+            var receiver = new FrameReceiver();
+            device.Capture.SetEncoder(platform.GetEncoder(new AudioCodec("opus", 48000, 1, null)));
+            device.Capture.SetReceiverStream(receiver);
+            // The stand-in device records silence, which suppression would drop.
+            device.Capture.SilenceSuppression = false;
+            try
+            {
+                using (device.Activate(this))
+                    Assert.True(receiver.Received.Wait(5000));
+                // One 20 ms frame of 48 kHz mono float samples.
+                Assert.Equal(960 * 4, receiver.Length);
+            }
+            finally
+            {
+                device.Capture.SilenceSuppression = true;
+            }
+        }
+
+        [Fact]
+        public void SerializedContextRunsQueuedItemsWhenDisposed()
+        {
+            var context = ProgramPlatform.Start().CreateSynchronizationContext(SynchronizationContextKind.Serialized, "Tests");
+            var release = new ManualResetEventSlim();
+            var ran = new ManualResetEventSlim();
+
+            context.Post(_ => release.Wait(5000), null);
+            context.Post(_ => ran.Set(), null);
+            ((IDisposable)context).Dispose();
+            release.Set();
+
+            Assert.True(ran.Wait(5000));
+        }
+
+        [Fact]
         public void ConfigurationIsWrittenToTheRegistryAndReadBack()
         {
             var configuration = ProgramPlatform.Start().Configuration;
@@ -82,6 +122,23 @@ namespace LanbeNo.Tests.Platform
                 configuration.Remove(key);
                 ((ConfigurationStorage)configuration).WriteAsync().Wait();
             }
+        }
+
+        private sealed class FrameReceiver : MediaStream
+        {
+            public readonly ManualResetEventSlim Received = new ManualResetEventSlim();
+            public int Length;
+
+            public MediaFrameResult Test(MediaFrame frame) => MediaFrameResult.Success;
+
+            public MediaFrameResult Write(MediaFrame frame)
+            {
+                Length = frame.Data.Count;
+                Received.Set();
+                return MediaFrameResult.Success;
+            }
+
+            public void Dispose() { }
         }
     }
 }
