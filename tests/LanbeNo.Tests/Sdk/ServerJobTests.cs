@@ -102,6 +102,48 @@ namespace LanbeNo.Tests.Sdk
         }
 
         [Fact]
+        public async Task QueriesTwoObjectsEachFromItsOwnPointOfViewAtOnce()
+        {
+            var context = await StartAsync();
+            var erik = context.Core.CreateDataObjectReference("user", "u2");
+            var maria = context.Core.CreateDataObjectReference("user", "u3");
+
+            var both = await Task.WhenAll(
+                context.Core.QueryDataObjectAsync(erik, DataObjectContext.WithPointOfView(erik)),
+                context.Core.QueryDataObjectAsync(maria, DataObjectContext.WithPointOfView(maria)));
+
+            Assert.Equal(new[] { "u2", "u3" }, both.Select(o => o.Value.ObjectId));
+        }
+
+        [Fact]
+        public async Task KeepsAnEditMadeWhileAnUpdateIsBeingSent()
+        {
+            var context = await StartAsync();
+            var config = (await context.Core.QueryDataObjectsAsync<ConfigDataObject>()).Value[0];
+
+            config.Value = "[]";
+            var update = config.UpdateAsync();
+            config.Value = "[{}]";
+
+            Assert.True(await update);
+            Assert.True(config.IsModified);
+        }
+
+        [Fact]
+        public async Task SavesAndLoadsAnEmptySchedule()
+        {
+            var context = await StartAsync();
+            var schedule = (await context.Core.GetWorkScheduleAsync()).Value;
+            schedule.Schemas = new List<WorkSchedule.Schema>();
+            Assert.True(await context.Core.PostWorkScheduleAsync(schedule));
+
+            var load = Task.Run(() => context.Core.GetWorkScheduleAsync());
+
+            Assert.True(load.Wait(10000));
+            Assert.Empty(load.Result.Value.Schemas);
+        }
+
+        [Fact]
         public async Task LogsOnAgainRightAfterLoggingOff()
         {
             var first = await StartAsync("erik");
