@@ -29,7 +29,7 @@ namespace ModuleMainWindow.CallWindow2
 
             // Null when no number qualifies; the buttons then do nothing, and HasDestination is
             // false.
-            var phonenumber = contact.Phonenumbers.FirstOrDefault(x => x.HavePhoneNumber);
+            var phonenumber = contact.Phonenumbers?.FirstOrDefault(x => x != null && x.HavePhoneNumber);
             _phonenumber = phonenumber;
             var address = phonenumber == null ? "" : phonenumber.PhoneNumber;
             
