@@ -28,6 +28,7 @@ namespace ModuleMainWindow
         private bool _inCall;
         private bool _isLoggedOn;
         private bool _isLoggingOn;
+        private Timer _shutdownTimer;
         private readonly NavigationButtonViewModel _buddiesButton;
         private readonly NavigationButtonViewModel _groupsButton;
         private readonly NavigationButtonViewModel _historyButton;
@@ -498,13 +499,11 @@ namespace ModuleMainWindow
         private void OnExitApplication(object obj)
         {
             // The timer fires once after 2.5 s (a zero period means no repeat) and forces the
-            // process to exit. Disposing it at the end of the using block cancels it, so it only
-            // acts if Dispose or Shutdown has not returned by then.
-            using (new Timer(OnShutdownTimerElapsed, null, TimeSpan.FromMilliseconds(2500), TimeSpan.Zero))
-            {
-                ModuleMainWindowModule.Client.Dispose();
-                Application.Current.Shutdown();
-            }
+            // process to exit. It is kept in a field and not disposed, so it also acts if the
+            // shutdown that Shutdown only requests has not ended the process by then.
+            _shutdownTimer = new Timer(OnShutdownTimerElapsed, null, TimeSpan.FromMilliseconds(2500), TimeSpan.Zero);
+            ModuleMainWindowModule.Client.Dispose();
+            Application.Current.Shutdown();
         }
         
         /// <summary>
