@@ -521,7 +521,7 @@ namespace ModuleMainWindow
 
     private bool CanInitiateCall(object obj)
     {
-      return CanMakeCall(null);
+      return _callEnabled && CanMakeCall(null);
     }
 
     private void OnInitiateCall(object obj)
