@@ -568,7 +568,7 @@ namespace ModuleMainWindow.Groups
 
 		private bool CanInitiateCall( object obj )
 		{
-			return CanMakeCall(null);
+			return _callEnabled && CanMakeCall(null);
 		}
 
 		private void OnInitiateCall( object obj )
