@@ -1347,10 +1347,9 @@ namespace LanbeNo.Ui.Jabra
         }
 
         /// <summary>
-        /// BeginInvoke runs the handler asynchronously on a thread-pool thread, not on
-        /// _syncContext. On a delegate with more than one target it throws, so this relies on at
-        /// most one handler being attached. EndInvoke is never called, so exceptions from the
-        /// handler do not surface here.
+        /// BeginInvoke runs each handler asynchronously on a thread-pool thread, not on
+        /// _syncContext. It is called per handler, as it throws on a delegate with more than one
+        /// target. EndInvoke is never called, so exceptions from a handler do not surface here.
         /// </summary>
         private void SendHeadsetActionEvent(HeadsetActionEventArgs e, object sender = null)
         {
@@ -1363,9 +1362,18 @@ namespace LanbeNo.Ui.Jabra
                 _log.Verbose($" <-- Sending Headset Action Event.  Action:{e.Action} - Parameter:{e.Parameter}");
 
             // Handlers receive this object as sender unless a sender is passed.
-            HeadsetEvent?.BeginInvoke(sender ?? this, e, ar =>
+            var handler = HeadsetEvent;
+            if (handler == null)
             {
-            }, null);
+                return;
+            }
+
+            foreach (EventHandler<HeadsetActionEventArgs> subscriber in handler.GetInvocationList())
+            {
+                subscriber.BeginInvoke(sender ?? this, e, ar =>
+                {
+                }, null);
+            }
         }
 
         #region IHeadsetController implementation
