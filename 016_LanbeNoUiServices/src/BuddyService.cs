@@ -628,7 +628,7 @@ namespace LanbeNo.Ui.Services
 			}
 
 			_disposed = disposing;
-			Dispose();
+			base.Dispose(disposing);
 		}
 		#endregion
 	}
