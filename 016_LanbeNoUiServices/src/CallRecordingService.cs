@@ -657,9 +657,9 @@ namespace LanbeNo.Ui.Services
             }
 
             // The flag is set only when disposing is true. A finalizer-path call with false leaves
-            // it unset and does the cleanup again.
+            // it unset, so a later disposing call still does the cleanup.
             _disposed = disposing;
-            Dispose();
+            base.Dispose(disposing);
         }
     }
 }
