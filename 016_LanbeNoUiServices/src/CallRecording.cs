@@ -307,8 +307,7 @@ namespace LanbeNo.Ui.Services
                     // caller owns the returned stream.
                     MemoryStream audioStream = new MemoryStream();
                     await result.Stream.CopyToAsync(audioStream).ConfigureAwait(true);
-                    // The stream position is left at the end after the copy. Consumers must rewind
-                    // it before reading.
+                    audioStream.Position = 0;
                     return new AudioDownloadResult(true, result.ContentType, result.FileName, audioStream);
                 }
                 else
