@@ -23,6 +23,9 @@ namespace LanbeNo.Tests.Headsets
                 {
                     var actions = new BlockingCollection<HeadsetActionEventArgs>();
                     plantronics.HeadsetEvent += (s, e) => actions.Add(e);
+                    // A second subscriber gets the same actions.
+                    var copies = new BlockingCollection<HeadsetActionEventArgs>();
+                    plantronics.HeadsetEvent += (s, e) => copies.Add(e);
                     Assert.True(plantronics.Initialize(new RecordingHeadsetContext()));
                     var states = new List<CallState>();
                     COMSessionManager.Sessions.Single(s => s.PluginName == "Welnolin LanbeNo").onCallStateChanged += e => states.Add(e.CallState);
@@ -36,6 +39,9 @@ namespace LanbeNo.Tests.Headsets
                     Assert.True(actions.TryTake(out var button, 5000));
                     Assert.True(actions.TryTake(out var mute, 5000));
                     Assert.Equal(new List<HeadsetAction> { HeadsetAction.AnswerButton, HeadsetAction.MuteActivated }, new[] { button.Action, mute.Action }.OrderBy(a => a).ToList());
+                    Assert.True(copies.TryTake(out var buttonCopy, 5000));
+                    Assert.True(copies.TryTake(out var muteCopy, 5000));
+                    Assert.Equal(new[] { button.Action, mute.Action }.OrderBy(a => a), new[] { buttonCopy.Action, muteCopy.Action }.OrderBy(a => a));
                 }
             }
             finally
