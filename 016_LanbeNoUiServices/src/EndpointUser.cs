@@ -344,12 +344,12 @@ namespace LanbeNo.Ui.Services
         }
 
         /// <summary>
-        /// The hash comes from the object's own GetHashCode, not from ObjectId; obj must not be
-        /// null.
+        /// The hash comes from ObjectId, as Equals does, or from the object itself when it has no
+        /// id; obj must not be null.
         /// </summary>
         public int GetHashCode(IUser obj)
         {
-            return unchecked(13 * 7 + obj.GetHashCode());
+            return unchecked(13 * 7 + (string.IsNullOrEmpty(obj.ObjectId) ? obj.GetHashCode() : StringComparer.InvariantCulture.GetHashCode(obj.ObjectId)));
         }
         #endregion
 
