@@ -189,7 +189,7 @@ namespace LanbeNo.Ui.Services
 
         public int GetHashCode(IUser obj)
         {
-            return unchecked(13 * 7 + obj.GetHashCode());
+            return unchecked(13 * 7 + (string.IsNullOrEmpty(obj.ObjectId) ? obj.GetHashCode() : StringComparer.InvariantCulture.GetHashCode(obj.ObjectId)));
         }
         #endregion
 
