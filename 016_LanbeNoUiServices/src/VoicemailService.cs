@@ -205,9 +205,9 @@ namespace LanbeNo.Ui.Services
             {
                 if (result.Code == ErrorCode.None)
                 {
-                    // The stream is left at its end after the copy.
                     var audioStream = new MemoryStream();
                     await result.Stream.CopyToAsync(audioStream).ConfigureAwait(true);
+                    audioStream.Position = 0;
                     return new AudioDownloadResult(true, result.ContentType, result.FileName, audioStream);
                 }
 
