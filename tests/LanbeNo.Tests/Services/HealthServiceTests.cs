@@ -48,5 +48,22 @@ namespace LanbeNo.Tests.Services
             Assert.Equal(3, changes);
             Assert.False(health.HasDomains);
         }
+
+        [Fact]
+        public void DomainDropsTheStateOfRemovedReports()
+        {
+            ProgramPlatform.Start();
+            var domain = new HealthDomain("Headset");
+            domain.SetHealthState(Report("battery", HealthStatus.Ok));
+            domain.SetHealthState(Report("range", HealthStatus.Error));
+
+            domain.RemoveHealthItem("range");
+            Assert.Equal(HealthStatus.Ok, domain.Status);
+
+            domain.SetHealthState(Report("range", HealthStatus.Error));
+            domain.Clear();
+            Assert.Equal(HealthStatus.Unknown, domain.Status);
+            Assert.False(domain.HasError);
+        }
     }
 }
