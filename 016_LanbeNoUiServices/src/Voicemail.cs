@@ -107,8 +107,11 @@ namespace LanbeNo.Ui.Services
 		{
 			// Only the latest subscription is kept; an earlier one is cancelled before being
 			// replaced, and Dispose cancels the one kept.
-			_nameSubscription?.Cancel();
-			_nameSubscription = subscription;
+			if (_nameSubscription != subscription)
+			{
+				_nameSubscription?.Cancel();
+				_nameSubscription = subscription;
+			}
 
 			if (item.Status == SearchStatus.Found)
 			{
