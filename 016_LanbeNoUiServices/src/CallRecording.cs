@@ -87,8 +87,11 @@ namespace LanbeNo.Ui.Services
         /// </summary>
         private void OnUserNameDataChanged(INameResolutionSubscription subscription, IResolveNameResultEventArgs item)
         {
-            _nameSubscription?.Cancel();
-            _nameSubscription = subscription;
+            if (_nameSubscription != subscription)
+            {
+                _nameSubscription?.Cancel();
+                _nameSubscription = subscription;
+            }
 
             // On any status other than Success the title keeps its current value. With no name
             // from the server, that title is empty.
