@@ -533,8 +533,11 @@ namespace LanbeNo.Ui.Services
         {
             return Task.Run((Action) (() =>
             {
-                _nameSubscription?.Cancel();
-                _nameSubscription = subscription;
+                if (_nameSubscription != subscription)
+                {
+                    _nameSubscription?.Cancel();
+                    _nameSubscription = subscription;
+                }
                 _lastResolvedAddress = e.Term;
                 if (e?.Result == null)
                 {
