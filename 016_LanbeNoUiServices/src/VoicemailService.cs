@@ -663,7 +663,7 @@ namespace LanbeNo.Ui.Services
             
             // A finalizer-path call (disposing false) leaves the flag unset.
             _disposed = disposing;
-            Dispose();
+            base.Dispose(disposing);
         }
     }
 }
