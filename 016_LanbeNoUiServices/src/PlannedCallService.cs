@@ -752,7 +752,7 @@ namespace LanbeNo.Ui.Services
             // run the body again.
             _disposed = disposing;
 
-            Dispose();
+            base.Dispose(disposing);
         }
     }
 }
