@@ -302,10 +302,10 @@ namespace LanbeNo.Ui.Services
             Log.Info($"Deleteing VoiceMail with id '{objectId}'.");
             // Only the server object is deleted here. The local entry is removed later, when the
             // monitor reports the deletion.
-            await message.MessageDataObject.DeleteAsync().ConfigureAwait(false);
+            var result = await message.MessageDataObject.DeleteAsync().ConfigureAwait(false);
             Log.Info($"Delete completed.");
 
-            return new AudioDeleteResult(true);
+            return new AudioDeleteResult(result.Code == ErrorCode.Ok);
         }
 
         public override void Clear()
