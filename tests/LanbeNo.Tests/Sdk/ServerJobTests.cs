@@ -200,14 +200,12 @@ namespace LanbeNo.Tests.Sdk
             button.AddMinutes = 45;
             Assert.True(await button.UpdateAsync());
             Assert.True(await button.ActivateAsync());
-            WaitFor(() => erik.Status == PresenceStatus.Busy && erik.Title == "Gym");
-            Assert.True(erik.StatusTitle == "Meeting" && erik.UserTitle == "Gym" && erik.ToTime > DateTime.Now.AddMinutes(44));
+            WaitFor(() => erik.Status == PresenceStatus.Busy && erik.Title == "Gym" && erik.StatusTitle == "Meeting" && erik.UserTitle == "Gym" && erik.ToTime > DateTime.Now.AddMinutes(44));
             Assert.True((await context.Core.QueryDataObjectsAsync<ActivityButtonDataObject>()).Value.Single().CanActivate);
             Assert.Equal(PresenceStatus.Online, anna.Status);
 
             Assert.True(await erik.ClearPresenceAsync());
-            WaitFor(() => erik.Status == PresenceStatus.Online);
-            Assert.False(erik.StatusTitle != null || erik.UserTitle != null || erik.HaveTime);
+            WaitFor(() => erik.Status == PresenceStatus.Online && erik.StatusTitle == null && erik.UserTitle == null && !erik.HaveTime);
             Assert.False(await MonitorAsync(context, "tel:+4699999"));
         }
 
