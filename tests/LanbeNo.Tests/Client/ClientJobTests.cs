@@ -14,7 +14,7 @@ using Xunit;
 namespace LanbeNo.Tests.Client
 {
     /// <summary>
-    /// Job 3 (log on, log off, passwords), the softphone line and a call handed over while logged
+    /// Log on, log off and passwords, the softphone line and a call handed over while logged
     /// off, through the client facade as the program builds it: ServicesModule.Initialize on a
     /// Unity container, against the server stand-in on 127.0.0.1.
     /// </summary>

@@ -19,7 +19,7 @@ using Xunit;
 namespace LanbeNo.Tests.Module
 {
     /// <summary>
-    /// Job 16's whisper import, job 22's device choice and job 17's hotkey edit, on the program's
+    /// The settings' whisper import, the audio device choice and the hotkey edit, on the program's
     /// platform and the client as ServicesModule builds it. The values they store are removed
     /// again.
     /// </summary>

@@ -13,7 +13,7 @@ using Xunit;
 namespace LanbeNo.Tests.Module5
 {
     /// <summary>
-    /// Job 3 (log in) through the login form's view model, on the client as ServicesModule builds
+    /// Log in through the login form's view model, on the client as ServicesModule builds
     /// it, against the server stand-in on 127.0.0.1.
     /// </summary>
     public class LoginViewModelTests : IDisposable

@@ -22,8 +22,9 @@ using Xunit;
 namespace LanbeNo.Tests.Sdk
 {
     /// <summary>
-    /// Jobs 3-13 and 31-36 through the client library against the server stand-in on 127.0.0.1,
-    /// logged on as the users of its data file.
+    /// The server library's jobs (session, search, monitoring, data objects, telephony, security)
+    /// and the pages' data behind them, through the client library against the server stand-in
+    /// on 127.0.0.1, logged on as the users of its data file.
     /// </summary>
     public class ServerJobTests : IDisposable
     {

@@ -12,7 +12,7 @@ using Xunit;
 namespace LanbeNo.Tests.Services
 {
     /// <summary>
-    /// Jobs 19/24 (feedback with the logs): the feedback form's view model sends through 001's
+    /// Feedback with the logs: the feedback form's view model sends through 001's
     /// LogService to the address in the configuration, here the log receiver stand-in.
     /// </summary>
     public class FeedbackUploadTests

@@ -15,7 +15,7 @@ using Xunit;
 namespace LanbeNo.Tests.Services
 {
     /// <summary>
-    /// Job 23 (notifications): the client's NotificationService loads the toast helper from beside
+    /// Notifications: the client's NotificationService loads the toast helper from beside
     /// the program and shows a toast (WinForms: needs a display, e.g. under xvfb-run).
     /// </summary>
     public class NotificationServiceTests

@@ -10,7 +10,7 @@ namespace LanbeNo.Tests.Welnolin
 {
     public class MediaTests
     {
-        // Job 25: a sine goes through the platform's encoder and decoder and comes back close,
+        // A sine goes through the platform's encoder and decoder and comes back close,
         // allowing for the codec's delay (G.722's QMF).
         [Theory]
         [InlineData("PCMA", 8000, 30)]
@@ -85,7 +85,7 @@ namespace LanbeNo.Tests.Welnolin
             Assert.Equal(MediaFrameResult.Empty, stream.Write(new MediaFrame(new byte[4], 0, 0)));
         }
 
-        // Job 26: the playback jitter buffer holds frames until the clock reaches them, then
+        // The playback jitter buffer holds frames until the clock reaches them, then
         // delivers them in order; duplicates and late frames are refused.
         [Fact]
         public void PlaybackJitterBufferDeliversInOrder()
