@@ -10,7 +10,7 @@ using Prism.Events;
 using Unity;
 using Xunit;
 
-namespace LanbeNo.Tests.Module5
+namespace LanbeNo.Tests.Module
 {
     /// <summary>
     /// Log in through the login form's view model, on the client as ServicesModule builds

@@ -6,7 +6,7 @@ using ModuleMainWindow;
 using Welnolin.LanbeNo.Softphone;
 using Xunit;
 
-namespace LanbeNo.Tests.Module34
+namespace LanbeNo.Tests.Module
 {
     public class TaskPhoneCommandTests
     {
