@@ -157,17 +157,6 @@ namespace ModuleMainWindow.Activities
             }
             try
             {
-                string redirectNumber = _redirectNumber;
-                switch (_selectedDestination?.DestinationType)
-                {
-                    case DivertDestinationType.AddToMenu:
-                        redirectNumber = _selectedDestination.Destination;
-                        break;
-                    case DivertDestinationType.Voicemail:
-                        redirectNumber = null;
-                        break;
-                }
-
                 bool fixedDevices = ForFixedDevices;
                 bool mobileDevices = ForMobileDevices;
                 // When neither device class is chosen, the button is saved for fixed devices.
@@ -185,7 +174,7 @@ namespace ModuleMainWindow.Activities
                     _openPhone.GetValueOrDefault(),
                     _returnsInMinutes.GetValueOrDefault(),
                     returnTime,
-                    redirectNumber,
+                    RedirectNumberForSelectedDestination(),
                     _subject,
                     fixedDevices,
                     mobileDevices,
@@ -230,22 +219,6 @@ namespace ModuleMainWindow.Activities
 
             try
             {
-                string redirectNumber = null;
-                // The number sent depends on the destination type. A dynamic field sends its
-                // stored value, Specific sends the typed number, and voicemail sends null.
-                switch (_selectedDestination.DestinationType)
-                {
-                    case DivertDestinationType.AddToMenu:
-                        redirectNumber = _selectedDestination.Destination;
-                        break;
-                    case DivertDestinationType.Specific:
-                        redirectNumber = _redirectNumber;
-                        break;
-                    case DivertDestinationType.Voicemail:
-                        redirectNumber = null;
-                        break;
-                }
-
                 bool fixedDevices = ForFixedDevices;
                 bool mobileDevices = ForMobileDevices;
                 if (!fixedDevices && !mobileDevices)
@@ -264,7 +237,7 @@ namespace ModuleMainWindow.Activities
                     returnTimeType == ReturnTimeType.NextWorkingDay,
                     _returnTime,
                     _returnsInMinutes.GetValueOrDefault(),
-                    redirectNumber,
+                    RedirectNumberForSelectedDestination(),
                     _subject,
                     fixedDevices,
                     mobileDevices,
@@ -293,6 +266,23 @@ namespace ModuleMainWindow.Activities
             Closing?.Invoke(this, EventArgs.Empty);
             Hide();
             Uninitialize();
+        }
+
+        /// <summary>
+        /// The number sent depends on the destination type. A dynamic field sends its stored
+        /// value, voicemail sends null, and Specific (or no destination) sends the typed number.
+        /// </summary>
+        private string RedirectNumberForSelectedDestination()
+        {
+            switch (_selectedDestination?.DestinationType)
+            {
+                case DivertDestinationType.AddToMenu:
+                    return _selectedDestination.Destination;
+                case DivertDestinationType.Voicemail:
+                    return null;
+                default:
+                    return _redirectNumber;
+            }
         }
 
         private bool HaveValidValuesForUpdate()
