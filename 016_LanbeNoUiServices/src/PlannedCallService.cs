@@ -316,8 +316,8 @@ namespace LanbeNo.Ui.Services
                     if (deleteResult)
                     {
                         ExtensionMethods2.Verbose(Log, "Successfully deleted ConfigDataObject for chunk: '" + actualChunkDO.Key + "'");
-                        // SaveUpdatedMetaData still lists this emptied group, because it is never
-                        // removed from the in-memory list.
+                        // SaveUpdatedMetaData leaves this emptied group out of the index, though
+                        // it stays in the in-memory list.
                         await SaveUpdatedMetaData();
                     }
                     else
