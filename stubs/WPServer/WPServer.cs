@@ -36,6 +36,7 @@ namespace WPServer
         private readonly RSACryptoServiceProvider m_Rsa = new RSACryptoServiceProvider(2048);
         private TextWriter m_Output;
         private bool m_stopped;
+        private DateTime m_lastRequest;
         private int m_sessions;
         private int m_counter;
 
@@ -84,8 +85,12 @@ namespace WPServer
                 }
             };
             var listener = (WebSocketSharp.Net.HttpListener)typeof(HttpServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_Http);
-            listener.AuthenticationSchemeSelector = r => (r.HttpMethod == "GET" && !r.IsWebSocketRequest) || r.Url.AbsolutePath.Contains(ResetPath)
-                ? AuthenticationSchemes.Anonymous : AuthenticationSchemes.Digest;
+            listener.AuthenticationSchemeSelector = r =>
+            {
+                m_lastRequest = DateTime.UtcNow;
+                return (r.HttpMethod == "GET" && !r.IsWebSocketRequest) || r.Url.AbsolutePath.Contains(ResetPath)
+                    ? AuthenticationSchemes.Anonymous : AuthenticationSchemes.Digest;
+            };
             m_Http.OnGet += OnGet;
             m_Http.OnPost += OnPost;
             m_Http.AddWebSocketService("/api", () => new Socket(this));
@@ -99,6 +104,13 @@ namespace WPServer
                 m_stopped = true;
                 Monitor.PulseAll(m_lock);
             }
+            // A request that a client had on its way when it closed (a poll, the second leg of a
+            // digest logon) still comes in, and websocket-sharp's listener, reading one while it
+            // stops, throws on a pool thread and so ends the process. The stop waits until no
+            // request has come for a quarter of a second.
+            var quiet = TimeSpan.FromMilliseconds(250);
+            for (var i = 0; i < 8 && (i == 0 || DateTime.UtcNow - m_lastRequest < quiet); i++)
+                Thread.Sleep(quiet);
             m_Http.Stop();
             m_Rsa.Dispose();
         }
