@@ -387,7 +387,7 @@ namespace LanbeNo.Tests.Sdk
             await MonitorAsync(maria, "user:u3", new TGroupMonitorFilter());
             WaitFor(() => erik.Session.Softphone.Lines.Count == 1 && maria.Session.Softphone.Lines.Count == 1 && maria.Objects.GetAll<TGroupStatus>().Count == 1);
             Assert.True(await erik.Session.Softphone.Lines[0].MakeCallAsync(new Uri("tel:+4611300")));
-            WaitFor(() => maria.Objects.GetAll<SPCall>(c => c.Type == SPCallType.Group).Count == 1);
+            WaitFor(() => maria.Objects.GetAll<SPCall>(c => c.Type == SPCallType.Group && c.Parties.Count == 1).Count == 1);
 
             Assert.True(await maria.Objects.GetAll<SPCall>().Single().Parties.Single().PickCallAsync());
             Assert.True(await maria.Objects.GetAll<TGroupStatus>().Single().SetMode("gm2"));
