@@ -104,10 +104,11 @@ namespace WPServer
                 m_stopped = true;
                 Monitor.PulseAll(m_lock);
             }
-            // A request that a client had on its way when it closed (a poll, the second leg of a
-            // digest logon) still comes in, and websocket-sharp's listener, reading one while it
-            // stops, throws on a pool thread and so ends the process. The stop waits until no
-            // request has come for a quarter of a second.
+            // A request that a client had on its way when it closed (a poll, or the softphone
+            // start that the client library sends by itself after a session starts) still comes
+            // in, and websocket-sharp's listener, reading one while it stops, throws on a pool
+            // thread and so ends the process. The stop waits until no request has come for a
+            // quarter of a second.
             var quiet = TimeSpan.FromMilliseconds(250);
             for (var i = 0; i < 8 && (i == 0 || DateTime.UtcNow - m_lastRequest < quiet); i++)
                 Thread.Sleep(quiet);
