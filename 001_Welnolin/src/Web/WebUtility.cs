@@ -35,8 +35,8 @@ namespace Welnolin.Web
 		/// <summary>
 		/// Splits on the separator, then at the first '=' in each segment; quotes are removed when
 		/// they enclose the whole value. Keys are stored lowercase, e.g. a="1"&amp;B=2 gives {a:1,
-		/// b:2}. Every segment must contain '=', otherwise Substring throws
-		/// ArgumentOutOfRangeException.
+		/// b:2}, and of two keys that differ only in case the first is kept. Every segment must
+		/// contain '=', otherwise Substring throws ArgumentOutOfRangeException.
 		/// </summary>
 		public static IReadOnlyDictionary<string, string> ParseParameterList(string text, char seperator = '&')
 		{
@@ -69,10 +69,10 @@ namespace Welnolin.Web
 				}
 		
 				start = end + 1;
+				key = key.ToLower();
 		
 				if (!dictionary.ContainsKey(key))
 				{
-					key = key.ToLower();
 					dictionary.Add(key, value);
 				}
 			}

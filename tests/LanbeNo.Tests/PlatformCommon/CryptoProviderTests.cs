@@ -50,6 +50,14 @@ namespace LanbeNo.Tests.PlatformCommon
             Assert.Equal(H(H("anna:api:secret") + ":n1:" + answer["nc"] + ":" + answer["cnonce"] + ":auth:" + H("GET:/")), answer["response"]);
         }
 
+        // A challenge that names a parameter twice, in other letter case, keeps the first.
+        [Fact]
+        public void ChallengeParameterNamedTwiceInOtherCaseKeepsTheFirst()
+        {
+            var challenge = global::Welnolin.Web.WebUtility.ParseParameterList("realm=\"api\",nonce=\"n1\",Realm=\"other\"", ',');
+            Assert.Equal("api", challenge["realm"]);
+        }
+
         [Fact]
         public void AesDecryptsWhatItEncrypted()
         {
