@@ -85,10 +85,8 @@ namespace Welnolin.Media
 
 		public ArraySegment<Int32> ToInt32Segment(Int32 offset=0, Int32 count=0)
 		{
-			// A count of zero or less selects the full element count without subtracting offset,
-			// so a nonzero offset with the default count goes past the end and this
-			// throws.
-			Int32 length = count > 0 ? count : Int32Length;
+			// A count of zero or less selects the elements from offset to the end.
+			Int32 length = count > 0 ? count : Int32Length - offset;
 			if (offset > Int32Length - length)
 				throw new ArgumentException("Offset and count exceed the element count.");
 			return new ArraySegment<Int32>
@@ -105,7 +103,7 @@ namespace Welnolin.Media
 				(
 					UInt8,
 					offset,
-					count > 0 ? count : UInt8Length
+					count > 0 ? count : UInt8Length - offset
 				);
 		}
 	}

@@ -67,6 +67,15 @@ namespace LanbeNo.Tests.Welnolin
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, new ArraySegment<byte>(encoded.Memory.UInt8, 0, 4));
         }
 
+        // A segment from an offset with the default count runs to the memory's end.
+        [Fact]
+        public void SegmentFromAnOffsetRunsToTheEnd()
+        {
+            var memory = MediaMemory.Allocate(8);
+            Assert.Equal(4, memory.ToUInt8Segment(4).Count);
+            Assert.Equal(1, memory.ToInt32Segment(1).Count);
+        }
+
         [Fact]
         public void ErrorPaths()
         {
