@@ -232,11 +232,11 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Codecs.Opus
 
         /// <summary>
         /// Returns the frame count or a negative ErrorCode; out_toc receives the packet's first
-        /// byte.
+        /// byte, and frames and size one pointer and one 16-bit size per frame (48 at most).
         /// </summary>
         [DllImport(LIBOPUS, CallingConvention = CC)]
         internal static unsafe extern int opus_packet_parse(byte* data, int len,
-                     byte* out_toc, byte** frames, short** size, int* payload_offset);
+                     byte* out_toc, byte** frames, short* size, int* payload_offset);
 
         [DllImport(LIBOPUS, CallingConvention = CC)]
         internal static unsafe extern int opus_packet_unpad(byte* data, int len);
