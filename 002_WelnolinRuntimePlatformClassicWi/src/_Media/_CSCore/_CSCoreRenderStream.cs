@@ -711,12 +711,10 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Media._CSCore
                         }, null);
                     }
 
-                    // The handle is set only if someone already asked for it.
-                    if (m_MRE.IsValueCreated)
-                    {
-                        m_MRE.Value.Set();
-                        m_MRE.Value.Dispose();
-                    }
+                    // The handle is made here if no one asked for it yet, so a wait that starts
+                    // after completion returns at once. It is left undisposed, since a waiter may
+                    // still hold it.
+                    m_MRE.Value.Set();
                 }
             }
         }
