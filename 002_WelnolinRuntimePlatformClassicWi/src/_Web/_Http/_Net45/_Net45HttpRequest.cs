@@ -31,9 +31,9 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Web._Http._Net45
 
         public override long ContentLength
         {
-            // Throws when no body has been set, because Content is null until SetBody is called.
-            // It returns -1 when the length is unknown.
-            get { return m_Request.Content.Headers.ContentLength.GetValueOrDefault(-1); }
+            // Content is null until SetBody is called. It returns -1 when there is no body or the
+            // length is unknown.
+            get { return m_Request.Content?.Headers.ContentLength ?? -1; }
         }
 
         public override Web.Http.HttpHeaderCollection Headers
