@@ -42,15 +42,15 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop {
 		unsafe public static extern int AttachConsole(
 			int dwProcessId);
 		/// <summary>
-		/// Pointer-sized values are declared as 32-bit uint and int here, so this signature only
-		/// matches a 32-bit process.
+		/// The pointer-sized wParam is declared as a 32-bit uint here; lParam, the message pointer,
+		/// passes whole.
 		/// </summary>
 		[DllImport(USER32, CallingConvention = CC, SetLastError = true, ExactSpelling = true)]
 		unsafe public static extern int* CallNextHookEx(
 			HANDLE* hhk,
 			uint nCode,
 			uint wParam,
-			int lParam);
+			void* lParam);
 		/// <summary>
 		/// On success the CREDENTIAL pointer is allocated by the system and must be released with
 		/// CredFree.

@@ -135,7 +135,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop {
                     return null;
                 }
             }
-            return Win32SDK.CallNextHookEx(this.m_Hhk, code, wParam, 0);
+            return Win32SDK.CallNextHookEx(this.m_Hhk, code, wParam, lParam);
         }
 
     }
