@@ -248,6 +248,17 @@ namespace Welnolin.Runtime.Platform.Common._Security
 				return false;
 			}
 
+			// The signer's certificate must chain to a trusted root, so a self-made certificate
+			// with the expected name in its subject is refused.
+			using (X509Chain chain = new X509Chain())
+			{
+				if (!chain.Build(new X509Certificate2(signer)))
+				{
+					message = "untrusted signer certificate: " + signer.Subject;
+					return false;
+				}
+			}
+
 			if (welnolinOnly && !signer.Subject.Contains("Welnolin AB"))
 			{
 				message = "not a Welnolin signature";
