@@ -104,12 +104,12 @@ namespace Welnolin.LanbeNo.Connections
             var SecContext = Platform.Security;
             SecContext.AddCredentials(uri, credentials);
 
-            // UpdateCredentialsSecret later removes and re-adds credentials under this /api
-            // address, not under the root address registered above.
+            // UpdateCredentialsSecret later removes and re-adds credentials under the root address
+            // registered above; the check below goes to the /api address.
+            m_CurrentUri = uri;
             UB1.Path = "/api";
             uri = UB1.Uri;
             m_CurrentCredentials = credentials;
-            m_CurrentUri = uri;
 
             using(var Client = Platform.Networking.CreateHttpClient())
             {

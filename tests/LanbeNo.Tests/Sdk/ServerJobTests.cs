@@ -323,6 +323,20 @@ namespace LanbeNo.Tests.Sdk
             using (var context = WPPlatform.CreateContext(log, new WPPlatformSettings { RemoteUri = m_Server.HttpUri }))
                 Assert.Equal(ErrorCode.Unauthorized, (await context.Connection.OpenAsync(new NetworkCredential("erik", "secret"))).Code);
         }
+
+        [Fact]
+        public async Task LeavesNoAddressOfTheServerWithTheOldPasswordOnceItIsChanged()
+        {
+            var context = await OpenAsync(webSocket: true);
+            Assert.True(await context.Security.ChangeUserPasswordAsync("secret", "secret2"));
+
+            // Closing the web socket drops the credentials under its /api address.
+            await context.Connection.CloseAsync();
+
+            // The web reader reads pictures and voicemail with the platform's credentials.
+            var picture = new Uri("http://127.0.0.1:" + m_Server.Port + "/files/anna.png");
+            Assert.NotEqual("secret", ProgramPlatform.Start().Security.GetCredential(picture, "Digest")?.Password);
+        }
     
         [Fact]
         public async Task CallsAUserWhoAnswersHoldsAndRetrievesUntilTheCallerHangsUp()
