@@ -55,14 +55,16 @@ namespace Welnolin.LanbeNo.Connections {
         }
 
         /// <summary>
-        /// Wakes every pending waiter with the same response. Entries stay registered until each
-        /// waiter disposes itself.
+        /// Wakes every pending waiter with the same response, outside the m_List lock as Dispose
+        /// does. Entries stay registered until each waiter disposes itself.
         /// </summary>
         public void SetWaitObjects(WPResponse response = null) {
-            lock (m_List) {
-                foreach (var wait in m_List.Values)
-                    wait.SetResponse(response);
-            }
+            var waiting = new List<WaitObject>();
+            lock (m_List)
+                waiting.AddRange(m_List.Values);
+
+            foreach (var wait in waiting)
+                wait.SetResponse(response);
         }
 
         public WaitObject<TResponse>   RegisterWaitObject<TResponse>(WPRequest<TResponse> request)
