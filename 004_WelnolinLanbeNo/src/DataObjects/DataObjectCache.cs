@@ -45,7 +45,7 @@ namespace Welnolin.LanbeNo.DataObjects
 
     private const int TTL = 60; //seconds
 
-    private readonly IDictionary<long, Entry> m_Entries = new Dictionary<long, Entry>();
+    private readonly IDictionary<string, Entry> m_Entries = new Dictionary<string, Entry>();
     private bool m_disposed;
     private readonly LogWriter m_Log;
 
@@ -183,13 +183,13 @@ namespace Welnolin.LanbeNo.DataObjects
           return;
         }
 
-        List<KeyValuePair<long, Entry>> obsoletes = null;
+        List<KeyValuePair<string, Entry>> obsoletes = null;
 
         foreach (var e in m_Entries)
         {
           if (!e.Value.IsValid)
           {
-            (obsoletes ?? (obsoletes = new List<KeyValuePair<long, Entry>>())).Add(e);
+            (obsoletes ?? (obsoletes = new List<KeyValuePair<string, Entry>>())).Add(e);
           }
         }
 
@@ -359,25 +359,21 @@ namespace Welnolin.LanbeNo.DataObjects
       }
     }
 
-    private static long GetKey(string @class, string id, DataObjectReference pointOfView)
+    private static string GetKey(string @class, string id, DataObjectReference pointOfView)
     {
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      long getKey(string s, string i)
+      string getKey(string s, string i)
       {
-        unchecked
-        {
-          // Two strings are combined by shifting the class hash 16 bits and XORing the id hash.
-          // Distinct pairs can collide, and string hash codes may differ from one process to the
-          // next.
-          return (long)s.GetHashCode() << 16 ^ i.GetHashCode();
-        }
+        // Class and id are joined by '\0', which neither holds, so distinct pairs give distinct
+        // keys.
+        return s + "\0" + i;
       }
 
       var key = getKey(@class, id);
 
       return pointOfView is null
         ? key
-        : getKey(pointOfView.ObjectClass, pointOfView.ObjectId) << 32 ^ key;
+        : getKey(pointOfView.ObjectClass, pointOfView.ObjectId) + "\0" + key;
     }
   }
 }

@@ -311,6 +311,25 @@ namespace LanbeNo.Tests.Sdk
         }
 
         [Fact]
+        public async Task QueriesTwoConfigsWhoseKeysHaveOneHashCode()
+        {
+            var context = await StartAsync();
+            // Under Mono both keys have the hash code -1527272609.
+            var keys = new[] { "wp_planned_calls_chunk_72828", "wp_planned_calls_chunk_128494" };
+            foreach (var key in keys)
+            {
+                var chunk = context.Core.CreateDataObjectInstance("config").AsConfig();
+                chunk.Key = key;
+                chunk.Value = key;
+                Assert.True(await chunk.UpdateAsync());
+            }
+
+            var configs = (await context.Core.QueryDataObjectsAsync<ConfigDataObject>()).Value.Skip(2);
+
+            Assert.Equal(keys.Concat(keys), configs.Select(c => c.Key).Concat(configs.Select(c => c.Value)));
+        }
+
+        [Fact]
         public async Task ResetsAForgottenPassword()
         {
             var log = ProgramPlatform.Start().GetLogWriter("Tests")["Sdk"];
