@@ -109,8 +109,9 @@ namespace Welnolin.LanbeNo.Core
 
         /// <summary>
         /// Builds a 64-bit key from hashes, so distinct arguments can map to the same key. Text
-        /// fills the high 32 bits and phone number the low 32 bits; an empty string contributes
-        /// nothing, so null and "" give the same key.
+        /// fills the high 32 bits and phone number the low 32 bits; the classes and the excluded
+        /// data objects are XORed in. An empty string contributes nothing, so null and "" give
+        /// the same key.
         /// </summary>
         private static long GetKey(SearchArgs args)
         {
@@ -131,6 +132,15 @@ namespace Welnolin.LanbeNo.Core
                     var @class = args.Classes[i];
                     if (!String.IsNullOrEmpty(@class))
                         key ^= (@class.GetHashCode() << 16);
+                }
+            }
+            var exclude = args.GetExcludeDataObjectsArray();
+            if (exclude != null)
+            {
+                for (int i = 0, n = exclude.Length; i < n; i++)
+                {
+                    if (!String.IsNullOrEmpty(exclude[i]))
+                        key ^= ((long)(uint)exclude[i].GetHashCode() << 8);
                 }
             }
             return key;
