@@ -49,10 +49,6 @@ namespace LanbeNo.Ui.Services
             _value = value;
             _valueIsPhonenumber = ValidateValueAsPhoneNumber(value);
 
-            // IsMobile needs both a parseable number and the Mobile flag in the gateway device
-            // class; either one alone leaves it false.
-            IsMobile = _valueIsPhonenumber && (attrObj.GatewayDeviceClass & GatewayDeviceClass.Mobile) == GatewayDeviceClass.Mobile;
-
             Missing = false;
 
             // The mobile category is applied before the switch, so a dialable phone number still
@@ -87,6 +83,9 @@ namespace LanbeNo.Ui.Services
                     break;
             }
 
+            // IsMobile needs both a parseable number, after any cleanup above, and the Mobile flag
+            // in the gateway device class; either one alone leaves it false.
+            IsMobile = _valueIsPhonenumber && (attrObj.GatewayDeviceClass & GatewayDeviceClass.Mobile) == GatewayDeviceClass.Mobile;
         }
 
         /// <summary>
