@@ -715,6 +715,7 @@ namespace LanbeNo.Ui.Services
                 switch (Status)
                 {
                     case PlayerState.Stopped:
+                    case PlayerState.Completed:
                     case PlayerState.Unknown:
                         IsLooping = loop;
                         FileUri = fileToPlay;
