@@ -503,7 +503,7 @@ namespace LanbeNo.Ui.Services
                 return;
             }
 
-            if (IsActive)
+            if (IsActive && Interlocked.Read(ref _stopping) == 0)
             {
                 if (_log.IsVerboseEnabled) _log.Verbose("Service already active!");
                 return;
@@ -584,7 +584,7 @@ namespace LanbeNo.Ui.Services
             finally
             {
                 // IsActive must be cleared before the queued Activate below runs, because Activate
-                // returns early while IsActive is still true.
+                // returns early while IsActive is still true and no stop is in progress.
                 IsActive = false;
 
                 // The queued-start flag is read and cleared in one atomic step, so a start request
