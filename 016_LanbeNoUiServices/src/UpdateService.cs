@@ -740,9 +740,9 @@ namespace LanbeNo.Ui.Services
                 return false;
             }
 
-            // Default msiexec arguments for a reinstall of all features with basic UI;
-            // server-supplied RunArguments replace them entirely.
-            string runArguments = "REINSTALLMODE=voums REINSTALL=ALL /qb";
+            // Default msiexec arguments install the package named by %FILEPATH% as a reinstall of
+            // all features with basic UI; server-supplied RunArguments replace them entirely.
+            string runArguments = "/i \"%FILEPATH%\" REINSTALLMODE=voums REINSTALL=ALL /qb";
             if (!string.IsNullOrWhiteSpace(_updateAvailable.RunArguments))
             {
                 runArguments = _updateAvailable.RunArguments;
@@ -750,8 +750,8 @@ namespace LanbeNo.Ui.Services
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = "msiexec.exe";
             // msiexec is given the downloaded file in the temp folder through %FILEPATH%, not the
-            // copy in the application directory; arguments without the placeholder get no path at
-            // all.
+            // copy in the application directory; server-supplied arguments without the placeholder
+            // get no path at all.
             startInfo.Arguments = runArguments.Replace("%FILEPATH%", _downloadedFilename);
  
             _logUpdate.Info("Initiating update by launching MSI-package with command: " + startInfo.FileName + " " + startInfo.Arguments);
