@@ -63,6 +63,16 @@ namespace LanbeNo.Tests.Platform
         }
 
         [Fact]
+        public void OpusRefusesARateItsLibraryRejects()
+        {
+            var platform = ProgramPlatform.Start();
+            var codec = new AudioCodec("opus", 44100, 1, null);
+
+            Assert.Throws<ArgumentException>(() => platform.GetEncoder(codec));
+            Assert.Throws<ArgumentException>(() => platform.GetDecoder(codec));
+        }
+
+        [Fact]
         public void CapturedOpusFramesReachTheReceiver()
         {
             var platform = ProgramPlatform.Start();

@@ -23,6 +23,8 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Codecs.Opus {
             m_handle = NativeMethods.opus_decoder_create(codec.SampleRate,
  codec.AudioChannels,
  &error);
+            if (error != NativeMethods.ErrorCode.OPUS_OK)
+                throw new ArgumentException("invalid codec: " + error, nameof(codec));
             // Decoded output is 32-bit float PCM at the same sample rate and channel count as the
             // compressed stream.
             m_Codec = new PCMCodec(

@@ -60,6 +60,8 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Codecs.Opus {
                 2048,
                 &error
             );
+            if (error != (int)NativeMethods.ErrorCode.OPUS_OK)
+                throw new ArgumentException("invalid codec: " + (NativeMethods.ErrorCode)error, nameof(codec));
             // Options are applied only after opus_encoder_create, because every ctl call goes
             // through m_handle.
             var v = 0;
