@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Win32;
 using Welnolin.IO;
@@ -70,6 +71,32 @@ namespace LanbeNo.Tests.Platform
 
             Assert.Throws<ArgumentException>(() => platform.GetEncoder(codec));
             Assert.Throws<ArgumentException>(() => platform.GetDecoder(codec));
+        }
+
+        [Fact]
+        public void OpusCodecsDisposedTwiceFreeOnlyTheirOwnPin()
+        {
+            var platform = ProgramPlatform.Start();
+            var codec = new AudioCodec("opus", 48000, 1, null);
+            var encoder = platform.GetEncoder(codec);
+            var decoder = platform.GetDecoder(codec);
+            encoder.Dispose();
+            decoder.Dispose();
+            var other = GCHandle.Alloc(new byte[1], GCHandleType.Pinned);
+            var another = GCHandle.Alloc(new byte[1], GCHandleType.Pinned);
+            try
+            {
+                encoder.Dispose();
+                decoder.Dispose();
+
+                Assert.NotNull(other.Target);
+                Assert.NotNull(another.Target);
+            }
+            finally
+            {
+                other.Free();
+                another.Free();
+            }
         }
 
         [Fact]

@@ -7,7 +7,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Codecs.Opus {
     internal sealed class OpusDecoder : Decoder, IDisposable {
         private readonly MediaMemory m_buffer;
         private unsafe float* m_bufferPointer;
-        private readonly GCHandle m_gcHandle;
+        private GCHandle m_gcHandle;
         private unsafe NativeMethods.OpusDecoder* m_handle;
         private readonly PCMCodec m_Codec;
         PCMCodec Decoder.Codec { get { return m_Codec; } }

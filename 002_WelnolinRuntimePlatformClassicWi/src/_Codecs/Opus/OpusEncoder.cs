@@ -12,7 +12,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Codecs.Opus {
         private readonly MediaMemorySegment m_buffer;
         private readonly unsafe float* m_bufferPointer;
         private readonly PCMCodec m_Codec;
-        private readonly GCHandle m_gcHandle;
+        private GCHandle m_gcHandle;
         private unsafe NativeMethods.OpusEncoder* m_handle;
         private int Application {
             get { return GetCtl(NativeMethods.CTL.OPUS_GET_APPLICATION_REQUEST); }
