@@ -30,12 +30,15 @@ namespace LanbeNo.Tests.Platform
             Assert.Contains(platform.Media.GetMediaDevices(), d => d.DeviceId.StartsWith("WaveOut:") && d.Kind == MediaDeviceKind.AudioPlayback);
         }
 
-        [Fact]
-        public void OpusRoundTripThroughTheCodecLookup()
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void OpusRoundTripThroughTheCodecLookup(byte channels)
         {
             var platform = ProgramPlatform.Start();
-            var codec = new AudioCodec("opus", 48000, 1, null);
-            const int samples = 960;
+            var codec = new AudioCodec("opus", 48000, channels, null);
+            // One 20 ms frame: 960 samples of each channel, interleaved.
+            int samples = 960 * channels;
             var pcm = MediaMemorySegment.Create(new byte[samples * 4], 0, samples * 4);
             var packet = MediaMemorySegment.Create(new byte[1500], 0, 1500);
             var output = MediaMemorySegment.Create(new byte[samples * 4], 0, samples * 4);
@@ -47,7 +50,7 @@ namespace LanbeNo.Tests.Platform
                 for (int frame = 0; frame < 10; frame++)
                 {
                     for (int i = 0; i < samples; i++)
-                        pcm.Memory.Float[i] = (float)(0.5 * Math.Sin(2 * Math.PI * 440 * (frame * samples + i) / 48000.0));
+                        pcm.Memory.Float[i] = (float)(0.5 * Math.Sin(2 * Math.PI * 440 * ((frame * samples + i) / channels) / 48000.0));
 
                     var length = encoder.Encode(pcm, packet);
                     Assert.InRange(length, 1, 1500);

@@ -57,7 +57,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Codecs.Opus {
                     pEncoded + encoded.UInt8Offset,
                     encoded.UInt8Length,
                     (float*)(pDecoded + decoded.UInt8Offset),
-                    decoded.FloatLength,
+                    decoded.FloatLength / m_Codec.Channels,
                     0
                 );
             }

@@ -99,7 +99,7 @@ namespace Welnolin.Runtime.Platform.ClassicWindowsDesktop._Codecs.Opus {
                 written = NativeMethods.opus_encode_float(
                     m_handle,
                     (float*)(pDecoded + decoded.UInt8Offset),
-                    decoded.FloatLength,
+                    decoded.FloatLength / m_Codec.Channels,
                     pEncoded + encoded.UInt8Offset,
                     encoded.UInt8Length
                 );
