@@ -151,14 +151,14 @@ namespace Welnolin.LanbeNo.Connections {
             }
 
             /// <summary>
-            /// A response that arrives after Dispose is dropped. A response of another type (the
-            /// error set on close) is carried over as its error in a T.
+            /// A response that arrives after Dispose, or after an earlier response, is dropped. A
+            /// response of another type (the error set on close) is carried over as its error in a T.
             /// </summary>
             public override void SetResponse(WPResponse response) {
                 //  Wrapped in a lock because we want to release and check
                 //  m_disposed without one switching the other...
                 lock (this.m_Semaphore) {
-                    if (this.m_disposed)
+                    if (this.m_disposed || this.m_released)
                         return;
 
                     if (response != null && !(response is T)) {

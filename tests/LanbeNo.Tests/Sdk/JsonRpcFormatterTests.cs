@@ -5,6 +5,7 @@ using Welnolin;
 using Welnolin.LanbeNo;
 using Welnolin.LanbeNo.Connections;
 using Welnolin.LanbeNo.Connections.Formatters;
+using Welnolin.LanbeNo.Schema;
 using Welnolin.LanbeNo.Schema.Core;
 using Welnolin.LanbeNo.Sessions;
 using Xunit;
@@ -66,6 +67,18 @@ namespace LanbeNo.Tests.Sdk
                 m_Formatter.Parse("{\"jsonrpc\":\"2.0\",\"id\":" + wait.Id + ",\"error\":{\"code\":-32601,\"message\":\"Method not found\"}}");
 
                 Assert.Equal(ErrorCode.NotImplemented, wait.Response.Error.AsResult().Code);
+            }
+        }
+
+        [Fact]
+        public void AReplyAfterTheCloseWokeItsWaiterKeepsTheCloseError()
+        {
+            using (var wait = m_Handler.RegisterWaitObject(new PingRequest()))
+            {
+                m_Handler.SetWaitObjects(new ErrorResponse { Error = new ErrorInfo { Code = 480, Message = "Local connection closed" } });
+                m_Formatter.Parse("{\"jsonrpc\":\"2.0\",\"id\":" + wait.Id + ",\"result\":{\"Utc\":\"2026-01-02T03:04:05Z\"}}");
+
+                Assert.Equal(480, wait.Response.Error.Code);
             }
         }
     }
