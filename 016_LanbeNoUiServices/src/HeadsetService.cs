@@ -564,9 +564,9 @@ namespace LanbeNo.Ui.Services
             if (_log.IsVerboseEnabled) _log.Verbose($"Stopping service..");
             try
             {
-                // Unloading is skipped when no loaded controller reports IsFunctional. The finally
+                // Unloading is skipped when no controller is loaded, functional or not. The finally
                 // block still marks the service inactive.
-                if (HasActiveDevices())
+                if (DevicesLoaded > 0)
                 {
                     // ConfigureAwait(true) resumes on the captured synchronization context, so the
                     // finally block and any re-activation run there rather than on a pool thread.

@@ -69,5 +69,19 @@ namespace LanbeNo.Tests.Plugins
                 Assert.True(SpinWait.SpinUntil(() => headsets.IsHeadsetActive("Kunado BusyLight SDK"), 10000));
             });
         }
+
+        [Fact]
+        public void AStopUnloadsTheLightEvenWithNoLightAttached()
+        {
+            WithTheLoadedLight((headsets, light) =>
+            {
+                SDK.DetachDevice(light);
+                Assert.True(SpinWait.SpinUntil(() => !headsets.HasActiveDevices(), 10000));
+
+                headsets.Deactivate();
+
+                Assert.True(SpinWait.SpinUntil(() => headsets.DevicesLoaded == 0, 10000));
+            });
+        }
     }
 }
