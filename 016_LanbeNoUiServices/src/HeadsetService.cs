@@ -437,13 +437,22 @@ namespace LanbeNo.Ui.Services
                     var isLoggedIn = ClientService.ClientContext.IsLoggedIn;
                     foreach (KeyValuePair<string, IHeadsetController> kvp in _headsets)
                     {
-                        if (isLoggedIn)
+                        // Each controller is isolated, so one that throws does not fail the load
+                        // of the others.
+                        try
                         {
-                            kvp.Value.LoggedOn();
+                            if (isLoggedIn)
+                            {
+                                kvp.Value.LoggedOn();
+                            }
+                            else
+                            {
+                                kvp.Value.LoggedOff();
+                            }
                         }
-                        else
+                        catch (Exception ex)
                         {
-                            kvp.Value.LoggedOff();
+                            _log.Error($"Exception when forwarding the login state to {kvp.Value.GetType().Name}.", ex);
                         }
                     }
 
