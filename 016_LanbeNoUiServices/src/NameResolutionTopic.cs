@@ -44,13 +44,15 @@ namespace LanbeNo.Ui.Services
         {
             var returnValue = new NameResolutionSubscription(this, dataChangedCallback);
 
+            // Subscribed before the cached result is read, so a notify that runs at the same
+            // moment either finds this subscription or has already cached its result here.
+            Subscribe(returnValue);
+
             // The field is read into a local once, so the null check and the delivery use the same
             // value if a notify runs at the same moment.
             var lastSearchResult = _lastSearchResult;
             if (lastSearchResult != null)
                 returnValue.UpdateSearchResult(lastSearchResult);
-
-            Subscribe(returnValue);
 
             return returnValue;
         }
