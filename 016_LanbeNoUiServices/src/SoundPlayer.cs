@@ -443,7 +443,8 @@ namespace LanbeNo.Ui.Services
             if (HasMediaDevice(mediaDevice))
             {
                 InternalStop();
-                _mediaDevices.Remove(mediaDevice);
+                lock (_lock)
+                    _mediaDevices.Remove(mediaDevice);
                 ValidatePlayerState();
             }
         }
