@@ -853,10 +853,9 @@ namespace LanbeNo.Ui.Services
 
             _logUpdate.Verbose($"Msi Process Exited({exitCode})");
 
-            // Exit code 0 returns to DownloadCompleted, which triggers OnDownloadCompleted again
-            // and, for manual or idle critical updates, schedules another install; any other code,
+            // Exit code 0 means the package is installed and gives PackageComplete; any other code,
             // or a sender that is not a Process (-1), gives PackageFailed.
-            DownloadStatus = exitCode == 0 ? DownloadStatus.DownloadCompleted : DownloadStatus.Failed;
+            DownloadStatus = exitCode == 0 ? DownloadStatus.PackageComplete : DownloadStatus.Failed;
         }
 
         #endregion
